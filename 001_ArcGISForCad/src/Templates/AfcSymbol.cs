@@ -1,0 +1,12 @@
+namespace ArcGISForCad.Templates
+{
+    /// <summary>
+    /// Holds no state.
+    /// </summary>
+    public class AfcSymbol
+    {
+        public AfcSymbol()
+        {
+        }
+    }
+}

@@ -1,0 +1,33 @@
+namespace IndoorsForAutoCAD
+{
+    using System;
+    using System.Reflection;
+    using Autodesk.AutoCAD.ApplicationServices.Core;
+    using IndoorsForAutoCAD.UI;
+
+    /// <summary>
+    /// Creates a SplashScreen
+    /// </summary>
+    public static class SplashScreenFactory
+    {
+        /// <summary>
+        /// Shows a Modeless SplashScreen
+        /// </summary>
+        /// <param name="assembly">The Assembly to get attributes from</param>
+        public static void ShowSplashScreen(Assembly assembly)
+        {
+            // Configure the splash screen's view model.
+            var viewModel = new SplashScreenViewModel(assembly, "ArcGIS Indoors for AutoCAD", "©2023 Esri.  All Rights Reserved.");
+
+            var splashScreen = new SplashScreen { DataContext = viewModel };
+            // The splash is owned by the AutoCAD main window. Passing false means its size and
+            // position are not saved or restored.
+            Application.ShowModelessWindow(Application.MainWindow.Handle, splashScreen, false);
+            // Blocks the calling thread for 5000 ms, so the splash stays up for five seconds
+            // before it closes.
+            System.Threading.Thread.Sleep(5000);
+            splashScreen.Close();
+            Common.Active.Editor.WriteMessage(Environment.NewLine + "ArcGIS Indoors for AutoCAD");
+        }
+    }
+}

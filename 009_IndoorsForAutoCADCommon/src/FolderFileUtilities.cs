@@ -1,0 +1,62 @@
+using System.IO;
+using Microsoft.Win32;
+using IndoorsForAutoCAD.Resources.Localization;
+
+namespace IndoorsForAutoCAD.Common;
+
+public static class FolderFileUtilities
+{
+  public static string GetNameFromPath(string path)
+  {
+    try
+    {
+      // DirectoryInfo.Name gives the last path segment, so it also works for file paths; an
+      // invalid path gives an empty string.
+      var info = new DirectoryInfo(path);
+      return info.Name;
+    }
+    catch
+    {
+      return string.Empty;
+    }
+  }
+
+  public static string GetNameFromDwtPath(string path)
+  {
+    // Only the lowercase ".dwt" text is removed, wherever it occurs in the name.
+    return GetNameFromPath(path)
+           ?.Replace(".dwt", string.Empty);
+  }
+
+  public static string[] GetDwtFilesFromPath(string path)
+  {
+    return Directory.GetFiles(path, "*.dwt");
+  }
+
+  public static string OpenFileDialogDwgDwt(string title = null)
+  {
+    OpenFileDialog openFileDialog = new()
+    {
+      Title = title ?? Strings.Common_OpenFile,
+      Filter = "DWG|*.dwg|DWT|*.dwt",
+      CheckFileExists = true,
+      CheckPathExists = true
+    };
+
+    if (openFileDialog.ShowDialog() == false)
+      return string.Empty;
+
+    return openFileDialog.FileName;
+  }
+
+  public static string ReadTextFromPath(string path)
+  {
+    // The text file is expected next to the template with the same name; the replace matches only
+    // lowercase ".dwt".
+    var strFilename = path.Replace(".dwt", ".txt");
+    if (!File.Exists(strFilename))
+      return string.Empty;
+
+    return File.ReadAllText(strFilename);
+  }
+}

@@ -1,0 +1,9 @@
+namespace IndoorsForAutoCAD.Resources.Localization{
+	/// <summary>
+	/// Language enum to map to the available languages
+	/// </summary>
+	public enum Language
+	{
+		en,
+	}
+}
