@@ -399,9 +399,8 @@ namespace ArcGISForCad.Rest.FeatureService
         public static Polyline ParsePolyline(JToken jsonToken, double zFactor)
         {
             var token = jsonToken as JObject;
-            // For polylines, plain paths are checked before curvePaths. This is the reverse of the
-            // order used for polygons.
-            var paths = token?.Property("paths") ?? token?.Property("curvePaths");
+            // True-curve paths take priority, as rings do for polygons.
+            var paths = token?.Property("curvePaths") ?? token?.Property("paths");
             if (paths == null)
             {
                 return null;

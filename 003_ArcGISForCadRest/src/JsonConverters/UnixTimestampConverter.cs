@@ -26,9 +26,8 @@ namespace ArcGISForCad.Rest.JsonConverters
 
     private static DateTime TimeFromUnixTimestamp(long unixTimestamp)
     {
-      // Reading treats the number as seconds while writing produces milliseconds, so written
-      // output does not read back the same.
-      var ticks = unixTimestamp * TimeSpan.TicksPerSecond;
+      // Milliseconds, as written by WriteJson.
+      var ticks = unixTimestamp * TimeSpan.TicksPerMillisecond;
       // The result has Unspecified kind, not Utc.
       return new DateTime(Epoch.Ticks + ticks);
     }

@@ -100,6 +100,11 @@ namespace ArcGISForCad.Rest.Maps
         /// <summary>
         /// KMZ file (compressed file containing kml and associated images in a single directory structure.
         /// </summary>
-        Kmz
+        Kmz,
+
+        /// <summary>
+        /// Image as base64 text.
+        /// </summary>
+        Base64
     }
 }

@@ -65,8 +65,8 @@ namespace RuntimeCoreNet
 
         /// <summary>
         /// A zero handle means the native call succeeded and nothing is reported. Otherwise the
-        /// native error is read, freed and passed to the handler, which throws whatever
-        /// throwOnFailure says, because this method never reads that flag.
+        /// native error is read and freed, and passed to the handler, which throws, only when
+        /// throwOnFailure is set.
         /// </summary>
         internal static void DxCheckError(IntPtr errorInfoHandle, Boolean throwOnFailure = true)
         {
@@ -89,7 +89,8 @@ namespace RuntimeCoreNet
             var message = Interop.ConvertString(messageStr);
             // A message that converts to null is still reported, under a fixed text, so a failure
             // is never dropped for lack of a message.
-            _dxErrorHandler?.Invoke(message ?? "Unknown DirectX Error");
+            if (throwOnFailure)
+                _dxErrorHandler?.Invoke(message ?? "Unknown DirectX Error");
         }
 
         /// <summary>

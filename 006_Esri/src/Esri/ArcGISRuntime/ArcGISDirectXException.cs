@@ -10,8 +10,8 @@ namespace Esri.ArcGISRuntime
     public sealed class ArcGISDirectXException : System.Exception
     {
         /// <summary>
-        /// This handler always throws, so DxCheckError never returns normally after a native error,
-        /// whatever throwOnFailure says.
+        /// This handler always throws, so DxCheckError never returns normally after a native error
+        /// when throwOnFailure is set.
         /// </summary>
         internal static void HandleDxError(string errorMessage)
         {

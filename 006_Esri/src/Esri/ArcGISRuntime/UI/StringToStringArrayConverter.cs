@@ -120,8 +120,7 @@ namespace Esri.ArcGISRuntime.UI
                 return null;
             }
 
-            // Items are joined as they are. Commas inside an item are not written as "&#44;", so
-            // such an item splits into several when read back.
+            // Commas inside an item are written as "&#44;", so the item reads back whole.
             if (value is string[] && destinationType == typeof(string))
             {
                 StringBuilder sb = new StringBuilder();
@@ -131,7 +130,7 @@ namespace Esri.ArcGISRuntime.UI
                     {
                         sb.Append(',');
                     }
-                    sb.Append(s);
+                    sb.Append(s?.Replace(",", "&#44;"));
                 }
                 return sb.ToString();
             }

@@ -1,0 +1,230 @@
+// Stand-in for the map runtime: HTTP handler and security (credentials, servers, challenges); requests go over HttpClient to the URL given.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
+using Esri.ArcGISRuntime.Security;
+
+namespace Esri.ArcGISRuntime.Http
+{
+    /// <summary>Sends requests as given, adding the token of a known credential for the server asked.</summary>
+    public class ArcGISHttpMessageHandler : HttpClientHandler
+    {
+        private bool _sent;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            switch (request.RequestUri == null ? null : Security.AuthenticationManager.Current.FindCredential(request.RequestUri))
+            {
+                case TokenCredential token when !string.IsNullOrEmpty(token.Token):
+                    request.Headers.TryAddWithoutValidation("X-Esri-Authorization", "Bearer " + token.Token);
+                    break;
+                // A handler takes its network credentials and certificates only before its first request.
+                case ArcGISNetworkCredential network when Credentials == null && !_sent:
+                    Credentials = network.Credentials;
+                    break;
+                case CertificateCredential certificate when !_sent:
+                    ClientCertificates.Add(certificate.ClientCertificate);
+                    break;
+            }
+            _sent = true;
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    /// <summary>An error that a service answered, with its code.</summary>
+    public class ArcGISWebException : Exception
+    {
+        public ArcGISWebException(string message, int code, Exception innerException = null) : base(message, innerException) { Code = code; }
+        public int Code { get; }
+    }
+}
+
+namespace Esri.ArcGISRuntime.Security
+{
+    public enum AuthenticationType { Token, NetworkCredential, Certificate, Proxy }
+
+    public enum TokenAuthenticationType { ArcGISToken, OAuthImplicit, OAuthAuthorizationCode, OAuthClientCredentials }
+
+    public enum UserInterfaceStyle { Default }
+
+    public abstract class Credential
+    {
+        protected Credential(Uri serviceUri) { ServiceUri = serviceUri; }
+        public Uri ServiceUri { get; }
+    }
+
+    public class TokenCredential : Credential
+    {
+        internal TokenCredential(Uri serviceUri, string userName, string token, DateTimeOffset? expirationDate) : base(serviceUri)
+        {
+            UserName = userName; Token = token; ExpirationDate = expirationDate;
+        }
+
+        public string UserName { get; }
+        public string Token { get; }
+        public DateTimeOffset? ExpirationDate { get; }
+    }
+
+    public class ArcGISNetworkCredential : Credential
+    {
+        public ArcGISNetworkCredential(Uri serviceUri, NetworkCredential credentials) : base(serviceUri) { Credentials = credentials; }
+        public NetworkCredential Credentials { get; }
+    }
+
+    public class ProxyCredential : Credential
+    {
+        public ProxyCredential(Uri proxyUri, string authenticationType, NetworkCredential credentials) : base(proxyUri)
+        {
+            AuthenticationType = authenticationType; Credentials = credentials;
+        }
+
+        public string AuthenticationType { get; }
+        public NetworkCredential Credentials { get; }
+    }
+
+    public class CertificateCredential : Credential
+    {
+        public CertificateCredential(Uri serviceUri, X509Certificate2 clientCertificate) : base(serviceUri) { ClientCertificate = clientCertificate; }
+        public X509Certificate2 ClientCertificate { get; }
+    }
+
+    public class GenerateTokenOptions { }
+
+    public class CredentialRequestInfo
+    {
+        public Uri ServiceUri { get; set; }
+        public AuthenticationType AuthenticationType { get; set; }
+        public GenerateTokenOptions GenerateTokenOptions { get; set; }
+        public Uri ProxyServiceUri { get; set; }
+    }
+
+    public class ServerInfo
+    {
+        public ServerInfo(Uri serverUri) { ServerUri = serverUri; }
+        public Uri ServerUri { get; }
+        public Uri OwningSystemUri { get; set; }
+        public Uri TokenServiceUri { get; set; }
+        public TokenAuthenticationType TokenAuthenticationType { get; set; }
+    }
+
+    public class OAuthUserConfiguration
+    {
+        public OAuthUserConfiguration(Uri portalUri, string clientId, Uri redirectUri, string culture, TimeSpan refreshTokenExpirationInterval,
+            TimeSpan refreshTokenExchangeInterval, TimeSpan federatedTokenExpirationInterval, bool preferPrivateWebBrowserSession,
+            UserInterfaceStyle userInterfaceStyle, bool showCancelButton)
+        {
+            PortalUri = portalUri; ClientId = clientId; RedirectUri = redirectUri;
+        }
+
+        public Uri PortalUri { get; }
+        public string ClientId { get; }
+        public Uri RedirectUri { get; }
+    }
+
+    public interface IChallengeHandler
+    {
+        Task<Credential> CreateCredentialAsync(CredentialRequestInfo requestInfo);
+    }
+
+    public class ChallengeHandler : IChallengeHandler
+    {
+        private readonly Func<CredentialRequestInfo, Task<Credential>> _create;
+        public ChallengeHandler(Func<CredentialRequestInfo, Task<Credential>> create) { _create = create; }
+        public Task<Credential> CreateCredentialAsync(CredentialRequestInfo requestInfo) => _create(requestInfo);
+    }
+
+    /// <summary>Shows the sign-in page of an OAuth authorize URL and returns the answer's parameters.</summary>
+    public interface IOAuthAuthorizeHandler
+    {
+        Task<IDictionary<string, string>> AuthorizeAsync(Uri serviceUri, Uri authorizeUri, Uri callbackUri);
+    }
+
+    /// <summary>Keeps the known servers and credentials; a credential serves every URL under its service URL.</summary>
+    public sealed class AuthenticationManager
+    {
+        public static AuthenticationManager Current { get; } = new AuthenticationManager();
+
+        private readonly List<Credential> _credentials = new List<Credential>();
+        private readonly List<ServerInfo> _servers = new List<ServerInfo>();
+
+        public IChallengeHandler ChallengeHandler { get; set; }
+        public IOAuthAuthorizeHandler OAuthAuthorizeHandler { get; set; }
+        public IList<OAuthUserConfiguration> OAuthUserConfigurations { get; } = new List<OAuthUserConfiguration>();
+
+        public IEnumerable<Credential> Credentials { get { lock (_credentials) return _credentials.ToList(); } }
+        public IEnumerable<ServerInfo> ServerInfos { get { lock (_servers) return _servers.ToList(); } }
+
+        private static bool Under(Uri uri, Uri root) =>
+            root != null && uri.AbsoluteUri.StartsWith(root.AbsoluteUri.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
+
+        public void RegisterServer(ServerInfo serverInfo)
+        {
+            lock (_servers)
+            {
+                _servers.RemoveAll(s => s.ServerUri == serverInfo.ServerUri);
+                _servers.Add(serverInfo);
+            }
+        }
+
+        public ServerInfo FindServerInfo(Uri uri) =>
+            uri == null ? null : ServerInfos.Where(s => Under(uri, s.ServerUri)).OrderByDescending(s => s.ServerUri.AbsoluteUri.Length).FirstOrDefault();
+
+        public void AddCredential(Credential credential)
+        {
+            lock (_credentials)
+            {
+                _credentials.RemoveAll(c => c.ServiceUri == credential.ServiceUri && c.GetType() == credential.GetType());
+                _credentials.Add(credential);
+            }
+        }
+
+        public void RemoveCredential(Credential credential)
+        {
+            lock (_credentials) _credentials.Remove(credential);
+        }
+
+        /// <summary>The credential whose service URL is the longest prefix of the URL asked, or of its server's owning system.</summary>
+        public Credential FindCredential(Uri uri)
+        {
+            var owner = FindServerInfo(uri)?.OwningSystemUri;
+            return Credentials.Where(c => Under(uri, c.ServiceUri) || (owner != null && Under(owner, c.ServiceUri)))
+                              .OrderByDescending(c => c.ServiceUri.AbsoluteUri.Length).FirstOrDefault();
+        }
+
+        /// <summary>A known credential for the request, else the one that the challenge handler makes, which is then kept.</summary>
+        public async Task<Credential> GetCredentialAsync(CredentialRequestInfo requestInfo, bool retry)
+        {
+            var credential = retry ? null : FindCredential(requestInfo.ServiceUri);
+            if (credential != null || ChallengeHandler == null) return credential;
+            credential = await ChallengeHandler.CreateCredentialAsync(requestInfo).ConfigureAwait(false);
+            if (credential != null) AddCredential(credential);
+            return credential;
+        }
+
+        /// <summary>Asks the token service of the server (read from its rest/info when unknown) for a token.</summary>
+        public async Task<Credential> GenerateCredentialAsync(Uri serviceUri, string userName, string password)
+        {
+            var tokenUri = FindServerInfo(serviceUri)?.TokenServiceUri;
+            if (tokenUri == null)
+            {
+                var url = serviceUri.AbsoluteUri;
+                var cut = url.IndexOf("/rest/", StringComparison.OrdinalIgnoreCase);
+                var info = await Rest.GetAsync(new Uri((cut < 0 ? url.TrimEnd('/') : url.Substring(0, cut)) + "/rest/info")).ConfigureAwait(false);
+                var tokenUrl = (string)info.SelectToken("authInfo.tokenServicesUrl") ?? throw new ArgumentException("The server does not issue tokens.", nameof(serviceUri));
+                tokenUri = new Uri(tokenUrl);
+            }
+            var answer = await Rest.PostAsync(tokenUri, new Dictionary<string, string>
+            {
+                { "username", userName }, { "password", password }, { "client", "referer" }, { "referer", serviceUri.GetLeftPart(UriPartial.Authority) }
+            }).ConfigureAwait(false);
+            var expires = (long?)answer["expires"];
+            return new TokenCredential(serviceUri, userName, (string)answer["token"],
+                expires.HasValue ? DateTimeOffset.FromUnixTimeMilliseconds(expires.Value) : (DateTimeOffset?)null);
+        }
+    }
+}
