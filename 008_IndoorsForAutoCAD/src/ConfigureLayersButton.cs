@@ -1,4 +1,4 @@
-using IndoorsForAutoCAD.Common.Active;
+using static IndoorsForAutoCAD.Common.Active;
 using IndoorsForAutoCAD.Properties;
 using IndoorsForAutoCAD.Resources.Localization;
 

@@ -1,7 +1,8 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.Windows;
-using IndoorsForAutoCAD.Common.Active;
+using static IndoorsForAutoCAD.Common.Active;
+using Pathway = IndoorsForAutoCAD.Common.Active;
 using IndoorsForAutoCAD.UI;
 using System;
 using System.Windows.Controls;

@@ -452,7 +452,7 @@ namespace IndoorsForAutoCAD
                         if (_AdjacencyList.ContainsKey(neighbor))
                         {
                             nextItem = new KeyValuePair<Vertex, HashSet<Vertex>>(neighbor, _AdjacencyList[neighbor]);
-                            nextOids = neighbor.OIDs.Where(oid => !oid.Equals(currentOid)).ToList();
+                            nextOids = _Index[neighbor.ID].OIDs.Where(oid => !oid.Equals(currentOid)).ToList();
                             return true;
                         }
                         else

@@ -77,7 +77,7 @@ namespace IndoorsForAutoCAD
             }
 
             GeometryType geometryType = ArcGISForAutoCADAPIFactory.Instance.GetGeometryType(featureLayerName);
-            foreach (ObjectId id in EntityUtils.QueryEntities(featureLayerName, geometryType == GeometryType.POINT ? EntityUtils.AnnotationTypeQuery : EntityUtils.BlockReferenceTypeQuery))
+            foreach (ObjectId id in EntityUtils.QueryEntities(featureLayerName, geometryType == GeometryType.Annotation ? EntityUtils.AnnotationTypeQuery : EntityUtils.BlockReferenceTypeQuery))
             {
                 var feature = transaction.GetObjectAs<DBObject>(id, OpenMode.ForRead);
                 if (feature != null)

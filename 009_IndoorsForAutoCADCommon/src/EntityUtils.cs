@@ -25,7 +25,7 @@ namespace IndoorsForAutoCAD.Common
                                                                             new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(Circle)).DxfName),
                                                                             new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(Ellipse)).DxfName),
                                                                             new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(Line)).DxfName),
-                                                                            new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(MLine)).DxfName),
+                                                                            new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(Mline)).DxfName),
                                                                             new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(Spline)).DxfName),
                                                                             new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(Face)).DxfName),
                                                                             new TypedValue((int)DxfCode.Start, RXClass.GetClass(typeof(BlockReference)).DxfName),

@@ -280,11 +280,11 @@ namespace IndoorsForAutoCAD.Common
                             // unique across unsaved curves.
                             if (id.ToString() == "(0)")
                             {
-                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(Guid.NewGuid().ToString(), id, id, isClosed, curves[key].Item1.LayerName, shouldReverseCurveOnPopulate: true), (curve.Clone() as Polyline)));
+                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(Guid.NewGuid().ToString(), id, id, isClosed, curves[key].Item1.LayerName, isInMemory: true), (curve.Clone() as Polyline)));
                             }
                             else
                             {
-                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(id.ToString(), id, id, isClosed, curves[key].Item1.LayerName, shouldReverseCurveOnPopulate: true), (curve.Clone() as Polyline)));
+                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(id.ToString(), id, id, isClosed, curves[key].Item1.LayerName, isInMemory: true), (curve.Clone() as Polyline)));
                             }
                         }
                     }
@@ -307,11 +307,11 @@ namespace IndoorsForAutoCAD.Common
 
                             if (newCurve.ObjectId.ToString() == "(0)")
                             {
-                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(Guid.NewGuid().ToString(), newCurve.ObjectId, id, isClosed, curves[key].Item1.LayerName, shouldReverseCurveOnPopulate: true), newCurve));
+                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(Guid.NewGuid().ToString(), newCurve.ObjectId, id, isClosed, curves[key].Item1.LayerName, isInMemory: true), newCurve));
                             }
                             else
                             {
-                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(newCurve.ObjectId.ToString(), newCurve.ObjectId, id, isClosed, curves[key].Item1.LayerName, shouldReverseCurveOnPopulate: false), newCurve));
+                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(newCurve.ObjectId.ToString(), newCurve.ObjectId, id, isClosed, curves[key].Item1.LayerName, isInMemory: false), newCurve));
                             }
                         }
                     }
@@ -354,7 +354,7 @@ namespace IndoorsForAutoCAD.Common
         /// Width is estimated as twice the largest distance from an interior sample point to the
         /// boundary curves in Item3. A minWidth of zero or less always passes.
         /// </summary>
-        public static bool IsWidthGreaterThanMinimumWidth(Tuple<Polyline, List<Point2d>, DBObjectCollection, OIDWrapper> tuple, Point3d? centroid, double minWidth, bool doVoronoi = true)
+        public static bool IsWidthGreaterThanMinimumWidth(this Tuple<Polyline, List<Point2d>, DBObjectCollection, OIDWrapper> tuple, Point3d? centroid, double minWidth, bool doVoronoi = true)
         {
             if (minWidth > 0)
             {

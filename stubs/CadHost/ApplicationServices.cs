@@ -11,43 +11,32 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public enum DocumentLockMode { NotLocked = 0, Write = 1, ProtectedAutoWrite = 2, Read = 4, ProtectedRead = 8, ExclusiveWrite = 16, AutoWrite = 32 }
 
+    /// <summary>Holds the document's lock mode until disposed.</summary>
     public class DocumentLock : IDisposable
     {
         private readonly Document doc; private readonly DocumentLockMode previous;
-        internal DocumentLock(Document doc, DocumentLockMode mode) { this.doc = doc; previous = doc.LockMode(); doc.SetLock(mode); }
-        public void Dispose() => doc.SetLock(previous);
+        internal DocumentLock(Document doc, DocumentLockMode mode) { this.doc = doc; previous = doc.LockMode; doc.LockMode = mode; }
+        public void Dispose() => doc.LockMode = previous;
     }
 
-    public class DocumentEventArgs : EventArgs { internal DocumentEventArgs(Document d) { Document = d; } public Document Document { get; } }
     public class DocumentCollectionEventArgs : EventArgs { internal DocumentCollectionEventArgs(Document d) { Document = d; } public Document Document { get; } }
     public delegate void DocumentCollectionEventHandler(object sender, DocumentCollectionEventArgs e);
-    public class DocumentDestroyedEventArgs : EventArgs { internal DocumentDestroyedEventArgs(string f) { FileName = f; } public string FileName { get; } }
-    public delegate void DocumentDestroyedEventHandler(object sender, DocumentDestroyedEventArgs e);
     public class DocumentLockModeChangedEventArgs : EventArgs
     {
-        internal DocumentLockModeChangedEventArgs(Document d, DocumentLockMode cur, DocumentLockMode my, string cmd) { Document = d; CurrentMode = cur; MyCurrentMode = my; GlobalCommandName = cmd ?? ""; }
+        internal DocumentLockModeChangedEventArgs(Document d, string cmd) { Document = d; GlobalCommandName = cmd ?? ""; }
         public Document Document { get; }
-        public DocumentLockMode CurrentMode { get; }
-        public DocumentLockMode MyCurrentMode { get; }
-        public DocumentLockMode MyPreviousMode => CurrentMode;
         public string GlobalCommandName { get; }
         public void Veto() { }
     }
-    public delegate void DocumentLockModeChangedEventHandler(object sender, DocumentLockModeChangedEventArgs e);
     public class CommandEventArgs : EventArgs { internal CommandEventArgs(string n) { GlobalCommandName = n; } public string GlobalCommandName { get; } }
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
-    public class LispWillStartEventArgs : EventArgs { internal LispWillStartEventArgs(string f) { FirstLine = f; } public string FirstLine { get; } }
-    public delegate void LispWillStartEventHandler(object sender, LispWillStartEventArgs e);
     public class DocumentBeginCloseEventArgs : EventArgs { public void Veto() { Vetoed = true; } internal bool Vetoed; }
     public delegate void DocumentBeginCloseEventHandler(object sender, DocumentBeginCloseEventArgs e);
     public class SystemVariableChangedEventArgs : EventArgs { internal SystemVariableChangedEventArgs(string n) { Name = n; } public string Name { get; } public bool Changed => true; }
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
-    public class SystemVariableChangingEventArgs : EventArgs { internal SystemVariableChangingEventArgs(string n) { Name = n; } public string Name { get; } }
-    public delegate void SystemVariableChangingEventHandler(object sender, SystemVariableChangingEventArgs e);
 
     public class Document : IDisposable
     {
-        private DocumentLockMode lockMode = DocumentLockMode.NotLocked;
         internal Document(Database db, string name) { Database = db; Name = name; Editor = new Editor(this); }
         public Database Database { get; }
         public Editor Editor { get; }
@@ -59,16 +48,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool IsNamedDrawing => !string.IsNullOrEmpty(Database.Filename);
         public TransactionManager TransactionManager => Database.TransactionManager;
         public object AcadDocument => this;
-        public object GetAcadDocument() => this;
         public Windows.Window Window { get; } = new Windows.Window();
-        public GraphicsSystem.Manager GraphicsManager { get; } = new GraphicsSystem.Manager();
 
-        internal DocumentLockMode LockMode() => lockMode;
-        internal void SetLock(DocumentLockMode mode)
-        {
-            var old = lockMode; lockMode = mode;
-            Core.Application.DocumentManager.RaiseLockModeChanged(new DocumentLockModeChangedEventArgs(this, old, mode, CommandInProgress));
-        }
+        internal DocumentLockMode LockMode = DocumentLockMode.NotLocked;
         public DocumentLock LockDocument() => new DocumentLock(this, DocumentLockMode.Write);
         public DocumentLock LockDocument(DocumentLockMode lockMode) => new DocumentLock(this, lockMode);
         public bool IsDisposed => !Core.Application.DocumentManager.Cast<Document>().Contains(this);
@@ -76,26 +58,26 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void RaiseViewChanged() => ViewChanged?.Invoke(this, EventArgs.Empty);
         public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock(this, lockMode);
 
-        /// <summary>Runs the text as typed at the command line, through the command runner that the host program sets.</summary>
+        /// <summary>
+        /// Runs the text as typed at the command line, through the command runner that the host program sets: leading
+        /// cancels (Ctrl+C, Esc) are dropped; each space or newline ends one input, so an empty input is an Enter.
+        /// </summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
-            => Core.Application.CommandRunner?.Invoke(this, command.Split(new[] { ' ', '\n', '\r' }, StringSplitOptions.None).Where((s, i) => s.Length > 0 || i > 0).ToArray());
+        {
+            var parts = command.TrimStart('\x03', '\x1b').Replace("\r", "").Split(' ', '\n').ToList();
+            if (parts.Count > 1 && parts[^1].Length == 0) parts.RemoveAt(parts.Count - 1);
+            (Core.Application.TypedInput ?? Core.Application.CommandRunner)?.Invoke(this, parts.ToArray());
+        }
         public void CloseAndSave(string fileName) { Database.SaveAs(fileName, DwgVersion.Current); Core.Application.DocumentManager.Close(this); }
-        public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
         public void Dispose() { }
 
         public event CommandEventHandler CommandWillStart;
         public event CommandEventHandler CommandEnded;
         public event CommandEventHandler CommandCancelled;
         public event CommandEventHandler CommandFailed;
-        public event CommandEventHandler UnknownCommand;
-        public event LispWillStartEventHandler LispWillStart;
-        public event EventHandler LispEnded;
-        public event EventHandler LispCancelled;
         public event DocumentBeginCloseEventHandler BeginDocumentClose;
-        public event EventHandler CloseWillStart;
-        public event EventHandler ImpliedSelectionChanged;
 
-        /// <summary>The host program raises the command and LISP events through this.</summary>
+        /// <summary>The host program raises the command events through this.</summary>
         public void RaiseCommandEvent(string eventName, string commandName)
         {
             var a = new CommandEventArgs(commandName);
@@ -105,13 +87,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 case nameof(CommandEnded): CommandInProgress = ""; CommandEnded?.Invoke(this, a); break;
                 case nameof(CommandCancelled): CommandInProgress = ""; CommandCancelled?.Invoke(this, a); break;
                 case nameof(CommandFailed): CommandInProgress = ""; CommandFailed?.Invoke(this, a); break;
-                case nameof(UnknownCommand): UnknownCommand?.Invoke(this, a); break;
-                case nameof(LispWillStart): LispWillStart?.Invoke(this, new LispWillStartEventArgs(commandName)); break;
-                case nameof(LispEnded): LispEnded?.Invoke(this, EventArgs.Empty); break;
             }
         }
-        internal bool RaiseBeginClose() { var a = new DocumentBeginCloseEventArgs(); BeginDocumentClose?.Invoke(this, a); CloseWillStart?.Invoke(this, EventArgs.Empty); return !a.Vetoed; }
-        internal void RaiseImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
+        internal bool RaiseBeginClose() { var a = new DocumentBeginCloseEventArgs(); BeginDocumentClose?.Invoke(this, a); return !a.Vetoed; }
     }
 
     public class DocumentCollection : IEnumerable
@@ -120,7 +98,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private Document active;
         private int drawingNumber;
         public int Count => docs.Count;
-        public bool IsApplicationContext => false;
         public bool DocumentActivationEnabled { get; set; } = true;
         private Document current;
         /// <summary>The document that commands work on: the active one unless set otherwise.</summary>
@@ -134,7 +111,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 if (active == value) return;
                 if (active != null) DocumentToBeDeactivated?.Invoke(this, new DocumentCollectionEventArgs(active));
                 active = value;
-                if (value != null) { DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value)); DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value)); }
+                if (value != null) { DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value)); }
             }
         }
         public IEnumerator GetEnumerator() => docs.ToList().GetEnumerator();
@@ -155,7 +132,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
         private Document Open(Document doc)
         {
-            DocumentCreateStarted?.Invoke(this, new DocumentCollectionEventArgs(doc));
             docs.Add(doc);
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(doc));
             MdiActiveDocument = doc;
@@ -167,26 +143,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(doc));
             docs.Remove(doc);
             if (active == doc) MdiActiveDocument = docs.LastOrDefault();
-            DocumentDestroyed?.Invoke(this, new DocumentDestroyedEventArgs(doc.Name));
         }
-        internal void RaiseLockModeChanged(DocumentLockModeChangedEventArgs e) => DocumentLockModeChanged?.Invoke(this, e);
 
-        public event DocumentCollectionEventHandler DocumentCreateStarted;
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
-        public event DocumentCollectionEventHandler DocumentBecameCurrent;
-        public event DocumentCollectionEventHandler DocumentToBeActivated;
         public event DocumentCollectionEventHandler DocumentToBeDeactivated;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
-        public event DocumentDestroyedEventHandler DocumentDestroyed;
-        public event DocumentLockModeChangedEventHandler DocumentLockModeChanged;
-    }
-
-    public class DocumentCollectionExtension { }
-
-    public static class DocumentExtension
-    {
-        public static object GetAcadDocument(this Document doc) => doc;
     }
 
     /// <summary>The application as the plug-ins see it; its members forward to the core application.</summary>
@@ -202,16 +164,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static Windows.Window MainWindow => Core.Application.MainWindow;
         public static Windows.StatusBar StatusBar { get; } = new Windows.StatusBar();
         public static Windows.Data.UIBindings UIBindings { get; } = new Windows.Data.UIBindings();
-        public static Windows.Data.UIBindings UIBindings2 => UIBindings;
         public static string Version => Core.Application.Version;
         public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
         public static bool? ShowModalWindow(System.Windows.Window window) => Core.Application.ShowModalWindow(window);
         public static bool? ShowModalWindow(IntPtr owner, System.Windows.Window window) => Core.Application.ShowModalWindow(owner, window);
         public static void ShowModelessWindow(System.Windows.Window window) => Core.Application.ShowModelessWindow(window);
         public static void ShowModelessWindow(IntPtr owner, System.Windows.Window window, bool persistSizeAndPosition) => Core.Application.ShowModelessWindow(owner, window, persistSizeAndPosition);
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.Form form) => form.ShowDialog();
-        public static System.Windows.Forms.DialogResult ShowModalDialog(System.Windows.Forms.IWin32Window owner, System.Windows.Forms.Form form, bool persist) => form.ShowDialog(owner);
-        public static void ShowModelessDialog(System.Windows.Forms.Form form) => form.Show();
         public static void DoEvents() { }
         internal static readonly List<(Runtime.RXClass cls, Windows.ContextMenuExtension menu)> ContextMenus = new List<(Runtime.RXClass, Windows.ContextMenuExtension)>();
         public static void AddObjectContextMenuExtension(Runtime.RXClass runtimeClass, Windows.ContextMenuExtension extension) => ContextMenus.Add((runtimeClass, extension));
@@ -219,12 +177,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static void AddMessageFilter(System.Windows.Forms.IMessageFilter filter) => Core.Application.MessageFilters.Add(filter);
         public static void RemoveMessageFilter(System.Windows.Forms.IMessageFilter filter) => Core.Application.MessageFilters.Remove(filter);
         public static event SystemVariableChangedEventHandler SystemVariableChanged { add => Core.Application.SystemVariableChanged += value; remove => Core.Application.SystemVariableChanged -= value; }
-        public static event SystemVariableChangingEventHandler SystemVariableChanging { add => Core.Application.SystemVariableChanging += value; remove => Core.Application.SystemVariableChanging -= value; }
         public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
-        public static event EventHandler QuitWillStart { add => Core.Application.QuitWillStart += value; remove => Core.Application.QuitWillStart -= value; }
-        public static event EventHandler BeginQuit { add => Core.Application.BeginQuit += value; remove => Core.Application.BeginQuit -= value; }
-        public static event EventHandler EnterModal;
-        public static event EventHandler LeaveModal;
     }
 }
 
@@ -237,12 +190,14 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static Windows.Window MainWindow { get; } = new Windows.Window();
         public static string Version => "25.0";
         public static bool IsQuiescent => DocumentManager.MdiActiveDocument == null || DocumentManager.MdiActiveDocument.CommandInProgress == "";
-        internal static List<System.Windows.Forms.IMessageFilter> MessageFilters = new List<System.Windows.Forms.IMessageFilter>();
+        internal static readonly List<object> MessageFilters = new List<object>();
 
         /// <summary>Hook for the host program: calls the LISP function that the first value names with the rest as its arguments.</summary>
         public static Func<ResultBuffer, ResultBuffer> LispInvoker { get; set; }
         /// <summary>Hook for the host program: runs a command line (command name then its answers) in a document.</summary>
         public static Action<Document, string[]> CommandRunner { get; set; }
+        /// <summary>Hook for the host program: text typed at the command line (SendStringToExecute), run once the command line is free.</summary>
+        public static Action<Document, string[]> TypedInput { get; set; }
 
         public static ResultBuffer Invoke(ResultBuffer args) => (LispInvoker ?? throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "no LISP function host"))(args);
         public static void UpdateScreen() { }
@@ -282,7 +237,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
         public static void SetSystemVariable(string name, object value)
         {
-            SystemVariableChanging?.Invoke(null, new SystemVariableChangingEventArgs(name));
             var db = DocumentManager.MdiActiveDocument?.Database;
             switch (name.ToUpperInvariant())
             {
@@ -298,17 +252,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         }
 
         public static event SystemVariableChangedEventHandler SystemVariableChanged;
-        public static event SystemVariableChangingEventHandler SystemVariableChanging;
         public static event EventHandler Idle;
-        public static event EventHandler QuitWillStart;
-        public static event EventHandler BeginQuit;
-        /// <summary>The host program raises Idle when it waits for input, and the quit events when it ends.</summary>
+        /// <summary>The host program raises Idle when it waits for input.</summary>
         public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
-        public static void RaiseQuit() { BeginQuit?.Invoke(null, EventArgs.Empty); QuitWillStart?.Invoke(null, EventArgs.Empty); }
     }
-}
-
-namespace Autodesk.AutoCAD.GraphicsSystem
-{
-    public class Manager { }
 }

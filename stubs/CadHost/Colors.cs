@@ -14,15 +14,12 @@ namespace Autodesk.AutoCAD.Colors
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer || ColorMethod == ColorMethod.ByAci && ColorIndex == 256;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock || ColorMethod == ColorMethod.ByAci && ColorIndex == 0;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-        public bool IsByColor => ColorMethod == ColorMethod.ByColor;
+        internal bool IsByLayer => ColorMethod == ColorMethod.ByLayer || ColorMethod == ColorMethod.ByAci && ColorIndex == 256;
+        internal bool IsByBlock => ColorMethod == ColorMethod.ByBlock || ColorMethod == ColorMethod.ByAci && ColorIndex == 0;
         public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
-        public string ColorNameForDisplay => IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : IsByAci ? ColorIndex.ToString(CultureInfo.InvariantCulture) : $"{Red},{Green},{Blue}";
+        public string ColorNameForDisplay => IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : ColorMethod == ColorMethod.ByAci ? ColorIndex.ToString(CultureInfo.InvariantCulture) : $"{Red},{Green},{Blue}";
         public static Color FromColorIndex(ColorMethod method, short index) => new Color(method == ColorMethod.ByLayer ? ColorMethod.ByAci : method, method == ColorMethod.ByLayer ? (short)256 : method == ColorMethod.ByBlock ? (short)0 : index, 0, 0, 0);
         public static Color FromRgb(byte r, byte g, byte b) => new Color(ColorMethod.ByColor, -1, r, g, b);
-        public static Color FromColor(System.Drawing.Color c) => FromRgb(c.R, c.G, c.B);
         public override bool Equals(object o) => o is Color c && c.Encode() == Encode();
         public override int GetHashCode() => Encode().GetHashCode();
         public override string ToString() => ColorNameForDisplay;
@@ -37,10 +34,6 @@ namespace Autodesk.AutoCAD.Colors
     public struct Transparency
     {
         public Transparency(byte alpha) { Alpha = alpha; }
-        public Transparency(TransparencyMethod method) { Alpha = 255; }
         public byte Alpha { get; }
-        public bool IsByAlpha => true;
     }
-
-    public enum TransparencyMethod { ByLayer = 0, ByBlock = 1, ByAlpha = 2, ErrorValue = 3 }
 }

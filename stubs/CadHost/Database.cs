@@ -59,9 +59,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsResident => IsValid;
         public Handle Handle => new Handle(H);
         public Database Database => Db;
-        public Database OriginalDatabase => Db;
-        public long OldId => H;
-        public IntPtr OldIdPtr => new IntPtr(H);
         public RXClass ObjectClass => IsValid ? RXClass.GetClass(Db.Objects[H].GetType()) : null;
         internal DBObject Obj => Db != null && Db.Objects.TryGetValue(H, out var o) ? o : throw new Runtime.Exception(IsNull ? ErrorStatus.NullObjectId : ErrorStatus.NotInDatabase);
         public DBObject GetObject(OpenMode mode) => GetObject(mode, false, false);
@@ -99,7 +96,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         // header: serialized with the drawing
         private long nextHandle = 1;
-        private ObjectId blockTableId, layerTableId, linetypeTableId, textStyleTableId, regAppTableId, viewTableId, dimStyleTableId, ucsTableId, viewportTableId, nodId;
+        private ObjectId blockTableId, layerTableId, linetypeTableId, textStyleTableId, regAppTableId, viewTableId, viewportTableId, nodId;
         private ObjectId clayer, celtype, textstyle, cmlstyle;
         private UnitsValue insunits = UnitsValue.Undefined;
         private int useri1, useri2, useri3, useri4, useri5, lunits = 2, luprec = 4, aunits, auprec, pdmode;
@@ -120,8 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             textStyleTableId = Register(new TextStyleTable(), ObjectId.Null);
             regAppTableId = Register(new RegAppTable(), ObjectId.Null);
             viewTableId = Register(new ViewTable(), ObjectId.Null);
-            dimStyleTableId = Register(new DimStyleTable(), ObjectId.Null);
-            ucsTableId = Register(new UcsTable(), ObjectId.Null);
             viewportTableId = Register(new ViewportTable(), ObjectId.Null);
             nodId = Register(new DBDictionary(), ObjectId.Null);
             var bt = (BlockTable)blockTableId.Obj;
@@ -134,7 +129,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             lt.Add(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
             textstyle = ((TextStyleTable)textStyleTableId.Obj).Add(new TextStyleTableRecord { Name = "Standard" });
             ((RegAppTable)regAppTableId.Obj).Add(new RegAppTableRecord { Name = "ACAD" });
-            ((DimStyleTable)dimStyleTableId.Obj).Add(new DimStyleTableRecord { Name = "Standard" });
             ((ViewportTable)viewportTableId.Obj).Add(new ViewportTableRecord { Name = "*Active" });
             var nod = (DBDictionary)nodId.Obj;
             nod.SetAt("ACAD_GROUP", new DBDictionary());
@@ -148,38 +142,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyleTableId => textStyleTableId;
         public ObjectId RegAppTableId => regAppTableId;
         public ObjectId ViewTableId => viewTableId;
-        public ObjectId DimStyleTableId => dimStyleTableId;
-        public ObjectId UcsTableId => ucsTableId;
         public ObjectId ViewportTableId => viewportTableId;
         public ObjectId NamedObjectsDictionaryId => nodId;
         public ObjectId GroupDictionaryId => ((DBDictionary)nodId.Obj).GetAt("ACAD_GROUP");
-        public ObjectId LayoutDictionaryId => ((DBDictionary)nodId.Obj).GetAt("ACAD_LAYOUT");
         public ObjectId CurrentSpaceId => tilemode ? ((BlockTable)blockTableId.Obj)[BlockTableRecord.ModelSpace] : ((BlockTable)blockTableId.Obj)[BlockTableRecord.PaperSpace];
         public ObjectId Clayer { get => clayer; set => clayer = value; }
         public ObjectId Celtype { get => celtype; set => celtype = value; }
-        public ObjectId Textstyle { get => textstyle; set => textstyle = value; }
-        public ObjectId CmlstyleID { get => cmlstyle; set => cmlstyle = value; }
         public UnitsValue Insunits { get => insunits; set => insunits = value; }
         public int Useri1 { get => useri1; set => useri1 = value; }
-        public int Useri2 { get => useri2; set => useri2 = value; }
-        public int Useri3 { get => useri3; set => useri3 = value; }
-        public int Useri4 { get => useri4; set => useri4 = value; }
-        public int Useri5 { get => useri5; set => useri5 = value; }
         public int Lunits { get => lunits; set => lunits = value; }
         public int Luprec { get => luprec; set => luprec = value; }
-        public int Aunits { get => aunits; set => aunits = value; }
-        public int Auprec { get => auprec; set => auprec = value; }
         public int Pdmode { get => pdmode; set => pdmode = value; }
         public double Pdsize { get => pdsize; set => pdsize = value; }
         public double Ltscale { get => ltscale; set => ltscale = value; }
         public double Celtscale { get => celtscale; set => celtscale = value; }
-        public double Textsize { get => textsize; set => textsize = value; }
         public double Elevation { get => elevation; set => elevation = value; }
         public bool MsLtScale { get => msltscale; set => msltscale = value; }
-        public bool TileMode { get => tilemode; set => tilemode = value; }
         public AnnotationScale Cannoscale { get => new AnnotationScale(cannoscale); set => cannoscale = value.Name; }
         public string Filename { get; private set; } = "";
-        public string OriginalFileName => Filename;
         public Point3d Extmin => Objects.Count > 0 && ComputeExtents(out var e) ? e.MinPoint : extmin;
         public Point3d Extmax => Objects.Count > 0 && ComputeExtents(out var e) ? e.MaxPoint : extmax;
         public bool UndoRecording { get; private set; } = true;
@@ -261,37 +241,47 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Filename = fileName;
         }
 
-        public ObjectId Insert(string blockName, Database source, bool preserveSourceDatabase)
-        {
-            var bt = (BlockTable)blockTableId.Obj;
-            var btr = new BlockTableRecord { Name = blockName };
-            var id = bt.Add(btr);
-            var ms = (BlockTableRecord)((BlockTable)source.blockTableId.Obj)[BlockTableRecord.ModelSpace].Obj;
-            foreach (ObjectId e in ms) btr.AppendEntity((Entity)e.Obj.Clone());
-            return id;
-        }
-
+        /// <summary>
+        /// Copies the objects, with what they own (block entities, dictionary entries, extension dictionaries, attributes) and the
+        /// layers their entities are on, into the owner (a block, table or dictionary), then points the copies' references at the copies.
+        /// </summary>
         public void WblockCloneObjects(ObjectIdCollection ids, ObjectId owner, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
         {
-            foreach (ObjectId id in ids)
+            var map = mapping ?? new IdMapping(); var made = new List<DBObject>();
+            foreach (ObjectId id in ids) CloneInto(id, owner, map, cloning, made);
+            foreach (var o in made) FieldCodec.MapIds(o, map);
+        }
+
+        private static ObjectId CloneInto(ObjectId id, ObjectId owner, IdMapping map, DuplicateRecordCloning cloning, List<DBObject> made)
+        {
+            if (map.Contains(id)) return map.Lookup(id).Value;
+            var src = id.Obj; var tdb = owner.Database;
+            var copy = (DBObject)src.Clone();
+            ObjectId newId;
+            switch (owner.Obj)
             {
-                var copy = (DBObject)id.Obj.Clone();
-                var target = owner.Obj;
-                ObjectId newId = target switch
-                {
-                    BlockTableRecord b => b.AppendEntity((Entity)copy),
-                    SymbolTable t when ((SymbolTableRecord)copy).Name is string n && t.Has(n) => cloning == DuplicateRecordCloning.Ignore ? t[n] : t.Replace(n, (SymbolTableRecord)copy),
-                    SymbolTable t => t.Add((SymbolTableRecord)copy),
-                    DBDictionary d => d.SetAt(((DBDictionary)id.Obj.OwnerId.Obj).NameOf(id), copy),
-                    _ => owner.Database.AddDBObject(copy)
-                };
-                mapping?.Add(new IdPair(id, newId, true));
+                case BlockTableRecord b: newId = b.AppendEntity((Entity)copy); break;
+                case SymbolTable t when t.Has(((SymbolTableRecord)copy).Name) && cloning != DuplicateRecordCloning.Replace:
+                    newId = t[((SymbolTableRecord)copy).Name]; map.Add(new IdPair(id, newId, false)); return newId;
+                case SymbolTable t: var n = ((SymbolTableRecord)copy).Name; newId = t.Has(n) ? t.Replace(n, (SymbolTableRecord)copy) : t.Add((SymbolTableRecord)copy); break;
+                case DBDictionary d:
+                    var key = ((DBDictionary)src.OwnerId.Obj).NameOf(id);
+                    if (d.Contains(key) && cloning == DuplicateRecordCloning.Ignore) { newId = d.GetAt(key); map.Add(new IdPair(id, newId, false)); return newId; }
+                    newId = d.SetAt(key, copy); break;
+                default: newId = tdb.AddDBObject(copy); break;
             }
+            map.Add(new IdPair(id, newId, true)); made.Add(copy);
+            if (src is BlockTableRecord sb) foreach (ObjectId e in sb) CloneInto(e, newId, map, cloning, made);
+            if (src is DBDictionary sd) foreach (var e in sd) CloneInto(e.Value, newId, map, cloning, made);
+            if (src is BlockReference sr) foreach (ObjectId a in sr.AttributeCollection) { var ac = (AttributeReference)a.Obj.Clone(); map.Add(new IdPair(a, ((BlockReference)copy).AppendAttribute(ac), true)); made.Add(ac); }
+            if (!src.ExtensionDictionary.IsNull) { copy.CreateExtensionDictionary(); foreach (var e in (DBDictionary)src.ExtensionDictionary.Obj) CloneInto(e.Value, copy.ExtensionDictionary, map, cloning, made); }
+            if (src is Entity se && !((LayerTable)tdb.LayerTableId.Obj).Has(se.Layer)) CloneInto(((LayerTable)src.Database.LayerTableId.Obj)[se.Layer], tdb.LayerTableId, map, cloning, made);
+            return newId;
         }
 
         /// <summary>Copies the objects into the owner (a block, table or dictionary) of this drawing.</summary>
         public void DeepCloneObjects(ObjectIdCollection ids, ObjectId owner, IdMapping mapping, bool deferTranslation) => WblockCloneObjects(ids, owner, mapping, DuplicateRecordCloning.Ignore, deferTranslation);
-        public System.Drawing.Bitmap ThumbnailBitmap { get; set; }
+        [field: NonSerialized] public System.Drawing.Bitmap ThumbnailBitmap { get; set; }
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfoBuilder().ToDatabaseSummaryInfo();
         public object SecurityParameters => null;
         public void Dispose(bool disposing) { }
@@ -381,16 +371,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Transaction> Stack = new List<Transaction>();
         internal TransactionManager(Database db) { this.db = db; }
         public Transaction TopTransaction => Stack.Count == 0 ? null : Stack[^1];
-        public int NumberOfActiveTransactions => Stack.Count;
         public Transaction StartTransaction() { var t = new Transaction(db, this); Stack.Add(t); return t; }
         public Transaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(db, this); Stack.Add(t); return t; }
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
             => (TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
-        public void QueueForGraphicsFlush() { }
         public void FlushGraphics() { }
-        public void EnableGraphicsFlush(bool doIt) { }
         internal DBObject Open(ObjectId id, OpenMode mode, bool openErased)
         {
             var o = id.Obj;
@@ -462,8 +449,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var o in saved.Keys.Concat(added)) o.Mode = OpenMode.ForRead;
         }
 
-        public void Dispose(bool disposing) { }
-        public new void Dispose() { if (!done) Abort(); base.Dispose(); }
+        /// <summary>A transaction that ends without Commit is aborted.</summary>
+        internal override void OnDispose() { if (!done) Abort(); }
     }
 
     public class OpenCloseTransaction : Transaction
@@ -478,7 +465,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             for (; t != null && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && Supported(f.FieldType)) yield return f;
+                    if (!f.IsDefined(typeof(NonSerializedAttribute)) && Supported(f.FieldType)) yield return f;
         }
 
         private static bool Supported(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(Point2d) || t == typeof(Point3d) || t == typeof(Vector3d)
@@ -490,6 +477,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var r = new Dictionary<string, string>();
             foreach (var f in Fields(o.GetType())) { var v = f.GetValue(o); if (v != null) r[f.DeclaringType.Name + "." + f.Name] = Enc(v)?.ToJsonString() ?? "null"; }
             return r;
+        }
+
+        /// <summary>Points the object's references (ids, id lists, ids in typed values) at the copies that the mapping gives.</summary>
+        internal static void MapIds(object o, IdMapping map)
+        {
+            ObjectId M(ObjectId id) => map.Contains(id) ? map.Lookup(id).Value : id;
+            foreach (var f in Fields(o.GetType()))
+                switch (f.GetValue(o))
+                {
+                    case ObjectId id: f.SetValue(o, M(id)); break;
+                    case List<ObjectId> l: for (int i = 0; i < l.Count; i++) l[i] = M(l[i]); break;
+                    case List<TypedValue> l: for (int i = 0; i < l.Count; i++) if (l[i].Value is ObjectId v) l[i] = new TypedValue(l[i].TypeCode, M(v)); break;
+                }
         }
 
         internal static void Read(object o, Dictionary<string, string> values, Database db)

@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public int Count => list.Count;
         public Keyword this[int i] => list[i];
         public string Default { get; set; }
-        public string GetDisplayString(bool showNoDefault) => list.Count == 0 ? "" : "[" + string.Join("/", list.Where(k => k.Visible).Select(k => k.DisplayName)) + "]";
+        internal string Display => list.Count == 0 ? "" : "[" + string.Join("/", list.Where(k => k.Visible).Select(k => k.DisplayName)) + "]";
         /// <summary>The global name of the keyword that the answer names (whole or as its start), or null.</summary>
         internal string Match(string answer)
             => list.FirstOrDefault(k => k.Enabled && (string.Equals(k.GlobalName, answer, StringComparison.OrdinalIgnoreCase) || string.Equals(k.LocalName, answer, StringComparison.OrdinalIgnoreCase)))?.GlobalName
@@ -49,8 +49,7 @@ namespace Autodesk.AutoCAD.EditorInput
         protected PromptOptions(string messageAndKeywords, string globalKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public bool AppendKeywordsToMessage { get; set; } = true;
-        public bool IsReadOnly => false;
+        private bool appendKeywords = true;
         public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
         {
             Message = messageAndKeywords;
@@ -58,9 +57,9 @@ namespace Autodesk.AutoCAD.EditorInput
             var locals = m.Success ? m.Groups[1].Value.Split('/') : new string[0];
             var globals = (globalKeywords ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < globals.Length; i++) Keywords.Add(globals[i], i < locals.Length ? locals[i] : globals[i]);
-            AppendKeywordsToMessage = false;
+            appendKeywords = false;
         }
-        internal string Text => Message + (AppendKeywordsToMessage && Keywords.Count > 0 ? " " + Keywords.GetDisplayString(true) : "");
+        internal string Text => Message + (appendKeywords && Keywords.Count > 0 ? " " + Keywords.Display : "");
     }
 
     public class PromptPointOptions : PromptOptions
@@ -72,9 +71,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d BasePoint { get; set; }
         public bool UseDashedLine { get; set; }
         public bool AllowArbitraryInput { get; set; }
-        public bool LimitsChecked { get; set; }
     }
-    public class PromptCornerOptions : PromptPointOptions { public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; } }
     public class PromptStringOptions : PromptOptions
     {
         public PromptStringOptions(string message) : base(message) { }
@@ -110,26 +107,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptDoubleOptions(string message) : base(message) { }
         public double DefaultValue { get; set; }
     }
-    public class PromptDistanceOptions : PromptDoubleOptions
-    {
-        public PromptDistanceOptions(string message) : base(message) { }
-        public bool UseBasePoint { get; set; }
-        public Point3d BasePoint { get; set; }
-        public bool Only2d { get; set; }
-    }
-    public class PromptAngleOptions : PromptDoubleOptions { public PromptAngleOptions(string message) : base(message) { } }
     public class PromptEntityOptions : PromptOptions
     {
-        private readonly List<(Type type, bool exact)> allowed = new List<(Type, bool)>();
-        private string reject = "";
         public PromptEntityOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
-        public void SetRejectMessage(string message) => reject = message;
-        public void AddAllowedClass(Type type, bool exactMatch) => allowed.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => allowed.RemoveAll(a => a.type == type);
-        internal bool Allows(DBObject o) => allowed.Count == 0 || allowed.Any(a => a.exact ? o.GetType() == a.type : a.type.IsInstanceOfType(o));
-        internal string Reject => reject;
     }
     public class PromptSaveFileOptions : PromptOptions
     {
@@ -151,16 +132,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool RejectObjectsFromNonCurrentSpace { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
         public bool RejectPaperspaceViewport { get; set; }
-        public bool SelectEverythingInAperture { get; set; }
-        public bool AllowSubSelections { get; set; }
-        public bool ForceSubSelections { get; set; }
-        public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public void SetKeywordsAndMessage(string messageAndKeywords, string globalKeywords) { MessageForAdding = messageAndKeywords; foreach (var k in globalKeywords.Split(' ', StringSplitOptions.RemoveEmptyEntries)) Keywords.Add(k); }
-        public event SelectionTextInputEventHandler KeywordInput;
-        internal void RaiseKeyword(string k) => KeywordInput?.Invoke(this, new SelectionTextInputEventArgs(k));
     }
-    public class SelectionTextInputEventArgs : EventArgs { internal SelectionTextInputEventArgs(string input) { Input = input; } public string Input { get; } public void AddObjects(ObjectId[] ids) { } }
-    public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
 
     public class PromptResult
     {
@@ -174,9 +146,8 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptDoubleResult : PromptResult { internal PromptDoubleResult(PromptStatus st, string s, double v) : base(st, s) { Value = v; } public double Value { get; } }
     public class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus st, string s, ObjectId id, Point3d p) : base(st, s) { ObjectId = id; PickedPoint = p; }
+        internal PromptEntityResult(PromptStatus st, string s, ObjectId id) : base(st, s) { ObjectId = id; }
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get; }
     }
     public class PromptSelectionResult
     {
@@ -185,13 +156,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public SelectionSet Value { get; }
     }
 
-    public enum SelectionMethod { Unavailable = 0, NonGraphical = 1, PickPoint = 2, Window = 3, Crossing = 4, Fence = 5, SubEntity = 6 }
-
     public class SelectedObject
     {
         internal SelectedObject(ObjectId id) { ObjectId = id; }
         public ObjectId ObjectId { get; }
-        public SelectionMethod SelectionMethod => SelectionMethod.NonGraphical;
     }
 
     public class SelectionSet : IEnumerable, IDisposable
@@ -304,7 +272,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public class ViewTableRecordHolder { }
 
     /// <summary>
     /// The editor of a document. Prompts take their answers from <see cref="AnswerSource"/>: given the prompt text it returns the
@@ -319,18 +286,12 @@ namespace Autodesk.AutoCAD.EditorInput
         internal Editor(Document doc) { this.doc = doc; }
         public Document Document => doc;
         public bool IsQuiescent => doc.CommandInProgress == "";
-        public bool IsDragging => false;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public bool UseCommandLineInterface => true;
 
         public void WriteMessage(string message) => Console.Write(message);
         public void WriteMessage(string message, params object[] parameter) => Console.Write(parameter == null || parameter.Length == 0 ? message : string.Format(CultureInfo.CurrentCulture, message, parameter));
         public void Regen() { }
         public void UpdateScreen() { }
-        public void UpdateTiledViewportsFromDatabase() { }
-        public void UpdateTiledViewportsInDatabase() { }
-        public void PostCommandPrompt() { }
-        public void TurnForcedPickOn() { }
 
         private string Ask(string prompt) => AnswerSource?.Invoke(prompt);
         private PromptStatus? Common(string answer, PromptOptions o, out string keyword)
@@ -342,6 +303,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
+        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptPointOptions(message) { UseBasePoint = true, BasePoint = basePoint });
         public PromptPointResult GetPoint(PromptPointOptions options)
         {
             while (true)
@@ -355,8 +317,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage("\nInvalid point.\n");
             }
         }
-        public PromptPointResult GetCorner(PromptCornerOptions options) => GetPoint(options);
-        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
 
         internal static bool TryPoint(string s, out Point3d p)
         {
@@ -423,9 +383,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage("\nRequires a numeric value.\n");
             }
         }
-        public PromptDoubleResult GetDistance(string message) => GetDouble(new PromptDistanceOptions(message));
-        public PromptDoubleResult GetDistance(PromptDistanceOptions options) => GetDouble(options);
-        public PromptDoubleResult GetAngle(PromptAngleOptions options) => GetDouble(options);
 
         public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
         public PromptEntityResult GetEntity(PromptEntityOptions options)
@@ -434,15 +391,12 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 var a = Ask(options.Text);
                 var st = Common(a, options, out var kw);
-                if (st != null) return new PromptEntityResult(st.Value, kw, ObjectId.Null, default);
-                if (a.Trim() == "") { if (options.AllowNone) return new PromptEntityResult(PromptStatus.None, "", ObjectId.Null, default); continue; }
+                if (st != null) return new PromptEntityResult(st.Value, kw, ObjectId.Null);
+                if (a.Trim() == "") { if (options.AllowNone) return new PromptEntityResult(PromptStatus.None, "", ObjectId.Null); continue; }
                 var ids = Resolve(a);
-                if (ids.Count == 1 && options.Allows(ids[0].Obj))
-                {
-                    var e = (Entity)ids[0].Obj;
-                    return new PromptEntityResult(PromptStatus.OK, "", ids[0], e.TryExtents(out var x) ? x.MinPoint : Point3d.Origin);
-                }
-                WriteMessage("\n" + (ids.Count == 1 ? options.Reject : "Nothing selected.") + "\n");
+                if (ids.Count == 1)
+                return new PromptEntityResult(PromptStatus.OK, "", ids[0]);
+                WriteMessage("\nNothing selected.\n");
             }
         }
 
@@ -459,8 +413,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
                 a = a.Trim();
                 if (a == "") break;
-                var kw = options.Keywords.Match(a);
-                if (kw != null) { options.RaiseKeyword(kw); continue; }
                 var added = Resolve(a).Where(id => Accept(id, filter) && !picked.Contains(id)).ToArray();
                 if (added.Length > 0) SelectionAdded?.Invoke(this, new SelectionAddedEventArgs(SelectionSet.FromObjectIds(added)));
                 picked.AddRange(added);
@@ -497,11 +449,7 @@ namespace Autodesk.AutoCAD.EditorInput
             var ids = bt.Where(b => ((BlockTableRecord)b.Obj).IsLayout).SelectMany(b => (BlockTableRecord)b.Obj);
             return Done(ids.Where(id => Accept(id, filter)), false);
         }
-        public PromptSelectionResult SelectLast() { var s = ((BlockTableRecord)doc.Database.CurrentSpaceId.Obj).ToList(); return Done(s.Count == 0 ? s : new List<ObjectId> { s[^1] }, false); }
-        public PromptSelectionResult SelectPrevious() => Done(previous, false);
         public PromptSelectionResult SelectImplied() => Done(implied, false);
-        public PromptSelectionResult SelectWindow(Point3d pt1, Point3d pt2) => SelectWindow(pt1, pt2, null);
-        public PromptSelectionResult SelectWindow(Point3d pt1, Point3d pt2, SelectionFilter filter) => SelectBox(pt1, pt2, filter, false);
         public PromptSelectionResult SelectCrossingWindow(Point3d pt1, Point3d pt2) => SelectCrossingWindow(pt1, pt2, null);
         public PromptSelectionResult SelectCrossingWindow(Point3d pt1, Point3d pt2, SelectionFilter filter) => SelectBox(pt1, pt2, filter, true);
         private PromptSelectionResult SelectBox(Point3d a, Point3d b, SelectionFilter filter, bool crossing)
@@ -515,12 +463,11 @@ namespace Autodesk.AutoCAD.EditorInput
             }
             return Done(((BlockTableRecord)doc.Database.CurrentSpaceId.Obj).Where(id => Accept(id, filter) && In(id)), false);
         }
-        public void SetImpliedSelection(ObjectId[] selectedObjects) { implied = (selectedObjects ?? new ObjectId[0]).ToList(); doc.RaiseImpliedSelectionChanged(); }
+        public void SetImpliedSelection(ObjectId[] selectedObjects) { implied = (selectedObjects ?? new ObjectId[0]).ToList(); }
         public void SetImpliedSelection(SelectionSet selectionSet) => SetImpliedSelection(selectionSet?.GetObjectIds());
 
         /// <summary>Runs a command with its answers through the host program's command runner.</summary>
         public void Command(params object[] parameter) => ApplicationServices.Core.Application.CommandRunner?.Invoke(doc, parameter.Select(Format).ToArray());
-        public System.Threading.Tasks.Task CommandAsync(params object[] parameter) { Command(parameter); return System.Threading.Tasks.Task.CompletedTask; }
         private static string Format(object o) => o switch
         {
             null => "", Point3d p => FormattableString.Invariant($"{p.X},{p.Y},{p.Z}"), Point2d p => FormattableString.Invariant($"{p.X},{p.Y}"),
@@ -562,16 +509,12 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public event PointMonitorEventHandler PointMonitor;
         public event EventHandler EnteringQuiescentState;
-        public event EventHandler LeavingQuiescentState;
         public event SelectionAddedEventHandler SelectionAdded;
-        public event PromptedForSelectionEventHandler PromptedForSelection;
     }
 
-    public class InputPointContext { internal InputPointContext(Point3d p) { RawPoint = p; ComputedPoint = p; } public Point3d RawPoint { get; } public Point3d ComputedPoint { get; } }
+    public class InputPointContext { internal InputPointContext(Point3d p) { RawPoint = p; } public Point3d RawPoint { get; } }
     public class PointMonitorEventArgs : EventArgs { internal PointMonitorEventArgs(Point3d p) { Context = new InputPointContext(p); } public InputPointContext Context { get; } }
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
     public class SelectionAddedEventArgs : EventArgs { internal SelectionAddedEventArgs(SelectionSet added) { AddedObjects = added; } public SelectionSet AddedObjects { get; } }
     public delegate void SelectionAddedEventHandler(object sender, SelectionAddedEventArgs e);
-    public class PromptSelectionResultEventArgs : EventArgs { }
-    public delegate void PromptedForSelectionEventHandler(object sender, PromptSelectionResultEventArgs e);
 }

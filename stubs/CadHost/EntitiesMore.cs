@@ -20,8 +20,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Group(string description, bool selectable) { this.description = description; this.selectable = selectable; }
         public string Name => OwnerId.IsValid && OwnerId.GetObject(OpenMode.ForRead) is DBDictionary d ? d.NameOf(ObjectId) : name;
         public string Description { get => description; set => description = value; }
-        public bool Selectable { get => selectable; set => selectable = value; }
-        public int NumEntities => GetAllEntityIds().Length;
         public void Append(ObjectId id) { if (!members.Contains(id)) members.Add(id); }
         public void Append(ObjectIdCollection ids) { foreach (ObjectId id in ids) Append(id); }
         public void Clear() => members.Clear();
@@ -38,7 +36,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<ObjectId> Current() { var all = Block.ToList(); return order.Where(all.Contains).Concat(all.Where(id => !order.Contains(id))).ToList(); }
         public ObjectIdCollection GetFullDrawOrder(byte honorSortentsMask) => new ObjectIdCollection(Current().ToArray());
         public void MoveToBottom(ObjectIdCollection ids) { var c = Current(); c.RemoveAll(ids.Contains); order = ids.Cast<ObjectId>().Concat(c).ToList(); }
-        public void MoveToTop(ObjectIdCollection ids) { var c = Current(); c.RemoveAll(ids.Contains); order = c.Concat(ids.Cast<ObjectId>()).ToList(); }
         /// <summary>Puts the objects in the order given, in the places that they take together.</summary>
         public void SetRelativeDrawOrder(ObjectIdCollection ids)
         {
@@ -55,7 +52,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private bool loaded;
         private int width, height;
         public string SourceFileName { get => sourceFileName; set => sourceFileName = value; }
-        public string ActiveFileName => sourceFileName;
         public bool IsLoaded => loaded;
         public Vector2d Size => new Vector2d(width, height);
         /// <summary>Reads the image's size in pixels from its file.</summary>
@@ -64,7 +60,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             using var img = System.Drawing.Image.FromFile(sourceFileName);
             width = img.Width; height = img.Height; loaded = true;
         }
-        public void Unload(bool modifyDatabase) { loaded = false; }
         public static ObjectId GetImageDictionary(Database db)
         {
             var nod = (DBDictionary)db.NamedObjectsDictionaryId.GetObject(OpenMode.ForRead);
@@ -105,14 +100,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d designPoint, referencePoint;
         private ObjectId block;
         public string CoordinateSystem { get => coordinateSystem; set => coordinateSystem = value ?? ""; }
-        public Point3d DesignPoint { get => designPoint; set => designPoint = value; }
-        public Point3d ReferencePoint { get => referencePoint; set => referencePoint = value; }
-        public ObjectId BlockTableRecordId { get => block; set => block = value; }
-        public ObjectId PostToDb()
-        {
-            var nod = (DBDictionary)block.Database.NamedObjectsDictionaryId.GetObject(OpenMode.ForRead);
-            return nod.SetAt("ACAD_GEOGRAPHICDATA", this);
-        }
     }
 
     /// <summary>A coordinate system given as well-known text; its EPSG code is read from the text's authority.</summary>

@@ -108,10 +108,8 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
         public Vector3d GetNormal() => GetNormal(Tolerance.Global);
         public Vector3d GetNormal(Tolerance t) => Length <= t.EqualVector ? this : this / Length;
-        public Vector3d Negate() => -this;
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double GetAngleTo(Vector3d v) => Math.Acos(Math.Clamp(GetNormal().DotProduct(v.GetNormal()), -1, 1));
@@ -132,7 +130,6 @@ namespace Autodesk.AutoCAD.Geometry
             return this - projectDirection * (DotProduct(planeNormal) / d);
         }
         public bool IsParallelTo(Vector3d v) => CrossProduct(v).Length <= Tolerance.Global.EqualVector * Math.Max(1, Length * v.Length);
-        public bool IsPerpendicularTo(Vector3d v) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= Tolerance.Global.EqualVector;
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
         public bool IsEqualTo(Vector3d v, Tolerance t) => (this - v).Length <= t.EqualVector;
         public Vector3d MultiplyBy(double d) => this * d;
@@ -169,11 +166,9 @@ namespace Autodesk.AutoCAD.Geometry
         private double[] V => m ?? (m = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
         public double this[int row, int col] => V[row * 4 + col];
         public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-        public Vector3d Translation => new Vector3d(V[3], V[7], V[11]);
         public double[] ToArray() => (double[])V.Clone();
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Apply(Point3d.Origin), Apply(Vector3d.XAxis), Apply(Vector3d.YAxis));
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-        public static Matrix3d Scaling(double s, Point3d c) => Displacement(c.GetAsVector()) * new Matrix3d(new double[] { s, 0, 0, 0, 0, s, 0, 0, 0, 0, s, 0, 0, 0, 0, 1 }) * Displacement(-c.GetAsVector());
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d c)
         {
             var a = axis.GetNormal(); double co = Math.Cos(angle), s = Math.Sin(angle), t = 1 - co;
@@ -183,8 +178,6 @@ namespace Autodesk.AutoCAD.Geometry
                 t*a.X*a.Z-s*a.Y, t*a.Y*a.Z+s*a.X, t*a.Z*a.Z+co, 0, 0, 0, 0, 1 });
             return Displacement(c.GetAsVector()) * r * Displacement(-c.GetAsVector());
         }
-        public static Matrix3d AlignCoordinateSystem(Point3d fromOrigin, Vector3d fromX, Vector3d fromY, Vector3d fromZ, Point3d toOrigin, Vector3d toX, Vector3d toY, Vector3d toZ)
-            => Basis(toOrigin, toX, toY, toZ) * Basis(fromOrigin, fromX, fromY, fromZ).Inverse();
         public static Matrix3d PlaneToWorld(Vector3d normal)
         {
             var z = normal.GetNormal();
@@ -201,8 +194,6 @@ namespace Autodesk.AutoCAD.Geometry
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) for (int k = 0; k < 4; k++) r[i * 4 + j] += a.V[i * 4 + k] * b.V[k * 4 + j];
             return new Matrix3d(r);
         }
-        public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
         public Matrix3d Inverse()
         {
             var a = (double[])V.Clone(); var inv = Identity.ToArray();
@@ -261,13 +252,6 @@ namespace Autodesk.AutoCAD.Geometry
     public abstract class Entity3d : IDisposable
     {
         public void Dispose() { }
-    }
-
-    public class Interval
-    {
-        public Interval(double lower, double upper, double tolerance) { LowerBound = lower; UpperBound = upper; }
-        public double LowerBound { get; }
-        public double UpperBound { get; }
     }
 
     /// <summary>A curve as a chain of straight pieces (arcs are flattened finely).</summary>

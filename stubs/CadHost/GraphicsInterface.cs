@@ -70,7 +70,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         }
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers) => transients.RemoveAll(t => t.drawable == drawable) > 0;
         public bool EraseTransients(TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) => transients.RemoveAll(t => t.mode == mode && t.sub == subDrawingMode) > 0;
-        public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers) { }
         /// <summary>The first sub drawing mode from the one asked for that no transient of the mode uses.</summary>
         public int GetFreeSubDrawingMode(TransientDrawingMode mode, IntegerCollection viewportNumbers, ref int subDrawingMode)
         {

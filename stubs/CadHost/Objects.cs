@@ -24,6 +24,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal virtual void ForgetChild(ObjectId id) { }
 
         public Database Database => db;
+        internal override bool StaysAlive => db != null;
         public ObjectId ObjectId => new ObjectId(db, handle);
         public override ObjectId Id => ObjectId;
         public Handle Handle => new Handle(handle);
@@ -32,10 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => erased;
         public bool IsNewObject => db == null || Transaction != null && Transaction.Holds(this);
         public bool IsWriteEnabled => Mode == OpenMode.ForWrite;
-        public bool IsReadEnabled => true;
-        public bool IsModified => IsWriteEnabled;
-        public bool IsUndoing => false;
-        public bool IsAProxy => false;
         public override bool IsPersistent => db != null;
 
         private AnnotativeStates annotative = AnnotativeStates.NotApplicable;
@@ -48,7 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void RaiseModified() { Modified?.Invoke(this, EventArgs.Empty); db?.RaiseModified(this); }
 
         public void UpgradeOpen() { Mode = OpenMode.ForWrite; Transaction?.Keep(this); RaiseOpenedForModify(); }
-        public void DowngradeOpen() { Mode = OpenMode.ForRead; }
         public void Close() { }
         public void Cancel() { }
         public void DisableUndoRecording(bool disable) { }
@@ -61,7 +57,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var d = new DBDictionary();
             extDict = db.Register(d, ObjectId);
         }
-        public void ReleaseExtensionDictionary() { if (!extDict.IsNull) { extDict.Obj.Erase(); extDict = ObjectId.Null; } }
 
         public ResultBuffer XData
         {
@@ -76,8 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 xdata = current.Where(kv => kv.Value.Count > 1).SelectMany(kv => kv.Value).ToList();
             }
         }
-        public ResultBuffer GetXDataForApplication(string appName)
-            => Split(xdata).TryGetValue(appName, out var l) ? new ResultBuffer(l.ToArray()) : null;
 
         private static Dictionary<string, List<TypedValue>> Split(List<TypedValue> values)
         {
@@ -100,14 +93,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         internal virtual void AfterClone() { }
 
-        public void SwapIdWith(ObjectId other, bool swapXdata, bool swapExtDict) => throw new Runtime.Exception(ErrorStatus.NotImplementedYet);
     }
 
     public class Xrecord : DBObject
     {
         private List<TypedValue> data = new List<TypedValue>();
         public ResultBuffer Data { get => data.Count == 0 ? null : new ResultBuffer(data.ToArray()); set => data = value?.AsArray().ToList() ?? new List<TypedValue>(); }
-        public bool XlateReferences { get; set; } = true;
     }
 
     public class DBDictionaryEntry
@@ -121,7 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
         private SortedDictionary<string, ObjectId> entries = new SortedDictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
-        [NonSerialized] private List<DBObject> pending = new List<DBObject>();
         private bool treatElementsAsHard;
         private IEnumerable<KeyValuePair<string, ObjectId>> Live => entries.Where(kv => kv.Value.IsValid && !kv.Value.IsErased);
 
@@ -167,7 +157,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         public bool IsDependent => name.Contains('|');
-        public bool IsResolved => true;
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
@@ -195,7 +184,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void ForgetChild(ObjectId id) => records.Remove(id);
         public IEnumerator<ObjectId> GetEnumerator() => Live.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public SymbolTable IncludingErased => this;
     }
 
     public class BlockTable : SymbolTable { }
@@ -208,8 +196,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class TextStyleTable : SymbolTable { }
     public class RegAppTable : SymbolTable { }
     public class ViewTable : SymbolTable { }
-    public class DimStyleTable : SymbolTable { }
-    public class UcsTable : SymbolTable { }
     public class ViewportTable : SymbolTable { }
 
     public class LayerTableRecord : SymbolTableRecord
@@ -224,7 +210,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsFrozen { get => frozen; set => frozen = value; }
         public bool IsHidden { get => hidden; set => hidden = value; }
         public bool IsLocked { get => locked; set => locked = value; }
-        public bool IsPlottable { get => plottable; set => plottable = value; }
         public bool IsUsed => Database != null && Database.Objects.Values.OfType<Entity>().Any(e => !e.IsErased && string.Equals(e.Layer, Name, StringComparison.OrdinalIgnoreCase));
         public Colors.Color Color { get => color; set => color = value; }
         public ObjectId LinetypeObjectId { get => linetype.IsNull && Database != null ? ((LinetypeTable)Database.LinetypeTableId.Obj)["Continuous"] : linetype; set => linetype = value; }
@@ -245,13 +230,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private string fileName = "txt", bigFont = "";
         private double textSize;
         public string FileName { get => fileName; set => fileName = value; }
-        public string BigFontFileName { get => bigFont; set => bigFont = value; }
-        public double TextSize { get => textSize; set => textSize = value; }
     }
 
     public class RegAppTableRecord : SymbolTableRecord { }
-    public class DimStyleTableRecord : SymbolTableRecord { }
-    public class UcsTableRecord : SymbolTableRecord { }
     public class ViewportTableRecord : AbstractViewTableRecord
     {
         private short number = 2;
@@ -288,6 +269,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
         internal override void ForgetChild(ObjectId id) => entities.Remove(id);
+        internal override void AfterClone() { entities = new List<ObjectId>(); drawOrder = ObjectId.Null; }
         public IEnumerator<ObjectId> GetEnumerator() => entities.Where(id => id.IsValid && !id.IsErased).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
@@ -296,27 +278,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DxfCode
     {
-        Invalid = -9999, XDictionary = -6, PReactors = -5, Operator = -4, XDataStart = -3, FirstEntityId = -2, HeaderId = -2, End = -1,
-        Start = 0, Text = 1, XRefPath = 1, ShapeName = 2, BlockName = 2, AttributeTag = 2, SymbolTableName = 2, MlineStyleName = 2,
-        SymbolTableRecordName = 2, AttributePrompt = 3, DimStyleName = 3, LinetypeProse = 3, TextFontFile = 3, Description = 3,
-        DimPostString = 3, TextBigFontFile = 4, DimensionAlternativePrefixSuffix = 4, CLShapeName = 4, SymbolTableRecordComments = 4,
-        Handle = 5, DimensionBlock = 5, LinetypeName = 6, DimBlk1 = 6, TextStyleName = 7, DimBlk2 = 7, LayerName = 8, CLShapeText = 9,
-        XCoordinate = 10, YCoordinate = 20, ZCoordinate = 30, Elevation = 38, Thickness = 39, Real = 40, TxtSize = 40, ViewportHeight = 40,
-        LinetypeScale = 48, Angle = 50, ViewportActive = 68, Visibility = 60, LayerLinetype = 61, Color = 62, HasSubentities = 66,
-        ViewportVisibility = 67, ViewportId = 69, Int16 = 70, ViewportMode = 71, RegAppFlags = 71, TxtStyleFlags = 71, LinetypeAlign = 72,
-        LinetypePdc = 73, Int32 = 90, Subclass = 100, EmbeddedObjectStart = 101, ControlString = 102, DimVarHandle = 105,
-        UcsOrg = 110, UcsOrientationX = 111, UcsOrientationY = 112, XReal = 140, ViewBrightness = 141, ViewContrast = 142, Int64 = 160,
-        XInt16 = 170, NormalX = 210, NormalY = 220, NormalZ = 230, XXInt16 = 270, Int8 = 280, RenderMode = 281, Bool = 290,
-        XTextString = 300, BinaryChunk = 310, ArbitraryHandle = 320, SoftPointerId = 330, HardPointerId = 340, SoftOwnershipId = 350,
-        HardOwnershipId = 360, LineWeight = 370, PlotStyleNameType = 380, PlotStyleNameId = 390, ExtendedInt16 = 400, LayoutName = 410,
-        ColorRgb = 420, ColorName = 430, Alpha = 440, GradientObjType = 450, GradientPatType = 451, GradientTintType = 452,
-        GradientColCount = 453, GradientAngle = 460, GradientShift = 461, GradientTintVal = 462, GradientColVal = 463,
-        GradientName = 470, Comment = 999, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataControlString = 1002,
-        ExtendedDataLayerName = 1003, ExtendedDataBinaryChunk = 1004, ExtendedDataHandle = 1005, ExtendedDataXCoordinate = 1010,
-        ExtendedDataYCoordinate = 1020, ExtendedDataZCoordinate = 1030, ExtendedDataWorldXCoordinate = 1011, ExtendedDataWorldYCoordinate = 1021,
-        ExtendedDataWorldZCoordinate = 1031, ExtendedDataWorldXDisp = 1012, ExtendedDataWorldYDisp = 1022, ExtendedDataWorldZDisp = 1032,
-        ExtendedDataWorldXDir = 1013, ExtendedDataWorldYDir = 1023, ExtendedDataWorldZDir = 1033, ExtendedDataReal = 1040,
-        ExtendedDataDist = 1041, ExtendedDataScale = 1042, ExtendedDataInteger16 = 1070, ExtendedDataInteger32 = 1071
+        Operator = -4, Start = 0, Text = 1, BlockName = 2, Description = 3, LinetypeName = 6, TextStyleName = 7, LayerName = 8, XCoordinate = 10, Real = 40,
+        ViewportVisibility = 67, Int16 = 70, Int32 = 90, Bool = 290, SoftPointerId = 330, HardPointerId = 340, ExtendedDataRegAppName = 1001
     }
 
     public struct TypedValue : IEquatable<TypedValue>

@@ -9,8 +9,6 @@ using System.Windows.Media;
 namespace Autodesk.Windows
 {
     public enum RibbonItemSize { Standard = 0, Large = 1 }
-    public enum RibbonSplitButtonListStyle { List = 0, Icon = 1, Descriptive = 2 }
-    public enum RibbonSplitButtonBehavior { SplitFollowCurrent = 0, SplitFollowStatic = 1, DropDownFollowCurrent = 2, DropDownFollowStatic = 3, NoSplitFollowCurrent = 4 }
 
     public class RibbonItemCollection : ObservableCollection<RibbonItem> { }
 
@@ -42,31 +40,22 @@ namespace Autodesk.Windows
     public class RibbonCommandItem : RibbonItem
     {
         public ICommand CommandHandler { get; set; }
-        public object CommandParameter { get; set; }
-        public bool IsCheckable { get; set; }
         public bool IsChecked { get; set; }
     }
 
     public class RibbonButton : RibbonCommandItem { }
-    public class RibbonToggleButton : RibbonButton { }
     public class RibbonRowBreak : RibbonItem { }
-    public class RibbonSeparator : RibbonItem { }
-    public class RibbonLabel : RibbonItem { }
 
     public class RibbonListButton : RibbonButton
     {
         public RibbonItemCollection Items { get; } = new RibbonItemCollection();
         public RibbonItem Current { get; set; }
-        public RibbonSplitButtonListStyle ListStyle { get; set; }
-        public RibbonItemSize ListImageSize { get; set; }
-        public RibbonSplitButtonBehavior ListButtonStyle { get; set; }
         public bool IsSynchronizedWithCurrentItem { get; set; } = true;
     }
     public class RibbonSplitButton : RibbonListButton
     {
         public bool IsSplit { get; set; } = true;
     }
-    public class RibbonMenuButton : RibbonListButton { }
 
     public class RibbonRowPanel : RibbonItem
     {
@@ -77,12 +66,9 @@ namespace Autodesk.Windows
     {
         public string Title { get; set; }
         public object Content { get; set; }
-        public object ExpandedContent { get; set; }
         public string Command { get; set; }
-        public string Shortcut { get; set; }
         public string HelpTopic { get; set; }
         public Uri HelpSource { get; set; }
-        public bool IsHelpEnabled { get; set; }
     }
 
     public class RibbonPanelSource
@@ -109,23 +95,19 @@ namespace Autodesk.Windows
         public string KeyTip { get; set; }
         public bool IsActive { get; set; }
         public bool IsVisible { get; set; } = true;
-        public bool IsContextualTab { get; set; }
         public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 
     public class RibbonControl
     {
         public ObservableCollection<RibbonTab> Tabs { get; } = new ObservableCollection<RibbonTab>();
-        public RibbonTab ActiveTab { get; set; }
         public RibbonTab FindTab(string id) => Tabs.FirstOrDefault(t => t.Id == id);
-        public event EventHandler<RibbonPropertyChangedEventArgs> ActiveTabChanged;
     }
-    public class RibbonPropertyChangedEventArgs : EventArgs { }
 
-    /// <summary>The ribbon is created on first use; the host program may raise ItemInitialized.</summary>
+    /// <summary>A host without a ribbon leaves Ribbon null; one that shows a ribbon sets it and raises ItemInitialized.</summary>
     public static class ComponentManager
     {
-        public static RibbonControl Ribbon { get; set; } = new RibbonControl();
+        public static RibbonControl Ribbon { get; set; }
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
         public static void RaiseItemInitialized() => ItemInitialized?.Invoke(null, new RibbonItemEventArgs());
     }
@@ -136,7 +118,7 @@ namespace Autodesk.Windows
 {
     [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
     public enum TaskDialogResult { Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
-    public enum TaskDialogIcon : ushort { None = 0, Warning = 65535, Error = 65534, Information = 65533, Shield = 65532 }
+    public enum TaskDialogIcon : ushort { None = 0 }
 
     /// <summary>Shows its texts on the console and asks the editor's answer source; an answer starting with Y is Yes, N is No, else Cancel/Ok.</summary>
     public class TaskDialog
@@ -144,8 +126,6 @@ namespace Autodesk.Windows
         public string WindowTitle { get; set; }
         public string MainInstruction { get; set; }
         public string ContentText { get; set; }
-        public string ExpandedText { get; set; }
-        public string FooterText { get; set; }
         public TaskDialogIcon MainIcon { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public bool AllowDialogCancellation { get; set; }
@@ -170,7 +150,7 @@ namespace Autodesk.AutoCAD.Ribbon
 
     public static class RibbonServices
     {
-        public static RibbonPaletteSet RibbonPaletteSet { get; } = new RibbonPaletteSet();
-        public static event EventHandler RibbonPaletteSetCreated;
+        private static readonly RibbonPaletteSet palette = new RibbonPaletteSet();
+        public static RibbonPaletteSet RibbonPaletteSet => Autodesk.Windows.ComponentManager.Ribbon == null ? null : palette;
     }
 }

@@ -6,7 +6,7 @@ using System.Linq;
 namespace Autodesk.AutoCAD.Runtime
 {
     [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoPerspective = 8, NoMultiple = 16, NoTileMode = 32, NoPaperSpace = 64, NoOem = 256, Undefined = 512, InProgress = 1024, Defun = 2048, NoNewStack = 65536, NoInternalLock = 131072, DocReadLock = 524288, DocExclusiveLock = 1048576, Session = 2097152, Interruptible = 4194304, NoHistory = 8388608, NoUndoMarker = 16777216, NoBlockEditor = 33554432, NoActionRecording = 67108864, ActionMacro = 134217728, NoInferConstraint = 1073741824 }
+    public enum CommandFlags { Modal = 0, UsePickSet = 2, Redraw = 4, NoPaperSpace = 64, NoHistory = 8388608, NoUndoMarker = 16777216, NoBlockEditor = 33554432 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class CommandMethodAttribute : Attribute
@@ -39,13 +39,6 @@ namespace Autodesk.AutoCAD.Runtime
         public Type Type { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class CommandClassAttribute : Attribute
-    {
-        public CommandClassAttribute(Type type) { Type = type; }
-        public Type Type { get; }
-    }
-
     public interface IExtensionApplication
     {
         void Initialize();
@@ -54,17 +47,14 @@ namespace Autodesk.AutoCAD.Runtime
 
     public enum LispDataType : short
     {
-        None = 5000, Double = 5001, Point2d = 5002, Int16 = 5003, Angle = 5004, Text = 5005, ObjectId = 5006,
-        SelectionSet = 5007, Orientation = 5008, Point3d = 5009, Int32 = 5010, Void = 5014, ListBegin = 5016,
-        ListEnd = 5017, DottedPair = 5018, Nil = 5019, T_atom = 5021
+        Double = 5001, Point2d = 5002, Int16 = 5003, Text = 5005, ObjectId = 5006, SelectionSet = 5007, Point3d = 5009, Int32 = 5010,
+        ListBegin = 5016, ListEnd = 5017, DottedPair = 5018, Nil = 5019, T_atom = 5021
     }
 
     public enum ErrorStatus
     {
-        OK = 0, NotImplementedYet = 3, InvalidInput = 5, NotApplicable = 8, InvalidIndex = 13, KeyNotFound = 29,
-        DuplicateKey = 31, WasErased = 43, NotOpenForWrite = 67, NoActiveTransactions = 75, InvalidKey = 132,
-        NullObjectId = 96, WrongDatabase = 154, NotInDatabase = 161, DuplicateRecordName = 293, FileNotFound = 102,
-        NotFromThisDocument = 344, LockViolation = 345, UserBreak = 348, InvalidExtents = 76, NullExtents = 78, BadDxfSequence = 136
+        OK = 0, NotImplementedYet = 3, InvalidInput = 5, NotApplicable = 8, KeyNotFound = 29, WasErased = 43, NoActiveTransactions = 75,
+        InvalidExtents = 76, NullObjectId = 96, FileNotFound = 102, NotInDatabase = 161, DuplicateRecordName = 293
     }
 
     public class Exception : System.Exception
@@ -77,9 +67,10 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class DisposableWrapper : IDisposable
     {
         public bool IsDisposed { get; private set; }
-        public IntPtr UnmanagedObject => IntPtr.Zero;
-        public bool AutoDelete => true;
-        public void Dispose() { IsDisposed = true; GC.SuppressFinalize(this); }
+        public void Dispose() { if (!IsDisposed) OnDispose(); IsDisposed = !StaysAlive; GC.SuppressFinalize(this); }
+        internal virtual void OnDispose() { }
+        /// <summary>Objects held by a drawing live on after a wrapper of theirs is disposed.</summary>
+        internal virtual bool StaysAlive => false;
     }
 
     public class RXObject : DisposableWrapper, ICloneable
@@ -96,7 +87,6 @@ namespace Autodesk.AutoCAD.Runtime
         internal Type Type { get; }
         public string Name => "AcDb" + Type.Name;
         public string DxfName => Autodesk.AutoCAD.DatabaseServices.DxfNames.Of(Type);
-        public RXClass MyParent => Type.BaseType == null || Type.BaseType == typeof(object) ? null : GetClass(Type.BaseType);
         public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
         public static new RXClass GetClass(Type type)
         {
@@ -111,7 +101,6 @@ namespace Autodesk.AutoCAD.Runtime
         public void SetLimit(int max) { limit = max; }
         public void Start() { pos = 0; }
         public void Start(string displayString) { text = displayString; pos = 0; Console.WriteLine(displayString); }
-        public void MeterProgress() { pos++; }
         public void MeterProgressUpdate() { pos++; }
         public void MeterProgressUpdate(int steps) { pos += steps; }
         public void Stop() { }
@@ -125,6 +114,5 @@ namespace Autodesk.AutoCAD.Runtime
     public class DynamicLinker
     {
         public int ProductLcid => System.Globalization.CultureInfo.CurrentUICulture.LCID == 127 ? 1033 : System.Globalization.CultureInfo.CurrentUICulture.LCID;
-        public string ProductKey => "CadHost";
     }
 }

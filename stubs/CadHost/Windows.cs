@@ -11,21 +11,16 @@ namespace Autodesk.AutoCAD.Windows
 {
     public enum Visibility { Hidden = 0, Visible = 1 }
     [Flags] public enum DockSides { None = 0, Left = 4096, Right = 8192, Top = 16384, Bottom = 32768 }
-    [Flags] public enum PaletteSetStyles { ShowPropertiesMenu = 2, ShowAutoHideButton = 4, ShowCloseButton = 8, NameEditable = 16, ShowTabForSingle = 64, UseSinglePaletteTabNameForTitle = 128, Snappable = 32, NotifyOnCommandStart = 1024 }
-    public enum StateEventIndex { Show = 0, Hide = 1, ThemeChange = 2 }
 
     public class Window
     {
         public enum State { Normal = 0, Minimized = 1, Maximized = 2, Hidden = 3 }
         public State WindowState { get; set; }
         public IntPtr Handle => IntPtr.Zero;
-        public IntPtr UnmanagedWindow => IntPtr.Zero;
         public bool Visible { get; set; } = true;
         public string Text { get; set; } = "";
         public Size Size { get; set; }
         public Point Location { get; set; }
-        public Point DeviceIndependentLocation { get; set; }
-        public Size DeviceIndependentSize { get; set; }
         public Icon Icon { get; set; }
         public void Focus() { }
         /// <summary>Makes the document that this window shows the active one.</summary>
@@ -37,10 +32,6 @@ namespace Autodesk.AutoCAD.Windows
         }
     }
 
-    public class PaletteSetStateEventArgs : EventArgs { internal PaletteSetStateEventArgs(StateEventIndex s) { NewState = s; } public StateEventIndex NewState { get; } }
-    public delegate void PaletteSetStateEventHandler(object sender, PaletteSetStateEventArgs e);
-    public class PaletteActivatedEventArgs : EventArgs { }
-    public delegate void PaletteActivatedEventHandler(object sender, PaletteActivatedEventArgs e);
 
     public class Palette
     {
@@ -52,7 +43,6 @@ namespace Autodesk.AutoCAD.Windows
     public class PaletteSet : Window, IEnumerable
     {
         private readonly List<Palette> palettes = new List<Palette>();
-        private bool visible;
         public PaletteSet(string name) { Name = name; Text = name; }
         public PaletteSet(string name, Guid toolId) : this(name) { Id = toolId; }
         public PaletteSet(string name, string cmd, Guid toolId) : this(name, toolId) { Command = cmd; }
@@ -61,15 +51,11 @@ namespace Autodesk.AutoCAD.Windows
         public Guid Id { get; }
         public int Count => palettes.Count;
         public Palette this[int index] => palettes[index];
-        public new bool Visible { get => visible; set { if (visible == value) return; visible = value; StateChanged?.Invoke(this, new PaletteSetStateEventArgs(value ? StateEventIndex.Show : StateEventIndex.Hide)); } }
+        public new bool Visible { get; set; }
         public bool KeepFocus { get; set; }
-        public bool AutoRollUp { get; set; }
-        public bool RolledUp { get; set; }
         public int Opacity { get; set; } = 100;
         public DockSides Dock { get; set; }
         public DockSides DockEnabled { get; set; }
-        public PaletteSetStyles Style { get; set; }
-        public Size MinimumSize { get; set; }
         public int ActivePaletteIndex { get; private set; } = -1;
         public Palette Add(string name, System.Windows.Forms.Control control) => AddPalette(name, control);
         public Palette Add(string name, Uri htmlPage) => AddPalette(name, htmlPage);
@@ -77,28 +63,9 @@ namespace Autodesk.AutoCAD.Windows
         public Palette AddVisual(string name, System.Windows.Media.Visual control, bool bResizeContentToPaletteSize) => AddPalette(name, control);
         private Palette AddPalette(string name, object content) { var p = new Palette(name, content); palettes.Add(p); return p; }
         public void Remove(int index) => palettes.RemoveAt(index);
-        public void Activate(int index) { ActivePaletteIndex = index; PaletteActivated?.Invoke(this, new PaletteActivatedEventArgs()); }
-        public void SetSize(Size size) => Size = size;
-        public void SetLocation(Point location) => Location = location;
-        public void CopyTo(Array array, int index) => ((ICollection)palettes).CopyTo(array, index);
+        public void Activate(int index) { ActivePaletteIndex = index; }
         public IEnumerator GetEnumerator() => palettes.GetEnumerator();
-        public event PaletteSetStateEventHandler StateChanged;
-        public event PaletteActivatedEventHandler PaletteActivated;
-        public event EventHandler Load;
-        public event EventHandler Save;
-        public event PaletteSetSizeEventHandler SizeChanged;
     }
-    public class PaletteSetSizeEventArgs : EventArgs { }
-    public delegate void PaletteSetSizeEventHandler(object sender, PaletteSetSizeEventArgs e);
-
-    public class StatusBarMouseDownEventArgs : EventArgs
-    {
-        public System.Windows.Forms.MouseButtons Button { get; internal set; }
-        public int X { get; internal set; }
-        public int Y { get; internal set; }
-        public bool DoubleClick { get; internal set; }
-    }
-    public delegate void StatusBarMouseDownEventHandler(object sender, StatusBarMouseDownEventArgs e);
 
     public class StatusBarItem
     {
@@ -106,8 +73,6 @@ namespace Autodesk.AutoCAD.Windows
         public bool Enabled { get; set; } = true;
         public string ToolTipText { get; set; } = "";
         public Icon Icon { get; set; }
-        public void DisplayContextMenu(System.Windows.Forms.ContextMenuStrip menu, Point p) { }
-        public event StatusBarMouseDownEventHandler MouseDown;
     }
 
     public enum PaneStyles { Normal = 1, NoBorders = 2, PopOut = 4, Command = 8, Stretch = 16, Shadow = 32 }
@@ -115,8 +80,6 @@ namespace Autodesk.AutoCAD.Windows
     {
         public string Text { get; set; } = "";
         public PaneStyles Style { get; set; } = PaneStyles.Normal;
-        public int MinimumWidth { get; set; }
-        public int MaximumWidth { get; set; }
     }
 
     public class TrayItemBubbleWindowClosedEventArgs : EventArgs { public TrayItemBubbleWindowClosedReason CloseReason { get; internal set; } }
@@ -136,7 +99,6 @@ namespace Autodesk.AutoCAD.Windows
     public class TrayItem : StatusBarItem
     {
         public void ShowBubbleWindow(TrayItemBubbleWindow bubble) => Console.WriteLine(bubble.Title + ": " + bubble.Text);
-        public void CloseBubbleWindows() { }
     }
 
     /// <summary>Asks the editor's answer source for a color index (1-255); an empty answer cancels.</summary>
@@ -159,7 +121,6 @@ namespace Autodesk.AutoCAD.Windows
         public bool Enabled { get; set; } = true;
         public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
         public event EventHandler Click;
-        public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
     }
 
     public class ContextMenuExtension
@@ -176,7 +137,6 @@ namespace Autodesk.AutoCAD.Windows
         public PaneCollection Panes { get; } = new PaneCollection();
         public TrayItemCollection TrayItems { get; } = new TrayItemCollection();
         public void Update() { }
-        public void CloseBubbleWindows() { }
         public Window Window { get; } = new Window();
     }
 }
