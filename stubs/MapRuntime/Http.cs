@@ -206,6 +206,23 @@ namespace Esri.ArcGISRuntime.Security
             return credential;
         }
 
+        /// <summary>OAuth sign-in at a portal's sharing/rest URL: the authorize handler gets a code, which the portal's token endpoint exchanges.</summary>
+        public async Task<Credential> GenerateCredentialAsync(Uri signInUri, GenerateTokenOptions options)
+        {
+            var baseUrl = signInUri.AbsoluteUri.TrimEnd('/');
+            var config = OAuthUserConfigurations.LastOrDefault(c => baseUrl.StartsWith(c.PortalUri.AbsoluteUri.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+                         ?? throw new InvalidOperationException("No OAuth configuration for " + baseUrl);
+            var authorize = new Uri($"{baseUrl}/oauth2/authorize?client_id={Uri.EscapeDataString(config.ClientId)}&response_type=code&redirect_uri={Uri.EscapeDataString(config.RedirectUri.AbsoluteUri)}");
+            var answer = await OAuthAuthorizeHandler.AuthorizeAsync(signInUri, authorize, config.RedirectUri).ConfigureAwait(false);
+            var token = await Rest.PostAsync(new Uri(baseUrl + "/oauth2/token"), new Dictionary<string, string>
+            {
+                { "client_id", config.ClientId }, { "grant_type", "authorization_code" }, { "code", answer["code"] }, { "redirect_uri", config.RedirectUri.AbsoluteUri }
+            }).ConfigureAwait(false);
+            var seconds = (long?)token["expires_in"];
+            return new TokenCredential(signInUri, (string)token["username"], (string)token["access_token"],
+                seconds.HasValue ? DateTimeOffset.UtcNow.AddSeconds(seconds.Value) : (DateTimeOffset?)null);
+        }
+
         /// <summary>Asks the token service of the server (read from its rest/info when unknown) for a token.</summary>
         public async Task<Credential> GenerateCredentialAsync(Uri serviceUri, string userName, string password)
         {

@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using ArcGISForCad.App;
 using ArcGISForCad.Portal;
 using Esri.ArcGISRuntime.Security;
+using AuthenticationManager = Esri.ArcGISRuntime.Security.AuthenticationManager;
 
 namespace ArcGISForCad.Authentication
 {

@@ -1,6 +1,7 @@
 using ArcGISForCad.App;
 using ArcGISForCad.Authentication.Views;
 using Esri.ArcGISRuntime.Security;
+using AuthenticationManager = Esri.ArcGISRuntime.Security.AuthenticationManager;
 using System;
 using System.Net;
 using System.Threading;

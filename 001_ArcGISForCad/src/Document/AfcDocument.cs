@@ -6,7 +6,6 @@ using ArcGISForCad.Common;
 using ArcGISForCad.Common.FeatureLayer;
 using ArcGISForCad.CoordinateSystem;
 using ArcGISForCad.Domains;
-using ArcGISForCad.Drawing;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Map;
 using ArcGISForCad.Messaging;

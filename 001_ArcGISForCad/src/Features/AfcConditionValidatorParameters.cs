@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using System.Windows.Forms;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace ArcGISForCad.Features
 {

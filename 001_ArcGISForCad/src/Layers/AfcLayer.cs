@@ -92,8 +92,8 @@ namespace ArcGISForCad.Layers
 
         public abstract Uri PropertyUri { get; }
 
-        public static async Task<AfcLayerCollection> CreateAfcLayers(string url, DomainCollection domainCollection,
-            AfcFeatureLayerPropertyTemplateCollection templateCollection)
+        public static async Task<AfcLayerCollection> CreateAfcLayers(string url, DomainCollection domainCollection = null,
+            AfcFeatureLayerPropertyTemplateCollection templateCollection = null)
         {
             // Returns null rather than an empty collection when offline, so callers must handle
             // null; the item-based overload below also returns null when offline but an empty

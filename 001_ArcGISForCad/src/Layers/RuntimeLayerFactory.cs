@@ -1,6 +1,5 @@
 using ArcGISForCad.App;
 using ArcGISForCad.Common;
-using ArcGISForCad.CommonData.Extensions;
 using ArcGISForCad.Portal;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.Rest.FeatureServer;

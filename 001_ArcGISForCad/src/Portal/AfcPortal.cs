@@ -1,5 +1,4 @@
 using ArcGISForCad.App;
-using ArcGISForCad.CommonData.Enums;
 using ArcGISForCad.CommonData.Rest;
 using ArcGISForCad.Common;
 using ArcGISForCad.Document;
@@ -370,7 +369,7 @@ namespace ArcGISForCad.Portal
                 foreach (var layer in layers)
                 {
                     var layerDefinition = afcDocument.CreateLayerDefinition(new List<AfcDocumentFeatureLayer> { layer },
-                            enableTracking: true, addEditFields)
+                            true, addEditFields)
                         .UpdateCopyrightText(itemSharingOptions.CopyrightText)
                         .UpdateSupportedQueryFormat(itemSharingOptions.SupportedQueryFormats);
                     if (itemSharingOptions.EnableZDefaults)

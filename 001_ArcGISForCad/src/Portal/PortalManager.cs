@@ -290,7 +290,7 @@ namespace ArcGISForCad.Portal
         /// </summary>
         /// <param name="portalUrl"></param>
         /// <returns></returns>
-        public async Task<ArcGISPortal> GetRuntimePortalAsync(Uri portalUrl, CancellationToken cancellationToken)
+        public async Task<ArcGISPortal> GetRuntimePortalAsync(Uri portalUrl, CancellationToken cancellationToken = default)
         {
             // When offline or when the URL is missing, the result is null and the cache is not
             // touched.
@@ -335,7 +335,7 @@ namespace ArcGISForCad.Portal
         /// </summary>
         /// <param name="portalUrl"></param>
         /// <returns></returns>
-        public async Task<ArcGISPortal> GetRuntimePortalWithLoginAsync(Uri portalUrl, CancellationToken cancellationToken)
+        public async Task<ArcGISPortal> GetRuntimePortalWithLoginAsync(Uri portalUrl, CancellationToken cancellationToken = default)
         {
             if (NetworkMonitor.Disconnected() || string.IsNullOrEmpty(portalUrl?.AbsoluteUri))
                 return null;

@@ -532,7 +532,7 @@ namespace ArcGISForCad.Rest
             return retVal;
         }
 
-        public static LayerDefinition CreateLayerDefinition(Document.AfcDocument afcDoc, IReadOnlyList<AfcDocumentFeatureLayer> documentFeatureLayers, bool allowGeometryUpdates = true, bool enableTracking = true)
+        public static LayerDefinition CreateLayerDefinition(this Document.AfcDocument afcDoc, IReadOnlyList<AfcDocumentFeatureLayer> documentFeatureLayers, bool allowGeometryUpdates = true, bool enableTracking = true)
         {
             var extent = afcDoc.GetRestExtent();
             // Holds the truncated names of the layers being added plus those already in the map,

@@ -1,11 +1,9 @@
 using ArcGISForCad.Common;
 using ArcGISForCad.Domains;
-using ArcGISForCad.Drawing;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
 using ArcGISForCad.Rest.Dataset;
 using ArcGISForCad.Rest.FeatureService;
-using ArcGISForCad.Rest.Web;
 using System;
 using System.Collections.Generic;
 using System.Linq;

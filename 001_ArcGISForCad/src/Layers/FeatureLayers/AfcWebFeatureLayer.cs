@@ -30,7 +30,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using ArcGISForCad.Common;
-using ArcGISForCad.Layers.FeatureLayers.Symbol;
 
 namespace ArcGISForCad.Layers.FeatureLayers;
 
@@ -175,7 +174,7 @@ public class AfcWebFeatureLayer : AfcFeatureLayer, IFeatureSchema, ISubtypeSchem
     /// not a ServiceFeatureTable or has no source URI. Web and JSON errors are swallowed so the
     /// layer still exists and can connect later.
     /// </summary>
-    internal AfcWebFeatureLayer(FeatureLayer layer, DomainCollection domainCollection, AfcFeatureLayerPropertyTemplateCollection templateCollection)
+    internal AfcWebFeatureLayer(FeatureLayer layer, DomainCollection domainCollection = null, AfcFeatureLayerPropertyTemplateCollection templateCollection = null)
         : base(StandardizeName(layer.Name))
     {
         RuntimeLayer = layer;

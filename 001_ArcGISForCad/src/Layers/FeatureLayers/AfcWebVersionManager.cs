@@ -3,7 +3,6 @@ using Esri.ArcGISRuntime.Data;
 using ArcGISForCad.Common;
 using ArcGISForCad.Rest;
 using ArcGISForCad.Rest.VersionManagementServer;
-using ArcGISForCad.Rest.Web;
 using System;
 using System.Collections.Generic;
 using System.Linq;

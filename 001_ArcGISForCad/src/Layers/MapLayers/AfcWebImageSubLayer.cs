@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using ArcGISForCad.CoordinateSystem;
+using static ArcGISForCad.Layers.AfcLayer;
 
 namespace ArcGISForCad.Layers.MapLayers
 {

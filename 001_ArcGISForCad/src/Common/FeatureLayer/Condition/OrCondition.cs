@@ -5,7 +5,7 @@ namespace ArcGISForCad.Common.FeatureLayer.Condition
 {
     public class OrCondition : CompositeCondition
     {
-        public override ConditionType ConditionType { get; } = ConditionType.OrCondition;
+        public override ConditionType ConditionType { get; } = ConditionType.Or;
         public OrCondition(IEnumerable<ConditionBase> conditions) : base(conditions) { }
         public OrCondition() : base(Enumerable.Empty<ConditionBase>()) { }
 

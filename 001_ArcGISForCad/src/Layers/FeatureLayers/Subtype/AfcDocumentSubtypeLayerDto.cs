@@ -2,7 +2,6 @@ using ArcGISForCad.Common;
 using ArcGISForCad.Common.FeatureLayer.Condition;
 using ArcGISForCad.Domains;
 using ArcGISForCad.Features;
-using ArcGISForCad.Layers.LayerDefinitions.Interface;
 using System;
 using System.Collections.Generic;
 using System.Linq;

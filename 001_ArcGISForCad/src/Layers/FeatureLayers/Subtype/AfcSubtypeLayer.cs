@@ -1,10 +1,8 @@
 using ArcGISForCad.Common;
 using ArcGISForCad.Common.FeatureLayer;
 using ArcGISForCad.Common.FeatureLayer.Condition;
-using ArcGISForCad.Custom;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
-using ArcGISForCad.Layers.LayerDefinitions.Interface;
 using ArcGISForCad.Rest;
 using Esri.ArcGISRuntime.Data;
 using Newtonsoft.Json;

@@ -1,7 +1,6 @@
 using ArcGISForCad.Domains;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
-using ArcGISForCad.Layers.LayerDefinitions.Interface;
 using System.Windows.Media;
 
 namespace ArcGISForCad.Layers.FeatureLayers.Subtype
@@ -18,7 +17,7 @@ namespace ArcGISForCad.Layers.FeatureLayers.Subtype
         /// <param name="baseFeatureLayer">The Feature Layer</param>
         /// <param name="propertyTemplateCollection">A collection of layer templates.</param>
         internal AfcWebSubtypeLayer(AfcWebSubtypeLayerDto template, AfcWebFeatureLayer baseFeatureLayer,
-            AfcFeatureLayerPropertyTemplateCollection? propertyTemplateCollection) : base(template, baseFeatureLayer)
+            AfcFeatureLayerPropertyTemplateCollection? propertyTemplateCollection = null) : base(template, baseFeatureLayer)
         {
             Color = template.Color;
             SubLayerId = template.LayerId;

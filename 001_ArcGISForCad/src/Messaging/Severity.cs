@@ -1,0 +1,9 @@
+namespace ArcGISForCad.Messaging
+{
+    public enum Severity
+    {
+        Information,
+        Warning,
+        Error
+    }
+}
