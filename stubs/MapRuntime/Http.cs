@@ -230,7 +230,7 @@ namespace Esri.ArcGISRuntime.Security
             if (tokenUri == null)
             {
                 var url = serviceUri.AbsoluteUri;
-                var cut = url.IndexOf("/rest/", StringComparison.OrdinalIgnoreCase);
+                var cut = (url.TrimEnd('/') + "/").IndexOf("/rest/", StringComparison.OrdinalIgnoreCase);
                 var info = await Rest.GetAsync(new Uri((cut < 0 ? url.TrimEnd('/') : url.Substring(0, cut)) + "/rest/info")).ConfigureAwait(false);
                 var tokenUrl = (string)info.SelectToken("authInfo.tokenServicesUrl") ?? throw new ArgumentException("The server does not issue tokens.", nameof(serviceUri));
                 tokenUri = new Uri(tokenUrl);
