@@ -57,6 +57,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => IsValid && Db.Objects[H].IsErased;
         public bool IsEffectivelyErased => IsErased;
         public bool IsResident => IsValid;
+        public bool IsWellBehaved => IsValid && !IsErased;
         public Handle Handle => new Handle(H);
         public Database Database => Db;
         public RXClass ObjectClass => IsValid ? RXClass.GetClass(Db.Objects[H].GetType()) : null;

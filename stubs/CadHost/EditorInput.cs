@@ -413,8 +413,13 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
                 a = a.Trim();
                 if (a == "") break;
-                var added = Resolve(a).Where(id => Accept(id, filter) && !picked.Contains(id)).ToArray();
-                if (added.Length > 0) SelectionAdded?.Invoke(this, new SelectionAddedEventArgs(SelectionSet.FromObjectIds(added)));
+                var added = Resolve(a).Where(id => Accept(id, filter) && !picked.Contains(id)).Distinct().ToArray();
+                if (added.Length > 0)
+                {
+                    var e = new SelectionAddedEventArgs(SelectionSet.FromObjectIds(added));
+                    SelectionAdded?.Invoke(this, e);
+                    added = added.Where((id, i) => !e.Removed.Contains(i)).ToArray();
+                }
                 picked.AddRange(added);
                 if (options.SingleOnly) break;
             }
@@ -515,6 +520,13 @@ namespace Autodesk.AutoCAD.EditorInput
     public class InputPointContext { internal InputPointContext(Point3d p) { RawPoint = p; } public Point3d RawPoint { get; } }
     public class PointMonitorEventArgs : EventArgs { internal PointMonitorEventArgs(Point3d p) { Context = new InputPointContext(p); } public InputPointContext Context { get; } }
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
-    public class SelectionAddedEventArgs : EventArgs { internal SelectionAddedEventArgs(SelectionSet added) { AddedObjects = added; } public SelectionSet AddedObjects { get; } }
+    public class SelectionAddedEventArgs : EventArgs
+    {
+        internal SelectionAddedEventArgs(SelectionSet added) { AddedObjects = added; }
+        public SelectionSet AddedObjects { get; }
+        internal readonly HashSet<int> Removed = new HashSet<int>();
+        /// <summary>Takes the added object at this index out of the selection; indexes do not shift.</summary>
+        public void Remove(int index) => Removed.Add(index);
+    }
     public delegate void SelectionAddedEventHandler(object sender, SelectionAddedEventArgs e);
 }

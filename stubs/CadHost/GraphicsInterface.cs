@@ -95,6 +95,9 @@ namespace Autodesk.AutoCAD.Runtime
         public static void AddOverrule(RXClass targetClass, Overrule overrule, bool addAtHead) { if (addAtHead) registered.Insert(0, (targetClass, overrule)); else registered.Add((targetClass, overrule)); }
         public static void RemoveOverrule(RXClass targetClass, Overrule overrule) => registered.Remove((targetClass, overrule));
         public virtual bool IsApplicable(RXObject overruledSubject) => true;
+        private bool customFilter;
+        /// <summary>Makes the host ask IsApplicable before it calls the overrule.</summary>
+        protected void SetCustomFilter() => customFilter = true;
     }
 }
 

@@ -276,6 +276,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             => new ObjectIdCollection(Database.Objects.Values.OfType<BlockReference>().Where(b => !b.IsErased && b.BlockTableRecord == ObjectId).Select(b => b.ObjectId).ToArray());
     }
 
+    public static class SymbolUtilityServices
+    {
+        public static ObjectId GetBlockModelSpaceId(Database db) => ((BlockTable)db.BlockTableId.Obj)[BlockTableRecord.ModelSpace];
+    }
+
     public enum DxfCode
     {
         Operator = -4, Start = 0, Text = 1, BlockName = 2, Description = 3, LinetypeName = 6, TextStyleName = 7, LayerName = 8, XCoordinate = 10, Real = 40,

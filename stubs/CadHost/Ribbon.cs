@@ -55,6 +55,7 @@ namespace Autodesk.Windows
     public class RibbonSplitButton : RibbonListButton
     {
         public bool IsSplit { get; set; } = true;
+        public event EventHandler DropDownOpened;
     }
 
     public class RibbonRowPanel : RibbonItem

@@ -84,6 +84,7 @@ namespace Autodesk.AutoCAD.Windows
 
     public class TrayItemBubbleWindowClosedEventArgs : EventArgs { public TrayItemBubbleWindowClosedReason CloseReason { get; internal set; } }
     public enum TrayItemBubbleWindowClosedReason { FailedToCreate = 0, ClosedByUser = 1, TimedOut = 2, HyperlinkClicked = 3, DocumentDeactivated = 4 }
+    public enum IconType { None = 0, Information = 1, Warning = 2, Critical = 3 }
     public delegate void TrayItemBubbleWindowClosedEventHandler(object sender, TrayItemBubbleWindowClosedEventArgs e);
     public class TrayItemBubbleWindow
     {
@@ -92,7 +93,7 @@ namespace Autodesk.AutoCAD.Windows
         public string HyperText { get; set; } = "";
         public string HyperLink { get; set; } = "";
         public string Text2 { get; set; } = "";
-        public System.Windows.Forms.ToolTipIcon IconType { get; set; }
+        public IconType IconType { get; set; }
         public event TrayItemBubbleWindowClosedEventHandler Closed;
         internal void Close(TrayItemBubbleWindowClosedReason r) => Closed?.Invoke(this, new TrayItemBubbleWindowClosedEventArgs { CloseReason = r });
     }
