@@ -11,6 +11,8 @@ namespace ArcGISForCad.Common
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
+        public long Id { get; protected set; }
+
         protected void Notify(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

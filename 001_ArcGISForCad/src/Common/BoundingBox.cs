@@ -39,13 +39,23 @@ namespace ArcGISForCad.Common
         {
         }
 
-        public double XMin { get; }
-        public double YMin { get; }
-        public double XMax { get; }
-        public double YMax { get; }
+        public double XMin { get; private set; }
+        public double YMin { get; private set; }
+        public double XMax { get; private set; }
+        public double YMax { get; private set; }
         public string Wkt { get; }
         public double Width => XMax - XMin;
         public double Height => YMax - YMin;
+
+        /// <summary>
+        /// Grows (factor above 1) or shrinks the box about its center.
+        /// </summary>
+        public void Scale(double factor)
+        {
+            double centerX = (XMin + XMax) / 2, centerY = (YMin + YMax) / 2;
+            double halfWidth = Width * factor / 2, halfHeight = Height * factor / 2;
+            (XMin, YMin, XMax, YMax) = (centerX - halfWidth, centerY - halfHeight, centerX + halfWidth, centerY + halfHeight);
+        }
 
         public bool IsNan() => double.IsNaN(XMin) || double.IsNaN(YMin) || double.IsNaN(XMax) || double.IsNaN(YMax);
 

@@ -13,5 +13,10 @@ namespace ArcGISForCad.Features
         public string DisplayName { get; set; }
 
         public TypeCode ValueTypeCode { get; set; }
+
+        /// <summary>
+        /// Whether the user may change conditions on this property.
+        /// </summary>
+        public bool IsEditable { get; set; }
     }
 }

@@ -20,6 +20,7 @@ namespace ArcGISForCad.Services
         Func<AfcDocument, AfcDocumentFeatureLayer> AddNewDocumentFeatureLayer { get; }
         Action<AfcDocument, IFeatureSchema, string, string> AssignSymbol { get; }
         Func<AfcDocument, IFeatureSchema, string, bool> AssignSymbolLayer { get; }
+        Func<AfcDocument, AfcWebFeatureLayer, string, Task<bool>> ChangeBranchVersion { get; }
         Action<AfcDocument, IEnumerable<ModifiedFeatureDto>> CommitFeatureChanges { get; }
         Func<AfcDocument, AfcFeatureLayer, bool> CommitFeatureLayer { get; }
         Func<AfcDocument, InsensitiveComparisonString, bool> ContainsFeatureLayer { get; }

@@ -295,6 +295,11 @@ namespace ArcGISForCad.Layers.FeatureLayers
             get { return true; }
         }
 
+        /// <summary>The schema's answers, as the layer's own type (a web layer gives its own).</summary>
+        public bool Editable => ((IFeatureSchema)this).Editable;
+
+        public bool SupportsFeatureEdits => ((IFeatureSchema)this).SupportsFeatureEdits;
+
         /// <summary>
         /// Gets a value indicating whether this instance supports feature edits.
         /// </summary>

@@ -1542,6 +1542,8 @@ public class AfcWebFeatureLayer : AfcFeatureLayer, IFeatureSchema, ISubtypeSchem
 
     public AfcBranchVersionDetails CurrentBranchDetails { get; private set; }
 
+    public AfcWebBranchVersioning BranchVersioning => new AfcWebBranchVersioning(this);
+
     /// <summary>
     /// Returns empty details when branches are unsupported; _versionManager must already exist when
     /// SupportsBranchVersions is true.

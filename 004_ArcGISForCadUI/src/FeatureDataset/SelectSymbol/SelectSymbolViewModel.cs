@@ -11,7 +11,7 @@ namespace ArcGISForCad.UI.FeatureDataset.SelectSymbol
     /// Lets the user pick a symbol type and a descriptor for one feature schema, then assign or
     /// redraw it through the session's feature layer service.
     /// </summary>
-    public class SelectSymbolViewModel : ViewModel
+    public class SelectSymbolViewModel : Common.ViewModel
     {
         public SelectSymbolActionEnum SelectedAction;
 

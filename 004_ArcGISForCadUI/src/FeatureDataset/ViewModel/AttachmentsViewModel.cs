@@ -1,4 +1,3 @@
-using ArcGISForCad.Common.Validation;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Resources.Localization;

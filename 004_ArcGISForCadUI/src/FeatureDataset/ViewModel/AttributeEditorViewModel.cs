@@ -7,7 +7,6 @@ using ArcGISForCad.Document;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
-using ArcGISForCad.Layers.FeatureLayers.Services;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
 using ArcGISForCad.Resources.Localization;
 

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Windows;
 using ArcGISForCad.UI.FeatureDataset.DTO;
 
 namespace ArcGISForCad.UI.FeatureDataset.ViewModel

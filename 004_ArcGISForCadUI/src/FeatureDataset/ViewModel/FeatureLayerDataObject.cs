@@ -1,11 +1,6 @@
-using ArcGISForCad.Common.Validation;
-using ArcGISForCad.Geometry;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
 using ArcGISForCad.UI.Common;
-using ArcGISForCad.UI.FeatureDataset.Config;
-using ArcGISForCad.UI.Services;
-using Common.Managers.LayerManagers;
 using System.Collections.Generic;
 
 namespace ArcGISForCad.UI.FeatureDataset.ViewModel

@@ -9,7 +9,6 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
     using ArcGISForCad.Layers.MapLayers;
     using ArcGISForCad.Map;
     using ArcGISForCad.UI.Common;
-    using ArcGISForCad.UI.Common.Collection;
 
     using ExtensionMethods = Common.ExtensionMethods;
 

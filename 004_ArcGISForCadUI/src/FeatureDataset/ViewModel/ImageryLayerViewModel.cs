@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.ComponentModel;
 using ArcGISForCad.Document;
+using ArcGISForCad.Layers;
 using ArcGISForCad.Layers.MapLayers;
 using ArcGISForCad.Common;
 using ArcGISForCad.Services;

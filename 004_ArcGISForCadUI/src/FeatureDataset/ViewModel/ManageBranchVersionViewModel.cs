@@ -1,5 +1,4 @@
 using ArcGISForCad.Common;
-using ArcGISForCad.Common.Validation;
 using ArcGISForCad.Layers.FeatureLayers;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -24,7 +24,7 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
     /// the drawing selection. Queries run against an in-memory DataTable built once in the
     /// constructor, so later drawing edits are not seen until a new instance is made.
     /// </summary>
-    internal class SelectByAttributesViewModel : ViewModel
+    internal class SelectByAttributesViewModel : Common.ViewModel
     {
         private readonly AfcDocument _afcDoc;
         private static IFeatureLayerService FeatureLayerService => AfcSession.CurrentSession.FeatureLayerService;

@@ -8,7 +8,7 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
     /// Warning flags for a sync: each one is set when any layer change lacks support for Z values
     /// or for curves. The array must not be null.
     /// </summary>
-    public class SynchronizationViewModel : ViewModel
+    public class SynchronizationViewModel : Common.ViewModel
     {
         private bool _shouldShowZMessage;
         private bool _shouldShowCurvesMessage;

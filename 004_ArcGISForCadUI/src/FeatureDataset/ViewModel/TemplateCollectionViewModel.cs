@@ -12,7 +12,7 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
     /// Lists template folders loaded once at construction, and imports the selected template or
     /// creates a new feature layer.
     /// </summary>
-    public class TemplateCollectionViewModel : ViewModel
+    public class TemplateCollectionViewModel : Common.ViewModel
     {
         private readonly ITemplateService _templateService;
         private static IFeatureLayerService FeatureLayerService => AfcSession.CurrentSession.FeatureLayerService;

@@ -2,7 +2,6 @@ using System.Windows;
 using ArcGISForCad.Common;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.UI.Common;
-using ArcGISForCad.UI.Common.Interactivity;
 
 namespace ArcGISForCad.UI.Sharing.Model
 {

@@ -24,10 +24,14 @@ namespace ArcGISForCad.Common.FeatureLayer.Condition
 
         public abstract CompositeCondition DeepClone();
 
-        public void AddCondition(ConditionBase condition)
+        /// <summary>
+        /// Returns this group, so further conditions can be chained.
+        /// </summary>
+        public CompositeCondition AddCondition(ConditionBase condition)
         {
             _conditions.Add(condition);
             ItemAdded?.Invoke(this, new ItemAddedArgs<ConditionBase> { ModifiedItem = condition });
+            return this;
         }
 
         public void Clear()

@@ -18,6 +18,6 @@ namespace ArcGISForCad.Layers.FeatureLayers.Interface
         InsensitiveComparisonString FieldName { get; }
         bool ReadOnly { get; set; }
         bool ShouldPersist { get; }
-        int SortOrder { get; }
+        int SortOrder { get; set; }
     }
 }

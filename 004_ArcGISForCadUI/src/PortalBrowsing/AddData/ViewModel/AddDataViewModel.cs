@@ -37,7 +37,7 @@ namespace ArcGISForCad.UI.PortalBrowsing.AddData.ViewModel
             // Online entry is added or removed.
             AfcSession.PortalManager.PropertyChanged += (sender, args) =>
                 {
-                    if (args.PropertyName != nameof(AfcPortalManager.ContainsArcGISOnline))
+                    if (args.PropertyName != nameof(PortalManager.ContainsArcGISOnline))
                         return;
 
                     Notify(nameof(IsEsriMapsEnabled));

@@ -1,0 +1,26 @@
+// Stand-in for the XAML behaviors library: a behavior attached to one element of type T.
+using System.Windows;
+
+namespace Microsoft.Xaml.Behaviors
+{
+    public abstract class Behavior<T> : DependencyObject where T : DependencyObject
+    {
+        protected T AssociatedObject { get; private set; }
+
+        public void Attach(DependencyObject dependencyObject)
+        {
+            AssociatedObject = (T)dependencyObject;
+            OnAttached();
+        }
+
+        public void Detach()
+        {
+            OnDetaching();
+            AssociatedObject = null;
+        }
+
+        protected virtual void OnAttached() { }
+
+        protected virtual void OnDetaching() { }
+    }
+}
