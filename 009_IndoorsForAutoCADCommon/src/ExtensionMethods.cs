@@ -5,18 +5,13 @@ namespace IndoorsForAutoCAD.Common
     public static class ExtensionMethods
     {
         /// <summary>
-        /// Lets the window messages waiting be handled, count times over; only a Windows host has
-        /// them.
+        /// Lets the window messages waiting be handled, count times over.
         /// </summary>
         public static void DoEvents(int count)
         {
-            if (!OperatingSystem.IsWindows())
-                return;
             for (var i = 0; i < count; i++)
-                PumpMessages();
+                System.Windows.Forms.Application.DoEvents();
         }
-
-        private static void PumpMessages() => System.Windows.Forms.Application.DoEvents();
 
         public static void UpdateScreen()
         {
