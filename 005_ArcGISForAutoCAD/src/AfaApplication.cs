@@ -4,18 +4,13 @@ using ArcGISForAutoCAD.App;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
 using ArcGISForAutoCAD.Document;
 using ArcGISForAutoCAD.Features;
-using ArcGISForAutoCAD.MenusAndToolbars;
 using ArcGISForAutoCAD.Ribbon;
 using ArcGISForCad.App;
 using ArcGISForCad.Document;
 using ArcGISForCad.UI;
-using ArcGISForCad.UI.BasemapPanel;
-using ArcGISForCad.UI.ExtentPanel;
 using System;
 using System.Globalization;
 using Autodesk.Windows;
-using ArcGISForCad.UI.AddBasemapLayerDlg;
-using Autodesk.Windows.ToolBars;
 using System.Windows.Controls.Primitives;
 
 namespace ArcGISForAutoCAD

@@ -6,8 +6,6 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
 
-using IndoorsForAutoCAD.Views;
-
 namespace ArcGISForAutoCAD.AfaExtensions;
 
 internal class IndoorsExtension : SupportedAFAExtension

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
 using ArcGISForAutoCAD.Document;
@@ -344,7 +347,7 @@ namespace ArcGISForAutoCAD.Common
         /// <param name="mode">The opening mode for the query</param>
         /// <param name="transaction">The transaction for opening the dictionary</param>
         /// <returns>Null if the extension dictionary of the object can't be opened, else the opened dictionary object</returns>
-        public static DBDictionary GetAttributeDictionary(DBObject dbObject, OpenMode mode, Transaction transaction)
+        public static DBDictionary GetAttributeDictionary(this DBObject dbObject, OpenMode mode, Transaction transaction)
         {
             // A missing extension dictionary is created, which needs the object open for write.
             if (dbObject.ExtensionDictionary.IsNull)
@@ -789,7 +792,7 @@ namespace ArcGISForAutoCAD.Common
         /// <param name="symbol">The symbol to set</param>
         /// <param name="featureSchema">If the features shall be reassigned using the feature description of the feature layer, else null</param>
         internal static void ReplacePointFeaturesWithNewSymbol(
-            AfaDocument afaDoc, IEnumerable<ObjectId> pointIds, AfaFeatureLayerSymbol symbol, IFeatureSchema featureSchema)
+            AfaDocument afaDoc, IEnumerable<ObjectId> pointIds, AfaFeatureLayerSymbol symbol, IFeatureSchema featureSchema = null)
         {
             // The document is locked for the whole swap. Undo recording is turned off from here
             // until step 4.

@@ -53,7 +53,7 @@ namespace ArcGISForAutoCAD.Common
             {
                 if (arc.Normal.IsCodirectionalTo(Vector3d.ZAxis))
                 {
-                    return (Geometry.JsonSupportedCurveTypes.Contains(SupportedCurveType.esriArc));
+                    return (Geometry.JsonSupportedCurveTypes.Contains(SupportedCurveType.esriGeometryCircularArc));
                 }
 
 
@@ -68,7 +68,7 @@ namespace ArcGISForAutoCAD.Common
             {
                 if (circle.Normal.IsCodirectionalTo(Vector3d.ZAxis))
                 {
-                    return (Geometry.JsonSupportedCurveTypes.Contains(SupportedCurveType.esriArc));
+                    return (Geometry.JsonSupportedCurveTypes.Contains(SupportedCurveType.esriGeometryCircularArc));
                 }
             }
 
@@ -84,7 +84,7 @@ namespace ArcGISForAutoCAD.Common
             {
                 if (ellipse.Normal.IsCodirectionalTo(Vector3d.ZAxis))
                 {
-                    return (Geometry.JsonSupportedCurveTypes.Contains(SupportedCurveType.esriEllipticArc));
+                    return (Geometry.JsonSupportedCurveTypes.Contains(SupportedCurveType.esriGeometryEllipticArc));
                 }
             }
 
@@ -414,9 +414,9 @@ namespace ArcGISForAutoCAD.Common
             {
                 case SegmentType.Straight:
                     return part.ToLwPolyline(isPolygon);
-                case SegmentType.EllipticalArc:
+                case SegmentType.Elliptical:
                     return ((EllipticalArcSegment)segments[1]).ToAutoCadGeometry(originPoint);
-                case SegmentType.CircularArc:
+                case SegmentType.Arc:
                     return ((CircularArcSegment)segments[1]).ToAutoCadGeometry(originPoint);
                 case SegmentType.Bezier:
                     return ((BezierSegment)segments[1]).ToAutoCadGeometry(originPoint);
@@ -435,7 +435,7 @@ namespace ArcGISForAutoCAD.Common
             return new Point3d(mapPoint.X, mapPoint.Y, mapPoint.Z);
         }
 
-        public static List<Curve> ToAutoCadGeometry(this Multipart multipart, bool isPolygon)
+        public static List<Curve> ToAutoCadGeometry(this Multipart multipart, bool isPolygon = false)
         {
             var result = multipart.Parts.Select(part => part.IsPlanar
                     ? part.ToPlanarCadGeometry(isPolygon)
@@ -465,14 +465,14 @@ namespace ArcGISForAutoCAD.Common
                         
                         lwPolyline.AddVertexAt(lwPolyline.NumberOfVertices, destinationPoint2d, 0, 0, 0);
                         break;
-                    case SegmentType.CircularArc:
+                    case SegmentType.Arc:
                         // A bulge describes the segment leaving a vertex. It is therefore set on
                         // the last vertex already added, before the arc's end vertex is appended.
                         var bulge = CalculateBulge(((CircularArcSegment)segment).ToAutoCadGeometry(lastPoint));
                         lwPolyline.SetBulgeAt(lwPolyline.NumberOfVertices - 1, bulge);
                         lwPolyline.AddVertexAt(lwPolyline.NumberOfVertices, destinationPoint2d, 0, 0, 0);
                         break;
-                    case SegmentType.EllipticalArc:
+                    case SegmentType.Elliptical:
                         // The elliptical arc is cut into 30 equal parameter steps. Sampling starts
                         // at i + 1 so the start vertex, already present, is not added again.
                         var convertedEllipticArc = ((EllipticalArcSegment)segment).ToAutoCadGeometry(lastPoint);
@@ -543,7 +543,7 @@ namespace ArcGISForAutoCAD.Common
                     case SegmentType.Straight:
                         points.Add(destination);
                         break;
-                    case SegmentType.CircularArc:
+                    case SegmentType.Arc:
                         var curve = ((CircularArcSegment)segment).ToAutoCadGeometry(previousPoint);
                         var angle = curve.TotalAngle;
                         // Create a new segment for each 10 degree increment.
@@ -560,7 +560,7 @@ namespace ArcGISForAutoCAD.Common
                         }
 
                         break;
-                    case SegmentType.EllipticalArc:
+                    case SegmentType.Elliptical:
                         var convertedSegment = ((EllipticalArcSegment)segment).ToAutoCadGeometry(previousPoint);
                         var normal = (convertedSegment as Ellipse)?.Normal ?? (convertedSegment as Circle)?.Normal;
                         // Which way the parameters are walked depends on whether the normal is +Z.
@@ -833,7 +833,7 @@ namespace ArcGISForAutoCAD.Common
             return result;
         }
 
-        public static Geometry ToAfcGeometry(Entity entity, bool isPolygon = false)
+        public static Geometry ToAfcGeometry(this Entity entity, bool isPolygon = false)
         {
             if (entity == null)
             {

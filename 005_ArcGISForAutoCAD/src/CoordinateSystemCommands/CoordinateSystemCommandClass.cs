@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
-using ArcGISForAutoCAD.Common.DebugLogging;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
 using ArcGISForAutoCAD.Locators;
 using Autodesk.AutoCAD.Runtime;

@@ -2,7 +2,6 @@ using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
 using ArcGISForAutoCAD.CoordinateSystemCommands;
 using ArcGISForCad.CoordinateSystem;
-using ArcGISForCad.CoordinateSystem.Transformation;
 using ArcGISForCad.Resources.Localization;
 using Autodesk.AutoCAD.Runtime;
 using System;

@@ -7,10 +7,8 @@ using System.Windows.Threading;
 using ArcGISForAutoCAD.App;
 using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
-using ArcGISForAutoCAD.Common.Directable;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
 using ArcGISForAutoCAD.Common.FilterExpression;
-using ArcGISForAutoCAD.Common.UI;
 using ArcGISForAutoCAD.Domain;
 using ArcGISForAutoCAD.FeatureLayer;
 using ArcGISForAutoCAD.FeatureLayer.DocumentFeatureLayer;
@@ -33,7 +31,6 @@ using ArcGISForCad.Layers.FeatureLayers.Subtype;
 using ArcGISForCad.Map;
 using ArcGISForCad.Messaging;
 using ArcGISForCad.Portal;
-using ArcGISForCad.Rest.Logging;
 using ArcGISForCad.UI.Common.Progress;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
@@ -43,38 +40,24 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.Civil.ApplicationServices;
-using ArcGISForAutoCAD.FeatureLayer.Condition;
-using ArcGISForCad.ProjectArea.Seeder.Container;
 using System;
 using System.Threading;
 using Autodesk.AutoCAD.Runtime;
 using ArcGISForCad.Resources.Localization;
-using ArcGISForCad.Rest.WebResponse.Attributes;
 using ArcGISForCad.UI;
-using ArcGISForCad.Rest.BranchVersions;
-using ArcGISForCad.Rest.Versions;
 using ArcGISForCad.Rest.FeatureService;
-using ArcGISForCad.Layers.FeatureLayers.BranchVersion;
-using ArcGISForCad.UI.LayerProperties.Layers;
-using ArcGISForCad.Common.Model;
 using ArcGISForCad.CoordinateSystem;
 using ArcGISForCad.Layers.MapLayers;
 using ArcGISForCad.Rest;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
-using ArcGISForCad.Rest.WebResponse.Attachment;
-using ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer.Rest;
-using ArcGISForCad.Rest.WebResponse;
-using ArcGISForAutoCAD.FeatureLayer.Utilities;
-using ArcGISForCad.Layers.FeatureLayers.Geoprocessing;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using System.IO;
 using System.Timers;
-using ArcGISForCad.PropertyModel.Common.PropertyValue;
-using Format = ArcGISForCad.Layers.FeatureLayers.FieldFormat.Format;
 using RectangleF = System.Drawing.RectangleF;
 using Timer = System.Timers.Timer;
 using Exception = System.Exception;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
+using Condition = ArcGISForCad.Common.FeatureLayer.Condition.Condition;
 
 namespace ArcGISForAutoCAD.Document
 {
@@ -1569,6 +1552,33 @@ namespace ArcGISForAutoCAD.Document
             var afcWebImageLayer = layerList.FirstOrDefault(x => x.IsWebImageLayer) as AfcWebImageLayer;
             return await AddWebImageLayer(afcWebImageLayer);
         }
+
+        /// <summary>
+        /// Adds the portal item's web image layers, then its web feature layers; true if either
+        /// group was added.
+        /// </summary>
+        internal async Task<bool> AddLayersByItem(AfcPortalItem portalItem)
+        {
+            var layers = await CreateLayers(portalItem);
+            var webImageLayers = new AfcLayerCollection(layers.OfType<AfcWebImageLayer>());
+            var webFeatureLayers = new AfcLayerCollection(layers.OfType<AfcWebFeatureLayer>());
+
+            bool imageLayersAdded = webImageLayers.Any() && await AddWebImageLayers(webImageLayers);
+            bool featureLayersAdded = webFeatureLayers.Any() && await AddWebFeatureLayers(webFeatureLayers).ConfigureAwait(true);
+            return imageLayersAdded || featureLayersAdded;
+        }
+
+        /// <summary>
+        /// Imports the schema of the portal item's web feature layers; false when it has none.
+        /// </summary>
+        internal async Task<bool> ImportSchema(AfcPortalItem portalItem, ProgressCallback callback = null)
+        {
+            var webFeatureLayers = new AfcLayerCollection((await CreateLayers(portalItem)).OfType<AfcWebFeatureLayer>());
+            return webFeatureLayers.Any() && await ImportSchemaFromWebFeatureLayers(webFeatureLayers, callback).ConfigureAwait(true);
+        }
+
+        private async Task<AfcLayerCollection> CreateLayers(AfcPortalItem portalItem) =>
+            await AfcLayer.CreateAfcLayers(portalItem, DomainCollection, FeatureLayerPropertyTemplateCollection) ?? new AfcLayerCollection();
 
         // a.k.a. displayExtent
         internal void ClearProjectAreaTransient()

@@ -15,6 +15,7 @@ using ArcGISForCad.Features;
 using ArcGISForCad.Common.FeatureLayer.Condition;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Resources.Localization;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.Document
 {
@@ -346,18 +347,18 @@ namespace ArcGISForAutoCAD.Document
                 var conditions = new AndCondition();
                 // Group code 8 is the DXF layer name. Wildcard characters are escaped so a layer
                 // name holding '*' or '#' is matched literally rather than as a pattern.
-                conditions.AddCondition(new Condition("8", AfaConditionService.EscapeAutoCadWildCardCharacters(layer), Comparison.Equals));
+                conditions.AddCondition(new Condition("8", AfaConditionService.EscapeAutoCadWildCardCharacters(layer), Comparison.Equal));
                 // Color index 256 is ByLayer, so it adds nothing beyond the layer condition and is
                 // left out. Group code 62 is the DXF color number.
                 if (color.HasValue && color.Value != 256)
                 {
-                    conditions.AddCondition(new Condition("62", color.Value, Comparison.Equals));
+                    conditions.AddCondition(new Condition("62", color.Value, Comparison.Equal));
                 }
                 // "ByLayer" line type is left out for the same reason as color 256. Group code 6
                 // is the DXF line type name.
                 if (!string.IsNullOrEmpty(lineType) && lineType != "ByLayer")
                 {
-                    conditions.AddCondition(new Condition("6", AfaConditionService.EscapeAutoCadWildCardCharacters(lineType), Comparison.Equals));
+                    conditions.AddCondition(new Condition("6", AfaConditionService.EscapeAutoCadWildCardCharacters(lineType), Comparison.Equal));
                 }
 
                 // An empty Handle marks a feature layer defined only by the filter expression, not

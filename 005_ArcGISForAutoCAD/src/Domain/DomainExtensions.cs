@@ -27,7 +27,7 @@ namespace ArcGISForAutoCAD.Domain
     public static class DomainExtensions
     {
         //converts name into proper one to use to saving in
-        public static InsensitiveComparisonString StandardizeDictionaryKey(string name)
+        public static InsensitiveComparisonString StandardizeDictionaryKey(this string name)
         {
             // Null, empty or all-whitespace names all map to the same key "T", so such domains
             // overwrite each other when saved.

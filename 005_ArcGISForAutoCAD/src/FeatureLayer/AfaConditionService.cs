@@ -1,6 +1,5 @@
 using ArcGISForAutoCAD.Common.FilterExpression;
 using ArcGISForCad.Features;
-using ArcGISForCad.Geodatabase;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using System;
 using System.Collections.Generic;

@@ -271,7 +271,7 @@ internal class AfaTrackingLayer
                 var attributeValue = feature.Attributes.ContainsKey(field.FieldName)
                     ? feature.Attributes[field.FieldName]
                     : field.DefaultValue;
-                feature.CreateLabel(field, label.LabelId, attributeValue, keepOldLabel: false, transaction);
+                feature.CreateLabel(field, label.LabelId, attributeValue, layerSupportsEdits: false, transaction);
                 // Labels and attributes are saved after every label, not once per feature.
                 feature.SaveLabels(featureSchema, transaction);
                 feature.SaveAttributes(featureSchema, transaction);

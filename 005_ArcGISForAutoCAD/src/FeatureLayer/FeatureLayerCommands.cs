@@ -19,9 +19,7 @@ using ArcGISForCad.Layers.FeatureLayers.Interface;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.UI.FeatureDataset.DTO;
-using ArcGISForAutoCAD.DataInterop;
 using ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer;
-using ArcGISForAutoCAD.FeatureService;
 using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Document;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
@@ -343,14 +341,14 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 var supportedLayers = Active.Map.GetElevateToFieldSupportedLayers();
 
                 var selectedLayer = commandHelper.PromptFeatureLayer(Strings.FeatureLayerCommands_SelectFeatureLayer, supportedLayers);
-                if (selectedLayer == null || commandHelper.Status != BufferStatus.Valid)
+                if (selectedLayer == null || commandHelper.Status != BufferStatus.Ok)
                 {
                     CommandLineMessageService.WriteMessage(Strings.LispError_FeatureLayerNotFound);
                     return;
                 }
                 var selField = commandHelper.PromptField(Strings.FeatureLayerCommands_FieldForElevation, selectedLayer.GetNumericFields().ToList());
 
-                if (commandHelper.Status != BufferStatus.Valid)
+                if (commandHelper.Status != BufferStatus.Ok)
                 {
                     return;
                 }

@@ -213,7 +213,7 @@ namespace ArcGISForAutoCAD.FeatureLayer
             return true;
         }
 
-        internal static SelectionSet BuildSelectionSet(AfcFeatureLayer featureLayer, AfcSubLayer subLayer = null, SelectionSet currentSelectionSet = null, string attributeQuery = null)
+        internal static SelectionSet BuildSelectionSet(this AfcFeatureLayer featureLayer, AfcSubLayer subLayer = null, SelectionSet currentSelectionSet = null, string attributeQuery = null)
         {
             // A sub layer takes precedence over its parent layer when both are given.
             var activeFeatureClass = subLayer != null ? subLayer as IFeatureSchema : featureLayer;
@@ -415,7 +415,7 @@ namespace ArcGISForAutoCAD.FeatureLayer
             return (T)(object)tr.GetObject(id, OpenMode.ForRead);
         }
 
-        internal static bool IsPoint(ObjectId objectId)
+        internal static bool IsPoint(this ObjectId objectId)
         {
             return PointRxClasses.Contains(objectId.ObjectClass);
         }
@@ -522,7 +522,7 @@ namespace ArcGISForAutoCAD.FeatureLayer
             return objectIds.Where(IsMultipatch);
         }
 
-        internal static IEnumerable<ObjectId> FilterByGeometryType(Database dbDatabase, IEnumerable<ObjectId> objectIds,
+        internal static IEnumerable<ObjectId> FilterByGeometryType(this Database dbDatabase, IEnumerable<ObjectId> objectIds,
                                                                   GeometryType geometryType)
         {
             switch (geometryType)

@@ -13,6 +13,7 @@ using Autodesk.AutoCAD.Runtime;
 using ArcGISForCad.Common;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.FeatureLayer
 {

@@ -14,7 +14,6 @@ using ArcGISForCad.Domains;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
-using ArcGISForCad.Layers.FeatureLayers.Query;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using AEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
@@ -62,8 +61,8 @@ namespace ArcGISForAutoCAD.Features
         /// <param name="afaDoc">The map the entity is in (for determining layer names).</param>
         /// <param name="featureSchema">The feature class definition.</param>
         /// <param name="transaction">The Transaction.</param>
-        internal AfaCadFeature(ObjectId objectId, AfaDocument afaDoc, IFeatureSchema featureSchema,
-           Transaction transaction)
+        internal AfaCadFeature(ObjectId objectId, AfaDocument afaDoc = null, IFeatureSchema featureSchema = null,
+           Transaction transaction = null)
         {
             // An invalid ID leaves the feature empty, with no attributes loaded and IsInitializing
             // left as it was.

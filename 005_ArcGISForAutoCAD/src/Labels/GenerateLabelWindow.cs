@@ -10,6 +10,7 @@ using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using ArcGISForCad.Resources.Localization;
 using Autodesk.AutoCAD.DatabaseServices;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.Labels
 {

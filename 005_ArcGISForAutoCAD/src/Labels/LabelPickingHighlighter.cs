@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
 using ArcGISForAutoCAD.Common.Highlighter;
-using ArcGISForAutoCAD.Environment;
 using ArcGISForAutoCAD.Features;
 
 namespace ArcGISForAutoCAD.Labels

@@ -16,6 +16,7 @@ using ArcGISForCad.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Exception = System.Exception;
 
 namespace ArcGISForAutoCAD.Locators
 {

@@ -17,10 +17,11 @@ using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.MapLayers;
 using ArcGISForCad.Map;
 using ArcGISForCad.Portal;
-using ArcGISForCad.Search;
 using ArcGISForCad.UI.MapLayers.ViewModels;
 using ArcGISForCad.UI.MapLayers.Views;
 using ArcGISForCad.UI.PortalBrowsing.AddData.ViewModel;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
+using Exception = System.Exception;
 
 namespace ArcGISForAutoCAD.Maps
 {

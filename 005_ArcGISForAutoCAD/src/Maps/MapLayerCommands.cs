@@ -16,6 +16,7 @@ using ArcGISForCad.Layers.MapLayers;
 using ArcGISForCad.Resources.Localization;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using ArcGISForCad.Document;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.Maps
 {

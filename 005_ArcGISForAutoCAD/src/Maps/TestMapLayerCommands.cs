@@ -1,3 +1,17 @@
+using System.Linq;
+using System.Threading.Tasks;
+using ArcGISForAutoCAD.App;
+using ArcGISForAutoCAD.Common;
+using ArcGISForAutoCAD.Document;
+using ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer;
+using ArcGISForCad.Layers;
+using ArcGISForCad.Layers.FeatureLayers;
+using ArcGISForCad.Layers.FeatureLayers.Subtype;
+using ArcGISForCad.Layers.MapLayers;
+using ArcGISForCad.Resources.Localization;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
+
 namespace ArcGISForAutoCAD.Maps;
 
 public class TestMapLayerCommands

@@ -1,3 +1,8 @@
+using System;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
+
 namespace ArcGISForAutoCAD.Maps;
 
 /// <summary>

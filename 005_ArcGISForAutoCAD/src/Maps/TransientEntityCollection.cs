@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
+
 namespace ArcGISForAutoCAD.Maps;
 
 /// <summary>

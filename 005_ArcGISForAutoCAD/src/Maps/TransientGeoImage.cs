@@ -1,3 +1,14 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using ArcGISForCad.Common;
+using ArcGISForCad.Document;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using Image = System.Drawing.Image;
 
 namespace ArcGISForAutoCAD.Maps;

@@ -1,3 +1,7 @@
+using System;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
+
 namespace ArcGISForAutoCAD.Maps;
 
 /// <summary>

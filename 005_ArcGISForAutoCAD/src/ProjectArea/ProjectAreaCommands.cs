@@ -5,6 +5,7 @@ using ArcGISForCad.Common;
 using ArcGISForCad.Resources.Localization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.ProjectArea
 {

@@ -1,9 +1,5 @@
 using System;
-using ArcGISForAutoCAD.Authentication;
 using ArcGISForAutoCAD.Document;
-using ArcGISForAutoCAD.Layers;
-using ArcGISForAutoCAD.Locator;
-using ArcGISForAutoCAD.MapView;
 using ArcGISForCad.Services;
 
 namespace ArcGISForAutoCAD.Services

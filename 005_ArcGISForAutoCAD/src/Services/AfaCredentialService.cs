@@ -1,12 +1,7 @@
 using System;
-using ArcGISForAutoCAD.Authentication;
-using ArcGISForAutoCAD.Common.Utilities;
-using ArcGISForAutoCAD.Windows;
 using ArcGISForCad.Authentication;
-using ArcGISForCad.Auxiliary;
 using ArcGISForCad.Common;
 using ArcGISForCad.Rest;
-using ArcGISForCad.Security;
 using ArcGISForCad.Services;
 using Autodesk.AutoCAD.ApplicationServices;
 using static System.String;

@@ -10,16 +10,14 @@ using ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer;
 using ArcGISForAutoCAD.Features;
 using ArcGISForAutoCAD.Labels;
 using ArcGISForAutoCAD.Sharing;
-using ArcGISForAutoCAD.TrackingPropertyService;
-using ArcGISForAutoCAD.UI.FeatureDataset;
-using ArcGISForAutoCAD.UI.FeatureDataset.ViewModel;
+using SelectSymbol = ArcGISForCad.UI.FeatureDataset.SelectSymbol;
+using ArcGISForCad.UI.FeatureDataset.ViewModel;
 using ArcGISForCad.Common;
 using ArcGISForCad.Document;
 using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
-using ArcGISForCad.Layers.MapService;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.Services;
 using ArcGISForCad.Sharing;
@@ -47,6 +45,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Color = Autodesk.AutoCAD.Colors.Color;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.Services
 {
@@ -807,7 +806,7 @@ namespace ArcGISForAutoCAD.Services
             }
 
             using (new LayerUnlock(featureLayer, afaDoc, tran))
-            using (new LabelHighlighter(features, field, afaDoc.DashedLineStyle, tran))
+            using (new FeatureLayer.LabelHighlighter(features, field, afaDoc.DashedLineStyle, tran))
             {
               var pickResults = commandHelper.PromptFeatures(featureLayer, tran, out var promptStatus);
 

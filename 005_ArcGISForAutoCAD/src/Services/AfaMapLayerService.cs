@@ -13,7 +13,6 @@ using ArcGISForCad.Document;
 using ArcGISForCad.Layers;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.MapLayers;
-using ArcGISForCad.Layers.Symbols;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.Services;
 using ArcGISForCad.UI.MapLayers.ViewModels;

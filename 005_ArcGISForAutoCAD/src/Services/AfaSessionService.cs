@@ -1,5 +1,7 @@
+using System;
 using System.Diagnostics;
 using System.Reflection;
+using System.Threading;
 using ArcGISForCad.Services;
 
 namespace ArcGISForAutoCAD.Services

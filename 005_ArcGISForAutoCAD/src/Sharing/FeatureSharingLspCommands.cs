@@ -4,22 +4,20 @@ using System.Linq;
 using System.Threading.Tasks;
 using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
-using ArcGISForAutoCAD.Common.Utilities;
 using ArcGISForCad.App;
 using ArcGISForCad.Common;
 using ArcGISForCad.Document;
 using ArcGISForCad.Layers;
 using ArcGISForCad.Layers.FeatureLayers;
-using ArcGISForCad.MapView;
 using ArcGISForCad.Portal;
 using ArcGISForCad.Rest;
 using ArcGISForCad.Rest.FeatureService;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.Sharing;
-using ArcGISForCad.UI.ArcMapStyleCoordinateSystemSelector;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
+using Exception = System.Exception;
 
 namespace ArcGISForAutoCAD.Sharing
 {

@@ -8,6 +8,8 @@ using Core = Autodesk.AutoCAD.ApplicationServices.Core;
 
 namespace ArcGISForAutoCAD.Common.AutoCadUtilities
 {
+    using Document = Autodesk.AutoCAD.ApplicationServices.Document;
+
     public static class AcadDocumentExtensions
     {
         /// <summary>

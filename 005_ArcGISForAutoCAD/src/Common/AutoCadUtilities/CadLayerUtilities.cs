@@ -2,7 +2,6 @@ using ArcGISForCad.Common;
 using ArcGISForAutoCAD.Common.AutoCadUtilities;
 using ArcGISForCad.Common;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
-using ArcGISForCad.Finder;
 
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;

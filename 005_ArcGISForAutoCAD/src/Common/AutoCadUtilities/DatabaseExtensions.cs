@@ -289,7 +289,7 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
         /// <summary>
         /// Retrieves the BlockTableRecord for model space.
         /// </summary>        
-        public static BlockTableRecord GetModelSpace(this Database database, Transaction transaction, bool forWrite)
+        public static BlockTableRecord GetModelSpace(this Database database, Transaction transaction, bool forWrite = true)
         {
             // Null inputs or a missing block table return null; callers need a null check.
             if (database == null || transaction == null) return null;

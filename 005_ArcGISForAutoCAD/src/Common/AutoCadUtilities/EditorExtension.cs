@@ -15,6 +15,8 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace ArcGISForAutoCAD.Common.AutoCadUtilities
 {
+    using Document = Autodesk.AutoCAD.ApplicationServices.Document;
+
     /// <summary>
     /// Editor helpers for selection, zooming and viewport saving. Every selection result's
     /// SelectionSet is disposed before returning, so callers only get ObjectIds.

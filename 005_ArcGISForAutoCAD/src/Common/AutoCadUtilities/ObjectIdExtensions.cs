@@ -102,7 +102,7 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
             }
         }
 
-        public static bool IsPointType(DBObject dbObject)
+        public static bool IsPointType(this DBObject dbObject)
         {
             if (dbObject as DBPoint != null) return true;
             if (dbObject as BlockReference != null) return true;

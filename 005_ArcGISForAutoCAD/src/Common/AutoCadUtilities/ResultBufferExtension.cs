@@ -6,6 +6,7 @@ using Autodesk.AutoCAD.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Exception = System.Exception;
 
 namespace ArcGISForAutoCAD.Common.AutoCadUtilities
 {

@@ -1068,7 +1068,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.DocumentFeatureLayer
                         while (enumerator.MoveNext() && enumerator.Current.TypeCode != (int)LispDataType.ListEnd) //// Code 5017 is endOfList
                         {
                             var paramPair = enumerator.Current;
-                            var addCondition = new ArcGISForCad.Common.FeatureLayer.Condition.Condition(paramPair.TypeCode.ToString(), ((object)paramPair.Value).ToString(), Comparison.Equals);
+                            var addCondition = new ArcGISForCad.Common.FeatureLayer.Condition.Condition(paramPair.TypeCode.ToString(), ((object)paramPair.Value).ToString(), Comparison.Equal);
                             andCondition.AddCondition(addCondition);
                         }
 

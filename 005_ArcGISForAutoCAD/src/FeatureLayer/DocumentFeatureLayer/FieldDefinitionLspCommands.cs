@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Exception = System.Exception;
 
 namespace ArcGISForAutoCAD.FeatureLayer.DocumentFeatureLayer
 {

@@ -2,8 +2,10 @@ using System.Linq;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using ArcGISForAutoCAD.Common;
+using ArcGISForAutoCAD.Common.AutoCadUtilities;
 using ArcGISForCad.Resources.Localization;
 using Autodesk.AutoCAD.DatabaseServices;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.FeatureLayer.RelateText
 {

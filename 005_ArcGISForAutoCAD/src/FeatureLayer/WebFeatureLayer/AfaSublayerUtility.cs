@@ -15,7 +15,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         /// layers, and removes the sublayers from the filter. Returns false when custom sublayers
         /// are not supported or there is no tracking layer.
         /// </summary>
-        internal static bool ClearTypeField(AfcWebFeatureLayer featureLayer, AfaDocument afaDoc)
+        internal static bool ClearTypeField(this AfcWebFeatureLayer featureLayer, AfaDocument afaDoc)
         {
             if (!featureLayer.SupportsCustomSublayers) return false;
 
@@ -59,7 +59,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         /// Clears any existing type field, then rebuilds the subtypes and reassigns features to
         /// them.
         /// </summary>
-        internal static bool ResetTypeField(AfcWebFeatureLayer featureLayer, AfaDocument afaDoc)
+        internal static bool ResetTypeField(this AfcWebFeatureLayer featureLayer, AfaDocument afaDoc)
         {
             if (featureLayer.SubtypeField is not null)
             {
@@ -75,7 +75,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
             return SetUpNewSublayers(featureLayer, afaDoc, features);
         }
 
-        internal static bool SetTypeField(AfcWebFeatureLayer featureLayer, IAfcField field, AfaDocument afaDoc)
+        internal static bool SetTypeField(this AfcWebFeatureLayer featureLayer, IAfcField field, AfaDocument afaDoc)
         {
             if (!FieldIsValidForSubtype(field, featureLayer)) return false;
 
@@ -145,7 +145,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
             if (field.Domain?.DomainType == DomainType.InheritedDomain) return false;
             if (field.FieldType is FieldType.Guid or FieldType.OID) return false;
             if (featureSchema is AfcWebFeatureLayer webFeatureLayer && webFeatureLayer.OID.Equals(field.FieldName)) return false;
-            if (field.FieldName is "EditState" or "EntityHandle" or "EntityType") return false;
+            if ((string)field.FieldName is "EditState" or "EntityHandle" or "EntityType") return false;
             return true;
         }
     }

@@ -7,9 +7,7 @@ using ArcGISForAutoCAD.Common;
 using ArcGISForAutoCAD.Document;
 using ArcGISForAutoCAD.Features;
 using ArcGISForAutoCAD.FeatureLayer.Tracker;
-using ArcGISForAutoCAD.Runtime;
 using ArcGISForCad.CommonData.Rest;
-using ArcGISForCad.Cui.DockPanels.FeatureLayerPanel;
 using ArcGISForCad.Document;
 using ArcGISForCad.Domains;
 using ArcGISForCad.Common;
@@ -17,14 +15,11 @@ using ArcGISForCad.Features;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
-using ArcGISForCad.Layers.Renderers;
-using ArcGISForCad.Renderers;
 using ArcGISForCad.Rest.Dataset;
-using ArcGISForCad.Rest.Error;
 using ArcGISForCad.Resources.Localization;
-using ArcGISForCad.Site;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
+using DisplayMessageService = ArcGISForAutoCAD.Common.DisplayMessageService;
 
 namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
 {
@@ -739,7 +734,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         /// features drawn on a subtype layer are not drawn again on the parent. With subtypes 1 and
         /// 2: "F NOT IN (1,2) OR F IS NULL".
         /// </summary>
-        internal static string BuildParentClause(AfcWebFeatureLayer webFeatureLayer)
+        internal static string BuildParentClause(this AfcWebFeatureLayer webFeatureLayer)
         {
             var featureLayer = webFeatureLayer;
 
@@ -780,7 +775,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         /// The subtype equality comes first, and the layer's definition expression is appended with
         /// AND, if it has one.
         /// </summary>
-        internal static string BuildSubtypeWhereClause(ISubtype subtype, AfcWebFeatureLayer featureLayer)
+        internal static string BuildSubtypeWhereClause(this ISubtype subtype, AfcWebFeatureLayer featureLayer)
         {
             var whereClauseBuilder = new StringBuilder();
 

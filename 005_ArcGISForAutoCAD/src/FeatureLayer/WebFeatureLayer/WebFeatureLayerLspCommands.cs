@@ -19,13 +19,13 @@ using ArcGISForCad.Common;
 using ArcGISForCad.CoordinateSystem;
 using ArcGISForCad.Domains;
 using ArcGISForCad.Features;
-using ArcGISForCad.Geometry;
 using ArcGISForCad.Layers;
 using ArcGISForCad.Layers.FeatureLayers;
 using ArcGISForCad.Layers.FeatureLayers.Interface;
 using ArcGISForCad.Layers.FeatureLayers.Subtype;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.UI.FeatureDataset.Model;
+using Exception = System.Exception;
 
 // ReSharper disable once CheckNamespace
 namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
@@ -96,7 +96,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         Active.AfaDoc.AddWebFeatureLayers(layerCollection).ConfigureAwait(true);
 
         // Not awaited; credentials are refreshed in the background after the layers are queued.
-        App.AfcSession.PortalManager.UpdatePortalCredentialsFromCacheAsync();
+        ArcGISForCad.App.AfcSession.PortalManager.UpdatePortalCredentialsFromCacheAsync();
 
         return resultBuffer.AddLispT();
       }

@@ -7,7 +7,6 @@ using ArcGISForAutoCAD.Common.AutoCadUtilities;
 using ArcGISForAutoCAD.Document;
 using ArcGISForAutoCAD.Features;
 using ArcGISForAutoCAD.FeatureLayer.Tracker;
-using ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer.MtaDrawing;
 using ArcGISForCad.Common;
 using ArcGISForCad.CommonData;
 using ArcGISForCad.Features;

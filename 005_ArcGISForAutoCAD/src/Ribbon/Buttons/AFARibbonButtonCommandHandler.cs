@@ -23,10 +23,10 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
         /// <summary>
         /// A trailing space is appended so the command line treats the string as a completed entry.
         /// </summary>
-        internal AfaRibbonButtonCommandHandler(string commandString, bool cancelActive)
+        internal AfaRibbonButtonCommandHandler(string commandString, bool isAliased)
         {
             CommandString = commandString + " ";
-            CancelActive = cancelActive;
+            CancelActive = isAliased;
         }
 
         /// <returns>TRUE</returns>

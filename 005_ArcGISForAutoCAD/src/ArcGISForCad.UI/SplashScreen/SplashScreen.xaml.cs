@@ -1,0 +1,13 @@
+namespace ArcGISForCad.UI.SplashScreen
+{
+    /// <summary>
+    /// Shows the name, version and author of its SplashScreenViewModel.
+    /// </summary>
+    public partial class SplashScreen
+    {
+        public SplashScreen()
+        {
+            InitializeComponent();
+        }
+    }
+}
