@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace System.Windows.Forms
 {
-    public struct Message
-    {
-        public int Msg { get; set; }
-        public IntPtr WParam { get; set; }
-    }
-
     public interface IMessageFilter
     {
         bool PreFilterMessage(ref Message m);
