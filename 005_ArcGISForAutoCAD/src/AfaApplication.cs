@@ -62,9 +62,8 @@ namespace ArcGISForAutoCAD
             {
                 return;
             }
-            // The activated document may be null, which is treated as no drawing to follow; the
-            // session keeps the previous document.
-            CurrentSession.CurrentDocument = (AfcDocument)DocumentManager.GetData(e.Document);
+            // A drawing activated for the first time gets its document, which registers itself.
+            CurrentSession.CurrentDocument = (AfcDocument)DocumentManager.GetData(e.Document) ?? new AfaDocument(e.Document);
         }
     }
 }

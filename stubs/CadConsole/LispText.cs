@@ -108,6 +108,7 @@ namespace CadConsole
                     return "(" + (dotted ? string.Join(" ", items.Take(items.Count - 1)) + " . " + items[^1] : string.Join(" ", items)) + ")";
                 case LispDataType.Nil: return "nil";
                 case LispDataType.T_atom: return "T";
+                case LispDataType.Text: return Atom(tv.Value?.ToString());
             }
             return Atom(tv.Value);
         }

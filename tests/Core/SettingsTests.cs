@@ -10,7 +10,7 @@ namespace Tests.Core
         [Fact]
         public void SettingsAndDefaultProjectionSurviveASaveAndLoad()
         {
-            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
             try
@@ -33,7 +33,7 @@ namespace Tests.Core
             finally
             {
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                Directory.Delete(folder, true);
             }
         }
     }
