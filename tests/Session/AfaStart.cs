@@ -67,6 +67,7 @@ namespace Tests.Session
             session.SessionService = services.SessionService;
             session.CredentialService = services.CredentialService;
             session.DisplayTheme = ApplicationDisplayThemeEnum.Light;
+            session.FeatureLayerPropertyTemplateCollection = new AfcFeatureLayerPropertyTemplateCollection();
             typeof(AfcSession).GetProperty(nameof(AfcSession.CurrentSession)).SetValue(null, session);
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
             var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -90,6 +91,7 @@ namespace Tests.Session
             try { call("App.AfaSession", "UpdateDisplayTheme"); }
             catch (TargetInvocationException e) when (e.InnerException is TypeInitializationException) { }
             AfcFeatureLayer.DefaultFields = (IEnumerable<AfcFieldDto>)type("App.AfaSession").GetField("ReportingFields", Any).GetValue(null);
+            AfcWebFeatureLayer.DefaultEditFields = (IEnumerable<AfcFieldDto>)type("App.AfaSession").GetField("WebFeatureServiceReportingFields", Any).GetValue(null);
             session.HelpPath = (string)call("App.AfaSession", "BuildHelpPath");
             session.WebHelpUrl = (string)call("App.AfaSession", "BuildWebHelpURL");
             Application.SystemVariableChanged += handler<SystemVariableChangedEventHandler>("App.AfaSession", "ApplicationOnSystemVariableChanged");
