@@ -784,10 +784,11 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 return false;
             }
 
-            // The completion message is written once the service call returns, whether or not each
-            // layer succeeded.
+            // The completion message is written and the named drawing saved once the service call
+            // returns, whether or not each layer succeeded.
             await AfaFeatureLayerService.Instance.Synchronize(afaDoc, webFeatureLayers, verify);
             CommandLineMessageService.WriteMessage(Strings.WebFeatureLayer_SynchronizingComplete);
+            afaDoc.SaveCurrentNamedDrawing();
 
             return true;
         }

@@ -24,6 +24,12 @@ namespace ArcGISForAutoCAD.Services
   internal partial class AfaFeatureLayerService
   {
     /// <summary>
+    /// Set by ESRI_TestFakeServerFail; the next synchronization reads and clears it, and fails as a
+    /// server failure would: nothing is sent, each layer reports the error and keeps its edits.
+    /// </summary>
+    internal static bool SimulateServerFailure;
+
+    /// <summary>
     /// Opens the new feature layer dialog; gives the layer created there, or null when cancelled.
     /// </summary>
     private AfcDocumentFeatureLayer _addNewDocumentFeatureLayer(AfcDocument doc)
@@ -96,10 +102,18 @@ namespace ArcGISForAutoCAD.Services
           return Task.CompletedTask;
       }
 
+      var serverFailure = SimulateServerFailure;
+      SimulateServerFailure = false;
       using (afaDoc.AcadDocument.LockDocument())
       {
         foreach (var featureLayer in webFeatureLayers)
         {
+          if (serverFailure)
+          {
+            CommandLineMessageService.WriteMessage($"{featureLayer.Name}: the server failed to answer (ESRI_TestFakeServerFail).");
+            continue;
+          }
+
           var errors = new List<WebFeatureErrorRecord>();
           using (var tran = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
           {

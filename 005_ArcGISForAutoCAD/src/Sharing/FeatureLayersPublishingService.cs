@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using ArcGISForAutoCAD.Document;
 using ArcGISForCad.Layers.FeatureLayers;
@@ -16,11 +17,20 @@ namespace ArcGISForAutoCAD.Sharing
 
         /// <summary>
         /// The service and its layers are created from the options, which carry the layers chosen
-        /// for publishing; the features themselves are sent later by synchronizing.
+        /// for publishing; when that succeeds, the response is processed: the layers become the
+        /// service's web layers and their features are sent by synchronizing.
         /// </summary>
-        public Task<AfcFeatureServicePublishResponse> ShareAsFeatureServiceAsync(AfaDocument afaDoc,
+        public async Task<AfcFeatureServicePublishResponse> ShareAsFeatureServiceAsync(AfaDocument afaDoc,
             IReadOnlyList<AfcDocumentFeatureLayer> layers, IReadOnlyList<AfcDocumentFeatureLayer> additionalLayers,
-            FeatureServiceItemSharingOptions options) =>
-            AfcPortal.ShareAsFeatureServiceAsync(afaDoc, options);
+            FeatureServiceItemSharingOptions options)
+        {
+            var response = await AfcPortal.ShareAsFeatureServiceAsync(afaDoc, options);
+            // Whether subtypes are moved is worked out before the response is processed, because
+            // it depends on the layers' subtype and source type state.
+            if (response.Success)
+                await AfaFeatureSharingService.Instance.ProcessPublishResponse(afaDoc, layers, response,
+                    layers.Any(g => g.SubtypeField != null && g.SourceTypes == null));
+            return response;
+        }
     }
 }

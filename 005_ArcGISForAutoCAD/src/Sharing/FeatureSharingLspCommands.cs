@@ -140,15 +140,10 @@ namespace ArcGISForAutoCAD.Sharing
         // positional arguments are passed separately.
         var sharingOptions = Unwrap(rb.ToDictionary(), serviceName, portal, layers);
 
-        // Share the layers and process the response:
-        var response = Task.Run(() => AfcPortal.ShareAsFeatureServiceAsync(doc, sharingOptions)).Result;
+        // Share the layers; the publishing service processes the response of a publish that succeeds:
+        var response = Task.Run(() => FeatureLayersPublishingService.Instance.ShareAsFeatureServiceAsync(doc, layers, null, sharingOptions)).Result;
         if (response.Success)
         {
-          // This has to be computed before the response is processed, because it depends on the
-          // layers' subtype and source type state.
-          var hasSubtypesWithoutSourceTypes = layers.Any(g => g.SubtypeField != null && g.SourceTypes == null);
-          AfaFeatureSharingService.Instance.ProcessPublishResponse(doc, layers, response, hasSubtypesWithoutSourceTypes).ConfigureAwait(true);
-
           // Return a single result, the portal URL:
           return new ResultBuffer().AddLispString(response.PortalItem.PortalItemUrl.ToString());
         }

@@ -90,8 +90,9 @@ namespace ArcGISForAutoCAD.TestCommands
                     Enum.GetValues(typeof(ArcGISForCad.Resources.Localization.Language))
                         .Cast<ArcGISForCad.Resources.Localization.Language>());
                 // The keyword chosen from the Language enum values is assigned directly to the
-                // setting.
+                // setting, and the session's strings follow its culture.
                 Active.Session.AppSettings.Language = result;
+                Active.Session.SetCulture(new System.Globalization.CultureInfo(result.ToString()));
             }
         }
 
@@ -101,6 +102,7 @@ namespace ArcGISForAutoCAD.TestCommands
                                                                             | CommandFlags.NoUndoMarker | CommandFlags.NoBlockEditor)]
         public void CreateSyncFailure()
         {
+            AfaFeatureLayerService.SimulateServerFailure = true;
         }
 
         [CommandMethod("AFA", "Esri_TestHelp", CommandFlags.Modal | CommandFlags.UsePickSet | CommandFlags.Redraw
@@ -187,7 +189,7 @@ namespace ArcGISForAutoCAD.TestCommands
             if (!(geometry is Multipart multipart)) { return false; }
 
             var modelSpace = database.GetModelSpace(transaction);
-            var entities = multipart.ToAutoCadGeometry();
+            var entities = multipart.ToAutoCadGeometry(multipart is Polygon);
             // Only a multipart geometry whose conversion yields exactly one entity is drawn; zero
             // or several entities draw nothing and return false, so split multiparts never reach
             // model space.
@@ -212,10 +214,10 @@ namespace ArcGISForAutoCAD.TestCommands
 
             Geometry afaGeometry = null;
             // A Group is not an Entity, so at most one of these two conversions runs; any other
-            // object type returns null.
+            // object type returns null. A closed curve converts to a polygon.
             if (obj is Entity entity)
             {
-                afaGeometry = entity.ToAfcGeometry();
+                afaGeometry = entity.ToAfcGeometry(entity is Curve { Closed: true });
             }
 
             if (obj is Group group)
@@ -568,7 +570,7 @@ namespace ArcGISForAutoCAD.TestCommands
                 {
                     var textFeatureClass = commandHelper.PromptFeatureLayer(
                         "Input textFeatureClass: ",
-                        Active.Map.FeatureLayers.Where(a => a.GeometryType == GeometryType.PointGeometry)
+                        Active.Map.FeatureLayers.Where(a => a.GeometryType == GeometryType.Annotation)
                             .ToList());
                     var boundariesFeatureClass = commandHelper.PromptFeatureLayer(
                         "Input boundary line feature class: ",
