@@ -280,12 +280,11 @@ namespace IndoorsForAutoCAD.Common
             public static bool IsLastRunAvailable
             {
                 get { return _isLastRunAvailable; }
-                // Raises the event on every assignment, even if unchanged. A handler must be
-                // attached, or Invoke throws.
+                // Raises the event on every assignment, even if unchanged.
                 set
                 {
                     _isLastRunAvailable = value;
-                    OnLastRunChanged.Invoke(null, null);
+                    OnLastRunChanged?.Invoke(null, null);
                 }
             }
             
@@ -297,7 +296,7 @@ namespace IndoorsForAutoCAD.Common
                 set
                 {
                     _isRunInProgress = value;
-                    IsRunInProgressChanged.Invoke(null, null);
+                    IsRunInProgressChanged?.Invoke(null, null);
                 }
             }
 

@@ -18,7 +18,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using CadConsole;
-using IndoorsForAutoCAD.Common;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace Tests.Session
@@ -103,10 +102,6 @@ namespace Tests.Session
             call("Features.FeatureEntityContextMenu", "Attach");
             call("Ribbon.RibbonHelper", "OnRibbonFound", handler<Action<RibbonControl>>("Ribbon.AfaRibbon", "SetupRibbon"));
             session.SetCulture(new CultureInfo(SystemObjects.DynamicLinker.ProductLcid));
-
-            // Plug-in 2's ribbon buttons, which only refresh their state, handle its validation events; a console host makes no ribbon.
-            Active.ValidationErrors.OnLastRunChanged += delegate { };
-            Active.ValidationErrors.IsRunInProgressChanged += delegate { };
             return host;
         }
     }

@@ -1,7 +1,10 @@
+using System.Linq;
 using System.Reflection;
+using Autodesk.AutoCAD.DatabaseServices;
 using IndoorsForAutoCAD.Common;
 using IndoorsForAutoCAD.Resources.Localization;
 using Xunit;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace Tests.Session
 {
@@ -31,6 +34,22 @@ namespace Tests.Session
             new LayerConfiguration { UnitBoundaryLayer = "Units" }.Save();
 
             Assert.Contains(string.Format(Strings.ErrorsFound_Text, Strings.ApplicationName, 1, 1, Strings.UnclosedPolylineCheckName), AfaStart.Run("ESRI_INDOORS_RunChecks"));
+        }
+
+        [Fact]
+        public void AfaNetDeletesTheNamedAttributes()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Trees", "");
+            AfaStart.Run("POINT", "1,1");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Trees\")))");
+            AfaStart.Run("(esri_fielddef_add \"Trees\" '((\"Name\" . \"Species\")))");
+            Assert.Equal("T", AfaStart.Run("(esri_attributes_set (entlast) \"Trees\" '((\"Species\" . \"Oak\")))").Trim());
+            Assert.Contains("Oak", AfaStart.Run("(esri_attributes_get (entlast))"));
+
+            var point = ((BlockTableRecord)db.CurrentSpaceId.GetObject(OpenMode.ForRead)).Last();
+            Assert.True(ArcGISForAutoCADNet.AFANet.EsriAttributesDelete(Application.DocumentManager.MdiActiveDocument, point, new[] { "Species" }));
+            Assert.DoesNotContain("Oak", AfaStart.Run("(esri_attributes_get (entlast))"));
         }
     }
 }

@@ -44,7 +44,7 @@ namespace ArcGISForAutoCADNet
             }
             // A null fieldList is passed through unchanged; what null means is left to the
             // endpoint. Unboxing to bool throws if the endpoint returns null.
-            return (bool)InvokeApiMethod(AFANetLiterals.EsriAttributesDeleteEndpointName, [doc, objID, fieldList]);
+            return (bool)InvokeApiMethod(AFANetLiterals.EsriAttributesDeleteEndpointName, [doc, objID, fieldList?.ToList()]);
         }
 
         /// <summary>
