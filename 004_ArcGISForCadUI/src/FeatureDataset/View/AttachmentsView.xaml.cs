@@ -1,7 +1,13 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
+using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.UI.Common;
+using ArcGISForCad.UI.FeatureDataset.Model;
 using ArcGISForCad.UI.FeatureDataset.ViewModel;
 
 namespace ArcGISForCad.UI.FeatureDataset.View
@@ -94,6 +100,62 @@ namespace ArcGISForCad.UI.FeatureDataset.View
             { WebView.Source = _viewModel.AttachmentUri == null ? WebView2.AfcWebView2Environment.BlankPage: _viewModel.AttachmentUri; }
         }
         
+        /// <summary>
+        /// Deletes the selected attachment by name, the call that esri_webFeatureLayer_deleteAttachment makes,
+        /// and takes it off the list.
+        /// </summary>
+        private async void DeleteButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!(_viewModel.SelectedItem is AttachmentDataModel attachment))
+                return;
+
+            try
+            {
+                if (!await _viewModel.WebLayer.DeleteAttachmentAsync(_viewModel.GisFeatureId, attachment.Name))
+                {
+                    MessageBox.Show(Strings.Attachments_ErrorDeleting);
+                    return;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.InnerException?.Message ?? ex.Message);
+                return;
+            }
+
+            _viewModel.Attachments = _viewModel.Attachments.Where(x => x != attachment).ToList();
+            _viewModel.SelectedItem = null;
+            _viewModel.NoAttachment = !_viewModel.Attachments.Any();
+        }
+
+        /// <summary>
+        /// Saves the selected attachment to a file the user picks, fetched from its REST link as
+        /// esri_webFeatureLayer_downloadAttachment does.
+        /// </summary>
+        private async void DownloadButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (!(_viewModel.SelectedItem is AttachmentDataModel attachment))
+                return;
+
+            var dialog = new Microsoft.Win32.SaveFileDialog { FileName = attachment.Name };
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            try
+            {
+                using (var client = new HttpClient())
+                using (var response = await client.GetAsync(attachment.AttachmentUrl))
+                using (var fs = new FileStream(dialog.FileName, FileMode.Create, FileAccess.Write))
+                {
+                    await response.Content.CopyToAsync(fs);
+                }
+            }
+            catch (Exception)
+            {
+                MessageBox.Show(Strings.Attachments_CouldNotDownload);
+            }
+        }
+
         private void UI_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // Keeps the list column from growing past the grid width minus the preview's minimum

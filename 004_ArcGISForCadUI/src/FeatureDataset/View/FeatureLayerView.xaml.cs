@@ -1,6 +1,7 @@
 using ArcGISForCad.Resources.Localization;
 using ArcGISForCad.UI.FeatureDataset.ViewModel;
 using System;
+using System.Collections.Generic;
 using System.Windows;
 
 namespace ArcGISForCad.UI.FeatureDataset.View
@@ -28,6 +29,25 @@ namespace ArcGISForCad.UI.FeatureDataset.View
             Closed += OnClosed;
         }
 
+
+        /// <summary>
+        /// Adds the text of the row's value box to the condition's values.
+        /// </summary>
+        private void ConditionValueAdd_OnClick(object sender, RoutedEventArgs e)
+        {
+            var button = (FrameworkElement)sender;
+            if (button.DataContext is ConditionViewModel condition && !string.IsNullOrWhiteSpace(button.Tag as string))
+                condition.ValuesHashSet.Add(new ConditionValueWrapper((string)button.Tag));
+        }
+
+        /// <summary>
+        /// Removes the row's condition from the filter.
+        /// </summary>
+        private void ConditionRemove_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (((FrameworkElement)sender).DataContext is ConditionViewModelBase condition)
+                ((FeatureLayerViewModel)DataContext).CompositeConditionViewModel.RemoveConditions(new List<ConditionViewModelBase> { condition });
+        }
 
         /// <summary>
         /// Unsubscribes the view model so it can be collected once the window has closed.

@@ -27,6 +27,15 @@ namespace ArcGISForCad.UI.FeatureDataset.View
             (DataContext as FeatureLayerViewModel)?.Unsubscribe();
         }
 
+        /// <summary>
+        /// The button opens its menu on a left click too.
+        /// </summary>
+        private void MenuButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            MenuButton.ContextMenu.PlacementTarget = MenuButton;
+            MenuButton.ContextMenu.IsOpen = true;
+        }
+
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
             // Marking the event handled keeps WPF from also trying to navigate the hyperlink
