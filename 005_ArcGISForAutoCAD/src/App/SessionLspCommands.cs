@@ -99,9 +99,9 @@ internal static class SessionLspCommands
 
       try
       {
-         // A missing argument is treated as false; an empty buffer makes GetArgAt throw, which the
-         // catch reports.
-         var boolString = arguments?.GetArgAt(0).Value?.ToString();
+         // A missing argument or nil is treated as false and T as true; an empty buffer makes
+         // GetArgAt throw, which the catch reports.
+         var boolString = arguments?.GetArgAt(0).TypeCode == (int)LispDataType.T_atom ? bool.TrueString : arguments?.GetArgAt(0).Value?.ToString();
          if (boolString == null)
          {
             boolString = "false";

@@ -251,8 +251,9 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 }
 
                 // Entity ids come from the schema before any subtype entities are removed; the
-                // subtype loop below removes every id that also appears in a subtype's selection,
-                // so only entities not claimed by a subtype are moved to the target layer.
+                // subtype loop below removes every id that also appears in a subtype's entities
+                // (its picked ones when something is picked), so only entities not claimed by a
+                // subtype are moved to the target layer.
                 var allIdsToMove = FeatureSelectionUtilities.GetEntityObjectIds(featureSchema, AfaDoc).ToList();
 
                 // add in all the other entities from the subtypes, since we are pulling in the

@@ -189,9 +189,9 @@ namespace ArcGISForAutoCAD.FeatureLayer
                         return;
                     }
 
-                    // Only layers with a symbol layer name and support for feature edits can take
-                    // new features.
-                    var editableLayers = Active.Map.FeatureLayers.Where(x => x.Symbol.LayerName != null && ((IFeatureSchema)x).SupportsFeatureEdits).ToList();
+                    // Only layers with a CAD layer name (the symbol's, else the one their filter
+                    // names) and support for feature edits can take new features.
+                    var editableLayers = Active.Map.FeatureLayers.Where(x => (!string.IsNullOrEmpty(x.Symbol.LayerName) || !string.IsNullOrEmpty(AfaFeatureLayerSymbol.GetLayerNameFromQuery(x))) && ((IFeatureSchema)x).SupportsFeatureEdits).ToList();
                     if (editableLayers.Count == 0)
                     {
                         CommandLineMessageService.WriteMessage(Strings.FeatureLayerCommand_NoEditableFeatureLayers);
@@ -1064,9 +1064,9 @@ namespace ArcGISForAutoCAD.FeatureLayer
             })());
 
             // CreateFeature is withheld when any selected layer is polygon or multipatch, or when
-            // the first layer has no symbol layer name, because new features need a CAD layer to
-            // be placed on.
-            if (hasPolygons || hasMultipatches || string.IsNullOrWhiteSpace((string)featureLayers.First().Symbol.LayerName))
+            // the first layer has neither a symbol layer name nor a filter naming one CAD layer,
+            // because new features need a CAD layer to be placed on.
+            if (hasPolygons || hasMultipatches || (string.IsNullOrWhiteSpace((string)featureLayers.First().Symbol.LayerName) && string.IsNullOrWhiteSpace(AfaFeatureLayerSymbol.GetLayerNameFromQuery(featureLayers.First()))))
             {
                 if (commandOptions.Contains(CreateFeatureCommandOption))
                     commandOptions.Remove(CreateFeatureCommandOption);

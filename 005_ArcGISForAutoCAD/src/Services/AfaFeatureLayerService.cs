@@ -650,7 +650,8 @@ namespace ArcGISForAutoCAD.Services
       if (afaDoc == null)
         return;
 
-      // Only features from the current selection are redrawn, grouped by subtype schema.
+      // The layer's features are redrawn, only the picked ones when there is a pick-first
+      // selection, grouped by subtype schema.
       var idsPerSchema = featureSchema.GetEntityIdsPerSubtypeFromSelected(afaDoc);
       if (!idsPerSchema.Any())
       {

@@ -295,8 +295,9 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
                         result.ConsumeGroupedValue(group);
                         break;
 
+                    // T carries no value; it is read as true.
                     default:
-                        group.Add(v.Value);
+                        group.Add(v.TypeCode == (int)LispDataType.T_atom ? true : v.Value);
                         break;
                 }
             }

@@ -1062,14 +1062,26 @@ namespace ArcGISForAutoCAD.FeatureLayer.DocumentFeatureLayer
 
                         // handle AndCondition
                         var andCondition = new AndCondition();
-                        // Each element up to the list end becomes one equality condition, keyed by
-                        // that element's type code as text and holding the element's value. Nested
-                        // lists are not treated as sub-conditions.
+                        // Each (group-code . value) pair up to the list end becomes one equality
+                        // condition, keyed by the group code as text and holding the value. Nested
+                        // lists are not treated as sub-conditions, and other elements are skipped.
+                        var pair = new List<TypedValue>();
                         while (enumerator.MoveNext() && enumerator.Current.TypeCode != (int)LispDataType.ListEnd) //// Code 5017 is endOfList
                         {
                             var paramPair = enumerator.Current;
-                            var addCondition = new ArcGISForCad.Common.FeatureLayer.Condition.Condition(paramPair.TypeCode.ToString(), ((object)paramPair.Value).ToString(), Comparison.Equal);
-                            andCondition.AddCondition(addCondition);
+                            if (paramPair.TypeCode == (int)LispDataType.ListBegin)
+                            {
+                                pair.Clear();
+                            }
+                            else if (paramPair.TypeCode != (int)LispDataType.DottedPair) //// Code 5018 closes a dotted pair
+                            {
+                                pair.Add(paramPair);
+                            }
+                            else
+                            {
+                                var addCondition = new ArcGISForCad.Common.FeatureLayer.Condition.Condition(pair[0].Value.ToString(), ((object)pair[1].Value).ToString(), Comparison.Equal);
+                                andCondition.AddCondition(addCondition);
+                            }
                         }
 
                         // The new AND condition replaces the whole existing filter rather than

@@ -503,15 +503,15 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
 
         var argument = arguments.GetArgAt(0);
 
-        // Several URLs may be passed as one comma-separated string; invalid entries are skipped
-        // silently, but a URL that yields no layers stops the loop with an error, after earlier
-        // URLs have already been imported.
+        // Several URLs may be passed as one comma-separated string; an invalid URL, or one that
+        // yields no layers, stops the loop with an error, after earlier URLs have already been
+        // imported.
         var urls = argument.Value.ToString().Split(',');
 
         foreach (var url in urls)
         {
           if (!CommandHelper.VerifyUrl(url))
-            continue;
+            return resultBuffer.AddLispErr(Strings.Error_InvalidUrl);
           var task = Task.Run(() => CreateFeatureLayers(url, Active.AfaDoc.DomainCollection, Active.AfaDoc.FeatureLayerPropertyTemplateCollection));
           var layerCollection = task.Result;
 
@@ -660,8 +660,8 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
 
         var subWebFeatureLayer = GetWebSubtypeLayerFromSecondArgument(argument, featureLayer);
         // A non-empty second argument that does not name a sublayer is an error here, whereas the
-        // get function falls back to the parent layer.
-        if (subWebFeatureLayer == null && argument.GetStringArgAt(1) != string.Empty)
+        // get function falls back to the parent layer; a list (the keyed values) or none is no name.
+        if (subWebFeatureLayer == null && !string.IsNullOrEmpty(argument.GetStringArgAt(1)))
           return new ResultBuffer().AddLispErr(Strings.FeatureLayerCommand_SublayerNotFound);
 
         var doc = Active.AfaDoc;
@@ -912,9 +912,8 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
           return resultBuffer.AddLispErr(Strings.LispError_InvalidObjectId);
         }
 
-        // Any boolean value selects modified, including false; only a non-boolean third argument,
-        // such as nil, selects unmodified.
-        var setIsModified = argument.GetArgAt(2).Value is bool;
+        // T selects modified; any other third argument, such as nil, selects unmodified.
+        var setIsModified = argument.GetArgAt(2).TypeCode == (int)LispDataType.T_atom;
 
         // get tracking layer for feature layer
         var trackingLayer = Active.AfaDoc?.AfaTrackingLayerManager?.GetFeatureTrackingLayer(featureLayer);
@@ -1191,8 +1190,8 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         if (string.IsNullOrEmpty(attachmentName) || string.IsNullOrWhiteSpace(saveToPath))
           return new ResultBuffer().AddLispErr(Strings.LispError_MissingArgumentGeneric);
 
-        // Accept a fifth parameter of boolean type indicating whether overwriting is desired or not.
-        var overwrite = typedArray.Length > 4 && typedArray[4].Value is bool && Convert.ToBoolean(typedArray[4].Value);
+        // Accept a fifth parameter, T or nil, indicating whether overwriting is desired or not.
+        var overwrite = typedArray.Length > 4 && typedArray[4].TypeCode == (int)LispDataType.T_atom;
 
         // If the directory is supplied without a filename, append the filename to the directory
         if (Directory.Exists(saveToPath))
