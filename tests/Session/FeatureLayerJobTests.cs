@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using ArcGISForCad.Resources.Localization;
+using Autodesk.AutoCAD.ApplicationServices.Core;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Tests.MapServer;
+using Xunit;
+
+namespace Tests.Session
+{
+    /// <summary>
+    /// Plug-in 1's feature layer jobs from the command line, through the console program's host: document layers, and web
+    /// feature layers of the map-server replacement.
+    /// </summary>
+    public class FeatureLayerJobTests : IClassFixture<MapServerFixture>
+    {
+        private readonly MapServerFixture _server;
+
+        public FeatureLayerJobTests(MapServerFixture server) => _server = server;
+
+        [Fact]
+        public void SetQueryReadsGroupCodePairs()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Trees", "");
+            AfaStart.Run("POINT", "1,1");
+            AfaStart.Run("POINT", "2,2");
+            AfaStart.Run("-LAYER", "M", "Roads", "");
+            AfaStart.Run("POINT", "3,3");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\")))");
+
+            Assert.Equal("T", AfaStart.Run("(esri_docFeatureLayer_setquery \"Trees\" '((8 . \"Trees\") (0 . \"POINT\")))").Trim());
+            Assert.Equal("(\"Trees\" \"POINT\")", AfaStart.Run("(esri_docFeatureLayer_getquery \"Trees\")").Trim());
+            Assert.Equal("2", AfaStart.Run("(esri_featurelayer_featurecount \"Trees\")").Trim());
+        }
+
+        [Fact]
+        public void CreateFeatureOffersADocumentLayerAndMakesItsCadLayerCurrent()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Roads", "M", "Trees", "");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Roads\" '((\"GeomType\" . \"Polyline\") (\"LayerFilter\" . \"Roads\")))");
+
+            // The drawing itself goes on in the host's MULTIPLE _PLINE, which the console program may lack.
+            var printed = AfaStart.Run("ESRI_CreateFeature", "0,5", "5,5", "");
+            Assert.DoesNotContain(Strings.FeatureLayerCommand_NoEditableFeatureLayers, printed);
+            Assert.Equal("Roads", Application.GetSystemVariable("CLAYER"));
+        }
+
+        [Fact]
+        public void ApplySymbolReplacesTheLayersPoints()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Trees", "");
+            AfaStart.Run("POINT", "1,1");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Trees\")))");
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                // The console program has no BLOCK command: the symbol's block is made in the drawing directly.
+                var block = new BlockTableRecord { Name = "TreeSymbol" };
+                ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite)).Add(block);
+                tr.AddNewlyCreatedDBObject(block, true);
+                var circle = new Circle(Point3d.Origin, Vector3d.ZAxis, 0.5);
+                block.AppendEntity(circle);
+                tr.AddNewlyCreatedDBObject(circle, true);
+                tr.Commit();
+            }
+
+            Assert.Equal("T", AfaStart.Run("(esri_featurelayer_applysymbol \"Trees\" \"\" \"TreeSymbol\")").Trim().Split('\n')[^1]);
+            var listed = AfaStart.Run("LIST", "ALL", "");
+            Assert.Contains("INSERT  Layer: \"Trees\"", listed);
+            Assert.DoesNotContain("POINT  Layer", listed);
+        }
+
+        [Fact]
+        public void ConvertZTakesT()
+        {
+            AfaStart.NewDrawing();
+            // Ends on T, the setting's default.
+            Assert.Equal("nil", AfaStart.Run("(esri_convert_z nil)").Trim());
+            Assert.Equal("T", AfaStart.Run("(esri_convert_z T)").Trim());
+        }
+
+        [Fact]
+        public void WebLayerSetTakesKeyedValuesAndT()
+        {
+            AddSampleSite();
+
+            Assert.Equal("T", AfaStart.Run("(esri_webFeatureLayer_set \"Poles\" '((\"DEFINITIONQUERY\" . \"KIND = 2\")))").Trim());
+            Assert.Equal("T", AfaStart.Run("(esri_webFeatureLayer_set \"Poles\" '((\"EditMode\" . 0)))").Trim());
+            Assert.Contains("(\"EDITMODE\" . \"QUERY\")", AfaStart.Run("(esri_webFeatureLayer_get \"Poles\")"));
+            Assert.Equal("T", AfaStart.Run("(esri_webFeatureLayer_set \"Poles\" '((\"EditMode\" . T)))").Trim());
+            var layer = AfaStart.Run("(esri_webFeatureLayer_get \"Poles\")");
+            Assert.Contains("(\"EDITMODE\" . \"EDIT\")", layer);
+            Assert.Contains("(\"DEFINITIONEXPRESSION\" . \"KIND = 2\")", layer);
+            Assert.Contains(Strings.FeatureLayerCommand_SublayerNotFound, AfaStart.Run("(esri_webFeatureLayer_set \"Poles\" \"Wood\" '((\"EditMode\" . T)))"));
+        }
+
+        [Fact]
+        public void SetModifiedTagsAFeatureWithT()
+        {
+            var pole = AddSampleSite();
+
+            Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_setModified \"Poles\" (handent \"{pole}\") T)").Trim());
+            Assert.Contains("(\"Modified\" . 1)", AfaStart.Run("(esri_webFeatureLayer_editcounts \"Poles\")"));
+            Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_setModified \"Poles\" (handent \"{pole}\") nil)").Trim());
+            Assert.Contains("(\"Modified\" . 0)", AfaStart.Run("(esri_webFeatureLayer_editcounts \"Poles\")"));
+        }
+
+        [Fact]
+        public void DownloadAttachmentOverwritesOnlyWithT()
+        {
+            var pole = AddSampleSite();
+            var attachment = Path.GetTempFileName();
+            var target = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(attachment, "from the server");
+                File.WriteAllText(target, "old");
+                Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_addAttachment \"Poles\" (handent \"{pole}\") \"{attachment}\")").Trim());
+                var download = $"(esri_webFeatureLayer_downloadAttachment \"Poles\" (handent \"{pole}\") \"{Path.GetFileName(attachment)}\" \"{target}\"";
+
+                Assert.Contains(Strings.Attachments_EnableOverwrite, AfaStart.Run(download + ")"));
+                Assert.Equal("old", File.ReadAllText(target));
+                Assert.Equal("T", AfaStart.Run(download + " T)").Trim());
+                Assert.Equal("from the server", File.ReadAllText(target));
+            }
+            finally
+            {
+                File.Delete(attachment);
+                File.Delete(target);
+            }
+        }
+
+        [Fact]
+        public void ImportSchemaImportsAValidUrlAndAnswersAnInvalidOne()
+        {
+            AfaStart.NewDrawing();
+            Assert.Contains(Strings.Error_InvalidUrl, AfaStart.Run("(esri_webFeatureLayer_importSchema \"not a url\")"));
+            Assert.Contains(Strings.FeatureLayerCommands_DrawingDoesNotHaveFeatureLayers, AfaStart.Run("(esri_docFeatureLayer_names)"));
+
+            Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_importSchema \"{_server.Url}/server/rest/services/SampleSite/FeatureServer\")").Trim());
+            // The schema is imported after the function has answered.
+            var names = "";
+            for (var tries = 0; tries < 100 && !names.Contains("\"Parcels\""); tries++, Thread.Sleep(100))
+                names = AfaStart.Run("(esri_docFeatureLayer_names)").Trim();
+            Assert.Equal("(\"Poles\" \"Cables\" \"Parcels\")", names);
+        }
+
+        /// <summary>A new drawing with the sample site's web feature layers, once their features are drawn; gives the handle of a pole.</summary>
+        private string AddSampleSite()
+        {
+            AfaStart.NewDrawing();
+            Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_add \"{_server.Url}/server/rest/services/SampleSite/FeatureServer\")").Trim().Split('\n')[^1]);
+            // The layers are added and drawn after the function has answered.
+            for (var tries = 0; tries < 100; tries++)
+            {
+                var listed = AfaStart.Run("LIST", "ALL", "");
+                if (Regex.Matches(listed, "Layer: \"ESRI_Parcels\"").Count == 3)
+                    return Regex.Match(listed, "COGOPOINT  Layer: \"ESRI_Poles\"  Handle = (\\w+)").Groups[1].Value;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("The sample site's features were not drawn.");
+        }
+    }
+}
