@@ -255,7 +255,13 @@ namespace Esri.ArcGISRuntime.Geometry
         private static readonly CoordinateTransformationFactory Transformations = new CoordinateTransformationFactory();
         private static readonly Nts.GeometryFactory Nts = new Nts.GeometryFactory();
 
-        /// <summary>Projects every vertex with ProjNET; a geometry without a spatial reference cannot be projected.</summary>
+        /// <summary>The latitude where Mercator maps end (the Web Mercator world is square), which it cannot pass: the poles lie at infinity.</summary>
+        private const double MercatorLimit = 85.0511287798066;
+
+        /// <summary>
+        /// Projects every vertex with ProjNET; a geometry without a spatial reference cannot be projected. Latitudes beyond
+        /// what a Mercator projection shows are clamped to its limit.
+        /// </summary>
         public static Geometry Project(Geometry geometry, SpatialReference outputSpatialReference)
         {
             if (geometry == null) throw new ArgumentNullException(nameof(geometry));
@@ -263,9 +269,12 @@ namespace Esri.ArcGISRuntime.Geometry
             if (geometry.SpatialReference == null) throw new ArgumentException("The geometry has no spatial reference.", nameof(geometry));
             if (geometry.SpatialReference.Equals(outputSpatialReference)) return geometry.Map(p => p, outputSpatialReference);
             var transform = Transformations.CreateFromCoordinateSystems(geometry.SpatialReference.System, outputSpatialReference.System).MathTransform;
+            var limit = geometry.SpatialReference.IsGeographic && outputSpatialReference.System is ProjectedCoordinateSystem pcs
+                && Regex.IsMatch(pcs.Projection.ClassName, "Mercator", RegexOptions.IgnoreCase)
+                && !Regex.IsMatch(pcs.Projection.ClassName, "Transverse|Oblique", RegexOptions.IgnoreCase) ? MercatorLimit : double.PositiveInfinity;
             return geometry.Map(p =>
             {
-                var (x, y) = transform.Transform(p.X, p.Y);
+                var (x, y) = transform.Transform(p.X, Math.Clamp(p.Y, -limit, limit));
                 return new MapPoint(x, y, p.Z);
             }, outputSpatialReference);
         }
