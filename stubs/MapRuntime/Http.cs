@@ -5,9 +5,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Security;
+using Newtonsoft.Json.Linq;
 
 namespace Esri.ArcGISRuntime.Http
 {
@@ -16,8 +18,9 @@ namespace Esri.ArcGISRuntime.Http
     {
         private bool _sent;
 
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
+            if (request.RequestUri != null) await Security.AuthenticationManager.Current.LearnServerAsync(request.RequestUri).ConfigureAwait(false);
             switch (request.RequestUri == null ? null : Security.AuthenticationManager.Current.FindCredential(request.RequestUri))
             {
                 case TokenCredential token when !string.IsNullOrEmpty(token.Token):
@@ -32,7 +35,7 @@ namespace Esri.ArcGISRuntime.Http
                     break;
             }
             _sent = true;
-            return base.SendAsync(request, cancellationToken);
+            return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -174,6 +177,29 @@ namespace Esri.ArcGISRuntime.Security
         public ServerInfo FindServerInfo(Uri uri) =>
             uri == null ? null : ServerInfos.Where(s => Under(uri, s.ServerUri)).OrderByDescending(s => s.ServerUri.AbsoluteUri.Length).FirstOrDefault();
 
+        /// <summary>
+        /// Registers the server of a services URL (".../rest/services/..." or ".../rest/admin/...") when none is known for it, with
+        /// the portal that owns it and its token service as its rest/info tells; a server that does not answer stays unknown.
+        /// </summary>
+        internal async Task LearnServerAsync(Uri uri)
+        {
+            var server = Regex.Match(uri.GetLeftPart(UriPartial.Path), @"^(https?://.+?)/rest/(services|admin)(/|$)", RegexOptions.IgnoreCase);
+            if (!server.Success || FindServerInfo(uri) != null) return;
+            try
+            {
+                using var client = new HttpClient();
+                var info = JObject.Parse(await client.GetStringAsync(server.Groups[1].Value + "/rest/info?f=json").ConfigureAwait(false));
+                var owner = (string)info["owningSystemUrl"];
+                var tokens = (string)info.SelectToken("authInfo.tokenServicesUrl");
+                RegisterServer(new ServerInfo(new Uri(server.Groups[1].Value))
+                {
+                    OwningSystemUri = string.IsNullOrEmpty(owner) ? null : new Uri(owner),
+                    TokenServiceUri = string.IsNullOrEmpty(tokens) ? null : new Uri(tokens)
+                });
+            }
+            catch (Exception) { }
+        }
+
         public void AddCredential(Credential credential)
         {
             lock (_credentials)
@@ -188,11 +214,11 @@ namespace Esri.ArcGISRuntime.Security
             lock (_credentials) _credentials.Remove(credential);
         }
 
-        /// <summary>The credential whose service URL is the longest prefix of the URL asked, or of its server's owning system.</summary>
+        /// <summary>The credential whose service URL is the longest prefix of the URL asked, or one at its server's owning system (the portal's own URL or one below it).</summary>
         public Credential FindCredential(Uri uri)
         {
             var owner = FindServerInfo(uri)?.OwningSystemUri;
-            return Credentials.Where(c => Under(uri, c.ServiceUri) || (owner != null && Under(owner, c.ServiceUri)))
+            return Credentials.Where(c => Under(uri, c.ServiceUri) || (owner != null && (Under(owner, c.ServiceUri) || Under(c.ServiceUri, owner))))
                               .OrderByDescending(c => c.ServiceUri.AbsoluteUri.Length).FirstOrDefault();
         }
 
