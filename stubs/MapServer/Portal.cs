@@ -1,4 +1,4 @@
-// Replacement of the map and portal REST server for local runs: the portal (.../sharing/rest): self, tokens, users, groups, content, search, sharing, createService.
+// Replacement of the map and portal REST server for local runs: the portal (.../sharing/rest): self, tokens, users, groups, content, search, sharing, createService; its home and item pages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,6 +48,21 @@ namespace MapServer
                     return UserContent(s, r, p[2], p.Skip(3).ToArray());
             }
             return Program.Error(400, "Invalid URL", string.Join("/", p));
+        }
+
+        /// <summary>
+        /// The portal's web pages, plain HTML: home (the portal's URL, home/, home/index.html) and an item's page (home/item.html?id=), which
+        /// like the real one answers for any id and tells in its text whether the item is there for the caller.
+        /// </summary>
+        public static object Page(Store s, Req r, string[] p)
+        {
+            string title;
+            if (p.Length == 0 || p[0].Is("home") && (p.Length == 1 || p.Length == 2 && p[1].Is("index.html"))) title = Store.Str(s.Org, "portalName");
+            else if (p.Length == 2 && p[0].Is("home") && p[1].Is("item.html"))
+                title = s.FindItem(r["id"] ?? "") is JsonObject item && Visible(s, r, item) ? Store.Str(item, "title") : "Item does not exist or is inaccessible.";
+            else return null;
+            title = System.Net.WebUtility.HtmlEncode(title);
+            return new Blob(System.Text.Encoding.UTF8.GetBytes($"<!DOCTYPE html><html><head><title>{title}</title></head><body><h1>{title}</h1></body></html>"), "text/html; charset=utf-8");
         }
 
         private static object GenerateToken(Store s, Req r)

@@ -93,7 +93,7 @@ namespace MapServer
             }
         }
 
-        /// <summary>Finds ".../sharing/rest/..." (portal) or ".../rest/[admin/]services/..." and ".../rest/info" (server) under any prefix.</summary>
+        /// <summary>Finds ".../sharing/rest/..." (portal) or ".../rest/[admin/]services/..." and ".../rest/info" (server) under any prefix, else the portal's pages under /portal.</summary>
         private static object Route(Store store, Req req)
         {
             var s = req.Segs;
@@ -116,7 +116,7 @@ namespace MapServer
                 if (rest.Length > 0 && rest[0].Equals("services", StringComparison.OrdinalIgnoreCase))
                     return Services.Handle(store, req, rest.Skip(1).ToArray());
             }
-            return null;
+            return s.Length > 0 && s[0].Is("portal") ? Portal.Page(store, req, s.Skip(1).ToArray()) : null;
         }
 
         public static JsonObject Error(int code, string message, params string[] details) => new JsonObject

@@ -5,6 +5,8 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using ProjNet.CoordinateSystems;
+using ProjNet.CoordinateSystems.Transformations;
 
 namespace MapServer
 {
@@ -342,6 +344,27 @@ namespace MapServer
         private static JsonNode SpatialReference(string text, JsonNode fallback) =>
             string.IsNullOrWhiteSpace(text) ? fallback?.DeepClone() : text.TrimStart().StartsWith("{") ? JsonNode.Parse(text) : new JsonObject { ["wkid"] = int.Parse(text, CultureInfo.InvariantCulture) };
 
+        /// <summary>The coordinate system of a REST spatial reference: WGS 84, Web Mercator and the WGS 84 UTM zones by wkid, others by wkt; null when unknown.</summary>
+        private static CoordinateSystem CoordinateSystemOf(JsonNode sr)
+        {
+            var wkid = (int)(Store.Num(sr?["latestWkid"]) ?? Store.Num(sr?["wkid"]) ?? 0);
+            if (wkid == 4326) return GeographicCoordinateSystem.WGS84;
+            if (wkid is 3857 or 102100 or 102113) return ProjectedCoordinateSystem.WebMercator;
+            if (wkid is > 32600 and <= 32660 or > 32700 and <= 32760) return ProjectedCoordinateSystem.WGS84_UTM(wkid % 100, wkid < 32700);
+            try { return Store.Str(sr, "wkt") is string wkt ? new CoordinateSystemFactory().CreateFromWkt(wkt) : null; }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>From one REST spatial reference to another with ProjNET (unchanged when they are equal); null when either is unknown.</summary>
+        private static Func<double, double, (double X, double Y)> Transformation(JsonNode from, JsonNode to)
+        {
+            CoordinateSystem source = CoordinateSystemOf(from), target = CoordinateSystemOf(to);
+            if (source == null || target == null) return null;
+            if (source.EqualParams(target)) return (x, y) => (x, y);
+            var transform = new CoordinateTransformationFactory().CreateFromCoordinateSystems(source, target).MathTransform;
+            return (x, y) => transform.Transform(x, y);
+        }
+
         /// <summary>export / exportImage: a blank PNG of the size asked; f=json tells its extent (widened to the image's aspect) and where to get it.</summary>
         private static object Export(JsonObject service, Req r)
         {
@@ -452,6 +475,13 @@ namespace MapServer
                     if (areaSr != null && !new[] { "wkid", "latestWkid" }.Any(k => areaSr["wkid"]?.ToString() == sr?[k]?.ToString()))
                         area = null; // no projection here: an area in another spatial reference does not filter
                     var outFields = (r["outFields"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    var outSr = SpatialReference(r["outSR"], sr);
+                    var toOut = Transformation(sr, outSr);
+                    if (toOut == null) // an unknown outSR: the answer stays in the service's spatial reference and says so
+                    {
+                        outSr = sr;
+                        toOut = (x, y) => (x, y);
+                    }
                     var candidates = Addresses(service).Select((a, i) => (a, score: r["magicKey"] != null
                             ? (r["magicKey"] == i.ToString(CultureInfo.InvariantCulture) ? 100.0 : 0)
                             : words.Length == 0 ? 0 : Math.Round(100.0 * words.Count(w => Words(Label(service, a)).Contains(w)) / words.Length, 2)))
@@ -459,18 +489,19 @@ namespace MapServer
                         .OrderByDescending(x => x.score).Take(int.TryParse(r["maxLocations"], out var ml) && ml > 0 ? ml : 50);
                     return new JsonObject
                     {
-                        ["spatialReference"] = sr?.DeepClone(),
+                        ["spatialReference"] = outSr?.DeepClone(),
                         ["candidates"] = new JsonArray(candidates.Select(x =>
                         {
                             var label = Label(service, x.a);
-                            var all = new JsonObject { ["Match_addr"] = label, ["LongLabel"] = label, ["Addr_type"] = "PointAddress", ["Score"] = x.score, ["X"] = x.a["x"].DeepClone(), ["Y"] = x.a["y"].DeepClone() };
+                            double px = (double)Store.Num(x.a["x"]), py = (double)Store.Num(x.a["y"]);
+                            var ((ox, oy), (x1, y1), (x2, y2)) = (toOut(px, py), toOut(px - 50, py - 50), toOut(px + 50, py + 50));
+                            var all = new JsonObject { ["Match_addr"] = label, ["LongLabel"] = label, ["Addr_type"] = "PointAddress", ["Score"] = x.score, ["X"] = ox, ["Y"] = oy };
                             foreach (var f in fields) all[f] = x.a[f]?.DeepClone();
                             var attributes = new JsonObject(all.Where(kv => outFields.Contains("*") || outFields.Any(o => o.Is(kv.Key))).Select(kv => KeyValuePair.Create(kv.Key, kv.Value?.DeepClone())));
-                            double px = (double)Store.Num(x.a["x"]), py = (double)Store.Num(x.a["y"]);
                             return (JsonNode)new JsonObject
                             {
-                                ["address"] = label, ["location"] = new JsonObject { ["x"] = px, ["y"] = py }, ["score"] = x.score, ["attributes"] = attributes,
-                                ["extent"] = new JsonObject { ["xmin"] = px - 50, ["ymin"] = py - 50, ["xmax"] = px + 50, ["ymax"] = py + 50 }
+                                ["address"] = label, ["location"] = new JsonObject { ["x"] = ox, ["y"] = oy }, ["score"] = x.score, ["attributes"] = attributes,
+                                ["extent"] = new JsonObject { ["xmin"] = x1, ["ymin"] = y1, ["xmax"] = x2, ["ymax"] = y2 }
                             };
                         }).ToArray())
                     };
