@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -154,15 +155,53 @@ namespace CadConsole
             while (typed.Count > 0) { var (doc, parts) = typed.Dequeue(); RunCommand(doc, parts[0], parts.Skip(1)); }
         }
 
-        /// <summary>Calls a static method directly, an instance method on the one instance of its class for the document; waits for a returned task.</summary>
+        /// <summary>Calls a static method directly, an instance method on the one instance of its class for the document; waits for a returned task,
+        /// and for the rest of an async void method, which the host's own thread runs before it reads the next input.</summary>
         private object Call(MethodInfo m, Document doc, object[] args)
         {
             object target = null;
             if (!m.IsStatic && !instances.TryGetValue((doc, m.DeclaringType), out target))
                 instances[(doc, m.DeclaringType)] = target = Activator.CreateInstance(m.DeclaringType, true);
-            var r = m.Invoke(target, args);
+            var previous = SynchronizationContext.Current;
+            var pending = new PendingWork();
+            SynchronizationContext.SetSynchronizationContext(pending);
+            object r;
+            try { r = m.Invoke(target, args); }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+            pending.Wait();
             if (r is Task t) { t.GetAwaiter().GetResult(); return null; }
             return r;
+        }
+
+        /// <summary>Counts the async void methods started on it and the continuations posted to it (run on the thread pool) until all are done;
+        /// an exception that an async void method throws is given back by <see cref="Wait"/>.</summary>
+        private sealed class PendingWork : SynchronizationContext
+        {
+            private int count;
+            private System.Exception error;
+
+            public override void OperationStarted() => Change(1);
+            public override void OperationCompleted() => Change(-1);
+            public override SynchronizationContext CreateCopy() => this;
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                Change(1);
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try { d(state); }
+                    catch (System.Exception e) { lock (this) error ??= e; }
+                    finally { Change(-1); }
+                });
+            }
+
+            private void Change(int by) { lock (this) { count += by; Monitor.PulseAll(this); } }
+
+            public void Wait()
+            {
+                lock (this) while (count > 0) Monitor.Wait(this);
+                if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(error);
+            }
         }
 
         private string Answer(string prompt)
