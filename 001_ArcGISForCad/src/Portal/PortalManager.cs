@@ -565,7 +565,7 @@ namespace ArcGISForCad.Portal
             catch (Exception ex)
             {
                 var webEx = ex as WebException;
-                if (webEx?.Status == WebExceptionStatus.NameResolutionFailure)
+                if (webEx?.Status == WebExceptionStatus.NameResolutionFailure || (ex as HttpRequestException)?.HttpRequestError == HttpRequestError.NameResolutionError)
                     return false;
                 if ((webEx?.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
                     return false;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Http;
 using System.Reflection;
 
 using ArcGISForAutoCAD.Common;
@@ -253,7 +254,9 @@ public static class SessionCommands
                break;
 
             case SignInCommandOption:
-               await portal.SignInAsync();
+               // The portal signed in to becomes the current one.
+               if (await portal.SignInAsync())
+                  AfcSession.PortalManager.CurrentPortal = portal;
                break;
 
             case SignOutCommandOption:
@@ -314,8 +317,8 @@ public static class SessionCommands
    private static void SetProxyCredential(Uri proxyUrl, NetworkCredential credential)
    {
       // The false argument means local addresses also go through the proxy; the proxy replaces the
-      // process-wide default for later web requests.
-      WebRequest.DefaultWebProxy = new WebProxy(proxyUrl, false) { Credentials = credential };
+      // process-wide defaults for later web requests, HttpClient's as well as WebRequest's.
+      HttpClient.DefaultProxy = WebRequest.DefaultWebProxy = new WebProxy(proxyUrl, false) { Credentials = credential };
    }
 
    #endregion
