@@ -725,9 +725,14 @@ namespace ArcGISForCad.Layers
 
                 await AfcSession.PortalManager.UpdatePortalCredentialsFromCacheAsync().ConfigureAwait(false);
                 
-                // A raster that did not load gives null, so no layer is built around it.
-                return imageServiceRaster.LoadStatus == LoadStatus.Loaded 
-                    ? new RasterLayer(imageServiceRaster) : null;
+                // A raster that did not load gives null, so no layer is built around it; the layer
+                // is loaded as for a portal item, which gives it the service's name.
+                if (imageServiceRaster.LoadStatus != LoadStatus.Loaded)
+                    return null;
+
+                RasterLayer layer = new RasterLayer(imageServiceRaster);
+                await layer.LoadAsync();
+                return layer.LoadStatus == LoadStatus.Loaded ? layer : null;
             }
             catch (Exception ex)
             {
