@@ -278,7 +278,7 @@ namespace ArcGISForAutoCAD.Maps
 
                 var mapLayer = Active.Map.GetLayer(id) as AfcWebImageLayer;
                 if (mapLayer == null)
-                    return retList.AddLispErr(Strings.MapLayerCommands_NoItemSelected);
+                    return retList.AddLispErr(Strings.MapLayer_NotFound);
 
                 var properties = mapLayer.GetProperties(Active.AfaDoc);
                 // An empty property set adds an error but doesn't return, so the caller gets the
@@ -382,7 +382,7 @@ namespace ArcGISForAutoCAD.Maps
 
                 var mapLayer = Active.Map.GetLayer(id) as AfcWebImageLayer;
                 if (mapLayer == null)
-                    return new ResultBuffer().AddLispErr(Strings.LispError_FeatureLayerNotFound);
+                    return new ResultBuffer().AddLispErr(Strings.MapLayer_NotFound);
 
                 // Each setting is optional and applied on its own; a failure adds an error but the
                 // remaining settings are still tried, so several errors can come back together.
