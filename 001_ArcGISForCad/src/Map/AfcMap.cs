@@ -726,6 +726,10 @@ namespace ArcGISForCad.Map
         {
             // An envelope that is not valid is ignored, and IsDefaultProjectArea stays as it was.
             if (!BoundingBox.IsEnvelopeExtentValid(env)) return;
+            // An envelope without a coordinate system (a drawing without one) is in the map's, the
+            // default one while none is set.
+            if (env.SpatialReference == null)
+                env = new Envelope(env.XMin, env.YMin, env.XMax, env.YMax, _map.SpatialReference);
             var wkt = env.SpatialReference.WkText;
             // The WKT texts are compared as plain strings. An envelope whose WKT differs only in
             // text is still projected, which gives the same area.
