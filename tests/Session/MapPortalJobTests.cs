@@ -42,6 +42,8 @@ namespace Tests.Session
             Assert.Contains(url, printed);
             Assert.Contains(Strings.Command_Finished, printed);
             Assert.Contains(AfcSession.PortalManager.Portals, p => p.PortalUrl.AbsoluteUri == url);
+            Assert.Equal(url, AfcSession.PortalManager.CurrentPortal?.PortalUrl.AbsoluteUri);
+            Assert.True(AfcSession.PortalManager.CurrentPortal.IsSignedIn);
         }
 
         [Fact]
