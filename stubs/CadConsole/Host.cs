@@ -22,6 +22,7 @@ namespace CadConsole
         private readonly Dictionary<(Document, Type), object> instances = new Dictionary<(Document, Type), object>();
         private readonly Stack<Queue<string>> answers = new Stack<Queue<string>>();
         private readonly Queue<(Document doc, string[] parts)> typed = new Queue<(Document, string[])>();
+        private int asked, cancels;
 
         /// <summary>Where prompts read their answers once the answers given with a command are used up (the script or standard input); null cancels.</summary>
         public Func<string> Input { get; set; }
@@ -99,9 +100,10 @@ namespace CadConsole
         public bool Execute(string line, params string[] answers)
         {
             line = line.Trim();
-            if (line.StartsWith("(")) { Console.WriteLine(Lisp(line)); return true; }
+            if (line.StartsWith("(")) { Console.WriteLine(Lisp(line)); CoreApp.DocumentManager.MdiActiveDocument?.Editor.RaiseEnteringQuiescentState(); return true; }
             if (line.Equals("QUIT", StringComparison.OrdinalIgnoreCase)) return false;
             if (line.Length > 0) RunCommand(CoreApp.DocumentManager.MdiActiveDocument, line, answers);
+            CoreApp.DocumentManager.MdiActiveDocument?.Editor.RaiseEnteringQuiescentState();
             return true;
         }
 
@@ -123,35 +125,58 @@ namespace CadConsole
             return LispText.ToValues(Call(m, CoreApp.DocumentManager.MdiActiveDocument, new object[] { args }));
         }
 
-        private void RunCommand(Document doc, string name, IEnumerable<string> given)
+        /// <summary>Runs a command; a cancelled prompt cancels it. True when it ran to its end, neither failing nor cancelled.</summary>
+        private bool RunCommand(Document doc, string name, IEnumerable<string> given)
         {
             name = name.Trim().TrimStart('\'', '_', '.');
-            if (name.Length == 0) return;
+            if (name.Length == 0) return false;
+            if (name.Equals("MULTIPLE", StringComparison.OrdinalIgnoreCase)) return Multiple(doc, given);
             if (!commands.TryGetValue(name, out var cmd))
             {
                 Console.WriteLine("Unknown command \"" + name.ToUpperInvariant() + "\".");
-                return;
+                return false;
             }
             answers.Push(new Queue<string>(given ?? new string[0]));
             doc.RaiseCommandEvent(nameof(Document.CommandWillStart), cmd.name);
+            int cancelled = cancels;
+            Queue<string> left;
             try
             {
                 using (doc.LockDocument()) Call(cmd.method, doc, new object[0]);
-                doc.RaiseCommandEvent(nameof(Document.CommandEnded), cmd.name);
+                doc.RaiseCommandEvent(cancels == cancelled ? nameof(Document.CommandEnded) : nameof(Document.CommandCancelled), cmd.name);
             }
             catch (System.Exception e)
             {
                 Console.WriteLine("\n; error in " + cmd.name + ": " + Describe(e));
                 doc.RaiseCommandEvent(nameof(Document.CommandFailed), cmd.name);
+                cancelled = -1;
+            }
+            finally { left = answers.Pop(); }
+            if (answers.Count == 0) RunTyped(left);
+            return cancels == cancelled;
+        }
+
+        /// <summary>The MULTIPLE modifier: runs the command named next again and again until a run is cancelled or fails (or asks for nothing); it ends as cancelled.</summary>
+        private bool Multiple(Document doc, IEnumerable<string> given)
+        {
+            answers.Push(new Queue<string>(given ?? new string[0]));
+            try
+            {
+                var name = Answer("Enter command name to repeat:")?.Trim();
+                for (int before = -1; !string.IsNullOrEmpty(name) && before != asked; ) { before = asked; if (!RunCommand(doc, name, null)) break; }
             }
             finally { answers.Pop(); }
             if (answers.Count == 0) RunTyped();
+            return false;
         }
 
-        /// <summary>Text typed by SendStringToExecute runs once the command line is free.</summary>
-        private void RunTyped()
+        /// <summary>Text typed by SendStringToExecute runs once the command line is free; what is left of the answers given with the line that typed it answers it first.</summary>
+        private void RunTyped(Queue<string> left = null)
         {
-            while (typed.Count > 0) { var (doc, parts) = typed.Dequeue(); RunCommand(doc, parts[0], parts.Skip(1)); }
+            if (typed.Count == 0) return;
+            answers.Push(left ?? new Queue<string>());
+            try { while (typed.Count > 0) { var (doc, parts) = typed.Dequeue(); RunCommand(doc, parts[0], parts.Skip(1)); } }
+            finally { answers.Pop(); }
         }
 
         /// <summary>Calls a static method directly, an instance method on the one instance of its class for the document; waits for a returned task.</summary>
@@ -170,7 +195,10 @@ namespace CadConsole
             Console.Write(prompt.Trim() + " ");
             var own = answers.FirstOrDefault(q => q.Count > 0);
             var a = own != null ? own.Dequeue() : Input?.Invoke();
+            if (a?.Trim() == "^C") a = null; // a cancel typed as in the host's menu macros
             if (own != null || Echo || a == null) Console.WriteLine(a ?? "*Cancel*");
+            asked++;
+            if (a == null) cancels++;
             return a;
         }
 

@@ -505,6 +505,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             string s => JsonValue.Create(s),
             bool b => JsonValue.Create(b),
             double d => JsonValue.Create(d.ToString("R", CultureInfo.InvariantCulture)),
+            DateTime t => JsonValue.Create(t.ToString("o", CultureInfo.InvariantCulture)),
             Enum e => JsonValue.Create(e.ToString()),
             Point2d p => new JsonArray(p.X, p.Y),
             Point3d p => new JsonArray(p.X, p.Y, p.Z),
@@ -518,7 +519,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _ => JsonValue.Create(Convert.ToInt64(v, CultureInfo.InvariantCulture))
         };
 
-        private static readonly Type[] tvTypes = { typeof(string), typeof(short), typeof(int), typeof(long), typeof(double), typeof(Point3d), typeof(Point2d), typeof(ObjectId), typeof(bool), typeof(byte) };
+        private static readonly Type[] tvTypes = { typeof(string), typeof(short), typeof(int), typeof(long), typeof(double), typeof(Point3d), typeof(Point2d), typeof(ObjectId), typeof(bool), typeof(byte), typeof(DateTime) };
 
         private static object Dec(JsonNode n, Type t, Database db)
         {
@@ -526,6 +527,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (t == typeof(string)) return (string)n;
             if (t == typeof(bool)) return (bool)n;
             if (t == typeof(double)) return double.Parse((string)n, CultureInfo.InvariantCulture);
+            if (t == typeof(DateTime)) return DateTime.Parse((string)n, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             if (t.IsEnum) return Enum.Parse(t, (string)n);
             if (t == typeof(Point2d)) return new Point2d((double)n[0], (double)n[1]);
             if (t == typeof(Point3d)) return new Point3d((double)n[0], (double)n[1], (double)n[2]);

@@ -35,10 +35,11 @@ namespace Autodesk.AutoCAD.EditorInput
         public Keyword this[int i] => list[i];
         public string Default { get; set; }
         internal string Display => list.Count == 0 ? "" : "[" + string.Join("/", list.Where(k => k.Visible).Select(k => k.DisplayName)) + "]";
-        /// <summary>The global name of the keyword that the answer names (whole or as its start), or null.</summary>
+        /// <summary>The global name of the keyword that the answer names (whole, as its start, or as its capitals: "X" for "eXit"), or null.</summary>
         internal string Match(string answer)
             => list.FirstOrDefault(k => k.Enabled && (string.Equals(k.GlobalName, answer, StringComparison.OrdinalIgnoreCase) || string.Equals(k.LocalName, answer, StringComparison.OrdinalIgnoreCase)))?.GlobalName
-            ?? list.FirstOrDefault(k => k.Enabled && answer.Length > 0 && k.LocalName.StartsWith(answer, StringComparison.OrdinalIgnoreCase))?.GlobalName;
+            ?? list.FirstOrDefault(k => k.Enabled && answer.Length > 0 && k.LocalName.StartsWith(answer, StringComparison.OrdinalIgnoreCase))?.GlobalName
+            ?? list.FirstOrDefault(k => k.Enabled && answer.Length > 0 && string.Equals(string.Concat(k.LocalName.Where(char.IsUpper)), answer, StringComparison.OrdinalIgnoreCase))?.GlobalName;
         public IEnumerator<Keyword> GetEnumerator() => list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -132,7 +133,13 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool RejectObjectsFromNonCurrentSpace { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
         public bool RejectPaperspaceViewport { get; set; }
+        /// <summary>Keywords that the prompt offers beside picking; an answer naming one raises <see cref="KeywordInput"/> with its global name.</summary>
+        public KeywordCollection Keywords { get; } = new KeywordCollection();
+        public event SelectionTextInputEventHandler KeywordInput;
+        internal void RaiseKeywordInput(string keyword) => KeywordInput?.Invoke(this, new SelectionTextInputEventArgs(keyword));
     }
+    public class SelectionTextInputEventArgs : EventArgs { internal SelectionTextInputEventArgs(string input) { Input = input; } public string Input { get; } }
+    public delegate void SelectionTextInputEventHandler(object sender, SelectionTextInputEventArgs e);
 
     public class PromptResult
     {
@@ -409,11 +416,13 @@ namespace Autodesk.AutoCAD.EditorInput
             var picked = new List<ObjectId>();
             while (true)
             {
-                var a = Ask(options.MessageForAdding);
+                var a = Ask(options.MessageForAdding + (options.Keywords.Count > 0 ? " " + options.Keywords.Display : ""));
                 if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
                 a = a.Trim();
                 if (a == "") break;
-                var added = Resolve(a).Where(id => Accept(id, filter) && !picked.Contains(id)).Distinct().ToArray();
+                var named = Resolve(a);
+                if (named.Count == 0 && options.Keywords.Match(a) is string keyword) { options.RaiseKeywordInput(keyword); continue; }
+                var added = named.Where(id => Accept(id, filter) && !picked.Contains(id)).Distinct().ToArray();
                 if (added.Length > 0)
                 {
                     var e = new SelectionAddedEventArgs(SelectionSet.FromObjectIds(added));
@@ -492,12 +501,17 @@ namespace Autodesk.AutoCAD.EditorInput
         public System.Windows.Point PointToScreen(Point3d pt, int viewportNumber)
             => new System.Windows.Point((pt.X - view.CenterPoint.X + view.Width / 2) * 96, (view.CenterPoint.Y + view.Height / 2 - pt.Y) * 96);
 
-        /// <summary>The smallest closed curve of the current space around the point, as a new polyline.</summary>
+        /// <summary>The smallest closed curve of the current space around the point, as a new closed polyline.</summary>
         public DBObjectCollection TraceBoundary(Point3d seedPoint, bool detectIslands = false)
         {
             var r = new DBObjectCollection();
             var best = ((BlockTableRecord)doc.Database.CurrentSpaceId.Obj).Select(id => id.Obj).OfType<Curve>().Where(c => c.Closed && Inside(c.Path.Flatten(), seedPoint)).OrderBy(c => c.Area).FirstOrDefault();
-            if (best != null) r.Add(Polyline.FromPath(best.Path, best));
+            if (best == null) return r;
+            var path = best.Path;
+            if (path.P.Count > 2 && path.P[0].IsEqualTo(path.P[^1])) path.P.RemoveAt(path.P.Count - 1);
+            var boundary = Polyline.FromPath(path, best);
+            boundary.Closed = true;
+            r.Add(boundary);
             return r;
         }
         private static bool Inside(List<Point3d> pts, Point3d p)
@@ -514,6 +528,8 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public event PointMonitorEventHandler PointMonitor;
         public event EventHandler EnteringQuiescentState;
+        /// <summary>The host program raises EnteringQuiescentState when the command line is free again.</summary>
+        public void RaiseEnteringQuiescentState() => EnteringQuiescentState?.Invoke(this, EventArgs.Empty);
         public event SelectionAddedEventHandler SelectionAdded;
     }
 

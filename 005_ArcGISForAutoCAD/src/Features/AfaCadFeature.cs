@@ -165,8 +165,6 @@ namespace ArcGISForAutoCAD.Features
             // This also catches the case where there are no grip points at all.
             if (points.Count <= 1)
                 return null;
-            // A default Extents3d is not empty. Points are added onto its initial corners, so
-            // those corners can widen the result.
             var extents = new Extents3d();
             foreach (var p in points)
                 if (p is Point3d point3D)

@@ -138,6 +138,8 @@ namespace ArcGISForAutoCAD.Labels
         }
 
         [CommandMethod("AFA", "ESRI_GenerateLabel", CommandFlags.UsePickSet | CommandFlags.Redraw | CommandFlags.NoPaperSpace | CommandFlags.NoUndoMarker | CommandFlags.NoBlockEditor)]
+        public static void GenerateLabelWindow() => GenerateLabelWindow(null);
+
         public static void GenerateLabelWindow(IFeatureSchema selectedSchema = null)
         {
             if (!Active.Map.FeatureLayers.Any())

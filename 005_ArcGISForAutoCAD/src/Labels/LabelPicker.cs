@@ -27,6 +27,20 @@ namespace ArcGISForAutoCAD.Labels
 
         private static readonly SelectionFilter SelectionSet;
 
+        static LabelPicker()
+        {
+            SelectionOptions = new PromptSelectionOptions { SingleOnly = true };
+            foreach (var keyword in new[] { BackKeyword, ExitKeyword, RemoveKeyword, SkipKeyword })
+                SelectionOptions.Keywords.Add(keyword);
+            // A keyword ends the pick with its status; PickTextLabel swallows the exception and keeps the status.
+            SelectionOptions.KeywordInput += (sender, e) =>
+            {
+                LabelStatus = (LabelStatus)Enum.Parse(typeof(LabelStatus), e.Input, true);
+                throw new OperationCanceledException(e.Input);
+            };
+            SelectionSet = new SelectionFilter(new[] { new TypedValue((int)DxfCode.Start, "TEXT,MTEXT") });
+        }
+
         public static LabelStatus LabelStatus { get; private set; }
 
         public static void PickLabel(IFeatureSchema featureSchema, IAfcField field, bool readOnlyLayer,
