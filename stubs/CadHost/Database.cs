@@ -513,7 +513,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Matrix3d m => new JsonArray(m.ToArray().Select(x => (JsonNode)x).ToArray()),
             ObjectId id => JsonValue.Create(id.H),
             Color c => JsonValue.Create(c.Encode()),
-            TypedValue tv => new JsonArray(tv.TypeCode, tv.Value?.GetType().Name, Enc(tv.Value)),
+            // A value of another kind (DBNull, a wrapped string...) is kept as its text.
+            TypedValue tv => tv.Value == null || tvTypes.Contains(tv.Value.GetType()) ? new JsonArray(tv.TypeCode, tv.Value?.GetType().Name, Enc(tv.Value))
+                : new JsonArray(tv.TypeCode, nameof(String), Convert.ToString(tv.Value, CultureInfo.InvariantCulture)),
             IDictionary d => new JsonObject(d.Keys.Cast<object>().Select(k => KeyValuePair.Create(k.ToString(), Enc(d[k])))),
             IList l => new JsonArray(l.Cast<object>().Select(Enc).ToArray()),
             _ => JsonValue.Create(Convert.ToInt64(v, CultureInfo.InvariantCulture))
