@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -124,14 +125,33 @@ namespace Tests.Session
 
         public CadHostWebPathTests(MapServerFixture server) => _server = server;
 
+        /// <summary>
+        /// The sample site's three layers added to a new drawing. The call answers before their features are drawn; as on the
+        /// host's own thread, the awaited rest resumes on the test's thread between lines, never beside them.
+        /// </summary>
         private Database AddSampleSite()
         {
             var db = AfaStart.NewDrawing();
-            Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_add \"{_server.Url}/server/rest/services/SampleSite/FeatureServer\")").Trim().Split('\n').Last());
-            // The layers join the drawing once their features are read, after the call has answered.
-            bool joined() => Layers.All(name => AfaStart.Run($"(esri_featurelayer_featurecount \"{name}\")").Trim() is string count && count != "0" && !count.Contains("Error"));
-            for (var waited = 0; waited < 300 && !joined(); waited++) Thread.Sleep(100);
+            var previous = SynchronizationContext.Current;
+            var thread = new HostThread();
+            SynchronizationContext.SetSynchronizationContext(thread);
+            try
+            {
+                Assert.Equal("T", AfaStart.Run($"(esri_webFeatureLayer_add \"{_server.Url}/server/rest/services/SampleSite/FeatureServer\")").Trim().Split('\n').Last());
+                bool joined() => Layers.All(name => AfaStart.Run($"(esri_featurelayer_featurecount \"{name}\")").Trim() is string count && count != "0" && !count.Contains("Error"));
+                for (var waited = 0; waited < 600 && !joined(); waited++) thread.Pump();
+                Assert.True(joined(), "The web feature layers did not join the drawing: " + AfaStart.Run("(esri_webFeatureLayer_names)"));
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
             return db;
+        }
+
+        private sealed class HostThread : SynchronizationContext
+        {
+            private readonly BlockingCollection<(SendOrPostCallback callback, object state)> _posted = new();
+            public override void Post(SendOrPostCallback d, object state) => _posted.Add((d, state));
+            /// <summary>Runs what was posted, waiting a little for the first.</summary>
+            public void Pump() { for (var wait = 100; _posted.TryTake(out var work, wait); wait = 0) work.callback(work.state); }
         }
 
         [Fact]
