@@ -21,12 +21,16 @@ namespace ArcGISForAutoCAD.Document
 
 #endregion Prevent user from minimizing
 
-            this.Loaded += (sender, args) =>
+            this.Loaded += async (sender, args) =>
             {
                 // The handler is attached on Loaded and removed on Closing, so the view model does
                 // not keep a closed window alive. The DataContext must already be an
                 // AddDataViewModel by then, or this throws.
                 this.ViewModel.TemplateCollectionViewModel.PropertyChanged += this.ViewModelOnPropertyChanged;
+
+                // The item list is filled for the current portal here; afterwards a portal change
+                // or the Living Atlas toggle refills it.
+                await this.ViewModel.PortalItemCollectionManager.BroadcastPortalChanges();
             };
 
             this.Closing += (sender, args) =>

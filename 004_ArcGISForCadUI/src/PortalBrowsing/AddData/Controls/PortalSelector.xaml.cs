@@ -6,6 +6,7 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using ArcGISForCad.Common;
 using ArcGISForCad.UI.PortalBrowsing.AddData.View;
+using ArcGISForCad.UI.PortalBrowsing.AddData.ViewModel;
 
 namespace ArcGISForCad.UI.PortalBrowsing.AddData.Controls
 {
@@ -48,6 +49,16 @@ namespace ArcGISForCad.UI.PortalBrowsing.AddData.Controls
 			((PortalManagerWindow)Resources["PortalManagerWindow"])?.Dispose();
 			Popup.Opened -= PopupOnOpened;
 			KeyUp -= OnKeyEventHandler;
+		}
+
+		private void ManagePortalsButton_OnClick(object sender, RoutedEventArgs e)
+		{
+			UserToggle.IsChecked = false;
+			var window = (PortalManagerWindow)Resources["PortalManagerWindow"];
+			// The window's XAML makes a view model of its own; the add-data view model's one is
+			// given instead, so a portal picked there refills the item list.
+			window.DataContext = ((AddDataViewModel)DataContext).PortalManagerViewModel;
+			window.ShowAsDialog();
 		}
 
 		private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -15,6 +15,11 @@ namespace ArcGISForCad.UI.PortalBrowsing.AddData.View
             EvaluateNetwork();
         }
 
+        private void TemplatesNavButton_OnChecked(object sender, RoutedEventArgs e)
+        {
+            SetView("TemplateCollectionView");
+        }
+
         public void EvaluateNetwork()
         {
             // Does nothing unless the add-data tab is checked, so a call while the templates tab
