@@ -2,7 +2,16 @@
 // views and ribbon buttons derive from or name, so that their assemblies' types load; nothing is shown.
 namespace System.Windows
 {
-    public class Window { }
+    public class FrameworkElement
+    {
+        public object DataContext { get; set; }
+    }
+
+    public class Window : FrameworkElement
+    {
+        /// <summary>Named by commands that hand a window's Close to its view model; there is no window to close.</summary>
+        public void Close() { }
+    }
 }
 
 namespace System.Windows.Controls
