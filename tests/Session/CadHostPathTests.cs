@@ -96,11 +96,11 @@ namespace Tests.Session
             AfaStart.Run("PLINE", "-5,-5", "10,-5", "10,10", "-5,10", "C");
             AfaStart.Run("PLINE", "-50,-50", "50,-50", "50,50", "-50,50", "C");
             AfaStart.Run("-LAYER", "M", "Names", "");
-            AfaStart.Run("POINT", "2,3");
-            AfaStart.Run("(esri_docFeatureLayer_add \"Names\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Names\")))");
+            AfaStart.Run("TEXT", "2,3", "1", "0", "Hall");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Names\" '((\"GeomType\" . \"Annotation\") (\"LayerFilter\" . \"Names\")))");
             AfaStart.Run("(esri_docFeatureLayer_add \"Lines\" '((\"GeomType\" . \"Polyline\") (\"LayerFilter\" . \"Lines\")))");
 
-            // The trace starts at a point feature's place (the origin, as it reads text) and keeps the smallest closed curve around it.
+            // The trace starts at the annotation layer's text and keeps the smallest closed curve around it.
             AfaStart.Run("Esri_TestBoundary", "Areas");
             var area = Entities(db).OfType<Polyline>().Single(p => p.Layer == "Areas");
             Assert.True(area.Closed);

@@ -1,0 +1,165 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ArcGISForCad.App;
+using ArcGISForCad.Rest.FeatureService;
+using ArcGISForCad.Resources.Localization;
+using Tests.MapServer;
+using Xunit;
+
+namespace Tests.Session
+{
+    /// <summary>
+    /// Plug-in 1's synchronizing and sharing jobs and its diagnostic commands through the console program's host;
+    /// web feature layers and the portal come from the map-server replacement.
+    /// </summary>
+    public class SyncShareJobTests : IClassFixture<MapServerFixture>
+    {
+        private readonly MapServerFixture _server;
+
+        public SyncShareJobTests(MapServerFixture server) => _server = server;
+
+        // Why tests below are skipped: stand-ins that other parts of the work are mending.
+        private const string SyncWindowBlocked = "ESRI_SynchronizeAll opens its verify window (SynchronizationView): the desktop stand-in lacks KeyEventHandler (its PreviewKeyDown) and Window.ShowDialog.";
+        private const string LayerInfoBlocked = "The map server answers a created layer's maxRecordCount as sent (2000.0); the layer info's reader takes an integer, so the published layer cannot be added.";
+
+        private string PolesUrl => _server.Url + "/server/rest/services/SampleSite/FeatureServer/0";
+
+        private static void Wait(Func<bool> done)
+        {
+            for (var i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done());
+        }
+
+        /// <summary>A drawing saved under a file name and opened again (so that it is the document's name), in Web Mercator.</summary>
+        private static string NamedDrawing()
+        {
+            AfaStart.NewDrawing();
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwg");
+            AfaStart.Run("SAVEAS", file);
+            AfaStart.Run("OPEN", file);
+            Wait(() => !AfaStart.Run("(esri_coordsys_set 3857)").Contains("Error"));
+            return file;
+        }
+
+        /// <summary>Points drawn on a new CAD layer, made a document feature layer of the same name.</summary>
+        private static void PointLayer(string name, params string[] points)
+        {
+            AfaStart.Run("-LAYER", "Make", name, "");
+            foreach (var point in points) AfaStart.Run("POINT", point);
+            AfaStart.Run($"(esri_docFeatureLayer_add \"{name}\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"{name}\")))");
+        }
+
+        private string Share(string name)
+        {
+            var portal = _server.Url + "/portal";
+            AfaStart.Run($"(esri_credential_Set \"{portal}\" \"cad_user\" \"cad_pass\")");
+            return AfaStart.Run($"(esri_featurelayer_share \"{name}\" \"{name}\" \"{portal}\")").Trim();
+        }
+
+        private long ServiceCount(string name) => new FeatureServiceRequests($"{_server.Url}/server/rest/services/{name}/FeatureServer/0").GetFeatureCount();
+
+        [Fact(Skip = SyncWindowBlocked)]
+        public void SynchronizeAllSendsTheEditsAndSavesTheNamedDrawing()
+        {
+            var poles = new FeatureServiceRequests(PolesUrl);
+            var count = poles.GetFeatureCount();
+            var file = NamedDrawing();
+            AfaStart.Run("ESRI_ProjectArea", "Set", "Area", "544000,6865000", "548000,6869000");
+            AfaStart.Run($"(esri_webFeatureLayer_add \"{PolesUrl}\")");
+            Wait(() => AfaStart.Run("(esri_featurelayer_featurecount \"Poles\")").Trim() == count.ToString());
+            AfaStart.Run("-LAYER", "Set", "ESRI_Poles", "");
+            AfaStart.Run("POINT", "545500,6866500");
+            File.WriteAllText(file, "");
+
+            Assert.Contains(Strings.WebFeatureLayer_SynchronizingComplete, AfaStart.Run("ESRI_SynchronizeAll"));
+            Assert.Equal(count + 1, poles.GetFeatureCount());
+            Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
+        }
+
+        [Fact(Skip = LayerInfoBlocked)]
+        public void ShareSendsTheLayersFeaturesToTheNewServiceAndSavesTheNamedDrawingUnlessSavingIsDisabled()
+        {
+            var file = NamedDrawing();
+            PointLayer("Manholes", "545500,6866500", "545600,6866600");
+            PointLayer("Valves", "545700,6866700");
+            File.WriteAllText(file, "");
+
+            AfaStart.Run("Esri_TestDisableSaveOnSync");
+            try { Assert.StartsWith($"\"{_server.Url}/portal/home/item.html?id=", Share("Manholes").Split('\n').Last()); }
+            finally { AfaStart.Run("Esri_TestEnableSaveOnSync"); }
+            Assert.Equal(2, ServiceCount("Manholes"));
+            Assert.Equal("(\"Manholes\")", AfaStart.Run("(esri_webFeatureLayer_names)").Trim());
+            Assert.Equal("(\"Valves\")", AfaStart.Run("(esri_docFeatureLayer_names)").Trim());
+            Assert.Equal("", File.ReadAllText(file));
+
+            Assert.Contains(Strings.WebFeatureLayer_SynchronizingComplete, Share("Valves"));
+            Assert.Equal(1, ServiceCount("Valves"));
+            Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
+        }
+
+        [Fact(Skip = LayerInfoBlocked)]
+        public void FakeServerFailFailsTheNextSynchronizationOnly()
+        {
+            NamedDrawing();
+            PointLayer("Hydrants", "545500,6866500");
+            PointLayer("Meters", "545600,6866600");
+
+            AfaStart.Run("ESRI_TestFakeServerFail");
+            Assert.Contains("Hydrants: the server failed to answer", Share("Hydrants"));
+            Assert.Equal(0, ServiceCount("Hydrants"));
+            Assert.Contains("(\"Additions\" . 1)", AfaStart.Run("(esri_webFeatureLayer_editcounts \"Hydrants\")"));
+
+            Assert.DoesNotContain("the server failed", Share("Meters"));
+            Assert.Equal(1, ServiceCount("Meters"));
+        }
+
+        [Fact]
+        public void ChangeLanguageAppliesTheChosenLanguagesCulture()
+        {
+            AfaStart.NewDrawing();
+            AfcSession.CurrentSession.SetCulture(new CultureInfo("de-DE"));
+
+            AfaStart.Run("ESRI_TestChangeLanguage");
+
+            Assert.Equal(Language.en, AfcSession.CurrentSession.AppSettings.Language);
+            Assert.Equal("en", Strings.Culture.Name);
+        }
+
+        [Fact]
+        public void BoundaryTracesALabelledPolygonAroundEachTextOfTheAnnotationLayer()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "Make", "Walls", "");
+            AfaStart.Run("PLINE", "0,0", "10,0", "10,10", "0,10", "C");
+            AfaStart.Run("PLINE", "10,0", "20,0", "20,10", "10,10", "C");
+            AfaStart.Run("-LAYER", "Make", "Labels", "");
+            AfaStart.Run("TEXT", "5,5", "1", "0", "Room 1");
+            AfaStart.Run("TEXT", "15,5", "1", "0", "Room 2");
+            AfaStart.Run("TEXT", "30,5", "1", "0", "Yard");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Walls\" '((\"GeomType\" . \"Polyline\") (\"LayerFilter\" . \"Walls\")))");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Labels\" '((\"GeomType\" . \"Annotation\") (\"LayerFilter\" . \"Labels\")))");
+
+            Assert.Contains("No boundaries found for Yard", AfaStart.Run("Esri_TestBoundary", "Rooms"));
+            Assert.Equal("2", AfaStart.Run("(esri_featurelayer_featurecount \"Rooms\")").Trim());
+            Assert.Equal("((\"Label\" . \"Room 2\"))", AfaStart.Run("(esri_attributes_get (entlast) '((\"FLNAME\" . \"Rooms\") (\"FIELDNAME\" . \"Label\")))").Trim());
+        }
+
+        [Fact]
+        public void GeometryDrawsAClosedPolylineBackClosedAndNothingWhenNothingIsPicked()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("PLINE", "0,0", "10,0", "10,10", "C");
+
+            AfaStart.Run("Esri_TestGeometry", "L");
+            var drawn = AfaStart.Run("LIST", "L", "");
+            Assert.Contains("Closed", drawn);
+            Assert.Contains("area  50.0000", drawn);
+
+            AfaStart.Run("Esri_TestGeometry", "");
+            Assert.Equal(2, AfaStart.Run("LIST", "ALL", "").Split("LWPOLYLINE").Length - 1);
+        }
+    }
+}
