@@ -190,5 +190,19 @@ namespace Tests.Session
             }
             finally { File.Delete(file); }
         }
+
+        [Fact]
+        public void EditedWebFeatureIsCommittedToItsService()
+        {
+            var db = AddSampleSite();
+            var pole = CadHostPathTests.Entities(db).First(e => e.Layer == "ESRI_Poles").Handle;
+            Assert.Equal("T", AfaStart.Run($"(esri_attributes_set (handent \"{pole}\") \"Poles\" '((\"NAME\" . \"Pole Z\")))").Trim());
+            Assert.Contains("Error", AfaStart.Run("(esri_webFeatureLayer_commit \"Nothing\")"));
+
+            AfaStart.Run("(esri_webFeatureLayer_commit \"Poles\")");
+            using var client = new System.Net.Http.HttpClient();
+            var served = client.GetStringAsync(_server.Url + "/server/rest/services/SampleSite/FeatureServer/0/query?where=1%3D1&outFields=NAME&f=json").Result;
+            Assert.Contains("Pole Z", served);
+        }
     }
 }
