@@ -488,9 +488,10 @@ namespace Autodesk.AutoCAD.EditorInput
             return new PromptFileNameResult(a == "" ? PromptStatus.None : PromptStatus.OK, a);
         }
 
-        /// <summary>The screen point of a drawing point: the current view fills a 96-dpi screen of its width and height in inches.</summary>
+        /// <summary>The screen point of a drawing point: the current view's height fills the screen's height in pixels (SCREENSIZE), whatever the view's size.</summary>
         public System.Windows.Point PointToScreen(Point3d pt, int viewportNumber)
-            => new System.Windows.Point((pt.X - view.CenterPoint.X + view.Width / 2) * 96, (view.CenterPoint.Y + view.Height / 2 - pt.Y) * 96);
+            => new System.Windows.Point((pt.X - view.CenterPoint.X + view.Width / 2) * ScreenScale, (view.CenterPoint.Y + view.Height / 2 - pt.Y) * ScreenScale);
+        private double ScreenScale => ((Point2d)ApplicationServices.Core.Application.GetSystemVariable("SCREENSIZE")).Y / view.Height;
 
         /// <summary>The smallest closed curve of the current space around the point, as a new polyline.</summary>
         public DBObjectCollection TraceBoundary(Point3d seedPoint, bool detectIslands = false)
