@@ -255,12 +255,15 @@ namespace Esri.ArcGISRuntime.Geometry
         private static readonly CoordinateTransformationFactory Transformations = new CoordinateTransformationFactory();
         private static readonly Nts.GeometryFactory Nts = new Nts.GeometryFactory();
 
-        /// <summary>The latitude where Mercator maps end (the Web Mercator world is square), which it cannot pass: the poles lie at infinity.</summary>
+        /// <summary>
+        /// The latitude where Mercator maps end (the Web Mercator world is square), which it cannot pass: the poles lie at infinity.
+        /// A projection is cut off there toward every pole that it cannot take (both of Mercator's, a conic's far one).
+        /// </summary>
         private const double MercatorLimit = 85.0511287798066;
 
         /// <summary>
-        /// Projects every vertex with ProjNET; a geometry without a spatial reference cannot be projected. Latitudes beyond
-        /// what a Mercator projection shows are clamped to its limit.
+        /// Projects every vertex with ProjNET; a geometry without a spatial reference cannot be projected. From geographic
+        /// coordinates, latitudes toward a pole where the projection fails are clamped to the limit above.
         /// </summary>
         public static Geometry Project(Geometry geometry, SpatialReference outputSpatialReference)
         {
@@ -269,12 +272,16 @@ namespace Esri.ArcGISRuntime.Geometry
             if (geometry.SpatialReference == null) throw new ArgumentException("The geometry has no spatial reference.", nameof(geometry));
             if (geometry.SpatialReference.Equals(outputSpatialReference)) return geometry.Map(p => p, outputSpatialReference);
             var transform = Transformations.CreateFromCoordinateSystems(geometry.SpatialReference.System, outputSpatialReference.System).MathTransform;
-            var limit = geometry.SpatialReference.IsGeographic && outputSpatialReference.System is ProjectedCoordinateSystem pcs
-                && Regex.IsMatch(pcs.Projection.ClassName, "Mercator", RegexOptions.IgnoreCase)
-                && !Regex.IsMatch(pcs.Projection.ClassName, "Transverse|Oblique", RegexOptions.IgnoreCase) ? MercatorLimit : double.PositiveInfinity;
+            double Limit(double pole)
+            {
+                if (!geometry.SpatialReference.IsGeographic || !outputSpatialReference.IsProjected) return double.PositiveInfinity;
+                try { var (x, y) = transform.Transform(0, pole); return double.IsFinite(x) && double.IsFinite(y) ? double.PositiveInfinity : MercatorLimit; }
+                catch (Exception) { return MercatorLimit; }
+            }
+            var (south, north) = (-Limit(-90), Limit(90));
             return geometry.Map(p =>
             {
-                var (x, y) = transform.Transform(p.X, Math.Clamp(p.Y, -limit, limit));
+                var (x, y) = transform.Transform(p.X, Math.Clamp(p.Y, south, north));
                 return new MapPoint(x, y, p.Z);
             }, outputSpatialReference);
         }
