@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Tests.MapServer;
 using Xunit;
@@ -66,6 +67,8 @@ namespace Tests.Session
                 Assert.Equal("(\"Units\")", names);
 
                 AfaStart.NewDrawing();
+                // Plug-in 2 reaches plug-in 1 through AFANet again, not through a stand-in that an Indoors test left in its factory.
+                typeof(IndoorsForAutoCAD.Common.ArcGISForAutoCADAPIFactory).GetField("_AFACommands", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                 Assert.Contains(string.Format(IndoorsStrings.ImportConfiguration_Success_Commandline, IndoorsStrings.ApplicationName),
                     AfaStart.Run("ESRI_INDOORS_ImportConfiguration", file));
                 Assert.Equal("(\"Units\")", AfaStart.Run("(esri_docFeatureLayer_names)").Trim());
