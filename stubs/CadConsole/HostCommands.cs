@@ -167,6 +167,7 @@ namespace CadConsole
             var r = Ed.GetString(new PromptStringOptions("\nSave drawing as:") { AllowSpaces = true });
             if (r.Status != PromptStatus.OK || r.StringResult == "") return;
             Doc.Database.SaveAs(Path.GetFullPath(r.StringResult), DwgVersion.Current);
+            Doc.Name = Doc.Database.Filename;
             Ed.WriteMessage("\nSaved " + Doc.Database.Filename + "\n");
         }
 

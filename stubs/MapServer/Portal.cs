@@ -259,7 +259,7 @@ namespace MapServer
         /// <summary>Creates an empty hosted feature service (layers come with addToDefinition) and its item.</summary>
         private static object CreateService(Store s, Req r, string userName, string folderId)
         {
-            var parameters = JsonNode.Parse(r["createParameters"] ?? "{}").AsObject();
+            var parameters = Store.Whole(JsonNode.Parse(r["createParameters"] ?? "{}")).AsObject();
             var name = Store.Str(parameters, "name");
             if (string.IsNullOrWhiteSpace(name) || !Regex.IsMatch(name, @"^\w+$"))
                 return Program.Error(400, "Unable to create service.", "Invalid service name: " + name);

@@ -327,7 +327,7 @@ namespace MapServer
         private static JsonObject AddToDefinition(Store s, JsonObject service, JsonNode definition)
         {
             var added = new JsonArray();
-            foreach (var layer in Store.Objects(definition["layers"]).Select(l => l.DeepClone().AsObject()))
+            foreach (var layer in Store.Objects(Store.Whole(definition["layers"])).Select(l => l.DeepClone().AsObject()))
             {
                 var taken = s.Layers(service).Select(l => (long)Store.Num(l["id"])).ToList();
                 if (taken.Contains((long)(Store.Num(layer["id"]) ?? 0)) || layer["id"] == null) layer["id"] = taken.DefaultIfEmpty(-1).Max() + 1;

@@ -77,6 +77,15 @@ namespace MapServer
             return copy;
         }
 
+        /// <summary>A copy with each whole number written as an integer (2000.0 as 2000), as a server answers its integer properties.</summary>
+        public static JsonNode Whole(JsonNode node) => node switch
+        {
+            JsonObject o => new JsonObject(o.Select(kv => KeyValuePair.Create(kv.Key, Whole(kv.Value)))),
+            JsonArray a => new JsonArray(a.Select(Whole).ToArray()),
+            JsonValue v when Num(v) is double d && v.GetValueKind() == JsonValueKind.Number && d == Math.Floor(d) && Math.Abs(d) < 1e15 => JsonValue.Create((long)d),
+            _ => node?.DeepClone()
+        };
+
         public static long Oid(JsonObject row, string oidField) => (long)Num(Attr(row["attributes"] as JsonObject, oidField));
 
         public static JsonNode Attr(JsonObject attributes, string name) =>

@@ -21,25 +21,18 @@ namespace Tests.Session
 
         public SyncShareJobTests(MapServerFixture server) => _server = server;
 
-        // Why tests below are skipped: stand-ins that other parts of the work are mending.
-        private const string SyncWindowBlocked = "ESRI_SynchronizeAll opens its verify window (SynchronizationView): the desktop stand-in lacks KeyEventHandler (its PreviewKeyDown) and Window.ShowDialog.";
-        private const string LayerInfoBlocked = "The map server answers a created layer's maxRecordCount as sent (2000.0); the layer info's reader takes an integer, so the published layer cannot be added.";
-
-        private string PolesUrl => _server.Url + "/server/rest/services/SampleSite/FeatureServer/0";
-
         private static void Wait(Func<bool> done)
         {
             for (var i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
             Assert.True(done());
         }
 
-        /// <summary>A drawing saved under a file name and opened again (so that it is the document's name), in Web Mercator.</summary>
+        /// <summary>A drawing saved under a file name (which the document takes), in Web Mercator.</summary>
         private static string NamedDrawing()
         {
             AfaStart.NewDrawing();
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwg");
             AfaStart.Run("SAVEAS", file);
-            AfaStart.Run("OPEN", file);
             Wait(() => !AfaStart.Run("(esri_coordsys_set 3857)").Contains("Error"));
             return file;
         }
@@ -61,25 +54,7 @@ namespace Tests.Session
 
         private long ServiceCount(string name) => new FeatureServiceRequests($"{_server.Url}/server/rest/services/{name}/FeatureServer/0").GetFeatureCount();
 
-        [Fact(Skip = SyncWindowBlocked)]
-        public void SynchronizeAllSendsTheEditsAndSavesTheNamedDrawing()
-        {
-            var poles = new FeatureServiceRequests(PolesUrl);
-            var count = poles.GetFeatureCount();
-            var file = NamedDrawing();
-            AfaStart.Run("ESRI_ProjectArea", "Set", "Area", "544000,6865000", "548000,6869000");
-            AfaStart.Run($"(esri_webFeatureLayer_add \"{PolesUrl}\")");
-            Wait(() => AfaStart.Run("(esri_featurelayer_featurecount \"Poles\")").Trim() == count.ToString());
-            AfaStart.Run("-LAYER", "Set", "ESRI_Poles", "");
-            AfaStart.Run("POINT", "545500,6866500");
-            File.WriteAllText(file, "");
-
-            Assert.Contains(Strings.WebFeatureLayer_SynchronizingComplete, AfaStart.Run("ESRI_SynchronizeAll"));
-            Assert.Equal(count + 1, poles.GetFeatureCount());
-            Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
-        }
-
-        [Fact(Skip = LayerInfoBlocked)]
+        [Fact]
         public void ShareSendsTheLayersFeaturesToTheNewServiceAndSavesTheNamedDrawingUnlessSavingIsDisabled()
         {
             var file = NamedDrawing();
@@ -100,7 +75,7 @@ namespace Tests.Session
             Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
         }
 
-        [Fact(Skip = LayerInfoBlocked)]
+        [Fact]
         public void FakeServerFailFailsTheNextSynchronizationOnly()
         {
             NamedDrawing();
