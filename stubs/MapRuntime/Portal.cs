@@ -67,19 +67,18 @@ namespace Esri.ArcGISRuntime.Portal
         public int TotalResultsCount { get; }
     }
 
-    /// <summary>A portal at the URL given; its sharing API is at sharing/rest below it.</summary>
+    /// <summary>A portal at the URL given; its sharing API is at sharing/rest below it, which is the portal's Uri (as the runtime gives it).</summary>
     public class ArcGISPortal
     {
         private const string DefaultPortal = "https://www.arcgis.com";
 
-        private ArcGISPortal(Uri uri) { Uri = uri; }
+        private ArcGISPortal(Uri uri) { Uri = uri.AbsoluteUri.IndexOf("/sharing/rest", StringComparison.OrdinalIgnoreCase) >= 0 ? uri : Rest.Child(uri, "sharing/rest"); }
 
         public Uri Uri { get; }
         public PortalInfo PortalInfo { get; private set; }
         public PortalUser User { get; private set; }
 
-        internal Uri SharingUri => Uri.AbsoluteUri.IndexOf("/sharing/rest", StringComparison.OrdinalIgnoreCase) >= 0
-            ? Uri : Rest.Child(Uri, "sharing/rest");
+        internal Uri SharingUri => Uri;
 
         public static Task<ArcGISPortal> CreateAsync() => CreateAsync(new Uri(DefaultPortal), CancellationToken.None);
 

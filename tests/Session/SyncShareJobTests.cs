@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using ArcGISForCad.App;
 using ArcGISForCad.Rest.FeatureService;
@@ -45,11 +46,11 @@ namespace Tests.Session
             AfaStart.Run($"(esri_docFeatureLayer_add \"{name}\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"{name}\")))");
         }
 
-        private string Share(string name)
+        private string Share(string name, string service = null, string options = "")
         {
             var portal = _server.Url + "/portal";
             AfaStart.Run($"(esri_credential_Set \"{portal}\" \"cad_user\" \"cad_pass\")");
-            return AfaStart.Run($"(esri_featurelayer_share \"{name}\" \"{name}\" \"{portal}\")").Trim();
+            return AfaStart.Run($"(esri_featurelayer_share \"{service ?? name}\" \"{name}\" \"{portal}\" {options})").Trim();
         }
 
         private long ServiceCount(string name) => new FeatureServiceRequests($"{_server.Url}/server/rest/services/{name}/FeatureServer/0").GetFeatureCount();
@@ -63,13 +64,18 @@ namespace Tests.Session
             File.WriteAllText(file, "");
 
             AfaStart.Run("Esri_TestDisableSaveOnSync");
-            try { Assert.StartsWith($"\"{_server.Url}/portal/home/item.html?id=", Share("Manholes").Split('\n').Last()); }
+            string item;
+            try { item = Share("Manholes", options: "'((\"ShareWithEveryone\" . T))").Split('\n').Last(); }
             finally { AfaStart.Run("Esri_TestEnableSaveOnSync"); }
+            Assert.StartsWith($"\"{_server.Url}/portal/home/item.html?id=", item);
+            using (var http = new HttpClient())
+                Assert.Contains("\"access\":\"public\"", http.GetStringAsync($"{_server.Url}/portal/sharing/rest/content/items/{item.Split("id=")[1].Trim('"')}?f=json").Result);
             Assert.Equal(2, ServiceCount("Manholes"));
             Assert.Equal("(\"Manholes\")", AfaStart.Run("(esri_webFeatureLayer_names)").Trim());
             Assert.Equal("(\"Valves\")", AfaStart.Run("(esri_docFeatureLayer_names)").Trim());
             Assert.Equal("", File.ReadAllText(file));
 
+            Assert.Contains(Strings.Sharing_ServiceInvalidOrAlreadyExists, Share("Valves", "Manholes"));
             Assert.Contains(Strings.WebFeatureLayer_SynchronizingComplete, Share("Valves"));
             Assert.Equal(1, ServiceCount("Valves"));
             Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
