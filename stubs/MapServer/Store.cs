@@ -82,7 +82,7 @@ namespace MapServer
         {
             JsonObject o => new JsonObject(o.Select(kv => KeyValuePair.Create(kv.Key, Whole(kv.Value)))),
             JsonArray a => new JsonArray(a.Select(Whole).ToArray()),
-            JsonValue v when Num(v) is double d && v.GetValueKind() == JsonValueKind.Number && d == Math.Floor(d) && Math.Abs(d) < 1e15 => JsonValue.Create((long)d),
+            JsonValue v when v.GetValueKind() == JsonValueKind.Number && Num(v) is double d && d == Math.Floor(d) && Math.Abs(d) < 1e15 => JsonValue.Create((long)d),
             _ => node?.DeepClone()
         };
 
