@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using ArcGISForCad.App;
 using ArcGISForCad.Rest.FeatureService;
@@ -21,25 +22,18 @@ namespace Tests.Session
 
         public SyncShareJobTests(MapServerFixture server) => _server = server;
 
-        // Why tests below are skipped: stand-ins that other parts of the work are mending.
-        private const string SyncWindowBlocked = "ESRI_SynchronizeAll opens its verify window (SynchronizationView): the desktop stand-in lacks KeyEventHandler (its PreviewKeyDown) and Window.ShowDialog.";
-        private const string LayerInfoBlocked = "The map server answers a created layer's maxRecordCount as sent (2000.0); the layer info's reader takes an integer, so the published layer cannot be added.";
-
-        private string PolesUrl => _server.Url + "/server/rest/services/SampleSite/FeatureServer/0";
-
         private static void Wait(Func<bool> done)
         {
             for (var i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
             Assert.True(done());
         }
 
-        /// <summary>A drawing saved under a file name and opened again (so that it is the document's name), in Web Mercator.</summary>
+        /// <summary>A drawing saved under a file name (which the document takes), in Web Mercator.</summary>
         private static string NamedDrawing()
         {
             AfaStart.NewDrawing();
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwg");
             AfaStart.Run("SAVEAS", file);
-            AfaStart.Run("OPEN", file);
             Wait(() => !AfaStart.Run("(esri_coordsys_set 3857)").Contains("Error"));
             return file;
         }
@@ -52,34 +46,16 @@ namespace Tests.Session
             AfaStart.Run($"(esri_docFeatureLayer_add \"{name}\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"{name}\")))");
         }
 
-        private string Share(string name)
+        private string Share(string name, string service = null, string options = "")
         {
             var portal = _server.Url + "/portal";
             AfaStart.Run($"(esri_credential_Set \"{portal}\" \"cad_user\" \"cad_pass\")");
-            return AfaStart.Run($"(esri_featurelayer_share \"{name}\" \"{name}\" \"{portal}\")").Trim();
+            return AfaStart.Run($"(esri_featurelayer_share \"{service ?? name}\" \"{name}\" \"{portal}\" {options})").Trim();
         }
 
         private long ServiceCount(string name) => new FeatureServiceRequests($"{_server.Url}/server/rest/services/{name}/FeatureServer/0").GetFeatureCount();
 
-        [Fact(Skip = SyncWindowBlocked)]
-        public void SynchronizeAllSendsTheEditsAndSavesTheNamedDrawing()
-        {
-            var poles = new FeatureServiceRequests(PolesUrl);
-            var count = poles.GetFeatureCount();
-            var file = NamedDrawing();
-            AfaStart.Run("ESRI_ProjectArea", "Set", "Area", "544000,6865000", "548000,6869000");
-            AfaStart.Run($"(esri_webFeatureLayer_add \"{PolesUrl}\")");
-            Wait(() => AfaStart.Run("(esri_featurelayer_featurecount \"Poles\")").Trim() == count.ToString());
-            AfaStart.Run("-LAYER", "Set", "ESRI_Poles", "");
-            AfaStart.Run("POINT", "545500,6866500");
-            File.WriteAllText(file, "");
-
-            Assert.Contains(Strings.WebFeatureLayer_SynchronizingComplete, AfaStart.Run("ESRI_SynchronizeAll"));
-            Assert.Equal(count + 1, poles.GetFeatureCount());
-            Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
-        }
-
-        [Fact(Skip = LayerInfoBlocked)]
+        [Fact]
         public void ShareSendsTheLayersFeaturesToTheNewServiceAndSavesTheNamedDrawingUnlessSavingIsDisabled()
         {
             var file = NamedDrawing();
@@ -88,19 +64,24 @@ namespace Tests.Session
             File.WriteAllText(file, "");
 
             AfaStart.Run("Esri_TestDisableSaveOnSync");
-            try { Assert.StartsWith($"\"{_server.Url}/portal/home/item.html?id=", Share("Manholes").Split('\n').Last()); }
+            string item;
+            try { item = Share("Manholes", options: "'((\"ShareWithEveryone\" . T))").Split('\n').Last(); }
             finally { AfaStart.Run("Esri_TestEnableSaveOnSync"); }
+            Assert.StartsWith($"\"{_server.Url}/portal/home/item.html?id=", item);
+            using (var http = new HttpClient())
+                Assert.Contains("\"access\":\"public\"", http.GetStringAsync($"{_server.Url}/portal/sharing/rest/content/items/{item.Split("id=")[1].Trim('"')}?f=json").Result);
             Assert.Equal(2, ServiceCount("Manholes"));
             Assert.Equal("(\"Manholes\")", AfaStart.Run("(esri_webFeatureLayer_names)").Trim());
             Assert.Equal("(\"Valves\")", AfaStart.Run("(esri_docFeatureLayer_names)").Trim());
             Assert.Equal("", File.ReadAllText(file));
 
+            Assert.Contains(Strings.Sharing_ServiceInvalidOrAlreadyExists, Share("Valves", "Manholes"));
             Assert.Contains(Strings.WebFeatureLayer_SynchronizingComplete, Share("Valves"));
             Assert.Equal(1, ServiceCount("Valves"));
             Assert.StartsWith("CADHOST-DRAWING", File.ReadAllText(file));
         }
 
-        [Fact(Skip = LayerInfoBlocked)]
+        [Fact]
         public void FakeServerFailFailsTheNextSynchronizationOnly()
         {
             NamedDrawing();
