@@ -15,7 +15,7 @@ namespace Tests.MapServer
 {
     /// <summary>
     /// Plug-in 1's jobs through the console host's dispatch that reach the map runtime's projection and credentials and the map server's
-    /// pages and geocoder. Commands that go on after an await print the rest after the host has returned, so those are waited for.
+    /// pages and geocoder. Layers that a LISP call adds after it has answered are waited for.
     /// </summary>
     public class StandInPathTests : IClassFixture<MapServerFixture>
     {
@@ -75,7 +75,7 @@ namespace Tests.MapServer
             var number = AfcSession.LocatorManager.Locators.ToList().FindIndex(Mine) + 1;
 
             // The seed has the address at 545610, 6866720 in Web Mercator.
-            var located = Regex.Match(RunUntil("located at", "-ESRI_Locate", number.ToString(), "5 Mill Lane"), @"located at X: (\S+), Y: (\S+),");
+            var located = Regex.Match(AfaStart.Run("-ESRI_Locate", number.ToString(), "5 Mill Lane"), @"located at X: (\S+), Y: (\S+),");
             Assert.Equal(4.901298, Math.Round(double.Parse(located.Groups[1].Value), 6));
             Assert.Equal(52.366793, Math.Round(double.Parse(located.Groups[2].Value), 6));
         }
@@ -88,21 +88,6 @@ namespace Tests.MapServer
             var names = AfaStart.Run("(esri_webFeatureLayer_names)");
             for (var waited = 0; !names.Contains($"\"{name}\"") && waited < 300; waited++, Thread.Sleep(100)) names = AfaStart.Run("(esri_webFeatureLayer_names)");
             return LastLine(names);
-        }
-
-        /// <summary>Runs a command and gives all that it printed, also after the host returned, once the text expected appears (at most 30 s).</summary>
-        private static string RunUntil(string expected, string line, params string[] answers)
-        {
-            var console = Console.Out;
-            var printed = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(printed));
-            try
-            {
-                var text = AfaStart.Run(line, answers);
-                for (var waited = 0; !(text + printed).Contains(expected) && waited < 300; waited++) Thread.Sleep(100);
-                return text + printed;
-            }
-            finally { Console.SetOut(console); }
         }
     }
 }

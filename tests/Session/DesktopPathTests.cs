@@ -36,9 +36,9 @@ namespace Tests.Session
         {
             AfaStart.NewDrawing();
             AfaStart.Run("-ESRI_CoordinateSystem", "Set", "3857");
-            Assert.Contains(Strings.AddData_Success, RunUntil(Strings.AddData_Success, "-ESRI_AddData", _server.Url + "/server/rest/services/LandUse/MapServer"));
+            Assert.Contains(Strings.AddData_Success, AfaStart.Run("-ESRI_AddData", _server.Url + "/server/rest/services/LandUse/MapServer"));
 
-            var identified = RunUntil("USE : Park", "-ESRI_IdentifyMap", "545000,6866000", "547000,6868000");
+            var identified = AfaStart.Run("-ESRI_IdentifyMap", "545000,6866000", "547000,6868000");
             Assert.Contains("USE : Residential", identified);
             Assert.Contains("USE : Industrial", identified);
         }
@@ -74,21 +74,6 @@ namespace Tests.Session
                 Assert.Equal("(\"Units\")", AfaStart.Run("(esri_docFeatureLayer_names)").Trim());
             }
             finally { File.Delete(file); }
-        }
-
-        /// <summary>Runs a command whose work goes on after it returns (async void) and gives what it printed once the text appears, or after 20 s.</summary>
-        private static string RunUntil(string text, string command, params string[] answers)
-        {
-            var console = Console.Out;
-            var printed = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(printed));
-            try
-            {
-                var own = AfaStart.Run(command, answers);
-                for (var clock = Stopwatch.StartNew(); !(own + printed).Contains(text) && clock.Elapsed < TimeSpan.FromSeconds(20);) Thread.Sleep(100);
-                return own + printed;
-            }
-            finally { Console.SetOut(console); }
         }
     }
 }
