@@ -89,7 +89,7 @@ namespace Tests.Session
             PointLayer("Meters", "545600,6866600");
 
             AfaStart.Run("ESRI_TestFakeServerFail");
-            Assert.Contains("Hydrants: the server failed to answer", Share("Hydrants"));
+            Assert.Contains(string.Format(Strings.WebFeatureLayer_SimulatedServerFailure, "Hydrants"), Share("Hydrants"));
             Assert.Equal(0, ServiceCount("Hydrants"));
             Assert.Contains("(\"Additions\" . 1)", AfaStart.Run("(esri_webFeatureLayer_editcounts \"Hydrants\")"));
 

@@ -110,7 +110,7 @@ namespace ArcGISForAutoCAD.Services
         {
           if (serverFailure)
           {
-            CommandLineMessageService.WriteMessage($"{featureLayer.Name}: the server failed to answer (ESRI_TestFakeServerFail).");
+            CommandLineMessageService.WriteMessage(string.Format(Strings.WebFeatureLayer_SimulatedServerFailure, featureLayer.Name));
             continue;
           }
 
