@@ -101,9 +101,9 @@ namespace CadConsole
         public bool Execute(string line, params string[] answers)
         {
             line = line.Trim();
-            if (line.StartsWith("(")) { Console.WriteLine(Lisp(line)); CoreApp.DocumentManager.MdiActiveDocument?.Editor.RaiseEnteringQuiescentState(); return true; }
             if (line.Equals("QUIT", StringComparison.OrdinalIgnoreCase)) return false;
-            if (line.Length > 0) RunCommand(CoreApp.DocumentManager.MdiActiveDocument, line, answers);
+            if (line.StartsWith("(")) Console.WriteLine(Lisp(line));
+            else if (line.Length > 0) RunCommand(CoreApp.DocumentManager.MdiActiveDocument, line, answers);
             CoreApp.DocumentManager.MdiActiveDocument?.Editor.RaiseEnteringQuiescentState();
             return true;
         }

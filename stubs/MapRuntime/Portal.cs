@@ -78,8 +78,6 @@ namespace Esri.ArcGISRuntime.Portal
         public PortalInfo PortalInfo { get; private set; }
         public PortalUser User { get; private set; }
 
-        internal Uri SharingUri => Uri;
-
         public static Task<ArcGISPortal> CreateAsync() => CreateAsync(new Uri(DefaultPortal), CancellationToken.None);
 
         public static Task<ArcGISPortal> CreateAsync(Uri portalUri) => CreateAsync(portalUri, CancellationToken.None);
@@ -88,7 +86,7 @@ namespace Esri.ArcGISRuntime.Portal
         public static async Task<ArcGISPortal> CreateAsync(Uri portalUri, CancellationToken cancellationToken)
         {
             var portal = new ArcGISPortal(portalUri ?? throw new ArgumentNullException(nameof(portalUri)));
-            var self = await Rest.GetAsync(Rest.Child(portal.SharingUri, "portals/self")).ConfigureAwait(false);
+            var self = await Rest.GetAsync(Rest.Child(portal.Uri, "portals/self")).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             portal.PortalInfo = new PortalInfo(self);
             if (self["user"] is JObject user && user["username"] != null)
@@ -101,7 +99,7 @@ namespace Esri.ArcGISRuntime.Portal
         {
             using var client = new HttpClient(new Http.ArcGISHttpMessageHandler());
             var portal = new ArcGISPortal(uri);
-            using var response = await client.GetAsync(Rest.Child(portal.SharingUri, "info").AbsoluteUri + "?f=json").ConfigureAwait(false);
+            using var response = await client.GetAsync(Rest.Child(portal.Uri, "info").AbsoluteUri + "?f=json").ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.Unauthorized &&
                 response.Headers.WwwAuthenticate.Any(h => h.Scheme == "Negotiate" || h.Scheme == "NTLM"))
                 return PortalLoginType.Iwa;
@@ -112,13 +110,13 @@ namespace Esri.ArcGISRuntime.Portal
 
         public async Task<PortalQueryResultSet<PortalItem>> FindItemsAsync(PortalQueryParameters queryParameters)
         {
-            var json = await Rest.PostAsync(Rest.Child(SharingUri, "search"), queryParameters.ToForm()).ConfigureAwait(false);
+            var json = await Rest.PostAsync(Rest.Child(Uri, "search"), queryParameters.ToForm()).ConfigureAwait(false);
             return new PortalQueryResultSet<PortalItem>(json["results"]?.OfType<JObject>().Select(r => new PortalItem(this, r)).ToList() ?? new List<PortalItem>(), (int?)json["total"] ?? 0);
         }
 
         public async Task<PortalQueryResultSet<PortalGroup>> FindGroupsAsync(PortalQueryParameters queryParameters)
         {
-            var json = await Rest.PostAsync(Rest.Child(SharingUri, "community/groups"), queryParameters.ToForm()).ConfigureAwait(false);
+            var json = await Rest.PostAsync(Rest.Child(Uri, "community/groups"), queryParameters.ToForm()).ConfigureAwait(false);
             return new PortalQueryResultSet<PortalGroup>(json["results"]?.OfType<JObject>().Select(r => new PortalGroup(r)).ToList() ?? new List<PortalGroup>(), (int?)json["total"] ?? 0);
         }
     }
@@ -165,7 +163,7 @@ namespace Esri.ArcGISRuntime.Portal
         }
 
         internal static async Task<PortalUser> LoadAsync(ArcGISPortal portal, string userName) =>
-            new PortalUser(portal, await Rest.GetAsync(Rest.Child(portal.SharingUri, "community/users/" + Uri.EscapeDataString(userName))).ConfigureAwait(false));
+            new PortalUser(portal, await Rest.GetAsync(Rest.Child(portal.Uri, "community/users/" + Uri.EscapeDataString(userName))).ConfigureAwait(false));
 
         public ArcGISPortal Portal { get; }
         public string UserName { get; }
@@ -177,7 +175,7 @@ namespace Esri.ArcGISRuntime.Portal
         private string ThumbnailFile { get; }
 
         private Uri UserContentUri(string path = null) =>
-            Rest.Child(Portal.SharingUri, "content/users/" + Uri.EscapeDataString(UserName) + (path == null ? "" : "/" + path));
+            Rest.Child(Portal.Uri, "content/users/" + Uri.EscapeDataString(UserName) + (path == null ? "" : "/" + path));
 
         /// <summary>The items and folders of the user's root folder.</summary>
         public async Task<PortalUserContent> GetContentAsync()
@@ -199,17 +197,17 @@ namespace Esri.ArcGISRuntime.Portal
         public Task DeletePortalItemAsync(PortalItem item) => Rest.PostAsync(UserContentUri("items/" + item.ItemId + "/delete"), null);
 
         public Task AddToFavoritesAsync(PortalItem item) =>
-            Rest.PostAsync(Rest.Child(Portal.SharingUri, "content/items/" + item.ItemId + "/share"), new Dictionary<string, string> { { "groups", FavoritesGroupId } });
+            Rest.PostAsync(Rest.Child(Portal.Uri, "content/items/" + item.ItemId + "/share"), new Dictionary<string, string> { { "groups", FavoritesGroupId } });
 
         public Task RemoveFromFavoritesAsync(PortalItem item) =>
-            Rest.PostAsync(Rest.Child(Portal.SharingUri, "content/items/" + item.ItemId + "/unshare"), new Dictionary<string, string> { { "groups", FavoritesGroupId } });
+            Rest.PostAsync(Rest.Child(Portal.Uri, "content/items/" + item.ItemId + "/unshare"), new Dictionary<string, string> { { "groups", FavoritesGroupId } });
 
         public async Task<bool> GetFavoritesStatusAsync(PortalItem item) => !string.IsNullOrEmpty(FavoritesGroupId) &&
             (await Portal.FindItemsAsync(new PortalQueryParameters($"id:{item.ItemId} AND group:\"{FavoritesGroupId}\"")).ConfigureAwait(false)).TotalResultsCount > 0;
 
         /// <summary>Null when the user has no picture.</summary>
         public async Task<Stream> GetThumbnailDataAsync() => string.IsNullOrEmpty(ThumbnailFile) ? null
-            : new MemoryStream(await Rest.GetBytesAsync(Rest.Child(Portal.SharingUri, "community/users/" + Uri.EscapeDataString(UserName) + "/info/" + ThumbnailFile)).ConfigureAwait(false));
+            : new MemoryStream(await Rest.GetBytesAsync(Rest.Child(Portal.Uri, "community/users/" + Uri.EscapeDataString(UserName) + "/info/" + ThumbnailFile)).ConfigureAwait(false));
     }
 
     public abstract class Item
@@ -262,7 +260,7 @@ namespace Esri.ArcGISRuntime.Portal
         }
 
         public static async Task<PortalItem> CreateAsync(ArcGISPortal portal, string itemId) =>
-            new PortalItem(portal, await Rest.GetAsync(Rest.Child(portal.SharingUri, "content/items/" + Uri.EscapeDataString(itemId))).ConfigureAwait(false));
+            new PortalItem(portal, await Rest.GetAsync(Rest.Child(portal.Uri, "content/items/" + Uri.EscapeDataString(itemId))).ConfigureAwait(false));
 
         public ArcGISPortal Portal { get; }
         public string ItemId { get; }
@@ -284,7 +282,7 @@ namespace Esri.ArcGISRuntime.Portal
         public Envelope Extent { get; }
 
         /// <summary>The item's own REST resource.</summary>
-        public Uri Url => Rest.Child(Portal.SharingUri, "content/items/" + ItemId);
+        public Uri Url => Rest.Child(Portal.Uri, "content/items/" + ItemId);
 
         /// <summary>The service that the item stands for.</summary>
         public Uri ServiceUrl { get; }
@@ -294,7 +292,7 @@ namespace Esri.ArcGISRuntime.Portal
 
         /// <summary>Sends the item's title, tags and texts to the owner's update operation.</summary>
         public Task UpdateItemPropertiesAsync() =>
-            Rest.PostAsync(Rest.Child(Portal.SharingUri, "content/users/" + Uri.EscapeDataString(Owner) + "/items/" + ItemId + "/update"),
+            Rest.PostAsync(Rest.Child(Portal.Uri, "content/users/" + Uri.EscapeDataString(Owner) + "/items/" + ItemId + "/update"),
                 new Dictionary<string, string>
                 {
                     { "title", Title }, { "tags", string.Join(",", Tags) }, { "snippet", Snippet }, { "description", Description },
