@@ -11,10 +11,13 @@ namespace ArcGISForCad.UI.PortalBrowsing.AddData.View
     public partial class MainContentView : UserControl
     {
         /// <summary>
-        /// This is null until a DataContext of type AddDataViewModel is assigned, so the Loaded and
-        /// Unloaded handlers depend on the view model being set by then.
+        /// This is null until a DataContext of type AddDataViewModel is assigned, so the Loaded handler
+        /// depends on the view model being set by then.
         /// </summary>
         private AddDataViewModel ViewModel => DataContext as AddDataViewModel;
+
+        /// <summary>The manager that Loaded attached to; out of the tree the inherited DataContext is gone.</summary>
+        private PortalItemCollectionManager _attachedManager;
 
         public MainContentView()
         {
@@ -22,14 +25,15 @@ namespace ArcGISForCad.UI.PortalBrowsing.AddData.View
 
             Loaded += (sender, args) =>
                 {
-                    ViewModel.PortalItemCollectionManager.PropertyChanged += OnPortalItemCollectionManagerOnPropertyChanged;
+                    _attachedManager = ViewModel.PortalItemCollectionManager;
+                    _attachedManager.PropertyChanged += OnPortalItemCollectionManagerOnPropertyChanged;
                 };
 
             // Detaching on Unloaded stops the manager from keeping this view alive after it leaves
             // the visual tree, and Loaded attaches it again if the view comes back.
             Unloaded += (sender, args) =>
                 {
-                    ViewModel.PortalItemCollectionManager.PropertyChanged -= OnPortalItemCollectionManagerOnPropertyChanged;
+                    _attachedManager.PropertyChanged -= OnPortalItemCollectionManagerOnPropertyChanged;
                 };
 
             KeyUp += OnKeyUp;
