@@ -44,6 +44,22 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void PlacedLabelTakesAWholeNumberHeight()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
+            var parcel = LastHandle(db);
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
+            AfaStart.Run("(esri_attributes_set (entlast) \"Parcels\" '((\"Owner\" . \"Smith\")))");
+
+            AfaStart.Run($"(esri_label_place \"Parcels\" \"Owner\" (handent \"{parcel}\") '(40.0 21.0 0.0) 2)");
+            var label = Entities(db).OfType<DBText>().Single();
+            Assert.Equal(("Smith", 40.0, 21.0, 2.0), (label.TextString, label.Position.X, label.Position.Y, label.Height));
+        }
+
+        [Fact]
         public void PickLabelLinksAPickedText()
         {
             var db = AfaStart.NewDrawing();

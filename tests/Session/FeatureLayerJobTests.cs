@@ -54,25 +54,44 @@ namespace Tests.Session
         public void ApplySymbolReplacesTheLayersPoints()
         {
             var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
             AfaStart.Run("-LAYER", "M", "Trees", "");
             AfaStart.Run("POINT", "1,1");
             AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Trees\")))");
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                // The console program has no BLOCK command: the symbol's block is made in the drawing directly.
-                var block = new BlockTableRecord { Name = "TreeSymbol" };
-                ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite)).Add(block);
-                tr.AddNewlyCreatedDBObject(block, true);
-                var circle = new Circle(Point3d.Origin, Vector3d.ZAxis, 0.5);
-                block.AppendEntity(circle);
-                tr.AddNewlyCreatedDBObject(circle, true);
-                tr.Commit();
-            }
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AddBlock(db, "TreeSymbol");
 
             Assert.Equal("T", AfaStart.Run("(esri_featurelayer_applysymbol \"Trees\" \"\" \"TreeSymbol\")").Trim().Split('\n')[^1]);
             var listed = AfaStart.Run("LIST", "ALL", "");
             Assert.Contains("INSERT  Layer: \"Trees\"", listed);
             Assert.DoesNotContain("POINT  Layer", listed);
+            // A polygon gets no block: it stays as it is.
+            AfaStart.Run("(esri_featurelayer_applysymbol \"Parcels\" \"\" \"TreeSymbol\")");
+            Assert.Equal("1", AfaStart.Run("(esri_featurelayer_featurecount \"Parcels\")").Trim());
+        }
+
+        [Fact]
+        public void ChangeElementTypeReplacesOnlyThePoints()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
+            AfaStart.Run("-LAYER", "M", "Wells", "");
+            AfaStart.Run("POINT", "1,1");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Wells\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Wells\")))");
+            AddBlock(db, "Well");
+
+            // The parcel, picked before the well, gets no block and is left alone; the well's point gives way to its block.
+            AfaStart.Run("ESRI_ChangeElementType", "Blockreference", "ALL", "", "1");
+            var listed = AfaStart.Run("LIST", "ALL", "");
+            Assert.Contains("LWPOLYLINE  Layer: \"Parcels\"", listed);
+            Assert.Contains("INSERT  Layer: \"Wells\"", listed);
+            Assert.DoesNotContain("POINT  Layer", listed);
+            AfaStart.Run("ESRI_ChangeElementType", "Point", "ALL", "");
+            Assert.Equal(("1", "1"), (AfaStart.Run("(esri_featurelayer_featurecount \"Parcels\")").Trim(), AfaStart.Run("(esri_featurelayer_featurecount \"Wells\")").Trim()));
+            Assert.Contains("POINT  Layer: \"Wells\"", AfaStart.Run("LIST", "ALL", ""));
         }
 
         [Fact]
@@ -148,6 +167,21 @@ namespace Tests.Session
             for (var tries = 0; tries < 100 && !names.Contains("\"Parcels\""); tries++, Thread.Sleep(100))
                 names = AfaStart.Run("(esri_docFeatureLayer_names)").Trim();
             Assert.Equal("(\"Poles\" \"Cables\" \"Parcels\")", names);
+        }
+
+        /// <summary>A block of one circle; the console program has no BLOCK command, so it is made in the drawing directly.</summary>
+        private static void AddBlock(Database db, string name)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var block = new BlockTableRecord { Name = name };
+                ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite)).Add(block);
+                tr.AddNewlyCreatedDBObject(block, true);
+                var circle = new Circle(Point3d.Origin, Vector3d.ZAxis, 0.5);
+                block.AppendEntity(circle);
+                tr.AddNewlyCreatedDBObject(circle, true);
+                tr.Commit();
+            }
         }
 
         /// <summary>A new drawing with the sample site's web feature layers, once their features are drawn; gives the handle of a pole.</summary>

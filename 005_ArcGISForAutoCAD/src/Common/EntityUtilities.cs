@@ -834,13 +834,11 @@ namespace ArcGISForAutoCAD.Common
                         {
                             var origFeature = trans.GetObjectAs<Entity>(pointFeatureInfo.OrigObjectId, OpenMode.ForRead, true);
 
-                            // An entity that already shows the target symbol keeps its own id.
-                            // Steps 2 and 3 skip it because its new id equals its original id.
-                            if (MatchesSymbol(origFeature, symbol, trans))
-                            {
-                                pointFeatureInfo.NewObjectId = pointFeatureInfo.OrigObjectId;
-                                continue;
-                            }
+                            // An entity that already shows the target symbol, or that gets no new
+                            // object below, keeps its own id. Steps 2 and 3 skip it because its new
+                            // id equals its original id.
+                            pointFeatureInfo.NewObjectId = pointFeatureInfo.OrigObjectId;
+                            if (MatchesSymbol(origFeature, symbol, trans)) continue;
 
                             // The attributes are read from the original entity before anything is
                             // created, because the new block attributes and the cogo rotation are
@@ -849,7 +847,7 @@ namespace ArcGISForAutoCAD.Common
 
                             var position = GetPosition(origFeature);
                             // Only db points, cogo points and block references have a position.
-                            // Any other entity gets no new object.
+                            // Any other entity gets no new object and is left alone.
                             if (position == null) continue;
 
                             // When the block definition cannot be opened, no new object is created

@@ -233,9 +233,7 @@ namespace ArcGISForAutoCAD.Labels
             var textHeight = 0.0;
             if (values.Length > 4)
             {
-                // A direct cast, so a height passed as a LISP integer instead of a real throws
-                // outside the transaction and is not turned into a LISP error.
-                textHeight = (double)values[4].Value;
+                textHeight = Convert.ToDouble(values[4].Value);
             }
 
             var result = new ResultBuffer();
