@@ -262,8 +262,15 @@ namespace Esri.ArcGISRuntime.Geometry
         private const double MercatorLimit = 85.0511287798066;
 
         /// <summary>
-        /// Projects every vertex with ProjNET; a geometry without a spatial reference cannot be projected. From geographic
-        /// coordinates, latitudes toward a pole where the projection fails are clamped to the limit above.
+        /// The longitudes either side of its central meridian where a transverse Mercator holds (its points project back to
+        /// within a ten-thousandth of a degree): beyond, its eastings run away, half a world off to hundreds of millions of metres.
+        /// </summary>
+        private const double TransverseMercatorLimit = 15;
+
+        /// <summary>
+        /// Projects every vertex with ProjNET through its geographic coordinates; a geometry without a spatial reference cannot be
+        /// projected. There latitudes are kept to the poles, toward a pole where the projection fails to the Mercator limit, and
+        /// longitudes into a transverse Mercator to its limit.
         /// </summary>
         public static Geometry Project(Geometry geometry, SpatialReference outputSpatialReference)
         {
@@ -271,17 +278,22 @@ namespace Esri.ArcGISRuntime.Geometry
             if (outputSpatialReference == null) throw new ArgumentNullException(nameof(outputSpatialReference));
             if (geometry.SpatialReference == null) throw new ArgumentException("The geometry has no spatial reference.", nameof(geometry));
             if (geometry.SpatialReference.Equals(outputSpatialReference)) return geometry.Map(p => p, outputSpatialReference);
-            var transform = Transformations.CreateFromCoordinateSystems(geometry.SpatialReference.System, outputSpatialReference.System).MathTransform;
+            var source = geometry.SpatialReference.System as ProjectedCoordinateSystem;
+            var toGeographic = source == null ? null : Transformations.CreateFromCoordinateSystems(source, source.GeographicCoordinateSystem).MathTransform;
+            var transform = Transformations.CreateFromCoordinateSystems(source?.GeographicCoordinateSystem ?? geometry.SpatialReference.System, outputSpatialReference.System).MathTransform;
             double Limit(double pole)
             {
-                if (!geometry.SpatialReference.IsGeographic || !outputSpatialReference.IsProjected) return double.PositiveInfinity;
-                try { var (x, y) = transform.Transform(0, pole); return double.IsFinite(x) && double.IsFinite(y) ? double.PositiveInfinity : MercatorLimit; }
+                if (!outputSpatialReference.IsProjected) return 90;
+                try { var (x, y) = transform.Transform(0, pole); return double.IsFinite(x) && double.IsFinite(y) ? 90 : MercatorLimit; }
                 catch (Exception) { return MercatorLimit; }
             }
             var (south, north) = (-Limit(-90), Limit(90));
+            var meridian = outputSpatialReference.System is ProjectedCoordinateSystem { Projection: var projection } && projection.ClassName.Contains("Transverse", StringComparison.OrdinalIgnoreCase)
+                ? projection.GetParameter("central_meridian")?.Value ?? 0 : double.NaN;
             return geometry.Map(p =>
             {
-                var (x, y) = transform.Transform(p.X, Math.Clamp(p.Y, south, north));
+                var (lon, lat) = toGeographic?.Transform(p.X, p.Y) ?? (p.X, p.Y);
+                var (x, y) = transform.Transform(double.IsNaN(meridian) ? lon : Math.Clamp(lon, meridian - TransverseMercatorLimit, meridian + TransverseMercatorLimit), Math.Clamp(lat, south, north));
                 return new MapPoint(x, y, p.Z);
             }, outputSpatialReference);
         }

@@ -386,7 +386,10 @@ namespace MapServer
             };
         }
 
-        /// <summary>Features of the layers asked whose envelope meets the geometry, widened by the tolerance in pixels of the map display.</summary>
+        /// <summary>
+        /// Features of the layers asked whose envelope meets the geometry, widened by the tolerance in pixels of the map display;
+        /// the geometry and the map extent are in sr (an unknown one is taken as the service's), the widened box taken from there.
+        /// </summary>
         private static JsonObject Identify(Store s, JsonObject service, Req r)
         {
             var box = Store.ParseBox(r["geometry"]) ?? throw new FormatException("geometry is required");
@@ -394,13 +397,16 @@ namespace MapServer
             var display = (r["imageDisplay"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
             var tolerance = (double.TryParse(r["tolerance"], NumberStyles.Float, CultureInfo.InvariantCulture, out var t) ? t : 0)
                             * (extent != null && display.Length > 0 && display[0] > 0 ? (extent[2] - extent[0]) / display[0] : 0);
+            var toService = Transformation(SpatialReference(r["sr"], service["spatialReference"]), service["spatialReference"]) ?? ((x, y) => (x, y));
+            var corners = new[] { toService(box[0] - tolerance, box[1] - tolerance), toService(box[0] - tolerance, box[3] + tolerance), toService(box[2] + tolerance, box[1] - tolerance), toService(box[2] + tolerance, box[3] + tolerance) };
+            box = new[] { corners.Min(c => c.X), corners.Min(c => c.Y), corners.Max(c => c.X), corners.Max(c => c.Y) };
             var layersParam = r["layers"] ?? "all";
             var only = layersParam.Contains(':') ? layersParam.Substring(layersParam.IndexOf(':') + 1).Split(',', StringSplitOptions.RemoveEmptyEntries).ToList() : null;
             var results = new JsonArray();
             foreach (var layer in Store.Objects(service["layers"]).Where(l => only == null || only.Contains(Store.Str(l, "id"))))
             {
                 var display_ = Store.Str(layer, "displayField") ?? Store.Str(layer, "objectIdField");
-                foreach (var f in s.Rows(service, layer, null).OfType<JsonObject>().Where(f => Store.Intersects(box, Store.Box(f["geometry"]), tolerance)))
+                foreach (var f in s.Rows(service, layer, null).OfType<JsonObject>().Where(f => Store.Intersects(box, Store.Box(f["geometry"]))))
                 {
                     var result = new JsonObject
                     {
