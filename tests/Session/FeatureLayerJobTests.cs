@@ -150,6 +150,29 @@ namespace Tests.Session
             Assert.Equal("(\"Poles\" \"Cables\" \"Parcels\")", names);
         }
 
+        [Fact]
+        public void GenerateSublayersSortsTheFeaturesOntoSublayersThatAResetClearsAndTheFileKeeps()
+        {
+            AddSampleSite();
+            // Layer 1 is Poles, field 1 its KIND.
+            AfaStart.Run("ESRI_FeatureLayer", "1", "Generate-sublayers", "1");
+            Assert.Equal("(\"Wood\" \"Steel\" \"Concrete\")", AfaStart.Run("(esri_sublayer_names \"Poles\")").Trim());
+            Assert.Contains("COGOPOINT  Layer: \"ESRI_Poles_Steel\"", AfaStart.Run("LIST", "ALL", ""));
+            // The service has no subtypes of its own, so the reset leaves none.
+            Assert.Equal("T", AfaStart.Run("(esri_testResetTypeField \"Poles\")").Trim());
+            Assert.DoesNotContain("ESRI_Poles_", AfaStart.Run("LIST", "ALL", ""));
+
+            AfaStart.Run("ESRI_FeatureLayer", "1", "Generate-sublayers", "1");
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwg");
+            try
+            {
+                Assert.DoesNotContain(string.Format(Strings.WebFeatureLayer_ErrorSaving, "Poles"), AfaStart.Run("SAVEAS", file));
+                AfaStart.Run("OPEN", file);
+                Assert.Contains("\"Steel\"", AfaStart.Run("(esri_sublayer_names \"Poles\")"));
+            }
+            finally { File.Delete(file); }
+        }
+
         /// <summary>A new drawing with the sample site's web feature layers, once their features are drawn; gives the handle of a pole.</summary>
         private string AddSampleSite()
         {

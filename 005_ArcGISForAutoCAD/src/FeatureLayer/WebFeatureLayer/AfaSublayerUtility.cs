@@ -118,8 +118,9 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
                 {
                     foreach (var feature in features)
                     {
-                        // Features without the subtype attribute stay on their current layer.
-                        if (feature.Attributes.ContainsKey(featureLayer.SubtypeField.FieldName))
+                        // Features without the subtype attribute stay on their current layer, as do all
+                        // when a reset leaves the layer without a subtype field.
+                        if (featureLayer.SubtypeField is not null && feature.Attributes.ContainsKey(featureLayer.SubtypeField.FieldName))
                         {
                             var schema = feature.GetAssociatedSchemaFromValue(featureLayer, feature.Attributes[featureLayer.SubtypeField.FieldName]);
                             feature.UpdateSubtypeLayer(schema, tr);
