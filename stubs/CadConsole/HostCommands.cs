@@ -10,6 +10,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Autodesk.Civil.ApplicationServices;
 
 namespace CadConsole
 {
@@ -70,6 +71,19 @@ namespace CadConsole
         {
             var r = Ed.GetPoint("\nSpecify a point:");
             if (r.Status == PromptStatus.OK) Append(new DBPoint(r.Value));
+        }
+
+        /// <summary>The civil extension's command that places a COGO point at a location.</summary>
+        [CommandMethod("AECCCREATEPOINTMANUAL")]
+        public static void CreatePointManual()
+        {
+            var r = Ed.GetPoint("\nSpecify location:");
+            if (r.Status != PromptStatus.OK) return;
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                CivilDocument.GetCivilDocument(Doc.Database).CogoPoints.Add(r.Value, true);
+                tr.Commit();
+            }
         }
 
         [CommandMethod("CIRCLE")]

@@ -521,6 +521,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _ => JsonValue.Create(Convert.ToInt64(v, CultureInfo.InvariantCulture))
         };
 
+        private static bool TextCode(int c) => c >= 0 && c <= 9 || c >= 100 && c <= 102 || c >= 300 && c <= 309 || c >= 410 && c <= 419
+            || c >= 430 && c <= 439 || c >= 470 && c <= 479 || c >= 999 && c <= 1003;
+
         private static readonly Type[] tvTypes = { typeof(string), typeof(short), typeof(int), typeof(long), typeof(double), typeof(Point3d), typeof(Point2d), typeof(ObjectId), typeof(bool), typeof(byte), typeof(DateTime) };
 
         private static object Dec(JsonNode n, Type t, Database db)
@@ -540,7 +543,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (t == typeof(TypedValue))
             {
                 var vt = tvTypes.FirstOrDefault(x => x.Name == (string)n[1]);
-                return new TypedValue((int)n[0], vt == null ? null : Dec(n[2], vt, db));
+                // A drawing holds no null text: a text group code saved without a value reads back as an empty string.
+                return new TypedValue((int)n[0], vt == null ? (TextCode((int)n[0]) ? "" : null) : Dec(n[2], vt, db));
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(SortedDictionary<,>))
             {

@@ -420,8 +420,8 @@ namespace Autodesk.AutoCAD.EditorInput
                 if (a == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
                 a = a.Trim();
                 if (a == "") break;
+                if (options.Keywords.Match(a) is string keyword) { options.RaiseKeywordInput(keyword); continue; }
                 var named = Resolve(a);
-                if (named.Count == 0 && options.Keywords.Match(a) is string keyword) { options.RaiseKeywordInput(keyword); continue; }
                 var added = named.Where(id => Accept(id, filter) && !picked.Contains(id)).Distinct().ToArray();
                 if (added.Length > 0)
                 {

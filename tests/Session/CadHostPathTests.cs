@@ -69,6 +69,29 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void PickLabelBackReturnsToThePreviousFeature()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "100,110", "C");
+            var first = LastHandle(db);
+            AfaStart.Run("PLINE", "200,200", "230,200", "230,220", "C");
+            var second = LastHandle(db);
+            AfaStart.Run("-LAYER", "M", "Notes", "");
+            AfaStart.Run("TEXT", "110,105", "2", "0", "Smith");
+            var smith = LastHandle(db);
+            AfaStart.Run("TEXT", "210,205", "2", "0", "Jones");
+            var jones = LastHandle(db);
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
+
+            // B is Back, not the entity of handle B: after Skip it returns to the first feature.
+            AfaStart.Run("ESRI_PickLabel", "ALL", "", "S", "B", smith, jones);
+            Assert.Equal("((\"Owner\" . \"Smith\"))", AfaStart.Run($"(esri_attributes_get (handent \"{first}\"))").Trim());
+            Assert.Equal("((\"Owner\" . \"Jones\"))", AfaStart.Run($"(esri_attributes_get (handent \"{second}\"))").Trim());
+        }
+
+        [Fact]
         public void RelatedLabelsNewValueReachesItsTexts()
         {
             var db = AfaStart.NewDrawing();

@@ -51,6 +51,19 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void CreateFeatureAtTheDefaultElementTypePlacesCogoPoints()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Trees", "");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Trees\")))");
+
+            // Without a block of its name the layer's points are COGO points, placed by the host's command under MULTIPLE.
+            Assert.DoesNotContain("Unknown command", AfaStart.Run("ESRI_CreateFeature", "1,1", "2,2", "^C"));
+            Assert.Equal(2, Regex.Matches(AfaStart.Run("LIST", "ALL", ""), "COGOPOINT  Layer: \"Trees\"").Count);
+            Assert.Equal("2", AfaStart.Run("(esri_featurelayer_featurecount \"Trees\")").Trim());
+        }
+
+        [Fact]
         public void ApplySymbolReplacesTheLayersPoints()
         {
             var db = AfaStart.NewDrawing();
@@ -148,6 +161,23 @@ namespace Tests.Session
             for (var tries = 0; tries < 100 && !names.Contains("\"Parcels\""); tries++, Thread.Sleep(100))
                 names = AfaStart.Run("(esri_docFeatureLayer_names)").Trim();
             Assert.Equal("(\"Poles\" \"Cables\" \"Parcels\")", names);
+        }
+
+        [Fact]
+        public void SubtypeLayerSurvivesSaveAsAndOpen()
+        {
+            AddSampleSite();
+            Assert.Equal("T", AfaStart.Run("(esri_webFeatureLayer_set \"Poles\" '((\"SUBLAYER_FIELD\" . \"KIND\")))").Trim());
+            Assert.Equal("\"PolesFL\"", AfaStart.Run("(esri_docFeaturelayer_copy \"Poles\" \"PolesFL\")").Trim());
+
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwg");
+            try
+            {
+                AfaStart.Run("SAVEAS", file);
+                Assert.DoesNotContain("Error reading", AfaStart.Run("OPEN", file));
+                Assert.Equal("(\"Concrete\" \"Steel\" \"Wood\")", AfaStart.Run("(esri_subtype_names \"PolesFL\")").Trim());
+            }
+            finally { File.Delete(file); }
         }
 
         /// <summary>A new drawing with the sample site's web feature layers, once their features are drawn; gives the handle of a pole.</summary>
