@@ -540,7 +540,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (t == typeof(TypedValue))
             {
                 var vt = tvTypes.FirstOrDefault(x => x.Name == (string)n[1]);
-                return new TypedValue((int)n[0], vt == null ? null : Dec(n[2], vt, db));
+                // A drawing holds no null value: one saved without a value (a null text) reads back as an empty string.
+                return new TypedValue((int)n[0], vt == null ? "" : Dec(n[2], vt, db));
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(SortedDictionary<,>))
             {

@@ -51,6 +51,19 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void CreateFeatureAtTheDefaultElementTypePlacesCogoPoints()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Trees", "");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Trees\")))");
+
+            // Without a block of its name the layer's points are COGO points, placed by the host's command under MULTIPLE.
+            Assert.DoesNotContain("Unknown command", AfaStart.Run("ESRI_CreateFeature", "1,1", "2,2", "^C"));
+            Assert.Equal(2, Regex.Matches(AfaStart.Run("LIST", "ALL", ""), "COGOPOINT  Layer: \"Trees\"").Count);
+            Assert.Equal("2", AfaStart.Run("(esri_featurelayer_featurecount \"Trees\")").Trim());
+        }
+
+        [Fact]
         public void ApplySymbolReplacesTheLayersPoints()
         {
             var db = AfaStart.NewDrawing();
@@ -197,12 +210,15 @@ namespace Tests.Session
             Assert.DoesNotContain("ESRI_Poles_", AfaStart.Run("LIST", "ALL", ""));
 
             AfaStart.Run("ESRI_FeatureLayer", "1", "Generate-sublayers", "1");
+            // A document layer takes the sublayers as its subtypes.
+            Assert.Equal("\"PolesFL\"", AfaStart.Run("(esri_docFeaturelayer_copy \"Poles\" \"PolesFL\")").Trim());
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dwg");
             try
             {
                 Assert.DoesNotContain(string.Format(Strings.WebFeatureLayer_ErrorSaving, "Poles"), AfaStart.Run("SAVEAS", file));
-                AfaStart.Run("OPEN", file);
+                Assert.DoesNotContain("Error reading", AfaStart.Run("OPEN", file));
                 Assert.Contains("\"Steel\"", AfaStart.Run("(esri_sublayer_names \"Poles\")"));
+                Assert.Equal("(\"Concrete\" \"Steel\" \"Wood\")", AfaStart.Run("(esri_subtype_names \"PolesFL\")").Trim());
             }
             finally { File.Delete(file); }
         }
