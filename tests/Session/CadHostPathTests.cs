@@ -62,19 +62,11 @@ namespace Tests.Session
         [Fact]
         public void PickLabelLinksAPickedText()
         {
-            var db = AfaStart.NewDrawing();
-            AfaStart.Run("-LAYER", "M", "Parcels", "");
-            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "100,110", "C");
-            var first = LastHandle(db);
-            AfaStart.Run("PLINE", "200,200", "230,200", "230,220", "C");
-            var second = LastHandle(db);
-            AfaStart.Run("-LAYER", "M", "Notes", "");
+            var (db, first, second) = TwoParcels();
             AfaStart.Run("TEXT", "210,205", "2", "0", "Jones");
             var text = LastHandle(db);
             AfaStart.Run("LINE", "0,0", "5,5", "");
             var line = LastHandle(db);
-            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
-            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
 
             // A line is no text: the pick is offered again; Skip passes the first feature, the text goes to the second.
             var printed = AfaStart.Run("ESRI_PickLabel", "ALL", "", line, "S", text);
@@ -84,8 +76,8 @@ namespace Tests.Session
             Assert.Contains(Strings.Label_NoLabelsFound, AfaStart.Run($"(esri_label_get \"Owner\" (handent \"{first}\"))"));
         }
 
-        [Fact]
-        public void PickLabelBackReturnsToThePreviousFeature()
+        /// <summary>A new drawing with two parcels of the document layer Parcels, with its field Owner; the layer Notes is made current.</summary>
+        private static (Database Db, string First, string Second) TwoParcels()
         {
             var db = AfaStart.NewDrawing();
             AfaStart.Run("-LAYER", "M", "Parcels", "");
@@ -93,13 +85,20 @@ namespace Tests.Session
             var first = LastHandle(db);
             AfaStart.Run("PLINE", "200,200", "230,200", "230,220", "C");
             var second = LastHandle(db);
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
             AfaStart.Run("-LAYER", "M", "Notes", "");
+            return (db, first, second);
+        }
+
+        [Fact]
+        public void PickLabelBackReturnsToThePreviousFeature()
+        {
+            var (db, first, second) = TwoParcels();
             AfaStart.Run("TEXT", "110,105", "2", "0", "Smith");
             var smith = LastHandle(db);
             AfaStart.Run("TEXT", "210,205", "2", "0", "Jones");
             var jones = LastHandle(db);
-            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
-            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
 
             // B is Back, not the entity of handle B: after Skip it returns to the first feature.
             AfaStart.Run("ESRI_PickLabel", "ALL", "", "S", "B", smith, jones);

@@ -66,14 +66,7 @@ namespace Tests.Session
         [Fact]
         public void ApplySymbolReplacesTheLayersPoints()
         {
-            var db = AfaStart.NewDrawing();
-            AfaStart.Run("-LAYER", "M", "Parcels", "");
-            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
-            AfaStart.Run("-LAYER", "M", "Trees", "");
-            AfaStart.Run("POINT", "1,1");
-            AfaStart.Run("(esri_docFeatureLayer_add \"Trees\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Trees\")))");
-            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
-            AddBlock(db, "TreeSymbol");
+            ParcelAndPoint("Trees", "TreeSymbol");
 
             Assert.Equal("T", AfaStart.Run("(esri_featurelayer_applysymbol \"Trees\" \"\" \"TreeSymbol\")").Trim().Split('\n')[^1]);
             var listed = AfaStart.Run("LIST", "ALL", "");
@@ -87,14 +80,7 @@ namespace Tests.Session
         [Fact]
         public void ChangeElementTypeReplacesOnlyThePoints()
         {
-            var db = AfaStart.NewDrawing();
-            AfaStart.Run("-LAYER", "M", "Parcels", "");
-            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
-            AfaStart.Run("-LAYER", "M", "Wells", "");
-            AfaStart.Run("POINT", "1,1");
-            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
-            AfaStart.Run("(esri_docFeatureLayer_add \"Wells\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"Wells\")))");
-            AddBlock(db, "Well");
+            ParcelAndPoint("Wells", "Well");
 
             // The parcel, picked before the well, gets no block and is left alone; the well's point gives way to its block.
             AfaStart.Run("ESRI_ChangeElementType", "Blockreference", "ALL", "", "1");
@@ -182,12 +168,22 @@ namespace Tests.Session
             Assert.Equal("(\"Poles\" \"Cables\" \"Parcels\")", names);
         }
 
-        /// <summary>A block of one circle; the console program has no BLOCK command, so it is made in the drawing directly.</summary>
-        private static void AddBlock(Database db, string name)
+        /// <summary>
+        /// A new drawing with a parcel of the polygon layer Parcels, drawn first, and a point at 1,1 of the point layer named;
+        /// and a block of one circle, made in the drawing directly, as the console program has no BLOCK command.
+        /// </summary>
+        private static void ParcelAndPoint(string pointLayer, string blockName)
         {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
+            AfaStart.Run("-LAYER", "M", pointLayer, "");
+            AfaStart.Run("POINT", "1,1");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run($"(esri_docFeatureLayer_add \"{pointLayer}\" '((\"GeomType\" . \"Point\") (\"LayerFilter\" . \"{pointLayer}\")))");
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                var block = new BlockTableRecord { Name = name };
+                var block = new BlockTableRecord { Name = blockName };
                 ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForWrite)).Add(block);
                 tr.AddNewlyCreatedDBObject(block, true);
                 var circle = new Circle(Point3d.Origin, Vector3d.ZAxis, 0.5);
