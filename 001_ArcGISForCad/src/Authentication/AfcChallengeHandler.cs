@@ -211,8 +211,9 @@ namespace ArcGISForCad.Authentication
                 // We should ignore that.
                 return false;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                (e as WebException)?.Response?.Dispose();
             }
 
             return !await CredentialHelper.IsFakePkiRequestUrl(requestInfo);
