@@ -92,7 +92,9 @@ namespace ArcGISForCad.Authentication
                 // The dialog's remember option starts checked only when the user picked it before.
                 var authenticationResult = AfcSession.CurrentSession.CredentialService.SelectCertificateFromCollection(signingCertificates, portalUrl, save);
 
-                (AuthenticationManager.Current.ChallengeHandler as AfcChallengeHandler).CredentialSaveOption = authenticationResult.RememberCredential ? CredentialSaveOption.Selected : CredentialSaveOption.NotSelected;
+                AfcChallengeHandler afcChallengeHandler = AuthenticationManager.Current.ChallengeHandler as AfcChallengeHandler;
+                if (afcChallengeHandler != null)
+                    afcChallengeHandler.CredentialSaveOption = authenticationResult.RememberCredential ? CredentialSaveOption.Selected : CredentialSaveOption.NotSelected;
 
                 return authenticationResult.Certificate;
             }
