@@ -118,7 +118,9 @@ namespace ArcGISForCad.Authentication
             AfcSession.CurrentSession.SetWindowHost(signIn);
             signIn.ShowDialog();
 
-            (AuthenticationManager.Current.ChallengeHandler as AfcChallengeHandler).CredentialSaveOption = signIn.CredentialSaveOption;
+            var afcHandler = AuthenticationManager.Current.ChallengeHandler as AfcChallengeHandler;
+            if (afcHandler != null)
+                afcHandler.CredentialSaveOption = signIn.CredentialSaveOption;
 
             return signIn.Credential;
         }
