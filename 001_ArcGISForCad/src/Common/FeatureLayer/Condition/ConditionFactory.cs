@@ -31,14 +31,14 @@ namespace ArcGISForCad.Common.FeatureLayer.Condition
             {
                 case Comparison.Equal:
                 case Comparison.NotEqual:
-                    // Differing values become one Equal condition with a joined list, e.g. "3" and
-                    // "5" give "3,5" with the default separator. NotEqual inputs also come out as
-                    // Equal.
+                    // Differing values become one condition of the same comparison with a joined
+                    // list, e.g. "3" and "5" give "3,5" with the default separator. NotEqual inputs
+                    // stay NotEqual.
                     if (!Equals(one.TargetValue, two.TargetValue))
                     {
                         return new Condition(one.Source,
                             string.Join(TargetValueSeparator.ToString(), one.TargetValue, two.TargetValue),
-                            Comparison.Equal);
+                            one.ComparisonType);
                     }
 
                     return one.DeepClone();
