@@ -75,9 +75,9 @@ namespace ArcGISForCad.CoordinateSystem
             // Empty string when there are no steps.
             if (TransformationSteps == null || !TransformationSteps.Any()) return string.Empty;
 
-            // A single step is written as a bare {"wkt": ...} object without a direction flag, so
-            // its TransformForward is dropped.
-            if (TransformationSteps.Count == 1) return $"{{\"wkt\" : \"{TransformationSteps[0].Wkt.Replace("\"", "\\\"")}\"}}";
+            // A single forward step is written as a bare {"wkt": ...} object without a direction flag;
+            // a single reverse step uses the array form below so its TransformForward is kept.
+            if (TransformationSteps.Count == 1 && TransformationSteps[0].TransformForward) return $"{{\"wkt\" : \"{TransformationSteps[0].Wkt.Replace("\"", "\\\"")}\"}}";
 
             string result = "{\"geoTransforms\" : [";
             for (int i = 0; i < TransformationSteps.Count; i++)
