@@ -44,9 +44,8 @@ namespace ArcGISForCad.DataPagination
 
             _provider = provider;
             TotalCount = _provider.FetchCount();
-            // A single page is assumed whenever TotalCount is at most 50, even when a smaller
-            // custom page size needs more pages.
-            TotalPages = TotalCount <= _defaultPageSize
+            // A single page is used whenever TotalCount fits within one page of the page size.
+            TotalPages = TotalCount <= _pageSize
                 ? 1
                 : (int) System.Math.Ceiling(
                     System.Convert.ToDouble(TotalCount) / System.Convert.ToDouble(_pageSize));
@@ -235,8 +234,8 @@ namespace ArcGISForCad.DataPagination
         /// <returns></returns>
         public async Task<IPage> Next()
         {
-            // Allows the index to reach TotalPages itself, one past the last zero-based page.
-            if (CurrentPageIndex + 1 > TotalPages)
+            // Keeps the index at or below the last zero-based page.
+            if (CurrentPageIndex + 1 >= TotalPages)
             {
                 return this;
             }
