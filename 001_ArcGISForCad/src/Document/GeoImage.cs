@@ -103,7 +103,14 @@ namespace ArcGISForCad.Document
                 return null;
             try
             {
-                return GeoImage.FixImagePixelFormat(System.Drawing.Image.FromStream(stream, true));
+                Image decoded = System.Drawing.Image.FromStream(stream, true);
+                Image result = GeoImage.FixImagePixelFormat(decoded);
+                if (result == decoded)
+                {
+                    result = new Bitmap(decoded);
+                    decoded.Dispose();
+                }
+                return result;
             }
             catch
             {
