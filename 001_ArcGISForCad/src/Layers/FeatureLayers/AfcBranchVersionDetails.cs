@@ -117,10 +117,6 @@ namespace ArcGISForCad.Layers.FeatureLayers
         {
             if (VersionId == Guid.Empty)
                 return false;
-            // With no lock owner there is no read to stop, so this reports success without calling
-            // the server.
-            if (string.IsNullOrWhiteSpace(LockOwner))
-                return true;
             return await VersionManagementServer.StopReading(_versionManagementUrl, VersionId, sessionGuid);
         }
 
