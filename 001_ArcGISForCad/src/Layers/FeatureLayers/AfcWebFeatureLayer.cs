@@ -1597,7 +1597,7 @@ public class AfcWebFeatureLayer : AfcFeatureLayer, IFeatureSchema, ISubtypeSchem
             await ConnectAsync();
         }
 
-        if (!IsConnected || !_versionManager.IsConnected)
+        if (!IsConnected || _versionManager?.IsConnected != true)
         {
             return new List<string>();
         }
@@ -1607,7 +1607,7 @@ public class AfcWebFeatureLayer : AfcFeatureLayer, IFeatureSchema, ISubtypeSchem
 
     public async Task<Dictionary<string, string>> GetBranchVersionProperties(InsensitiveComparisonString versionName)
     {
-        if (!_versionManager.IsConnected)
+        if (_versionManager?.IsConnected != true)
         {
             return new Dictionary<string, string>();
         }
