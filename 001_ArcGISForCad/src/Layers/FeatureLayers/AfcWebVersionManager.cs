@@ -208,9 +208,8 @@ namespace ArcGISForCad.Layers.FeatureLayers
 
         private async Task<ServiceVersionInfo> GetBranchVersion(string versionName)
         {
-            // Name matching uses the Equals of the argument's type, so an
-            // InsensitiveComparisonString passed in compares case-insensitively.
-            return (await Get_AssociatedBranchVersions())?.FirstOrDefault(v => versionName.Equals(v.Name));
+            // Name matching ignores letter case.
+            return (await Get_AssociatedBranchVersions())?.FirstOrDefault(v => string.Equals(versionName, v.Name, StringComparison.OrdinalIgnoreCase));
         }
 
         private async Task<IReadOnlyList<ServiceVersionInfo>> Get_AssociatedBranchVersions()
