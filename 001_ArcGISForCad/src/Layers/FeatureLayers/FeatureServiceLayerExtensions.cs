@@ -24,6 +24,8 @@ namespace ArcGISForCad.Layers.FeatureLayers
             foreach (var cadField in layerProperties.Fields.Where(f => f.Domain != null))
             {
                 var updatedField = cadField.ToCadFieldTemplate();
+                if (updatedField is null)
+                    continue;
                 // The domain is typed by the converted CAD field type, not by the raw service
                 // field type.
                 var cadDomain = cadField.Domain.ToCadDomainTemplate(updatedField.FieldType);
@@ -91,9 +93,9 @@ namespace ArcGISForCad.Layers.FeatureLayers
                 if (!string.IsNullOrEmpty(fieldDto.DomainName))
                     cadField.Domain = domainManager?.Domains[fieldDto.DomainName];
 
-                // The type id field always takes the generated type domain, replacing any domain
+                // The sublayer field always takes the generated type domain, replacing any domain
                 // set just above.
-                if (string.Equals(cadField.Handle, layerProperties.TypeIdField, System.StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(cadField.Handle, layerProperties.GetSublayerFieldName(), System.StringComparison.OrdinalIgnoreCase))
                     cadField.Domain = domainManager?.Domains[layerProperties.GetStandardizedTypeDomainName()];
 
                 cadFields.Add(cadField);
