@@ -23,7 +23,7 @@ namespace ArcGISForCad.Layers.FeatureLayers.Subtype
             Handle = Handle,
             Description = string.Copy(Description),
             Fields = Fields.Select(f => f.DeepClone()).ToList(),
-            FilterExpression = FilterExpression.DeepClone(),
+            FilterExpression = FilterExpression?.DeepClone(),
             Color = Color,
             Name = Name != null ? string.Copy(Name) : null,
             AssignedSymbolDescriptor = AssignedSymbolDescriptor != null ? string.Copy(AssignedSymbolDescriptor) : null,
@@ -49,7 +49,7 @@ namespace ArcGISForCad.Layers.FeatureLayers.Subtype
             Description = Description != null ? string.Copy(Description) : "",
             DomainCollection = DomainCollection,
             Fields = Fields.Select(f => f.DeepClone()).ToList(),
-            FilterExpression = FilterExpression.DeepClone(),
+            FilterExpression = FilterExpression?.DeepClone(),
             AssignedSymbolDescriptor = AssignedSymbolDescriptor != null ? string.Copy(AssignedSymbolDescriptor) : null,
             AssignedSymbolLayerName = AssignedSymbolLayerName != null ? string.Copy(AssignedSymbolLayerName) : null,
             AssignedSymbolType = AssignedSymbolType != null ? string.Copy(AssignedSymbolType) : AfcFeatureLayerSymbol.DefaultSymbolTypeValue
