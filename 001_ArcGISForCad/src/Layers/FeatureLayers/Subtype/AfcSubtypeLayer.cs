@@ -137,9 +137,8 @@ namespace ArcGISForCad.Layers.FeatureLayers.Subtype
             var f = e.ModifiedItem;
             if (f == null) return;
 
-            // Added fields are inserted as the parent's own instance, not a clone, unlike the
-            // fields copied in the constructor.
-            SubtypeFields.InsertObject(f);
+            // Added fields are deep-cloned, like the fields copied in the constructor.
+            SubtypeFields.InsertObject(new AfcField(((IAfcField)f).DeepClone()));
         }
         /// <summary>
         /// Called when [field removed].
