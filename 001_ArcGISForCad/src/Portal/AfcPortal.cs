@@ -485,6 +485,8 @@ namespace ArcGISForCad.Portal
                 var updateResponse = portal.User.ShareItemToGroupAsync(item, everyone, org,
                         groups.ToList())
                     ?.Exception;
+                if (updateResponse != null)
+                    throw updateResponse;
 
                 //tags
                 if (itemSharingOptions.Tags?.Count > 0)
