@@ -250,10 +250,8 @@ namespace ArcGISForCad.Portal
 
         protected override IEnumerable<object> GetEqualityComponents()
         {
-            // Equality uses the title alone, so two different items with the same title compare
-            // equal. Every item without a PortalItem shares the title "Item" and so compares equal
-            // to every other.
-            yield return Title;
+            // Equality uses the item id, so two different items with the same title stay distinct.
+            yield return ItemId;
         }
         #endregion ValueObject Members
 
