@@ -315,7 +315,8 @@ namespace ArcGISForCad.Portal
             if (portalUrl.IsArcGISPortal() || portalUrl.IsArcGISOrg())
             {
                 var runtimePortal = _sessionAGOLPortal ?? await CreateRuntimePortalAsync(null, cancellationToken);
-                AddSessionRuntimePortal(runtimePortal);
+                if (runtimePortal != null)
+                    AddSessionRuntimePortal(runtimePortal);
                 return runtimePortal;
             }
 
@@ -324,7 +325,8 @@ namespace ArcGISForCad.Portal
             if (await IsPublicAccessPortal(portalUrl.AbsoluteUri, cancellationToken))
             {
                 var runtimePortal = await CreateRuntimePortalAsync(portalUrl, cancellationToken);
-                AddSessionRuntimePortal(runtimePortal);
+                if (runtimePortal != null)
+                    AddSessionRuntimePortal(runtimePortal);
                 return runtimePortal;
             }
             return await GetRuntimePortalWithLoginAsync(portalUrl, cancellationToken);
@@ -360,7 +362,8 @@ namespace ArcGISForCad.Portal
                 return null;
 
             var runtimePortal = await CreateRuntimePortalAsync(portalUrl, cancellationToken);
-            AddSessionRuntimePortal(runtimePortal);
+            if (runtimePortal != null)
+                AddSessionRuntimePortal(runtimePortal);
             return runtimePortal;
         }
 
