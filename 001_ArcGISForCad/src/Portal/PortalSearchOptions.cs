@@ -123,9 +123,9 @@ namespace ArcGISForCad.Portal
         searchOptions.BoundingBox = (Esri.ArcGISRuntime.Geometry.Envelope)GeometryEngine.Project((Esri.ArcGISRuntime.Geometry.Envelope)Envelope, SpatialReference.Create(4326));
         searchOptions.SortField = null; // not sure why but this must be null if bounding box is set
       }
-      // This assignment runs after the null above, so the sort field is set even when a bounding
-      // box is present.
-      searchOptions.SortField = SortField;
+      // The sort field is only set when no bounding box is present.
+      if (this.Envelope == null)
+        searchOptions.SortField = SortField;
       // Any other SortOrder value leaves the library's default order.
       switch (this.SortOrder)
       {
@@ -272,7 +272,7 @@ namespace ArcGISForCad.Portal
     /// </summary>
     private string BuildQueryString()
     {
-      return BuildItemTypeTerm() + " " + BuildOmitTypeKeywordsTerm()+ " " + BuildGroupTerm() + " " + BuildOwnerTerm() + " " + BuildOrganizationTerm() + " " + this.SearchString;
+      return BuildItemTypeTerm() + " " + BuildOmitTypeKeywordsTerm()+ " " + BuildGroupTerm() + " " + BuildOwnerTerm() + " " + BuildOrganizationTerm() + " " + BuildAccessTerm() + " " + this.SearchString;
     }
   }
 }
