@@ -445,7 +445,7 @@ namespace ArcGISForCad.Rest
                     map.Remove(name);
                 }
 
-                retVal = new List<RestField>(map.Values.Select(f => f.ToRestField()).ToList()) { objIdField };
+                retVal = new List<RestField>(map.Values.Select(f => f.ToRestField()).ToList()) { objIdField, RestField.GIDRestField };
 
                 retVal.AddRange(RestField.EditFields);
             }
