@@ -40,7 +40,7 @@ namespace Tests.Rest
                     { "f", "json" }, { "bbox", "1.5,2,3,4.25" }, { "bboxSR", "3857" }, { "size", "800,600" }, { "dpi", "96" },
                     { "format", "png32" }, { "layerDefs", "0:POP > 5;2:A = 1" }, { "layers", "show:0,2" }, { "transparent", "True" },
                     { "time", "86400000,172800000" },
-                    { "layerTimeOption", "{\"1\":{\"useTime\":true,\"timeDataCumulative\":false,\"timeOffset\":2.0,\"timeOffsetUnits\":\"esriTimeUnitsYears\"}}" },
+                    { "layerTimeOptions", "{\"1\":{\"useTime\":true,\"timeDataCumulative\":false,\"timeOffset\":2.0,\"timeOffsetUnits\":\"esriTimeUnitsYears\"}}" },
                     { "token", "" }
                 }, request);
             }

@@ -183,7 +183,7 @@ namespace ArcGISForCad.Rest.Maps
 			{
 				// The ToString output of each entry is joined with commas inside one pair of
 				// braces.
-				request.Add("layerTimeOption", "{" + string.Join(",", LayerTimeOptions) + "}");
+				request.Add("layerTimeOptions", "{" + string.Join(",", LayerTimeOptions) + "}");
 			}
 
 			// An empty token is still sent. Only a null token is left out.
