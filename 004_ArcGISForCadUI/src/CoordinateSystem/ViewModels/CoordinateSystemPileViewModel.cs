@@ -357,7 +357,12 @@ namespace ArcGISForCad.UI.CoordinateSystem.ViewModels
 
       var csFound = JsonCoordinateSystemRepository.Repository?.CoordinateSystems?
         .FirstOrDefault(x => x.Wkid == _geodataEpsgCode);
-      // If no entry matches the code, csFound is null here.
+      // If no entry matches the code, the user is told and the window stays open.
+      if (csFound == null)
+      {
+        MessageBox.Show(Strings.CoordinateSystem_NoSupportGEODATACoordinateSystemFound);
+        return;
+      }
       ResultantWkId = csFound.Wkid;
       ResultantWkt = csFound.Wkt;
       ResultantBoundingBox = csFound.BoundingBox;
