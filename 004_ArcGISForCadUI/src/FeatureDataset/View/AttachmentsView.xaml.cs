@@ -160,7 +160,7 @@ namespace ArcGISForCad.UI.FeatureDataset.View
         {
             // Keeps the list column from growing past the grid width minus the preview's minimum
             // width and the 5-pixel splitter, so the preview never collapses below C2.MinWidth.
-            C0.MaxWidth = AttachmentHolder_Grid.ActualWidth - C2.MinWidth - 5;
+            C0.MaxWidth = System.Math.Max(0, AttachmentHolder_Grid.ActualWidth - C2.MinWidth - 5);
         }
     }
 }
