@@ -167,7 +167,7 @@ namespace ArcGISForCad.UI.FeatureDataset.View
             // Cells hold FieldsViewModel objects, matched to the edited column by its header,
             // which is the field name.
             var field = ((DataRowView)e.Row.DataContext).Row.ItemArray.OfType<FieldsViewModel>().FirstOrDefault(x => Equals(x.Field.FieldName, e.Column.Header));
-            _resetValue = field.CurrentValue;
+            _resetValue = field?.CurrentValue;
         }
 
         private void DataGrid_OnCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
