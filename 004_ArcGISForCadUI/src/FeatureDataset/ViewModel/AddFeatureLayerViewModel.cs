@@ -90,6 +90,10 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
         public AfcDocumentFeatureLayer CommitFeatureLayer()
         {
             var dfl = CreateNewDocumentFeatureLayer();
+            if (dfl == null)
+            {
+                return null;
+            }
 
             // The layer must be added to the document before it is committed.
             if (!Doc.AddDocumentFeatureLayer(dfl))
