@@ -30,6 +30,13 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
             BuildDocumentFeatureLayers();
             StartWatching();
 
+            IsSharingEnabled = !Instance.IsUnknownWkt;
+            Instance.PropertyChanged += (s, args) =>
+            {
+                if (args.PropertyName != nameof(Instance.Wkt)) { return; }
+                IsSharingEnabled = !Instance.IsUnknownWkt;
+            };
+
             Commands.AddCommand("AddNewDocumentFeatureLayer", _ => AddNewDocumentFeatureLayer());
 
             Commands.AddCommand("ShareAll", ShareAll);
