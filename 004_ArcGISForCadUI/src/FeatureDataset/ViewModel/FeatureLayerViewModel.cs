@@ -167,9 +167,8 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
                 // reselected.
                 SubLayers.Clear();
                 RelevantFeatureSchemaViewModels.Clear();
-                // FeatureSchema here is whatever is currently selected, which can be a sub layer
-                // rather than the parent layer.
-                RelevantFeatureSchemaViewModels.Add(new FeatureSchemaViewModel(FeatureSchema));
+                // The parent layer schema is added first, whatever is currently selected.
+                RelevantFeatureSchemaViewModels.Add(new FeatureSchemaViewModel(featureLayer));
 
                 foreach (var changedSubLayer in featureLayer.SubLayers)
                 {
@@ -952,15 +951,14 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
 
         #region Private fields
         /// <summary>
-        /// These three backing fields are static, so every instance of this view model shares them;
-        /// each assignment through a property replaces the one dictionary that all open panels
-        /// read.
+        /// These three backing fields belong to each instance of this view model; each assignment
+        /// through a property replaces the dictionary that this panel reads.
         /// </summary>
-        private static ObservableDictionary<string, string> _branchVersionDisplayProperties =
+        private ObservableDictionary<string, string> _branchVersionDisplayProperties =
             new ObservableDictionary<string, string>();
-        private static ObservableDictionary<string, string> _webFeatureLayerDisplayProperties =
+        private ObservableDictionary<string, string> _webFeatureLayerDisplayProperties =
             new ObservableDictionary<string, string>();
-        private static ObservableDictionary<string, string> _webFeatureLayerConfigurationDisplayProperties =
+        private ObservableDictionary<string, string> _webFeatureLayerConfigurationDisplayProperties =
             new ObservableDictionary<string, string>();
 
 
