@@ -291,6 +291,9 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
 
         public static int CompareConvertibleValues(IConvertible val1, IConvertible val2)
         {
+            // A null value sorts before any non-null value, and two nulls are equal.
+            if (val1 == null) return val2 == null ? 0 : -1;
+            if (val2 == null) return 1;
             // Both values must be of the same comparable type. Primitive CompareTo throws an
             // ArgumentException for a different type.
             return ((IComparable) val1).CompareTo(val2);
