@@ -186,7 +186,7 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
 
             // The visibility record must be filled before the old view models are cleared, so
             // rebuilt sublayers can take back the visibility the user saw. Ids already present
-            // keep their first value, so a later reload does not overwrite it.
+            // take the latest value, so each reload keeps what the user last saw.
             LoadSublayerVisibilityRecord(SubLayersViewModels);
 
             SubLayersViewModels.Clear();
@@ -195,16 +195,15 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
             // change notification and bindings pick up the new instance.
             SubLayersViewModels = new ObservableCollection<SubImageryLayerViewModel>(
                 imageLayer.SubLayers.Select((f) => new SubImageryLayerViewModel((AfcWebImageSubLayer)f, this, _sublayerVisibilityRecord)));
+
+            BuildSubLayers();
         }
 
         private void LoadSublayerVisibilityRecord(IEnumerable<SubImageryLayerViewModel> viewModels)
         {
             foreach (SubImageryLayerViewModel viewModel in viewModels)
             {
-                if (!_sublayerVisibilityRecord.ContainsKey(viewModel.Id))
-                {
-                    _sublayerVisibilityRecord.Add(viewModel.Id, viewModel.IsSubLayerVisible);
-                }
+                _sublayerVisibilityRecord[viewModel.Id] = viewModel.IsSubLayerVisible;
 
                 // Recurses into nested sublayers so every level of the tree is captured, not only
                 // the top one.
