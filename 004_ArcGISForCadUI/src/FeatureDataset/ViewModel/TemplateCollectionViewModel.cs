@@ -40,7 +40,14 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
         /// </summary>
         internal async void ImportTemplateAsync(object x)
         {
-            await _templateService.ImportTemplateAsync(SelectedTemplate);
+            try
+            {
+                await _templateService.ImportTemplateAsync(SelectedTemplate);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine(ex);
+            }
         }
 
 
