@@ -169,8 +169,8 @@ namespace ArcGISForCad.UI.Location.ViewModels
         }
 
         /// <summary>
-        /// This is async void, so an exception from the locator is not caught here. A result from a
-        /// slower search can also replace one from a later search.
+        /// This is async void, so an exception from the locator is caught here and leaves the
+        /// results empty. A result from a slower search can also replace one from a later search.
         /// </summary>
         private async void Geocode()
         {
@@ -192,15 +192,22 @@ namespace ArcGISForCad.UI.Location.ViewModels
                 return;
             }
 
-            // The third argument is passed as 0.
-            var result = await SelectedLocator.Geocode(SearchText, CurrentDocument, 0);
-            if (result == null)
+            try
             {
-                return;
+                // The third argument is passed as 0.
+                var result = await SelectedLocator.Geocode(SearchText, CurrentDocument, 0);
+                if (result == null)
+                {
+                    return;
+                }
+
+                _searchResults = new List<AfcGeocodeResult>(result.Values);
+                Notify(nameof(SearchResults));
             }
-            
-            _searchResults = new List<AfcGeocodeResult>(result.Values);
-            Notify(nameof(SearchResults));
+            catch (Exception)
+            {
+                // The search failed; the results stay empty.
+            }
         }
 
         private void HighlightResult(object param)
