@@ -139,13 +139,15 @@ namespace ArcGISForCad.UI.MapLayers.ViewModels
                             IsAdding = false;
                         }
                     }
-
-                    // This runs on every path through the try, including after a successful add,
-                    // so the error text is set even when the dialog is closing.
-                    IsAdding = false;
-                    SetError(string.IsNullOrWhiteSpace(validationInfo.ErrorMessage)
-                        ? Strings.AddDataByUrl_UnableToAddDataByUrl
-                        : validationInfo.ErrorMessage);
+                    else
+                    {
+                        // This runs only when validation fails, so no error text is set when the
+                        // dialog is closing.
+                        IsAdding = false;
+                        SetError(string.IsNullOrWhiteSpace(validationInfo.ErrorMessage)
+                            ? Strings.AddDataByUrl_UnableToAddDataByUrl
+                            : validationInfo.ErrorMessage);
+                    }
                 }
                 catch (Exception)
                 {
