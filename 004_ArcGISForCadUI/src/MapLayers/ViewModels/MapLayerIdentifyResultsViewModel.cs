@@ -65,7 +65,11 @@ public class MapLayerIdentifyResultsViewModel : ViewModel
         {
             foreach (var key in Keys.Skip(1))
             {
-                _tables.Add(key, CreateTable(key, results_keys[key]));
+                var table = CreateTable(key, results_keys[key]);
+                lock (_tables)
+                {
+                    _tables.Add(key, table);
+                }
             }
         });
     }
@@ -93,7 +97,13 @@ public class MapLayerIdentifyResultsViewModel : ViewModel
             if (!Set(nameof(SelectedKey), ref _selectedKey, value)) return;
             // A key whose table is not built yet is still stored as selected, so choosing it again
             // later does not refresh the view because Set reports no change.
-            if (_tables.TryGetValue(SelectedKey, out var table))
+            DataTable table;
+            bool found;
+            lock (_tables)
+            {
+                found = _tables.TryGetValue(SelectedKey, out table);
+            }
+            if (found)
             {
                 ResultDataTable = table;
             }
@@ -136,10 +146,11 @@ public class MapLayerIdentifyResultsViewModel : ViewModel
         foreach (var rowPayload in rowPayloads)
         {
             var row = dt.NewRow();
-            // Values are placed by position, not by name, so each row's keys must come in the same
-            // order as the column set; a row with fewer or differently ordered keys puts values
-            // under the wrong columns.
-            row.ItemArray = rowPayload.Values.ToArray();
+            // Values are placed by column name; a column missing from a row keeps its default
+            // value.
+            row.ItemArray = dt.Columns.Cast<DataColumn>()
+                .Select(c => rowPayload.TryGetValue(c.ColumnName, out var v) ? (object)v : null)
+                .ToArray();
             dt.Rows.Add(row);
         }
 
