@@ -48,9 +48,8 @@ namespace ArcGISForAutoCAD.API
                 //Create the list of fields
                 fieldList ??= new List<string>();
 
-                // The write lock is taken on the active document, not on doc; the two can differ
-                // when a caller passes a non-active document.
-                using (Active.Document.LockDocument(DocumentLockMode.Write))
+                // The write lock is taken on doc, the document whose database is edited.
+                using (doc.LockDocument(DocumentLockMode.Write))
                 {
                     //Start a transaction
                     using (var trans = doc.Database.TransactionManager.StartTransaction())
