@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Windows.Threading;
 
 using Autodesk.AutoCAD.ApplicationServices.Core;
 
@@ -38,7 +39,11 @@ internal class IndoorsExtension : SupportedAFAExtension
             false
         );
         // The window stays up only for this fixed delay; nothing else closes it.
-        Thread.Sleep(2000);
+        DispatcherFrame splashFrame = new();
+        DispatcherTimer splashTimer = new() { Interval = TimeSpan.FromMilliseconds(2000) };
+        splashTimer.Tick += (s, e) => { splashTimer.Stop(); splashFrame.Continue = false; };
+        splashTimer.Start();
+        Dispatcher.PushFrame(splashFrame);
         indoorsSplashScreen.Close();
         // The command line echoes the application name after the splash closes.
         CommandLineMessageService.WriteMessage(AfaLiterals.IndoorsApplicationName);
