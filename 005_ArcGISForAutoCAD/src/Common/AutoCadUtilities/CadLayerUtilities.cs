@@ -222,7 +222,11 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
 
         public static void Show(this LayerTableRecord cadLayer)
         {
-            cadLayer.UpgradeOpen();
+            if (!cadLayer.IsWriteEnabled)
+            {
+                cadLayer.UpgradeOpen();
+            }
+
             cadLayer.IsHidden = false;
             // Mirrors Hide: the frozen state of the current layer is left as it is.
             if (!cadLayer.IsCurrentLayer())
