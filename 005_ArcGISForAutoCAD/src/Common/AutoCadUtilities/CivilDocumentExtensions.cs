@@ -77,11 +77,11 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
                     continue;
                 }
 
-                // The search stops at the first group without a standard query and reports no
-                // match, even if a later group would match.
+                // Groups without a standard query are skipped and the search goes on to later
+                // groups.
                 if (ptGrp.GetQuery() is not StandardPointGroupQuery standardQry)
                 {
-                    return ObjectId.Null;
+                    continue;
                 }
 
                 var queryStr = "(RawDescription='" + descriptionPrefix + "*')";
