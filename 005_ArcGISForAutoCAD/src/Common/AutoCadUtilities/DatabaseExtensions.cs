@@ -185,19 +185,18 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
         }
 
         /// <summary>
-        /// Gets the names of all of the (nonxref) blocks in the current document.
+        /// Gets the names of all of the (nonxref) blocks in the given database.
         /// </summary>
         public static IList<string> GetBlockNames(this Database database)
         {
             var blockNames = new List<string>();
 
-            // This reads Active.Database, not the database the method is called on; the argument
-            // is unused.
-            using (var tr = Active.Database.TransactionManager.StartTransaction())
+            // This reads the database the method is called on.
+            using (var tr = database.TransactionManager.StartTransaction())
             {
                 try
                 {
-                    if (!(tr.GetObject(Active.Database.BlockTableId, OpenMode.ForRead) is BlockTable blockTable))
+                    if (!(tr.GetObject(database.BlockTableId, OpenMode.ForRead) is BlockTable blockTable))
                     {
                         return blockNames;
                     }
