@@ -54,7 +54,7 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
 
             // The mapping holds every cloned object, including owned sub-objects, not just the
             // top-level entities.
-            return mapping.Cast<IdPair>().Select(pair => pair.Value).ToList();
+            return mapping.Cast<IdPair>().Where(pair => pair.IsCloned).Select(pair => pair.Value).ToList();
         }
 
         public static ObjectId GetOwningGroupId(this Entity entity)
