@@ -94,9 +94,9 @@ namespace ArcGISForAutoCAD.Common.AutoCadUtilities
             using (acadDocument.LockDocument())
             using (Transaction transaction = acadDocument.Database.TransactionManager.StartTransaction())
             {
-                // The query is lazy, so it is not evaluated until after the transaction and
-                // document lock are disposed.
-                IEnumerable<ObjectId> parentIds = GetParentIds(entityIds, transaction);
+                // The query is lazy, so it is evaluated here while the transaction and
+                // document lock are still active.
+                IEnumerable<ObjectId> parentIds = GetParentIds(entityIds, transaction).ToList();
                 transaction.Commit();
                 return parentIds;
             }
