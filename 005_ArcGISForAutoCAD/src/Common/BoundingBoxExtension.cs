@@ -28,7 +28,7 @@ public static class BoundingBoxExtension
 
             // Adding both points normalizes the corners, so swapped min/max still give valid
             // extents.
-            var extents = new Extents3d();
+            var extents = new Extents3d(minPoint, minPoint);
             extents.AddPoint(minPoint);
             extents.AddPoint(maxPoint);
             return extents.ToBoundingBox(wkt);
@@ -50,7 +50,7 @@ public static class BoundingBoxExtension
         var minPoint = new Point3d(boundingBox.XMin, boundingBox.YMin, 0);
         var maxPoint = new Point3d(boundingBox.XMax, boundingBox.YMax, 0);
 
-        var extents = new Extents3d();
+        var extents = new Extents3d(minPoint, minPoint);
         extents.AddPoint(minPoint);
         extents.AddPoint(maxPoint);
         return extents;
