@@ -238,9 +238,9 @@ namespace ArcGISForAutoCAD.Common
                     blockReference.ScaleFactors = new Scale3d(factor);
                 }
 
-                // Only a non-annotative block definition gets the current annotation scale context
+                // Only an annotative block definition gets the current annotation scale context
                 // added to its reference.
-                if (blockTableRecord.Annotative == AnnotativeStates.False)
+                if (blockTableRecord.Annotative == AnnotativeStates.True)
                     ObjectContexts.AddContext(blockReference, contextCollection.CurrentContext);
 
                 var id = space.AppendEntity(blockReference);
@@ -872,6 +872,8 @@ namespace ArcGISForAutoCAD.Common
                     catch (System.Exception ex)
                     {
                         ex.LogDebug();
+                        acadDatabase.DisableUndoRecording(false);
+                        afaDoc.MarkAsModified();
                         return;
                     }
                     finally
@@ -904,6 +906,7 @@ namespace ArcGISForAutoCAD.Common
                         foreach (var pointFeatureInfo in pointFeatureInfos)
                         {
                             if (pointFeatureInfo.NewObjectId == pointFeatureInfo.OrigObjectId) continue; //the feature has not been reassigned, so don't switch
+                            if (pointFeatureInfo.NewObjectId == ObjectId.Null) continue; //no new object has been created, so keep the original
 
                             // The tracked feature id moves to the new object before the original
                             // is erased.
