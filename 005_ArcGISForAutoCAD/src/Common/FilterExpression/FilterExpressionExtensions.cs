@@ -17,7 +17,7 @@ namespace ArcGISForAutoCAD.Common.FilterExpression
         /// </summary>
         public static SelectionFilter ToSelectionFilter(this ConditionBase condition)
         {
-            var test = ToResultBuffer(condition).AsArray();
+            var test = ToResultBuffer(condition)?.AsArray() ?? new TypedValue[0];
             return new SelectionFilter(test);
         }
 
@@ -60,15 +60,21 @@ namespace ArcGISForAutoCAD.Common.FilterExpression
                     var value = (conditionBase as Condition).ToTypedValue();
                     if (value.TypeCode != (int) Autodesk.AutoCAD.Runtime.LispDataType.Nil)
                     {
-                        rb.AddTypedValue(value);
+                        rb.AddRange((conditionBase as Condition).ToResultBuffer());
                     }
                 }
                 else if (type == typeof(AndCondition) || type.IsSubclassOf(typeof(AndCondition)))
                 {
                     var andCondition = conditionBase as AndCondition;
-                    // Nested groups add their values flat. And/Or operator markers are never
-                    // written here.
-                    rb.AddRange(andCondition.ToResultBuffer());
+                    // A nested AND group is wrapped in its operator markers here; an OR group
+                    // writes its own.
+                    var andBuffer = andCondition.ToResultBuffer();
+                    if (andBuffer != null)
+                    {
+                        rb.Add(new TypedValue((int) DxfCode.Operator, "<AND"));
+                        rb.AddRange(andBuffer);
+                        rb.Add(new TypedValue((int) DxfCode.Operator, "AND>"));
+                    }
                 }
                 else if (type == typeof(OrCondition) || type.IsSubclassOf(typeof(OrCondition)))
                 {
@@ -130,12 +136,13 @@ namespace ArcGISForAutoCAD.Common.FilterExpression
                 return null;
             }
 
-            var resultBuffer = new ResultBuffer().AddConditions(orCondition.Conditions);
-            if (resultBuffer.GetCount() <= 0)
+            var resultBuffer = new ResultBuffer(new TypedValue((int) DxfCode.Operator, "<OR")).AddConditions(orCondition.Conditions);
+            if (resultBuffer.GetCount() <= 1)
             {
                 return null;
             }
 
+            resultBuffer.Add(new TypedValue((int) DxfCode.Operator, "OR>"));
             return resultBuffer;
         }
 
