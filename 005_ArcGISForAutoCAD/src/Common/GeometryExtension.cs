@@ -30,10 +30,12 @@ namespace ArcGISForAutoCAD.Common
             var startParam = arc.StartParam;
             // Dividing by numberOfPoints - 1 rather than numberOfPoints puts the last point
             // exactly on EndParam.
-            var deltaParam = (arc.EndParam - startParam) / (numberOfPoints - 1);
+            var deltaParam = (arc.EndParam - startParam) / Math.Max(1, numberOfPoints - 1);
             for (var i = 0; i < numberOfPoints; i++)
             {
-                var pointParam = startParam + i * deltaParam;
+                // A single point (a sweep of one to two degrees) goes on EndParam, so the arc's end
+                // vertex is kept.
+                var pointParam = numberOfPoints == 1 ? arc.EndParam : startParam + i * deltaParam;
                 var point = arc.GetPointAtParameter(pointParam);
                 var straightSegment = new StraightSegment
                 {
@@ -186,7 +188,9 @@ namespace ArcGISForAutoCAD.Common
                 Destination = ellipse.EndPoint.ToAfcGeometry(),
                 CenterPoint = ellipse.Center.ToAfcGeometry(),
                 MajorAxis = ellipse.MajorRadius,
-                IsMinor = ellipse.EndAngle - ellipse.StartAngle < Math.PI,
+                IsMinor = (ellipse.EndAngle - ellipse.StartAngle < 0
+                    ? ellipse.EndAngle - ellipse.StartAngle + 2 * Math.PI
+                    : ellipse.EndAngle - ellipse.StartAngle) < Math.PI,
                 IsClockWise = ellipse.Normal.Z < 0,
                 Rotation = Math.Atan(ellipse.MajorAxis.Y / ellipse.MajorAxis.X),
                 Ratio = ellipse.MinorRadius / ellipse.MajorRadius,
@@ -261,7 +265,7 @@ namespace ArcGISForAutoCAD.Common
                             transaction.GetObject(id, OpenMode.ForRead, false, true) as PolylineVertex3d;
                         if (vertex != null && vertex.VertexType == Vertex3dType.SimpleVertex)
                         {
-                            vertices.Add(vertex);
+                            vertices.Add((PolylineVertex3d)vertex.Clone());
                         }
                     }                    
                 }
@@ -299,6 +303,14 @@ namespace ArcGISForAutoCAD.Common
                             continue;
                         }
                         part.AppendSegment(new StraightSegment() { Destination = vertice.Position.ToAfcGeometry() });
+                    }
+                    // The vertices read from the database are copies, released here.
+                    if (polyline3D.Database != null)
+                    {
+                        foreach (var vertice in vertices)
+                        {
+                            vertice.Dispose();
+                        }
                     }
                     return part;
             }
