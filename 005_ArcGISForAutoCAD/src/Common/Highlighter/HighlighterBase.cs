@@ -48,7 +48,7 @@ namespace ArcGISForAutoCAD.Common.Highlighter
                 new IntegerCollection(),
                 new IntegerCollection());
             // Returns the middle grip. For example, with 3 grips, index 3/2 = 1 is used.
-            return gripPoints.Count == 0? gripPoints[0] : gripPoints[gripPoints.Count / 2];
+            return gripPoints.Count == 0? new Point3d() : gripPoints[gripPoints.Count / 2];
         }
     }
 }
