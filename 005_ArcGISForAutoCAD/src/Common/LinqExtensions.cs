@@ -31,12 +31,12 @@ namespace ArcGISForAutoCAD.Common
         /// </summary>
         public static IEnumerable<T> OfType<T>(this Autodesk.AutoCAD.EditorInput.SelectionSet selectionSet, Transaction tr, OpenMode openMode) where T : DBObject
         {
-            return selectionSet.Cast<ObjectId>().OfType<T>(tr, openMode);
+            return selectionSet.GetObjectIds().OfType<T>(tr, openMode);
         }
 
         public static IEnumerable<T> OfType<T>(this Autodesk.AutoCAD.EditorInput.SelectionSet selectionSet, Transaction tr) where T : DBObject
         {
-            return selectionSet.Cast<ObjectId>().OfType<T>(tr, OpenMode.ForRead);
+            return selectionSet.GetObjectIds().OfType<T>(tr, OpenMode.ForRead);
         }
 
         /// <summary>
