@@ -17,9 +17,14 @@ namespace ArcGISForAutoCAD.Common.SplashScreen
         {
             ArcGISForCad.UI.SplashScreen.SplashScreen splashScreen = new ArcGISForCad.UI.SplashScreen.SplashScreen{ DataContext = new SplashScreenViewModel(AfcSession.CurrentSession.SessionService)};
             Core.Application.ShowModelessWindow(Core.Application.MainWindow.Handle,splashScreen,false);
-            // The thread sleeps on the UI thread, so the application does not respond until the
-            // splash closes.
-            System.Threading.Thread.Sleep(2000);
+            // Messages are pumped on the UI thread while waiting, so the splash can render and
+            // repaint until it closes.
+            System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            while (stopwatch.ElapsedMilliseconds < 2000)
+            {
+                System.Windows.Forms.Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
             splashScreen.Close();
         }
         
