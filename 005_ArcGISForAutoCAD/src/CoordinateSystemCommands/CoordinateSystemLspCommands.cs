@@ -136,9 +136,9 @@ namespace ArcGISForAutoCAD.CoordinateSystemCommands
         public static object AddDatumTransformation(ResultBuffer argument)
         {
             var resultBuffer = new ResultBuffer();
-            // There is no point parsing when fewer than eight arguments arrive, the count of two
-            // references plus two full step groups.
-            if (argument == null || argument.AsArray().Length < 8)
+            // There is no point parsing when fewer than six arguments arrive, the count of two
+            // references plus one full step group.
+            if (argument == null || argument.AsArray().Length < 6)
             {
                 return resultBuffer.AddLispErr(Strings.LispError_MissingArgumentGeneric);
             }
