@@ -100,7 +100,10 @@ public class GeoLocationDataOverrule : ObjectOverrule
 
         // Don't update if the object is open in another document (like preview)
         if (doc.AcadDocument?.Database != dbObject.Database)
+        {
+            base.Open(dbObject, mode);
             return;
+        }
 
         if (mode == OpenMode.ForWrite)
         {
