@@ -426,9 +426,9 @@ namespace ArcGISForAutoCAD.Document
 
         public bool AddDocumentFeatureLayers(IEnumerable<AfcDocumentFeatureLayer> layers)
         {
-            // The result starts from false and is combined with &, so it is always false, although
-            // every layer is still added. The non-short-circuit & makes sure each call runs.
-            return layers.Aggregate(false, (current, lyr) => current & AddDocumentFeatureLayer(lyr));
+            // The result starts from true and is combined with &, so it is true only when every
+            // layer is added. The non-short-circuit & makes sure each call runs.
+            return layers.Aggregate(true, (current, lyr) => current & AddDocumentFeatureLayer(lyr));
         }
 
         internal void AddDefaultFeatureLayers()
@@ -738,16 +738,16 @@ namespace ArcGISForAutoCAD.Document
             if (layer == null)
                 return;
             var downgrade = AfaTrackingLayerManager.GetTrackingLayer(layer).DowngradeLayer(transaction);
-            var downgrades = downgrade;
+            var downgrades = AfaConditionService.EscapeAutoCadWildCardCharacters(downgrade);
 
             foreach (var symbol in layer.Subtypes.Values)
             {
                 var otherDowngrade = AfaTrackingLayerManager.GetTrackingLayer(symbol).DowngradeLayer(transaction);
-                downgrades += $",{otherDowngrade}";
+                downgrades += $",{AfaConditionService.EscapeAutoCadWildCardCharacters(otherDowngrade)}";
             }
 
             layer.FilterExpression = new AndCondition()
-                .AddCondition(new LayerCondition(AfaConditionService.EscapeAutoCadWildCardCharacters(downgrades)));
+                .AddCondition(new LayerCondition(downgrades));
             var copyLayer = layer.DeepClone();
             copyLayer.DomainCollection = DomainCollection;
             copyLayer.SymbolLayerName = downgrade;
@@ -1276,7 +1276,7 @@ namespace ArcGISForAutoCAD.Document
 
             MarkAsModified();
             if (Active.Map.HasWebImageLayers)
-                Task.Run(() => Active.AfaDoc.DrawAll(true));
+                _ = Active.AfaDoc.DrawAll(true);
             return true;
         }
 
@@ -1866,7 +1866,7 @@ namespace ArcGISForAutoCAD.Document
         {
             if (!AppUtilities.CheckNetwork())
                 return false;
-            // Undo recording is disabled here and never re-enabled in this method.
+            // Undo recording is disabled here and re-enabled once the transaction is committed.
             using (AcadDocument.LockDocument())
             {
                 AcadDocument.Database.DisableUndoRecording(true);
@@ -1926,6 +1926,7 @@ namespace ArcGISForAutoCAD.Document
                         // The transaction is committed even on failure or early return, so
                         // repaired symbol layers persist.
                         transaction.Commit();
+                        AcadDocument.Database.DisableUndoRecording(false);
                     }
                 }
             }
@@ -2405,11 +2406,14 @@ namespace ArcGISForAutoCAD.Document
             viewportSettings.IgnoreDynamic = ignoreDynamic;
             // Only the most recent view per viewport is queued. The timer drains the queue, which
             // throttles redraws while the user pans or zooms.
-            _pendingViewSettings[viewportSettings.ViewportId] = new DispatchViewSettings
+            lock (_pendingViewSettings)
             {
-                ViewDispatcher = Dispatcher.CurrentDispatcher,
-                ViewDto = new DocumentViewDto(viewportSettings)
-            };
+                _pendingViewSettings[viewportSettings.ViewportId] = new DispatchViewSettings
+                {
+                    ViewDispatcher = Dispatcher.CurrentDispatcher,
+                    ViewDto = new DocumentViewDto(viewportSettings)
+                };
+            }
         }
 
         internal override List<int> ColorFromLayer(AfcDocumentFeatureLayer documentFeatureLayer)
@@ -2528,9 +2532,14 @@ namespace ArcGISForAutoCAD.Document
             // Only display the last one
             _mapTimer.Stop();
             // Takes a snapshot so that view changes arriving during dispatch do not change the
-            // collection being enumerated. The Clear below then drops everything that was
-            // captured.
-            var viewportSettings = new List<DispatchViewSettings>(_pendingViewSettings.Values);
+            // collection being enumerated. The snapshot and the Clear happen together, so only
+            // what was captured is dropped.
+            List<DispatchViewSettings> viewportSettings;
+            lock (_pendingViewSettings)
+            {
+                viewportSettings = new List<DispatchViewSettings>(_pendingViewSettings.Values);
+                _pendingViewSettings.Clear();
+            }
             foreach (var viewport in viewportSettings)
             {
                 // The timer fires on a thread-pool thread. Drawing is therefore marshalled back to
@@ -2540,7 +2549,6 @@ namespace ArcGISForAutoCAD.Document
                     await Map.DrawMapLayers(viewport.ViewDto, DrawGeoImage);
                 });
             }
-            _pendingViewSettings.Clear();
             _mapTimer.Start();
         }
 
