@@ -37,7 +37,7 @@ namespace ArcGISForAutoCAD.Document
             {
                 // This DWG read only confirms that the file opens and reports the error if it does
                 // not. ImportFromFile then reads the file again under its own nested lock.
-                var sourceDb = new Database(false, true);
+                using var sourceDb = new Database(false, true);
 
                 try
                 {
@@ -59,7 +59,7 @@ namespace ArcGISForAutoCAD.Document
             {
                 var curDb = doc.AcadDocument.Database;
 
-                var sourceDb = new Database(false, true);
+                using var sourceDb = new Database(false, true);
 
                 try
                 {
