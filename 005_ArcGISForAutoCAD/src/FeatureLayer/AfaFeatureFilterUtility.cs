@@ -15,11 +15,13 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 // Values are compared whole and case-sensitively, so only exact names in the comma
                 // list change.
                 var targetValues = condition.TargetValue.ToString().Split(',');
+                var escapedOldCadLayerName = AfaConditionService.EscapeAutoCadWildCardCharacters(oldCadLayerName);
+                var escapedNewCadLayerName = AfaConditionService.EscapeAutoCadWildCardCharacters(newCadLayerName);
                 for (var i = 0; i < targetValues.Count(); i++)
                 {
-                    if (targetValues[i] == oldCadLayerName)
+                    if (targetValues[i] == escapedOldCadLayerName)
                     {
-                        targetValues[i] = newCadLayerName;
+                        targetValues[i] = escapedNewCadLayerName;
                     }
                 }
 
