@@ -385,10 +385,11 @@ internal class AfaFeatureLayerSymbol : AfcFeatureLayerSymbol
 
                 // Create the layer
                 Autodesk.AutoCAD.Colors.Color? layerColor = webColor == null ? null : GenerateColor((Color)webColor);
-                // If creation does not return a good id, control falls through to the final return
-                // and still reports true.
+                // If creation does not return a good id, the layer is reported as missing.
                 if (db.CreateAutoCadLayer(layerName, layerColor).IsGood())
                     return true;
+
+                return false;
             }
             catch (Exception ex)
             {
