@@ -300,10 +300,20 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 using (Active.Document.LockDocument())
                 {
                     // Undo recording is off during discard because server-driven changes cannot be
-                    // undone locally; an exception in between leaves it disabled.
+                    // undone locally; it is turned back on afterwards in every case.
                     Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
-                    await WebFeatureLayerDiscardEdits(Active.AfaDoc, Active.Map.WebFeatureLayers);
-                    Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                    try
+                    {
+                        await WebFeatureLayerDiscardEdits(Active.AfaDoc, Active.Map.WebFeatureLayers);
+                    }
+                    catch (System.Exception exc)
+                    {
+                        CommandLineMessageService.WriteExceptionMessage(exc);
+                    }
+                    finally
+                    {
+                        Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                    }
                 }
             }
         }
@@ -633,8 +643,18 @@ namespace ArcGISForAutoCAD.FeatureLayer
             {
                 // Every shareable document layer is both published and excluded from the map.
                 Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
-                await AfaFeatureLayerService.Instance.ShareAsFeatureServiceAsync(Active.AfaDoc, featureLayersToPublish, featureLayersToPublish);
-                Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                try
+                {
+                    await AfaFeatureLayerService.Instance.ShareAsFeatureServiceAsync(Active.AfaDoc, featureLayersToPublish, featureLayersToPublish);
+                }
+                catch (System.Exception exc)
+                {
+                    CommandLineMessageService.WriteExceptionMessage(exc);
+                }
+                finally
+                {
+                    Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                }
             }
         }
 
@@ -655,10 +675,20 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 using (Active.Document.LockDocument())
                 {
                     // Undo recording is suspended for the synchronize, as for discard; it is
-                    // turned back on only when the await completes normally.
+                    // turned back on when the await ends, whether or not it succeeds.
                     Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
-                    await WebFeatureLayerSynchronize(Active.AfaDoc, Active.Map.WebFeatureLayers);
-                    Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                    try
+                    {
+                        await WebFeatureLayerSynchronize(Active.AfaDoc, Active.Map.WebFeatureLayers);
+                    }
+                    catch (System.Exception exc)
+                    {
+                        CommandLineMessageService.WriteExceptionMessage(exc);
+                    }
+                    finally
+                    {
+                        Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                    }
                 }
             }
         }
