@@ -473,13 +473,13 @@ namespace ArcGISForAutoCAD.FeatureLayer
          var data = readOnlyParam.Data.AsArray();
          foreach (var tv in data)
          {
-            // Any group-290 boolean in the "ESRI_ReadOnly" record that is non-zero grants full
-            // Insert, Update and Query. Only when every such value is zero, or none is present,
-            // does the layer come back as None.
-            if (tv.TypeCode == 290 && Convert.ToInt16(tv.Value) != 0) return EditCapabilities.Insert | EditCapabilities.Update | EditCapabilities.Query;
+            // Any group-290 boolean in the "ESRI_ReadOnly" record that is non-zero makes the layer
+            // None. Only when every such value is zero, or none is present, does the layer get
+            // full Insert, Update and Query.
+            if (tv.TypeCode == 290 && Convert.ToInt16(tv.Value) != 0) return EditCapabilities.None;
          }
 
-         return EditCapabilities.None;
+         return EditCapabilities.Insert | EditCapabilities.Update | EditCapabilities.Query;
       }
       private static EditCapabilities Get370ServiceQueryOnly(this DBDictionary dictionary, Transaction transaction)
       {
