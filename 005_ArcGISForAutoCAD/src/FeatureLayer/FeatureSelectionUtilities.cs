@@ -110,11 +110,11 @@ namespace ArcGISForAutoCAD.FeatureLayer
             var keyPair2 = new Point3d(afaDoc.ProjectArea.XMax, afaDoc.ProjectArea.YMax, 0);
             var promptSelectionResult = sds.SelectCrossingWindow(keyPair1, keyPair2, featureSchema.ToSelectionFilter());
 
-            // An empty crossing window gives a non-OK status, and then nothing is reported as
+            // An empty crossing window gives a non-OK status, and then every layer object lies
             // outside.
             if (promptSelectionResult.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK)
             {
-                return Array.Empty<ObjectId>();
+                return schemaObjectIds;
             }
 
             // The ids are copied before the selection set is disposed, so the lazy Where below
