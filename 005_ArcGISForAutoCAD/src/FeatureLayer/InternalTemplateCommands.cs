@@ -81,7 +81,7 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 HyperlinkBase = itemUrl
             };
 
-            if (properties.ContainsKey("Description"))
+            if (properties.ContainsKey("Description") && properties["Description"] != null)
             {
                 // Path.GetFileName strips any directory part from the title, so the output stays
                 // inside the output folder.
