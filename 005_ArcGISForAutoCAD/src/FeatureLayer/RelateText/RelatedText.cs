@@ -475,12 +475,15 @@ namespace ArcGISForAutoCAD.FeatureLayer.RelateText
                     // text as modified.
                     StopRelatedTextReactors(Active.AfaDoc);
 
+                    try
+                    {
                     using (doc.LockDocument())
                     {
                         using (var t = db.TransactionManager.StartOpenCloseTransaction())
                         {
                             foreach (var id in Active.AfaDoc.RelatedTextAppendedObjects)
                             {
+                                if (id.IsErased) continue;
                                 var ent = (Entity)t.GetObject(id, OpenMode.ForWrite);
                                 var dictId = ent.ExtensionDictionary;
                                 if (!dictId.IsValid) continue;
@@ -501,7 +504,11 @@ namespace ArcGISForAutoCAD.FeatureLayer.RelateText
                     // The list is cleared after commit; if the transaction throws, the ids stay
                     // queued for the next idle point.
                     Active.AfaDoc.RelatedTextAppendedObjects.Clear();
-                    StartRelatedTextReactors(Active.AfaDoc);
+                    }
+                    finally
+                    {
+                        StartRelatedTextReactors(Active.AfaDoc);
+                    }
                 }
 
                 if (Active.AfaDoc.RelatedTextModifiedObjects == null)
@@ -577,6 +584,8 @@ namespace ArcGISForAutoCAD.FeatureLayer.RelateText
             // cascading back.
             StopRelatedTextReactors(afaDoc);
 
+            try
+            {
             var db = doc.Database;
             using (doc.LockDocument())
             {
@@ -584,6 +593,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.RelateText
                 {
                     foreach (var id in afaDoc.RelatedTextModifiedObjects)
                     {
+                        if (id.IsErased) continue;
                         var ent = (Entity)t.GetObject(id, OpenMode.ForWrite);
                         var entExtId = ent.ExtensionDictionary;
                         // Text without a link record is skipped before UpdateLinkedText so
@@ -597,8 +607,11 @@ namespace ArcGISForAutoCAD.FeatureLayer.RelateText
                     t.Commit();
                 }
             }
-
-            StartRelatedTextReactors(afaDoc);
+            }
+            finally
+            {
+                StartRelatedTextReactors(afaDoc);
+            }
         }
     }
 }
