@@ -135,10 +135,10 @@ namespace ArcGISForAutoCAD.FeatureLayer.Tracker
 
             List<ObjectContext> objectContexts = null;
 
-            if (dbObject.Annotative == AnnotativeStates.False)
+            if (dbObject.Annotative == AnnotativeStates.True)
             {
-                // Annotation scale contexts are captured only for non-annotative objects; for
-                // annotative ones the list stays null and nothing is re-added on restore.
+                // Annotation scale contexts are captured only for annotative objects; for
+                // non-annotative ones the list stays null and nothing is re-added on restore.
                 objectContexts = Autodesk.AutoCAD.Internal.ObjectContexts.GetContexts(dbObject, "ACDB_ANNOTATIONSCALES");
 
                 if (collectedProperties.ContainsKey(nameof(BlockReference.ScaleFactors)))
@@ -146,7 +146,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.Tracker
                     var val = collectedProperties[nameof(BlockReference.ScaleFactors)];
                     if (val is Scale3d scale3D)
                     {
-                        // Non-annotative objects get their scale factors multiplied by the current
+                        // Annotative objects get their scale factors multiplied by the current
                         // view scale, so a block at 1.0 saved under a view scale of 0.5 is
                         // recorded as 0.5.
                         collectedProperties[nameof(BlockReference.ScaleFactors)] = scale3D.MultiplyBy(currentViewScale);
@@ -216,7 +216,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.Tracker
                 aecEntity.Description = entityFeatureProperties.PropertiesDictionary["Description"].ToString();
             }
 
-            if (dbObject.Annotative == AnnotativeStates.False && entityFeatureProperties.ObjectContexts != null)
+            if (dbObject.Annotative == AnnotativeStates.True && entityFeatureProperties.ObjectContexts != null)
             {
                 foreach (var objectContext in entityFeatureProperties.ObjectContexts)
                 {
