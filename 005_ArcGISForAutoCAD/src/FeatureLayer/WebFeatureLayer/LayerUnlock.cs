@@ -42,9 +42,9 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
                 if (submLayer is null) continue;
 
                 var subLayerRecord = submLayer?.GetLayerTableRecord(transaction);
-                returnValue[submLayer!] = subLayerRecord!.IsLocked;
+                returnValue[submLayer!] = subLayerRecord?.IsLocked;
 
-                HasFrozenLayers |= subLayerRecord.IsFrozen;
+                HasFrozenLayers |= subLayerRecord?.IsFrozen == true;
 
             }
 
