@@ -86,66 +86,72 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
             }
 
             // Undo recording is switched off for the whole draw, so painting does not land on the
-            // undo stack. It is turned back on only at the end; an exception in between would
-            // leave it off.
+            // undo stack. It is turned back on at the end, also when the draw throws.
             afaDoc.AcadDocument.Database.DisableUndoRecording(true);
 
-            AdjustFieldValues(featureLayer);
-
-            // create tracking layer
-            var trackingLayer = afaDoc.AfaTrackingLayerManager.AddTrackingLayer(featureLayer, afaDoc);
-            // Tracking is paused while painting, so entities appended by the painter are not
-            // recorded as new local edits; it is restored only after every painted feature is
-            // registered.
-            trackingLayer.PauseTracking();
-            var features = DrawWebFeatureLayer(afaDoc, featureLayer);
-
-            // refresh the last edit time
-            featureLayer.UpdateLastEditTime(afaDoc, featureLayer.DefinitionExpression);
-            using (afaDoc.AcadDocument.LockDocument())
+            AfaTrackingLayer trackingLayer = null;
+            IReadOnlyCollection<WebFeatureRecord> features;
+            try
             {
-                // pick up the cached properties
-                using (var transaction = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
+                AdjustFieldValues(featureLayer);
+
+                // create tracking layer
+                trackingLayer = afaDoc.AfaTrackingLayerManager.AddTrackingLayer(featureLayer, afaDoc);
+                // Tracking is paused while painting, so entities appended by the painter are not
+                // recorded as new local edits; it is restored only after every painted feature is
+                // registered.
+                trackingLayer.PauseTracking();
+                features = DrawWebFeatureLayer(afaDoc, featureLayer);
+
+                // refresh the last edit time
+                featureLayer.UpdateLastEditTime(afaDoc, featureLayer.DefinitionExpression);
+                using (afaDoc.AcadDocument.LockDocument())
                 {
-                    // Cached properties and labels are reattached in separate committed
-                    // transactions, so the labels step sees the committed property changes.
-                    trackingLayer.ReattachCachedEntityProperties(features, transaction);
-                    transaction.Commit();
-                }
-
-                // pick up the cached labels
-                using (var transaction = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
-                {
-                    trackingLayer.ReattachLabels(features, transaction);
-                    transaction.Commit();
-                }
-
-                // set editing capabilities and layer locking
-                using (var transaction = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
-                {
-                    // The lock is set in the same transaction that registers the painted features,
-                    // so both changes are committed together.
-                    featureLayer.AdjustLayerLock(afaDoc, transaction);
-
-                    trackingLayer.SetAutoTrackedFeatureRecords(features, transaction);
-                    transaction.Commit();
-
-                    // check that all features get tracked properly during editor reactions
-                    if (trackingLayer.GetTrackedFeatureRecords().Count() != features.Count)
+                    // pick up the cached properties
+                    using (var transaction = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
                     {
-                        // if this error occurs, then the AfaTrackingLayer is unusable for ArcGIS for AutoCAD
-                        DisplayMessageService.CommandLineMessageService.WriteMessage(ArcGISForCad.Resources.Localization.Strings.WebFeatureLayer_TrackingError);
-                        // This transaction has already been committed, so the lock is applied
-                        // through a transaction that has finished.
-                        featureLayer.SetLocked(true, afaDoc, transaction);
+                        // Cached properties and labels are reattached in separate committed
+                        // transactions, so the labels step sees the committed property changes.
+                        trackingLayer.ReattachCachedEntityProperties(features, transaction);
+                        transaction.Commit();
+                    }
+
+                    // pick up the cached labels
+                    using (var transaction = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
+                    {
+                        trackingLayer.ReattachLabels(features, transaction);
+                        transaction.Commit();
+                    }
+
+                    // set editing capabilities and layer locking
+                    using (var transaction = afaDoc.AcadDocument.Database.TransactionManager.StartTransaction())
+                    {
+                        // The lock is set in the same transaction that registers the painted features,
+                        // so both changes are committed together.
+                        featureLayer.AdjustLayerLock(afaDoc, transaction);
+
+                        trackingLayer.SetAutoTrackedFeatureRecords(features, transaction);
+
+                        // check that all features get tracked properly during editor reactions
+                        if (trackingLayer.GetTrackedFeatureRecords().Count() != features.Count)
+                        {
+                            // if this error occurs, then the AfaTrackingLayer is unusable for ArcGIS for AutoCAD
+                            DisplayMessageService.CommandLineMessageService.WriteMessage(ArcGISForCad.Resources.Localization.Strings.WebFeatureLayer_TrackingError);
+                            // The lock is applied before this transaction is committed.
+                            featureLayer.SetLocked(true, afaDoc, transaction);
+                        }
+
+                        transaction.Commit();
                     }
                 }
             }
+            finally
+            {
+                // restart tracking
+                trackingLayer?.RestoreTracking();
 
-            // restart tracking
-            trackingLayer.RestoreTracking();
-
-            afaDoc.AcadDocument.Database.DisableUndoRecording(false);
+                afaDoc.AcadDocument.Database.DisableUndoRecording(false);
+            }
 
             // The document is marked modified even though undo recording was off, so the freshly
             // drawn features get saved.
@@ -365,10 +371,10 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
                 return false;
             }
 
-            // When the layer is already locked this branch always tries to unlock, whatever
-            // isLocked asks for, and the return compares the new state with the requested one. A
-            // call asking to lock a locked layer therefore unlocks it and returns false.
-            if (featureLayer.IsLocked)
+            // When unlocking is requested this branch unlocks the layer, and the return compares
+            // the new state with the requested one. A call asking to lock a layer, locked or not,
+            // takes the locking path below.
+            if (!isLocked)
             {
                 // if web-service supports editing
                 if (!featureLayer.ServiceSupportsEditing)
@@ -591,9 +597,9 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
                 var newFeatureBatches = featuresToAddAsNew.Batch(featureLayer.SynchronizeFeatureBatchSize).Select(i => i.ToList()).ToList();
                 foreach (var batchedNewFeatures in newFeatureBatches)
                 {
-                    // The retry reuses UpdateFeatures on the same feature objects, whose OID
-                    // attribute still holds the service id that came back as missing.
-                    newResults.AddRange(featureLayer.UpdateFeatures(batchedNewFeatures, afaDoc.Map));
+                    // The retry sends the same feature objects through AddFeatures, so the service
+                    // creates them as new features.
+                    newResults.AddRange(featureLayer.AddFeatures(batchedNewFeatures, afaDoc.Map));
                 }
                 var (successfulNewFeatures, failedNewFeatures) = newResults.GetResultsForLog();
 
@@ -764,9 +770,9 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
                 append = $"{webFeatureLayer.SubtypeField} NOT IN ({string.Join(",", webFeatureLayer.Subtypes.Values.Select(st => $"{st.Value}"))}) OR {webFeatureLayer.SubtypeField} IS NULL";
             }
 
-            // The definition expression and the subtype clause are joined without parentheses, so
-            // the "OR ... IS NULL" part is not limited by the definition expression.
-            whereClauseBuilder.Append(parentIncludesDefinitionExpression ? " AND " + append : append);
+            // The subtype clause is parenthesized when joined to the definition expression, so
+            // the "OR ... IS NULL" part stays limited by the definition expression.
+            whereClauseBuilder.Append(parentIncludesDefinitionExpression ? " AND (" + append + ")" : append);
 
             return whereClauseBuilder.ToString();
         }
@@ -787,7 +793,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
 
             if (!string.IsNullOrWhiteSpace(featureLayer.DefinitionExpression))
             {
-                whereClauseBuilder.Append($" AND {featureLayer.DefinitionExpression}");
+                whereClauseBuilder.Append($" AND ({featureLayer.DefinitionExpression})");
             }
 
             return whereClauseBuilder.ToString();
