@@ -207,6 +207,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
             catch (Exception ex)
             {
               exceptionFound = true;
+              commitErrorsFound = true;
               rb.AddLispErr(ex.Message);
             }
             finally
@@ -323,8 +324,8 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
     [LispFunction("esri_webFeatureLayer_extract")]
     public static object WebFeatureLayerExtract(ResultBuffer arguments)
     {
-      // This function has no try/catch, so an exception here reaches the LISP caller as an
-      // unhandled .NET error.
+      // Only the extraction is wrapped in try/catch, so an exception before it reaches the LISP
+      // caller as an unhandled .NET error.
       var doc = Active.AfaDoc;
 
       if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
@@ -339,14 +340,24 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
         return new ResultBuffer().AddLispErr(Strings.LispError_FeatureLayerNotFound);
 
       // Undo is off while the layer is extracted, so the extraction cannot be undone step by step;
-      // it is turned back on only when the transaction finishes without an exception.
+      // it is turned back on when the transaction finishes, whether or not it succeeded.
       doc.AcadDocument.Database.DisableUndoRecording(true);
-      using (var tr = doc.AcadDocument.Database.TransactionManager.StartTransaction())
+      try
       {
-        doc.ExtractWebFeatureLayer(featureLayer, tr);
-        tr.Commit();
+        using (var tr = doc.AcadDocument.Database.TransactionManager.StartTransaction())
+        {
+          doc.ExtractWebFeatureLayer(featureLayer, tr);
+          tr.Commit();
+        }
       }
-      doc.AcadDocument.Database.DisableUndoRecording(false);
+      catch (Exception ex)
+      {
+        return new ResultBuffer().AddLispErr(ex.Message);
+      }
+      finally
+      {
+        doc.AcadDocument.Database.DisableUndoRecording(false);
+      }
       // The drawing is marked as modified so the user is asked to save the extracted entities.
       doc.MarkAsModified();
 
@@ -785,9 +796,9 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
           {
             // A block type is set only when a block name is known, either from the DESCRIPTION
             // just given or from the existing descriptor; otherwise the TYPE value is ignored.
-            if (keys.ContainsKey("DESCRIPTION") &&
-                (!string.IsNullOrWhiteSpace(Convert.ToString(keys["DESCRIPTION"])) ||
-                 !string.IsNullOrWhiteSpace(schema.Symbol.SymbolDescriptor)))
+            if ((keys.ContainsKey("DESCRIPTION") &&
+                 !string.IsNullOrWhiteSpace(Convert.ToString(keys["DESCRIPTION"]))) ||
+                !string.IsNullOrWhiteSpace(schema.Symbol.SymbolDescriptor))
             {
               schema.Symbol.SymbolType = AfaPointSymbolTypeEnum.Insert.DisplayName;
             }
@@ -1258,10 +1269,16 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
           var httpTask = Task.Run(() => client.GetAsync(targetAtch.RestLink)) ;
 
           var res2 = httpTask.Result;
+          if (!res2.IsSuccessStatusCode)
+          {
+            fs.Close();
+            File.Delete(saveToPath);
+            return resBuffer.AddLispErr(Strings.LispError_GenericError);
+          }
           Task.Run(async () =>
           {
-            // The stream is closed only when the copy succeeds; the response status is not
-            // checked, so an error body would also be written to the file.
+            // The stream is closed only when the copy succeeds; only a successful response is
+            // written to the file.
             await res2.Content.CopyToAsync(fs);
             fs.Close();
 
