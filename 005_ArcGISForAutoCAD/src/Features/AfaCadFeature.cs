@@ -410,7 +410,10 @@ namespace ArcGISForAutoCAD.Features
                 var points = GetGeometricExtent(ent);
                 if (points == null)
                     continue;
-                expandedBoundingBox.AddExtents(points.Value);
+                if (!validExtents)
+                    expandedBoundingBox = points.Value;
+                else
+                    expandedBoundingBox.AddExtents(points.Value);
                 validExtents = true;
             }
 
@@ -521,8 +524,10 @@ namespace ArcGISForAutoCAD.Features
             if (field == null || string.IsNullOrEmpty(field.FieldName))
                 return false;
 
-            // This is null on a read-only layer and is passed on to PersistLabelLink unchecked.
+            // This is null on a read-only layer, and no link can be stored then.
             var attributeDictionary = GetAttributeDictionary(transaction);
+            if (attributeDictionary == null)
+                return false;
 
             // The link record stores the current value, or the field default when there is none,
             // so the Xrecord always holds a value as well as the 341 link.
@@ -832,8 +837,7 @@ namespace ArcGISForAutoCAD.Features
                 {
                     _propertyFields = GetPropertyFields(featureSchema, dbObject, transaction);
                     // Label links stored on the object are added after the other property fields.
-                    // Add throws on a duplicate name, and the outer catch then stops the rest of
-                    // the load.
+                    // A stored label link replaces any other property field of the same name.
                     InitializeLabelPropertyFields(featureSchema, attributeXData, transaction);
                 }
 
@@ -903,12 +907,13 @@ namespace ArcGISForAutoCAD.Features
                 if (featureSchema != null && _propertyFields.Any())
                     foreach (var kvp in _propertyFields)
                     {
+                        if (!Attributes.ContainsKey(kvp.Key)) continue;
                         var convertible = Attributes[kvp.Key];
                         var field = featureSchema.Fields.FirstOrDefault(f => f.FieldName.Equals(kvp.Key));
                         var convertibleProperty = kvp.Value.GetAttributeValue(field, transaction);
                         // Writes only when the values differ, so unchanged entities are not opened
                         // for write.
-                        if (!convertibleProperty.Equals(convertible))
+                        if (!Equals(convertibleProperty, convertible))
                             // Don't edit if the values are equivalent
                             kvp.Value.SetPropertyFromAttribute(convertible, field, transaction);
                     }
@@ -1105,7 +1110,7 @@ namespace ArcGISForAutoCAD.Features
                     t => attributeDictionary[t]));
 
             if (labeledPropertyFields.ToList().Any())
-                labeledPropertyFields.ToList().ForEach(x => _propertyFields.Add(x.Key, x.Value));
+                labeledPropertyFields.ToList().ForEach(x => _propertyFields[x.Key] = x.Value);
 
         }
 
