@@ -200,9 +200,9 @@ internal class AfaUdpPropertyField : AfaPropertyField
 					// Writing divides by the same factor that reading multiplies by, so a read
 					// followed by a write leaves the stored value unchanged.
 					var factorOrigin = GetUdpScaleFactor(dbObject.Database, d);
-					// The cast throws unless the value is boxed as a double; the catch below turns
-					// that into a false result.
-					cogoPoint.SetUDPValue(d, (double) value / factorOrigin);
+					// The conversion throws unless the value converts to a double; the catch below
+					// turns that into a false result.
+					cogoPoint.SetUDPValue(d, value.ToDouble(null) / factorOrigin);
 					return true;
 				}
 
@@ -211,7 +211,7 @@ internal class AfaUdpPropertyField : AfaPropertyField
 					return true;
 
 				case UDPInteger i:
-					cogoPoint.SetUDPValue(i, (int) value);
+					cogoPoint.SetUDPValue(i, value.ToInt32(null));
 					return true;
 
 				default:
