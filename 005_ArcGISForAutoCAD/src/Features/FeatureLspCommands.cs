@@ -121,8 +121,8 @@ namespace ArcGISForAutoCAD.Features
                         if (!layer.ContainsSubtype(subLayerName))
                             return new ResultBuffer().AddLispErr(Strings.LispError_SubtypeNotFound);
 
-                        // The subtype is matched with InsensitiveComparisonString. In
-                        // GetUniqueValues, by contrast, the name is compared as a plain string.
+                        // The subtype is matched with InsensitiveComparisonString. GetUniqueValues
+                        // matches the name the same way.
                         var subLayer = ((AfcLayer)layer).SubLayers.FirstOrDefault(sl => subLayerName.Equals((string)sl.Name));
                         schema = subLayer as FeatureLayers.Interface.IFeatureSchema;
                         if (schema is null)
@@ -388,7 +388,7 @@ namespace ArcGISForAutoCAD.Features
 
                     // If the subtype exists but no sublayer of the matching type is found, the
                     // whole layer's schema is used instead of returning an error.
-                    var subLayer = ((AfcLayer)layer).SubLayers.FirstOrDefault(sl => subLayerName.Equals((string)sl.Name)) as FeatureLayers.Subtype.AfcDocumentSubtypeLayer;
+                    var subLayer = ((AfcLayer)layer).SubLayers.FirstOrDefault(sl => ((InsensitiveComparisonString)subLayerName).Equals((string)sl.Name)) as FeatureLayers.Subtype.AfcDocumentSubtypeLayer;
                     if (!(subLayer is null))
                         featureLayerSchema = subLayer;
                 }
