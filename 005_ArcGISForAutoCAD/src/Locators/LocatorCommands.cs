@@ -238,7 +238,7 @@ namespace ArcGISForAutoCAD.Locators
                 string url;
                 using (new AfaStatusBarMessage(Strings.AddData_RequestingURL))
                 {
-                    var strPo = new PromptStringOptions(Environment.NewLine + Strings.AddData_Url + ": ")
+                    var strPo = new PromptStringOptions(System.Environment.NewLine + Strings.AddData_Url + ": ")
                     { AllowSpaces = false };
 
                     var promptResult = Common.Active.Editor.GetString(strPo);
