@@ -75,11 +75,9 @@ namespace ArcGISForAutoCAD.Maps
 
                     // Get the last layer id and then add the layer
                     var lastLayerId = Active.AfaDoc.Map.LastLayerId + 1;
-                    // The task returned by AddWebImageLayer is not awaited here; the fixed
-                    // two-second sleep below gives it time before control returns to LISP, with no
-                    // guarantee the add has finished.
-                    Active.AfaDoc.AddWebImageLayer(newLayer);
-                    Thread.Sleep(2000);
+                    // The add runs on a pool thread through Task.Run and is waited on, so the layer
+                    // exists before control returns to LISP and add failures reach the catch.
+                    System.Threading.Tasks.Task.Run(() => Active.AfaDoc.AddWebImageLayer(newLayer)).GetAwaiter().GetResult();
                     return retList.AddLispInt(lastLayerId);
                 
             }
