@@ -95,7 +95,7 @@ public class TransientGeoImage : Transient
             wd.Geometry.Polygon(_points);
             // The image spans the extents: for example a 200 by 100 extent at (10,20) maps the
             // image from (10,20) to (210,120).
-            return wd.Geometry.Image(_img, _insertionPoint, Vector3d.XAxis * _geogWidth, Vector3d.YAxis * _geogHeight, TransparencyMode.TransparencyOff);
+            return wd.Geometry.Image(_img, _insertionPoint, Vector3d.XAxis * _geogWidth, Vector3d.YAxis * _geogHeight, TransparencyMode.Transparency8Bit);
         }
         catch (Exception)
         {
