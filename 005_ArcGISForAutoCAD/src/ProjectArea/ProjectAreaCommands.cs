@@ -35,9 +35,10 @@ namespace ArcGISForAutoCAD.ProjectArea
                 Autodesk.AutoCAD.Runtime.CommandFlags.NoPaperSpace)]
         public void ProjectAreaCommand()
         {
-            // With no project area nothing is prompted, so the keyword menu never appears.
+            // With no project area yet, go straight to setting one.
             if (Active.AfaDoc.ProjectArea is null)
             {
+                SetProjectArea();
                 return;
             }
 
