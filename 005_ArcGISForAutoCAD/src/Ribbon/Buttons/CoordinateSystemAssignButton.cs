@@ -135,9 +135,10 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
         {
             // Reads Active.Map directly; the button watches no map state, so the text is taken at
             // click time.
-            var title = ArcGISForAutoCADCommonActive.Map.IsUnknownWkt
+            var map = ArcGISForAutoCADCommonActive.Map;
+            var title = map == null || map.IsUnknownWkt
                 ? Strings.CoordinateSystem_No_WKT_found
-                : ArcGISForAutoCADCommonActive.Map.Wkt;
+                : map.Wkt;
             AfaMessageBox.Show(
                 Strings.Common_CoordinateSystem,
                 Strings.CoordinateSystem_WKT,
