@@ -69,7 +69,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
                 _isInitializing = true;
                 // The list is built on the dispatcher that created the button, because ribbon
                 // items must be added on the UI thread.
-                await _currentDispatcher.BeginInvoke(new Action(async delegate
+                await await _currentDispatcher.InvokeAsync(new Func<Task>(async delegate
                 {
                     await AddButtonsAsync();
                 }));
