@@ -1386,7 +1386,8 @@ namespace ArcGISForAutoCAD.Services
           using (var tran = Active.Database.TransactionManager.StartTransaction())
           {
             // filter ids by schema and transform into parent ids
-            var selectedIds = impliedIds.Select(id => id.GetGroupId(tran)).Distinct().ToArray();
+            var schemaIds = new HashSet<ObjectId>(ids);
+            var selectedIds = impliedIds.Where(id => schemaIds.Contains(id)).Select(id => id.GetGroupId(tran)).Distinct().ToArray();
             cadFeatures.AddRange(selectedIds.Select(id => new AfaCadFeature(id, afaDoc, featureSchema, tran)));
             tran.Commit();
           }
