@@ -576,10 +576,12 @@ namespace ArcGISForAutoCAD.Services
 
                 using (var tr = database.TransactionManager.StartTransaction())
                 {
+                    var added = false;
                     try
                     {
                         var rasterImageDef = RasterGetImageDef(OpenImageDictionary(OpenMode.ForWrite, database, tr), fileName, out var rasterImageDefId, tr);
-                        return RasterImageAdd(database, rasterImageDef, rasterImageDefId, basePoint.GetValueOrDefault(), height, width, tr);
+                        added = RasterImageAdd(database, rasterImageDef, rasterImageDefId, basePoint.GetValueOrDefault(), height, width, tr);
+                        return added;
                     }
                     catch (Exception)
                     {
@@ -587,9 +589,10 @@ namespace ArcGISForAutoCAD.Services
                     }
                     finally
                     {
-                        // The commit runs even after a failure or a false result, so work finished
-                        // before the failure is kept.
-                        tr.Commit();
+                        // The commit runs only when the image was fully added; otherwise the
+                        // transaction is aborted on dispose.
+                        if (added)
+                            tr.Commit();
                     }
                 }
             }
