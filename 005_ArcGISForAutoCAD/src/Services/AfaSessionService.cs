@@ -53,7 +53,7 @@ namespace ArcGISForAutoCAD.Services
 
         version = fv.ProductVersion;
 
-        // The short form drops zero parts: major 3, minor 2, build 0 gives "3.2".
+        // The short form drops trailing zero parts: major 3, minor 2, build 0 gives "3.2".
         if (getAbbreviatedVersion)
         {
           int versionMajor = fv.ProductMajorPart;
@@ -62,7 +62,7 @@ namespace ArcGISForAutoCAD.Services
 
           version = versionMajor.ToString();
 
-          if (versionMinor > 0)
+          if (versionMinor > 0 || versionBuild > 0)
           {
             version += $".{versionMinor}";
           }
