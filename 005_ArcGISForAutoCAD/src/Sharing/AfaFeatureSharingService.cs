@@ -352,7 +352,8 @@ namespace ArcGISForAutoCAD.Sharing
                         {
                             // The commit happens even after a failure, so partial layer moves are
                             // kept rather than rolled back.
-                            t.Commit();
+                            if (afaDoc.AcadDocument.Database.TransactionManager.TopTransaction == t)
+                                t.Commit();
                         }
 
                         if (!succeeded)
@@ -395,9 +396,8 @@ namespace ArcGISForAutoCAD.Sharing
                                 {
                                     e.WriteExceptionDebugMessage();
                                     succeeded = false;
-                                    // LogAndReAdd can run once per failed object here and again in
-                                    // the outer catch, so the same layers may be re-added more
-                                    // than once.
+                                    // LogAndReAdd runs at most once, and the publish stops after
+                                    // this layer.
                                     LogAndReAdd();
                                 }
                             }
@@ -405,8 +405,9 @@ namespace ArcGISForAutoCAD.Sharing
                         catch (Exception e)
                         {
                             e.WriteExceptionDebugMessage();
+                            if (succeeded)
+                                LogAndReAdd();
                             succeeded = false;
-                            LogAndReAdd();
                         }
                         finally
                         {
@@ -417,6 +418,9 @@ namespace ArcGISForAutoCAD.Sharing
                             webFeatureLayers.Add(newAfaLayer);
                         }
                     }
+
+                    if (!succeeded)
+                        return false;
                 }
             }
 
@@ -508,7 +512,7 @@ namespace ArcGISForAutoCAD.Sharing
             {
                 return null;
             }
-            catch (AggregateException e)
+            catch (Exception e)
             {
                 e.WriteExceptionDebugMessage();
             }
@@ -526,7 +530,7 @@ namespace ArcGISForAutoCAD.Sharing
                     CommandLineMessageService.WriteMessage(Strings.Sharing_Subtypes_ErrorDescription);
                 }
 
-                // This also runs when an AggregateException left the response null. The generic
+                // This also runs when an exception left the response null. The generic
                 // message is used then, because `response?.ErrorMessage` is null.
                 if (response is not { Success: true })
                 {
