@@ -577,9 +577,11 @@ namespace ArcGISForAutoCAD.TestCommands
                         Active.Map.FeatureLayers.Where(a =>
                                 a.GeometryType == GeometryType.PolylineGeometry)
                             .ToList());
+                    if (textFeatureClass == null || boundariesFeatureClass == null) return;
                     // The same name is used both for the drawing layer and for the feature layer,
                     // so the lookup further down depends on the two being equal.
                     var outName = commandHelper.PromptString("Enter output name", false);
+                    if (outName == null) return;
                     var layerId = Active.Document.Database.CreateAutoCadLayer(outName);
 
                     var featureLayerName = outName;
