@@ -54,6 +54,7 @@ namespace IndoorsForAutoCAD
       catch (System.Exception e)
       {
         MessageBox.Show(Strings.ImportConfiguration_CannotOpenFile + Environment.NewLine + e.Message, Strings.ApplicationName, MessageBoxButton.OK, MessageBoxImage.Error);
+        database.Dispose();
         return false;
       }
 
@@ -76,6 +77,7 @@ namespace IndoorsForAutoCAD
           tr.Commit();
         }
       }
+      database.Dispose();
 
       // The recursive call reopens the file dialog. The loop ends when the user cancels or picks a
       // drawing that has a configuration.
