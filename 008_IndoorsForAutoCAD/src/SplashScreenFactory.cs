@@ -23,10 +23,14 @@ namespace IndoorsForAutoCAD
             // The splash is owned by the AutoCAD main window. Passing false means its size and
             // position are not saved or restored.
             Application.ShowModelessWindow(Application.MainWindow.Handle, splashScreen, false);
-            // Blocks the calling thread for 5000 ms, so the splash stays up for five seconds
-            // before it closes.
-            System.Threading.Thread.Sleep(5000);
-            splashScreen.Close();
+            // A timer closes the splash after five seconds without blocking the calling thread.
+            var closeTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(5000) };
+            closeTimer.Tick += (sender, e) =>
+            {
+                closeTimer.Stop();
+                splashScreen.Close();
+            };
+            closeTimer.Start();
             Common.Active.Editor.WriteMessage(Environment.NewLine + "ArcGIS Indoors for AutoCAD");
         }
     }
