@@ -157,7 +157,7 @@ namespace IndoorsForAutoCAD
                 // the lowered degrees.
                 foreach (var item in _AdjacencyList)
                 {
-                    item.Value.RemoveWhere(ver => itemsToRemove.Any(obj => obj.Equals(ver)));                
+                    item.Value.RemoveWhere(ver => itemsToRemove.Any(obj => obj.Equals(ver) || obj.Equals(_Index[ver.ID])));                
                 }
 
                 // One pass reports only the ends that dangle now. Repeating until nothing is
