@@ -249,6 +249,8 @@ namespace IndoorsForAutoCAD
                 }
                 finally
                 {
+                    Application.RemoveMessageFilter(messageFilter);
+                    Active.ValidationErrors.IsRunInProgress = false;
                     messageFilter.ProcessCanceled -= Filter_ProcessCanceled;
                 }
             }
