@@ -45,7 +45,10 @@ namespace IndoorsForAutoCAD
 
       if (!MapPoint.Equals(otherVertex.MapPoint))
       {
-        return -1;
+        int result = _point.X.CompareTo(otherVertex._point.X);
+        if (result == 0) result = _point.Y.CompareTo(otherVertex._point.Y);
+        if (result == 0) result = _point.Z.CompareTo(otherVertex._point.Z);
+        return result;
       }
 
       return 0;
