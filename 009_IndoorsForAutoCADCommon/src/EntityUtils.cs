@@ -205,9 +205,10 @@ namespace IndoorsForAutoCAD.Common
                         if (entity is BlockReference)
                         {
                             // Each nested call transforms its curves only by the nested insert's
-                            // own transform. The outer transform is not applied to them here.
+                            // own transform. The outer transform is then applied to them here.
                             foreach (var item in GetBlockReferenceInnerEntities(entity as BlockReference, transaction))
                             {
+                                item.Value.TransformBy(blockReference.BlockTransform);
                                 // Keys from nested calls are freshly generated, so duplicates are
                                 // not expected; the check only guards Add from throwing.
                                 if (result.ContainsKey(item.Key) == false)
