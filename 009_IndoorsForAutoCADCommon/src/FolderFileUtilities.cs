@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using IndoorsForAutoCAD.Resources.Localization;
 
@@ -51,9 +52,9 @@ public static class FolderFileUtilities
 
   public static string ReadTextFromPath(string path)
   {
-    // The text file is expected next to the template with the same name; the replace matches only
-    // lowercase ".dwt".
-    var strFilename = path.Replace(".dwt", ".txt");
+    // The text file is expected next to the template with the same name; the replace matches ".dwt"
+    // in any letter case.
+    var strFilename = Regex.Replace(path, Regex.Escape(".dwt"), ".txt", RegexOptions.IgnoreCase);
     if (!File.Exists(strFilename))
       return string.Empty;
 
