@@ -423,6 +423,7 @@ namespace IndoorsForAutoCAD.Common
             }
             List<Curve> processed = new List<Curve>() { notProcessed[0] };
             notProcessed.RemoveAt(0);
+            List<Curve> deferred = new List<Curve>();
             bool setBackwards = true;
             while (notProcessed.Count > 0)
             {
@@ -474,6 +475,10 @@ namespace IndoorsForAutoCAD.Common
                     {
                         processed.Add(pCurve);
                     }
+                    else
+                    {
+                        deferred.Add(pCurve);
+                    }
                     notProcessed.RemoveAt(pIndex);
                     setBackwards = false;
                 }
@@ -506,6 +511,7 @@ namespace IndoorsForAutoCAD.Common
                     notProcessed.RemoveAt(minIndex);
                 }
             }
+            processed.AddRange(deferred);
             return processed;
         }
 
