@@ -39,8 +39,8 @@ public class InsensitiveComparisonString
 
   public override int GetHashCode()
   {
-    // The hash uses the lowercase form so values that are equal ignoring case hash alike.
-    return _data.ToLower().GetHashCode();
+    // The hash ignores case the same way Equals does, so values that are equal ignoring case hash alike.
+    return StringComparer.OrdinalIgnoreCase.GetHashCode(_data);
   }
 
   public override string ToString()
