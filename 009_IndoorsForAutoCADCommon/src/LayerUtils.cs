@@ -38,7 +38,7 @@ public static class LayerUtils
     // Frozen layers are always skipped; off layers are skipped only when excludeOffLayers is true.
     foreach (ObjectId layerTableRecordId in (SymbolTable)transaction.GetObject(database.LayerTableId, OpenMode.ForRead) as LayerTable)
     {
-      var ltr = transaction.GetObject(layerTableRecordId, OpenMode.ForWrite) as LayerTableRecord;
+      var ltr = transaction.GetObject(layerTableRecordId, OpenMode.ForRead) as LayerTableRecord;
       if (!ltr.IsFrozen)
         if (!excludeOffLayers || !ltr.IsOff)
           list.Add(ltr.Name);
