@@ -284,7 +284,9 @@ namespace IndoorsForAutoCAD.Common
                             }
                             else
                             {
-                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(id.ToString(), id, id, isClosed, curves[key].Item1.LayerName, isInMemory: true), (curve.Clone() as Polyline)));
+                                // The curve keeps the key it came with; the curves of a block
+                                // share their definition's ids across its inserts.
+                                crackedCurves.Add(new Tuple<OIDWrapper, Curve>(new OIDWrapper(curves[key].Item1.Guid, id, id, isClosed, curves[key].Item1.LayerName, isInMemory: true), (curve.Clone() as Polyline)));
                             }
                         }
                     }

@@ -18,7 +18,7 @@ namespace IndoorsForAutoCAD.Common
 
         public OIDWrapper(string guid, ObjectId oid, ObjectId? backingObjectId = null, bool isClosed = false, string layerName = "Layer", bool isInMemory = false)
         {
-            Guid = (System.Guid.NewGuid()).ToString();
+            Guid = guid;
             ObjectId = oid;
             BackingObjectId = backingObjectId.HasValue ? backingObjectId.Value : oid;
             IsClosed = isClosed;
