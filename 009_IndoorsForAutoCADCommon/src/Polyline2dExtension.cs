@@ -82,7 +82,10 @@ namespace IndoorsForAutoCAD.Common
                             intersectionPoints.Add(pt);
                         }
                     }
-                    return true;
+                    if (intersectionPoints.Count > 0)
+                    {
+                        return true;
+                    }
                 }
                 // Collinear backtracks can appear as overlaps rather than point intersections, so
                 // they are checked on the vertices instead.
