@@ -57,7 +57,7 @@ namespace IndoorsForAutoCAD.Common
             using (Curve3d crv1 = polyline.GetGeCurve(tol))
             using (Curve3d crv2 = polyline.GetGeCurve(tol))
             using (CurveCurveIntersector3d cci = new CurveCurveIntersector3d(crv1, crv2,
-                new Vector3d(polyline.StartPoint.X, polyline.StartPoint.Y, polyline.StartPoint.Z), tol))
+                Vector3d.ZAxis, tol))
             {
                 var numIntersects = cci.NumberOfIntersectionPoints;
                 var numOverlaps = cci.OverlapCount();
@@ -81,7 +81,10 @@ namespace IndoorsForAutoCAD.Common
                             intersectionPoints.Add(pt);
                         }
                     }
-                    return true;
+                    if (intersectionPoints.Count > 0)
+                    {
+                        return true;
+                    }
                 }
                 // Collinear backtracks can appear as overlaps rather than point intersections, so
                 // they are checked on the vertices instead.
