@@ -247,8 +247,10 @@ namespace IndoorsForAutoCAD.UI
       }
 
       // HasError reflects only the last field the binding validated, as each indexer call resets
-      // it first.
-      if (HasError)
+      // it first, so every field is checked here through the indexer.
+      if (!string.IsNullOrEmpty(this[nameof(UnitBoundaryGapTolerance)]) ||
+          !string.IsNullOrEmpty(this[nameof(MinimumUnitArea)]) ||
+          !string.IsNullOrEmpty(this[nameof(MinimumUnitWidth)]))
         return false;
 
       return true;
