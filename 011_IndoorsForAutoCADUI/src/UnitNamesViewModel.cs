@@ -621,9 +621,8 @@ namespace IndoorsForAutoCAD.UI
             get
             {
                 var error = string.Empty;
-                // HasError reflects only the last property that was validated. Validating one
-                // property resets the flag set by another.
-                HasError = false;
+                // HasError reflects every validated property, whichever one is being validated now.
+                HasError = (!string.IsNullOrEmpty(UnitNameDelimiterTextString) && UnitNameDelimiterTextString.Length > 100) || UnitNameDelimiterIndex < 1 || UnitNameDelimiterIndex > 100;
 
                 if (columnName == nameof(UnitNameDelimiterTextString))
                 {
