@@ -19,6 +19,14 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void NotEqualConditionsOnOneSourceStayNotEqual()
+        {
+            var merged = (Condition)ConditionFactory.MergeConditions(new Condition("8", "3", Comparison.NotEqual), new Condition("8", "5", Comparison.NotEqual));
+
+            Assert.Equal(("3,5", Comparison.NotEqual), ((string)merged.TargetValue, merged.ComparisonType));
+        }
+
+        [Fact]
         public void ConditionsOnDifferentSourcesAreJoinedWithAnd()
         {
             var merged = ConditionFactory.MergeConditions(new Condition("8", "A"), new Condition("62", "1"));
