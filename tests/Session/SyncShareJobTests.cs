@@ -82,6 +82,21 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void SharedLayerWithEditorTrackingKeepsItsGlobalIdField()
+        {
+            NamedDrawing();
+            PointLayer("Hatches", "545500,6866500");
+
+            Share("Hatches");
+            using (var http = new HttpClient())
+            {
+                var layer = http.GetStringAsync($"{_server.Url}/server/rest/services/Hatches/FeatureServer/0?f=json").Result;
+                Assert.Contains("created_user", layer);
+                Assert.Contains("esriFieldTypeGlobalID", layer);
+            }
+        }
+
+        [Fact]
         public void FakeServerFailFailsTheNextSynchronizationOnly()
         {
             NamedDrawing();
