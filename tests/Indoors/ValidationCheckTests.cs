@@ -29,7 +29,10 @@ namespace Tests.Indoors
             drawing.Database.UsingTransaction(tr =>
             {
                 foreach (var id in EntityUtils.QueryEntities("Units", EntityUtils.PolylineTypeQuery))
-                    curves.Add(new(new OIDWrapper(id.ToString(), id, null, false, "Units"), tr.GetObjectAs<Curve>(id)));
+                    if (tr.GetObjectAs<DBObject>(id) is BlockReference insert)
+                        curves.AddRange(insert.GetBlockReferenceInnerEntities(tr).Select(inner => Tuple.Create(inner.Key, inner.Value)));
+                    else
+                        curves.Add(new(new OIDWrapper(id.ToString(), id, null, false, "Units"), tr.GetObjectAs<Curve>(id)));
                 curves = GeometryExtension.CrackCurvesAtIntersections(curves, null);
             });
             foreach (var (oid, curve) in curves)
@@ -112,6 +115,54 @@ namespace Tests.Indoors
             Assert.Contains("10,0 10,10 20,0 20,10 20,5", loops);
             var dangling = Assert.Single(graph.GetUnClosedObjects());
             Assert.Equal((P(25, 5), "Units"), (dangling.Value.Single(), dangling.Key.LayerName));
+        }
+
+        /// <summary>Makes the block of the entities in the drawing, its origin at 0,0.</summary>
+        private static ObjectId Block(IndoorsDrawing drawing, string name, params Entity[] entities)
+        {
+            ObjectId block = ObjectId.Null;
+            drawing.Database.UsingTransaction(tr =>
+            {
+                var record = new BlockTableRecord { Name = name };
+                block = ((BlockTable)tr.GetObject(drawing.Database.BlockTableId, OpenMode.ForWrite)).Add(record);
+                tr.AddNewlyCreatedDBObject(record, true);
+                foreach (var entity in entities)
+                {
+                    record.AppendEntity(entity);
+                    tr.AddNewlyCreatedDBObject(entity, true);
+                }
+            });
+            return block;
+        }
+
+        [Fact]
+        public void RoomInsideANestedBlockStandsWhereTheOuterInsertPutsIt()
+        {
+            var drawing = Drawing();
+            var room = Block(drawing, "Room", Polyline(true, 0, 0, 10, 0, 10, 10, 0, 10));
+            var wing = Block(drawing, "Wing", new BlockReference(P(5, 5), room));
+            drawing.Add(new BlockReference(P(100, 0), wing), "Units");
+
+            var (curves, graph) = Boundaries(drawing);
+
+            var (_, square) = Assert.Single(curves);
+            Assert.Equal((P(105, 5), P(115, 15)), (square.GeometricExtents.MinPoint, square.GeometricExtents.MaxPoint));
+            Assert.Single(graph.GetClosedObjects());
+        }
+
+        [Fact]
+        public void RoomsInsertedFromOneBlockAreEachALoop()
+        {
+            var drawing = Drawing();
+            var room = Block(drawing, "Room", new Line(P(0, 0), P(10, 0)), new Line(P(10, 0), P(10, 10)), new Line(P(10, 10), P(0, 10)), new Line(P(0, 10), P(0, 0)));
+            drawing.Add(new BlockReference(P(0, 0), room), "Units");
+            drawing.Add(new BlockReference(P(20, 0), room), "Units");
+
+            var (curves, graph) = Boundaries(drawing);
+
+            Assert.Equal(8, curves.Count);
+            Assert.Equal(2, graph.GetClosedObjects().Count);
+            Assert.Empty(graph.GetUnClosedObjects());
         }
 
         [Theory]
