@@ -24,9 +24,9 @@ public static class FolderFileUtilities
 
   public static string GetNameFromDwtPath(string path)
   {
-    // Only the lowercase ".dwt" text is removed, wherever it occurs in the name.
-    return GetNameFromPath(path)
-           ?.Replace(".dwt", string.Empty);
+    // The ".dwt" text is removed in any letter case, wherever it occurs in the name.
+    var name = GetNameFromPath(path);
+    return name == null ? null : Regex.Replace(name, Regex.Escape(".dwt"), string.Empty, RegexOptions.IgnoreCase);
   }
 
   public static string[] GetDwtFilesFromPath(string path)
