@@ -129,7 +129,8 @@ namespace IndoorsForAutoCAD.Common
                         else
                             intersectionPoints.Add(pt);
                     }
-                    return true;
+                    if (intersectionPoints.Count > 0)
+                        return true;
                 }
             }
             return polyline.GetVertices().IsRetracing(out intersectionPoints);
