@@ -488,13 +488,13 @@ namespace ArcGISForAutoCAD.FeatureLayer
          var drawingParam = transaction.GetObjectAs<Xrecord>(dictionary["QueryOnly"]);
          if (drawingParam == null) return EditCapabilities.Insert | EditCapabilities.Update | EditCapabilities.Query;
 
-         // Only DXF boolean entries count here. One non-zero flag among them is enough to return
-         // full capabilities.
+         // Only DXF boolean entries count here. One non-zero flag among them makes the service
+         // None, as WriteToDbDictionary writes the flag for a service without capabilities.
          if (drawingParam.Data.AsArray().Where(tv => tv.TypeCode == (int)DxfCode.Bool)
                          .Any(tv => Convert.ToInt16(tv.Value) != 0))
-            return EditCapabilities.Insert | EditCapabilities.Update | EditCapabilities.Query;
+            return EditCapabilities.None;
 
-         return EditCapabilities.None;
+         return EditCapabilities.Insert | EditCapabilities.Update | EditCapabilities.Query;
       }
       private static string GetConnectionUrl(this DBDictionary dictionary, Transaction transaction)
       {
