@@ -206,7 +206,7 @@ namespace ArcGISForAutoCAD.ProjectArea
                     var point2 = point1Result.Value;
                     // Extents3d orders the two corners, so picking them in any direction gives a
                     // valid min/max box.
-                    var screenPoint = new Extents3d();
+                    var screenPoint = new Extents3d(point1, point1);
                     screenPoint.AddPoint(point1);
                     screenPoint.AddPoint(point2);
                     // The box carries the map's WKT so the area stays tied to the drawing's
