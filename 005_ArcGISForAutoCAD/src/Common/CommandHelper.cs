@@ -283,7 +283,7 @@ namespace ArcGISForAutoCAD.Common
             }
 
             var secondPoint = secondPointResult.Value;
-            var extent = new Extents3d();
+            var extent = new Extents3d(firstPoint, firstPoint);
             extent.AddPoint(firstPoint);
             extent.AddPoint(secondPoint);
 
