@@ -126,5 +126,20 @@ namespace Tests.Session
             Assert.Contains("AUTHORITY[\\\"EPSG\\\", \\\"25832\\\"]", AfaStart.Run("(esri_coordsys_get)"));
             Assert.Equal($"(nil (\"Error\" . \"{Strings.CoordinateSystem_InvalidWKID}\"))", AfaStart.Run("(esri_coordsys_set 9999)").Trim());
         }
+
+        [Fact]
+        public void DatumTransformationOfASingleStepIsAdded()
+        {
+            AfaStart.NewDrawing();
+            Assert.True(SpinWait.SpinUntil(() => JsonCoordinateSystemRepository.Repository != null, TimeSpan.FromSeconds(30)));
+
+            // Two references and one group of four values: six arguments.
+            var nad27 = "GEOGCS[\\\"NAD27\\\",DATUM[\\\"North_American_Datum_1927\\\",SPHEROID[\\\"Clarke 1866\\\",6378206.4,294.9786982138982]],PRIMEM[\\\"Greenwich\\\",0],UNIT[\\\"degree\\\",0.0174532925199433]]";
+            var step = "GEOGTRAN[\\\"NAD_1927_To_WGS_1984_4\\\",METHOD[\\\"Geocentric_Translation\\\"]]";
+            Assert.DoesNotContain("Error", AfaStart.Run($"(esri_coordsys_datumTransformations_set \"{nad27}\" 4326 \"Direction\" \"Forward\" \"Step\" \"{step}\")"));
+            var listed = AfaStart.Run("(esri_coordsys_datumTransformations)");
+            Assert.Contains("(\"To\" . \"4326\")", listed);
+            Assert.Contains("(\"Direction\" . \"Forward\") (\"Step\" . \"GEOGTRAN[\\\"NAD_1927_To_WGS_1984_4\\\"", listed);
+        }
     }
 }
