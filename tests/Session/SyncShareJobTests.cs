@@ -7,6 +7,8 @@ using System.Threading;
 using ArcGISForCad.App;
 using ArcGISForCad.Rest.FeatureService;
 using ArcGISForCad.Resources.Localization;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Tests.MapServer;
 using Xunit;
 
@@ -156,6 +158,29 @@ namespace Tests.Session
 
             AfaStart.Run("Esri_TestGeometry", "");
             Assert.Equal(2, AfaStart.Run("LIST", "ALL", "").Split("LWPOLYLINE").Length - 1);
+        }
+
+        [Fact]
+        public void GeometryDrawsASmallArcOfAPolylineBackThroughItsEnd()
+        {
+            var db = AfaStart.NewDrawing();
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                // An arc of 1.5 degrees from (0,0) to (10,0), then a straight piece up to (10,10).
+                var polyline = new Polyline();
+                polyline.AddVertexAt(0, new Point2d(0, 0), Math.Tan(1.5 * Math.PI / 180 / 4), 0, 0);
+                polyline.AddVertexAt(1, new Point2d(10, 0), 0, 0, 0);
+                polyline.AddVertexAt(2, new Point2d(10, 10), 0, 0, 0);
+                ((BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite)).AppendEntity(polyline);
+                tr.AddNewlyCreatedDBObject(polyline, true);
+                tr.Commit();
+            }
+
+            AfaStart.Run("Esri_TestGeometry", "L");
+            Assert.Equal(2, AfaStart.Run("LIST", "ALL", "").Split("LWPOLYLINE").Length - 1);
+            var drawn = AfaStart.Run("LIST", "L", "");
+            Assert.Contains("at point  X=10.0000  Y=0.0000", drawn);
+            Assert.Contains("at point  X=10.0000  Y=10.0000", drawn);
         }
     }
 }
