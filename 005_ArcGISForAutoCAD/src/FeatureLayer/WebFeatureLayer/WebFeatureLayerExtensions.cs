@@ -748,7 +748,7 @@ namespace ArcGISForAutoCAD.FeatureLayer.WebFeatureLayer
             var parentIncludesDefinitionExpression = !string.IsNullOrWhiteSpace(webFeatureLayer.DefinitionExpression);
             if (parentIncludesDefinitionExpression)
             {
-                whereClauseBuilder.Append(webFeatureLayer.DefinitionExpression);
+                whereClauseBuilder.Append($"({webFeatureLayer.DefinitionExpression})");
             }
 
             if (!((IFeatureSchema)featureLayer).HasSubtypes)
