@@ -165,7 +165,7 @@ namespace ArcGISForAutoCAD.Features
             // This also catches the case where there are no grip points at all.
             if (points.Count <= 1)
                 return null;
-            var extents = new Extents3d();
+            var extents = new Extents3d(points[0], points[0]);
             foreach (var p in points)
                 if (p is Point3d point3D)
                     extents.AddPoint(point3D);
