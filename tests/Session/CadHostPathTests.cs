@@ -127,6 +127,34 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void RelatedLabelsStillReachTheirTextsAfterOneIsErased()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "100,110", "C");
+            var parcel = LastHandle(db);
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
+            AfaStart.Run("(esri_attributes_set (entlast) \"Parcels\" '((\"Owner\" . \"Jones\")))");
+            AfaStart.Run("(esri_label_generate \"Parcels\" \"Owner\")");
+            var label = LastHandle(db);
+            AfaStart.Run("TEXT", "150,105", "2", "0", "Jones");
+            var copy = LastHandle(db);
+            AfaStart.Run("TEXT", "160,105", "2", "0", "Jones");
+            var erased = Entities(db).Last();
+            Assert.Contains(string.Format(Strings.RelatedText_StatusMessage, 3), AfaStart.Run("ESRI_RelateText", label, copy, erased.Handle.ToString(), ""));
+
+            // One of the related texts is erased; the others still follow the attribute.
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                tr.GetObject(erased.ObjectId, OpenMode.ForWrite).Erase();
+                tr.Commit();
+            }
+            AfaStart.Run($"(esri_attributes_set (handent \"{parcel}\") \"Parcels\" '((\"Owner\" . \"Brown\")))");
+            Assert.Equal(new[] { "Brown", "Brown" }, Entities(db).OfType<DBText>().Select(t => t.TextString));
+        }
+
+        [Fact]
         public void TracedBoundaryIsClosed()
         {
             var db = AfaStart.NewDrawing();
