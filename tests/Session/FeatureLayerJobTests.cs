@@ -118,6 +118,20 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void LockedAgainStaysLockedAndUnlockedAgainStaysUnlocked()
+        {
+            AddSampleSite();
+
+            // Layer 1 is Poles.
+            AfaStart.Run("ESRI_FeatureLayer", "1", "lOcked", "True");
+            AfaStart.Run("ESRI_FeatureLayer", "1", "lOcked", "True");
+            Assert.Contains("(\"EDITMODE\" . \"QUERY\")", AfaStart.Run("(esri_webFeatureLayer_get \"Poles\")"));
+            AfaStart.Run("ESRI_FeatureLayer", "1", "lOcked", "False");
+            AfaStart.Run("ESRI_FeatureLayer", "1", "lOcked", "False");
+            Assert.Contains("(\"EDITMODE\" . \"EDIT\")", AfaStart.Run("(esri_webFeatureLayer_get \"Poles\")"));
+        }
+
+        [Fact]
         public void SetModifiedTagsAFeatureWithT()
         {
             var pole = AddSampleSite();
