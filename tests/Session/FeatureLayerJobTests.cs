@@ -132,6 +132,19 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void SelectSpecialOutsideTheProjectAreaGivesTheLayersObjectsWhenNoneIsInside()
+        {
+            AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "C");
+            AfaStart.Run("PLINE", "200,200", "230,200", "230,220", "C");
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("ESRI_ProjectArea", "Set", "Area", "0,0", "10,10");
+
+            Assert.Equal("<Selection set: 2>", AfaStart.Run("(esri_featurelayer_selectspecial \"Parcels\" '((\"Criteria\" . \"OutsideProjectArea\")))").Trim());
+        }
+
+        [Fact]
         public void SetModifiedTagsAFeatureWithT()
         {
             var pole = AddSampleSite();
