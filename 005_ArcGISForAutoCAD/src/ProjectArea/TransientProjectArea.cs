@@ -1,7 +1,7 @@
 using ArcGISForCad.Common;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
-using ADWT = Autodesk.AutoCAD.EditorInput;
+using EditorInput = Autodesk.AutoCAD.EditorInput;
 
 namespace ArcGISForAutoCAD.ProjectArea
 {
@@ -9,7 +9,7 @@ namespace ArcGISForAutoCAD.ProjectArea
     /// Transient outline of the project area, drawn in world coordinates and not saved in the
     /// drawing.
     /// </summary>
-    internal class TransientProjectArea : ADWT.Transient
+    internal class TransientProjectArea : EditorInput.Transient
     {
         #region Fields
 

@@ -1,15 +1,15 @@
 using Autodesk.Windows;
 using System;
 using System.Windows.Controls;
-using AfcLayers = ArcGISForCad.Layers.AfcLayer;
-using AfoMap = ArcGISForCad.Map.AfcMap;
+using AfcLayer = ArcGISForCad.Layers.AfcLayer;
+using AfcMap = ArcGISForCad.Map.AfcMap;
 using ApplicationServicesApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 using CommonAggregateRoot = ArcGISForCad.Common.AggregateRoot;
 using CommonNetworkStatusArgs = ArcGISForCad.Common.NetworkStatusArgs;
 using ItemAddedArgs = ArcGISForCad.Common.ItemAddedArgs<ArcGISForCad.Layers.AfcLayer>;
 using ItemRemovedArgs = ArcGISForCad.Common.ItemRemovedArgs<ArcGISForCad.Layers.AfcLayer>;
-using EventsApplicationServicesApplication = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventHandler;
-using EventsApplicationServicesApplicationArgs = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventArgs;
+using SystemVariableChangedEventHandler = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventHandler;
+using SystemVariableChangedEventArgs = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventArgs;
 using AfcSessionDocumentChangedArgs = ArcGISForCad.App.AfcSession.DocumentChangedArgs;
 using AfcSession = ArcGISForCad.App.AfcSession;
 using ArcGISForAutoCADCommonActive = ArcGISForAutoCAD.Common.Active;
@@ -23,7 +23,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
     /// </summary>
     internal abstract class AfaRibbonButton : RibbonButton
     {
-        private AfoMap _currentMap;
+        private AfcMap _currentMap;
         protected virtual string ButtonHelpPath { get; } = ArcGISForAutoCADCommonActive.Session.HelpPath;
         protected abstract AfaRibbonButtonCommandHandler ButtonCommandHandler { get; }
         protected abstract string ButtonId { get; }
@@ -88,7 +88,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
             // This subscription is never removed, so the application event keeps the button alive
             // and calling Initialize again would add a second handler.
             ApplicationServicesApplication.SystemVariableChanged +=
-                        new EventsApplicationServicesApplication(ApplicationOnSystemVariableChanged);
+                        new SystemVariableChangedEventHandler(ApplicationOnSystemVariableChanged);
 
             // Static buttons stop here and never watch maps, documents or network status, so
             // UpdateButtonState is never called for them.
@@ -108,7 +108,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
             UpdateButtonState(_currentMap);
         }
 
-        private void ApplicationOnSystemVariableChanged(object sender, EventsApplicationServicesApplicationArgs e)
+        private void ApplicationOnSystemVariableChanged(object sender, SystemVariableChangedEventArgs e)
         {
             if (e.Name != "COLORTHEME")
                 return;
@@ -167,7 +167,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
             NotifyPropertyChanged("LargeImage");
         }
 
-        protected virtual void UpdateButtonState(AfoMap map)
+        protected virtual void UpdateButtonState(AfcMap map)
         {
             // can be overridden
         }
@@ -186,7 +186,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
         /// Keeps exactly one map subscribed: null and the same map are ignored, the old map's three
         /// handlers are detached before the new one is attached, then the state is refreshed once.
         /// </summary>
-        private void WatchMap(AfoMap map)
+        private void WatchMap(AfcMap map)
         {
             if (map == null)
                 return;

@@ -2,15 +2,15 @@ using Autodesk.Windows;
 using ArcGISForAutoCAD.Ribbon.Buttons;
 using System;
 using System.Windows.Controls;
-using AfcLayers = ArcGISForCad.Layers.AfcLayer;
-using AfoMap = ArcGISForCad.Map.AfcMap;
+using AfcLayer = ArcGISForCad.Layers.AfcLayer;
+using AfcMap = ArcGISForCad.Map.AfcMap;
 using ApplicationServicesApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 using CommonAggregateRoot = ArcGISForCad.Common.AggregateRoot;
 using CommonNetworkStatusArgs = ArcGISForCad.Common.NetworkStatusArgs;
 using ItemAddedArgs = ArcGISForCad.Common.ItemAddedArgs<ArcGISForCad.Layers.AfcLayer>;
 using ItemRemovedArgs = ArcGISForCad.Common.ItemRemovedArgs<ArcGISForCad.Layers.AfcLayer>;
-using EventsApplicationServicesApplication = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventHandler;
-using EventsApplicationServicesApplicationArgs = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventArgs;
+using SystemVariableChangedEventHandler = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventHandler;
+using SystemVariableChangedEventArgs = Autodesk.AutoCAD.ApplicationServices.SystemVariableChangedEventArgs;
 using AfcSessionDocumentChangedArgs = ArcGISForCad.App.AfcSession.DocumentChangedArgs;
 using AfcSession = ArcGISForCad.App.AfcSession;
 using ArcGISForAutoCADCommonActive = ArcGISForAutoCAD.Common.Active;
@@ -23,7 +23,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
     /// </summary>
     internal abstract class AfaRibbonSplitButton : RibbonSplitButton
     {
-        private AfoMap _currentMap;
+        private AfcMap _currentMap;
 
         protected virtual string ButtonHelpPath { get; } = ArcGISForAutoCADCommonActive.Session.HelpPath;
         protected abstract string ButtonId { get; }
@@ -100,7 +100,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
             SetLargeImage(ImagePathLarge);
 
             ApplicationServicesApplication.SystemVariableChanged +=
-                        new EventsApplicationServicesApplication(ApplicationOnSystemVariableChanged);
+                        new SystemVariableChangedEventHandler(ApplicationOnSystemVariableChanged);
             // Child buttons are added before the dynamic-state early return, so static split
             // buttons get their items too.
             AddButtons();
@@ -116,7 +116,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
             WatchMap(ArcGISForAutoCADCommonActive.Map);
         }
 
-        private void ApplicationOnSystemVariableChanged(object sender, EventsApplicationServicesApplicationArgs e)
+        private void ApplicationOnSystemVariableChanged(object sender, SystemVariableChangedEventArgs e)
         {
             if (e.Name != "COLORTHEME")
                 return;
@@ -174,7 +174,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
             NotifyPropertyChanged("LargeImage");
         }
 
-        protected virtual void UpdateButtonState(AfoMap map)
+        protected virtual void UpdateButtonState(AfcMap map)
         {
             // can be overridden
         }
@@ -193,7 +193,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
         /// Equality is checked before null here, but the result matches the single button: null and
         /// the same map are both ignored.
         /// </summary>
-        private void WatchMap(AfoMap map)
+        private void WatchMap(AfcMap map)
         {
             if (_currentMap == map)
                 return;

@@ -1,7 +1,7 @@
 using ArcGISForAutoCAD.Ribbon.Buttons;
 using ArcGISForCad.Resources.Localization;
 using ArcGISForAutoCAD.Common.DisplayMessageService;
-using AfoMap = ArcGISForCad.Map.AfcMap;
+using AfcMap = ArcGISForCad.Map.AfcMap;
 using CommonAggregateRoot = ArcGISForCad.Common.AggregateRoot;
 using ArcGISForAutoCADCommonActive = ArcGISForAutoCAD.Common.Active;
 
@@ -46,7 +46,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
         /// Three states: no map or an unknown WKT means assignable; a fixed WKT disables the
         /// button; a changeable WKT stays enabled with the assigned tooltip.
         /// </summary>
-        protected sealed override void UpdateButtonState(AfoMap map)
+        protected sealed override void UpdateButtonState(AfcMap map)
         {
             if (map == null || map.IsUnknownWkt)
             {
@@ -176,7 +176,7 @@ namespace ArcGISForAutoCAD.Ribbon.Buttons
 
         protected override string ImagePathSmall { get; } = "CoordinateSystemRemove16.png";
 
-        protected sealed override void UpdateButtonState(AfoMap map)
+        protected sealed override void UpdateButtonState(AfcMap map)
         {
             // Enabled only for a known WKT that may be changed; with no map it is disabled.
             IsEnabled = map != null && map.CanChangeWkt && !map.IsUnknownWkt;
