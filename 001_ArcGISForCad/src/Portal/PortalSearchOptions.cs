@@ -120,7 +120,7 @@ namespace ArcGISForCad.Portal
       {
         // The bounding box is always sent in WGS84 (4326), whatever the envelope's own spatial
         // reference.
-        searchOptions.BoundingBox = (Esri.ArcGISRuntime.Geometry.Envelope)GeometryEngine.Project((Esri.ArcGISRuntime.Geometry.Envelope)Envelope, SpatialReference.Create(4326));
+        searchOptions.BoundingBox = (Esri.ArcGISRuntime.Geometry.Envelope)GeometryEngine.Project((Esri.ArcGISRuntime.Geometry.Envelope)Envelope, SpatialReferences.Wgs84);
         searchOptions.SortField = null; // not sure why but this must be null if bounding box is set
       }
       // The sort field is only set when no bounding box is present.
