@@ -109,17 +109,7 @@ namespace Tests.Session
         [Fact]
         public void RelatedLabelsNewValueReachesItsTexts()
         {
-            var db = AfaStart.NewDrawing();
-            AfaStart.Run("-LAYER", "M", "Parcels", "");
-            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "100,110", "C");
-            var parcel = LastHandle(db);
-            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
-            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
-            AfaStart.Run("(esri_attributes_set (entlast) \"Parcels\" '((\"Owner\" . \"Jones\")))");
-            AfaStart.Run("(esri_label_generate \"Parcels\" \"Owner\")");
-            var label = LastHandle(db);
-            AfaStart.Run("TEXT", "150,105", "2", "0", "Jones");
-            var copy = LastHandle(db);
+            var (db, parcel, label, copy) = LabelledParcelAndCopy();
             Assert.Contains(string.Format(Strings.RelatedText_StatusMessage, 2), AfaStart.Run("ESRI_RelateText", label, copy, ""));
 
             AfaStart.Run($"(esri_attributes_set (handent \"{parcel}\") \"Parcels\" '((\"Owner\" . \"Brown\")))");
@@ -129,17 +119,7 @@ namespace Tests.Session
         [Fact]
         public void RelatedLabelsStillReachTheirTextsAfterOneIsErased()
         {
-            var db = AfaStart.NewDrawing();
-            AfaStart.Run("-LAYER", "M", "Parcels", "");
-            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "100,110", "C");
-            var parcel = LastHandle(db);
-            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
-            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
-            AfaStart.Run("(esri_attributes_set (entlast) \"Parcels\" '((\"Owner\" . \"Jones\")))");
-            AfaStart.Run("(esri_label_generate \"Parcels\" \"Owner\")");
-            var label = LastHandle(db);
-            AfaStart.Run("TEXT", "150,105", "2", "0", "Jones");
-            var copy = LastHandle(db);
+            var (db, parcel, label, copy) = LabelledParcelAndCopy();
             AfaStart.Run("TEXT", "160,105", "2", "0", "Jones");
             var erased = Entities(db).Last();
             Assert.Contains(string.Format(Strings.RelatedText_StatusMessage, 3), AfaStart.Run("ESRI_RelateText", label, copy, erased.Handle.ToString(), ""));
@@ -152,6 +132,22 @@ namespace Tests.Session
             }
             AfaStart.Run($"(esri_attributes_set (handent \"{parcel}\") \"Parcels\" '((\"Owner\" . \"Brown\")))");
             Assert.Equal(new[] { "Brown", "Brown" }, Entities(db).OfType<DBText>().Select(t => t.TextString));
+        }
+
+        private static (Database Db, string Parcel, string Label, string Copy) LabelledParcelAndCopy()
+        {
+            var db = AfaStart.NewDrawing();
+            AfaStart.Run("-LAYER", "M", "Parcels", "");
+            AfaStart.Run("PLINE", "100,100", "120,100", "120,110", "100,110", "C");
+            var parcel = LastHandle(db);
+            AfaStart.Run("(esri_docFeatureLayer_add \"Parcels\" '((\"GeomType\" . \"Polygon\") (\"LayerFilter\" . \"Parcels\")))");
+            AfaStart.Run("(esri_fielddef_add \"Parcels\" '((\"Name\" . \"Owner\")))");
+            AfaStart.Run("(esri_attributes_set (entlast) \"Parcels\" '((\"Owner\" . \"Jones\")))");
+            AfaStart.Run("(esri_label_generate \"Parcels\" \"Owner\")");
+            var label = LastHandle(db);
+            AfaStart.Run("TEXT", "150,105", "2", "0", "Jones");
+            var copy = LastHandle(db);
+            return (db, parcel, label, copy);
         }
 
         [Fact]
