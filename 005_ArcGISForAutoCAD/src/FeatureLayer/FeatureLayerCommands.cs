@@ -300,20 +300,8 @@ namespace ArcGISForAutoCAD.FeatureLayer
                 using (Active.Document.LockDocument())
                 {
                     // Undo recording is off during discard because server-driven changes cannot be
-                    // undone locally; it is turned back on afterwards in every case.
-                    Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
-                    try
-                    {
-                        await WebFeatureLayerDiscardEdits(Active.AfaDoc, Active.Map.WebFeatureLayers);
-                    }
-                    catch (System.Exception exc)
-                    {
-                        CommandLineMessageService.WriteExceptionMessage(exc);
-                    }
-                    finally
-                    {
-                        Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
-                    }
+                    // undone locally.
+                    await WithUndoRecordingOff(() => WebFeatureLayerDiscardEdits(Active.AfaDoc, Active.Map.WebFeatureLayers));
                 }
             }
         }
@@ -642,19 +630,7 @@ namespace ArcGISForAutoCAD.FeatureLayer
             using (Active.Document.LockDocument())
             {
                 // Every shareable document layer is both published and excluded from the map.
-                Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
-                try
-                {
-                    await AfaFeatureLayerService.Instance.ShareAsFeatureServiceAsync(Active.AfaDoc, featureLayersToPublish, featureLayersToPublish);
-                }
-                catch (System.Exception exc)
-                {
-                    CommandLineMessageService.WriteExceptionMessage(exc);
-                }
-                finally
-                {
-                    Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
-                }
+                await WithUndoRecordingOff(() => AfaFeatureLayerService.Instance.ShareAsFeatureServiceAsync(Active.AfaDoc, featureLayersToPublish, featureLayersToPublish));
             }
         }
 
@@ -674,21 +650,8 @@ namespace ArcGISForAutoCAD.FeatureLayer
 
                 using (Active.Document.LockDocument())
                 {
-                    // Undo recording is suspended for the synchronize, as for discard; it is
-                    // turned back on when the await ends, whether or not it succeeds.
-                    Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
-                    try
-                    {
-                        await WebFeatureLayerSynchronize(Active.AfaDoc, Active.Map.WebFeatureLayers);
-                    }
-                    catch (System.Exception exc)
-                    {
-                        CommandLineMessageService.WriteExceptionMessage(exc);
-                    }
-                    finally
-                    {
-                        Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
-                    }
+                    // Undo recording is suspended for the synchronize, as for discard.
+                    await WithUndoRecordingOff(() => WebFeatureLayerSynchronize(Active.AfaDoc, Active.Map.WebFeatureLayers));
                 }
             }
         }
@@ -944,6 +907,27 @@ namespace ArcGISForAutoCAD.FeatureLayer
 
             Application.ShowModalWindow(new ArcGISForCad.UI.FeatureDataset.View.AttributeEditorView(
                 new ArcGISForCad.UI.FeatureDataset.ViewModel.AttributeEditorViewModel(afaDoc, schemaFeatureMap)));
+        }
+
+        /// <summary>
+        /// Runs the work with undo recording off; an exception is reported on the command line, and recording is
+        /// turned back on in every case.
+        /// </summary>
+        private static async Task WithUndoRecordingOff(Func<Task> work)
+        {
+            Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(true);
+            try
+            {
+                await work();
+            }
+            catch (System.Exception exc)
+            {
+                CommandLineMessageService.WriteExceptionMessage(exc);
+            }
+            finally
+            {
+                Active.AfaDoc.AcadDocument.Database.DisableUndoRecording(false);
+            }
         }
 
         private static async Task<bool> WebFeatureLayerDiscardEdits(AfaDocument afaDoc, IEnumerable<AfcWebFeatureLayer> webFeatureLayers)
