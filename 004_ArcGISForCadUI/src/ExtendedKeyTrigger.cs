@@ -9,7 +9,8 @@ namespace ArcGISForCad.UI
         private bool eventAttached;
 
         /// <summary>
-        /// Actions run only for the first key event after attaching. Later events are ignored until
+        /// The trigger's event (the element's Loaded) attaches the key listener; a later Loaded is
+        /// ignored, so the listener is attached once and each key press runs the actions once, until
         /// detaching resets the flag.
         /// </summary>
         protected override void OnEvent(EventArgs eventArgs)

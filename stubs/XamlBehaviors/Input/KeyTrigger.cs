@@ -5,8 +5,14 @@ using System.Windows.Input;
 
 namespace Microsoft.Xaml.Behaviors.Input
 {
+    /// <summary>
+    /// The trigger's event is its element's Loaded: <see cref="OnEvent"/> then listens to the element's keys,
+    /// and each press of the key runs the actions.
+    /// </summary>
     public class KeyTrigger : EventTriggerBase
     {
+        private UIElement target;
+
         public Key Key { get; set; }
 
         public ModifierKeys Modifiers { get; set; }
@@ -14,18 +20,28 @@ namespace Microsoft.Xaml.Behaviors.Input
         protected override void OnAttached()
         {
             base.OnAttached();
-            if (AssociatedObject is UIElement element) element.KeyDown += OnKeyDown;
+            if (AssociatedObject is FrameworkElement element) element.Loaded += OnLoaded;
         }
 
         protected override void OnDetaching()
         {
-            if (AssociatedObject is UIElement element) element.KeyDown -= OnKeyDown;
+            if (AssociatedObject is FrameworkElement element) element.Loaded -= OnLoaded;
+            if (target != null) target.KeyDown -= OnKeyDown;
+            target = null;
             base.OnDetaching();
+        }
+
+        private void OnLoaded(object sender, RoutedEventArgs e) => OnEvent(e);
+
+        protected override void OnEvent(EventArgs eventArgs)
+        {
+            target = AssociatedObject as UIElement;
+            if (target != null) target.KeyDown += OnKeyDown;
         }
 
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key && Keyboard.Modifiers == Modifiers) OnEvent(e);
+            if (e.Key == Key && Keyboard.Modifiers == Modifiers) InvokeActions(e);
         }
     }
 }
