@@ -58,6 +58,7 @@ internal class TocCommand
     {
         if (AfaPaletteCollection.PaletteSet == null) return;
         AfaPaletteCollection.RemovePalette(TocContentName);
+        (_tocContentsControl?.DataContext as AfcLayerCollectionViewModel)?.Unsubscribe();
         // Clearing the cached control makes the next CreateTocPalette add a fresh one.
         _tocContentsControl = null;
     }

@@ -42,7 +42,7 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
             Commands.AddCommand("ShareAll", ShareAll);
         }
 
-        ~DocumentFeatureLayerCollectionViewModel()
+        public override void Unsubscribe()
         {
             StopWatching();
         }

@@ -52,8 +52,7 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
             : base(afcDoc.Map)
         {
             this._doc = afcDoc;
-            // The session event holds a reference to this view model, so it is only released by
-            // the finalizer, which cannot run while that subscription keeps it reachable.
+            // The session event holds a reference to this view model until Unsubscribe detaches it.
             AfcSession.CurrentSession.OnDocumentChanged += this.OnDocumentChanged;
             // Items are matched by instance reference; anything that is not an AfcWebImageLayer
             // maps to null.
@@ -66,9 +65,9 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
         }
 
         /// <summary>
-        /// Finalizes an instance of the <see cref="ImageryLayerCollectionViewModel"/> class.
+        /// Called when the view that holds this view model is removed.
         /// </summary>
-        ~ImageryLayerCollectionViewModel()
+        public override void Unsubscribe()
         {
             // Detaches from the current document's map and layers; the session handler is removed
             // last.

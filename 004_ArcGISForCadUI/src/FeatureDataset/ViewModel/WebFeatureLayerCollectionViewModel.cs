@@ -54,10 +54,10 @@ namespace ArcGISForCad.UI.FeatureDataset.ViewModel
         }
 
         /// <summary>
-        /// Handlers on the session outlive this object otherwise, so the finalizer detaches them;
-        /// this only runs once the object is unreachable.
+        /// Handlers on the session outlive this object otherwise, so the view that holds it detaches
+        /// them when it is removed.
         /// </summary>
-        ~WebFeatureLayerCollectionViewModel()
+        public override void Unsubscribe()
         {
             StopWatching();
         }

@@ -48,8 +48,7 @@ internal class AfcLayerCollectionViewModel : ViewModel
         this.WebFeatureLayerCollectionViewModel = new WebFeatureLayerCollectionViewModel(afcDoc);
         this.ImageryLayerCollectionViewModel = new ImageryLayerCollectionViewModel(afcDoc);
 
-        // The handler keeps _doc pointing at the active document; it is removed in the finalizer,
-        // but the session's reference keeps this object alive until then.
+        // The handler keeps _doc pointing at the active document; Unsubscribe removes it.
         AfcSession.CurrentSession.OnDocumentChanged += this.OnDocumentChanged;
 
         this.Commands.AddCommand("AllLayersVisibility", this.AllLayerVisibilityCommand);
@@ -190,8 +189,15 @@ internal class AfcLayerCollectionViewModel : ViewModel
     #endregion Private Methods
 
 
-    ~AfcLayerCollectionViewModel()
+    /// <summary>
+    /// Detaches this view model and its three lists from the session and the map, when the palette
+    /// that holds it is removed.
+    /// </summary>
+    public void Unsubscribe()
     {
         AfcSession.CurrentSession.OnDocumentChanged -= this.OnDocumentChanged;
+        this.DocumentFeatureLayerCollectionViewModel.Unsubscribe();
+        this.WebFeatureLayerCollectionViewModel.Unsubscribe();
+        this.ImageryLayerCollectionViewModel.Unsubscribe();
     }
 }
