@@ -285,7 +285,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [field: NonSerialized] public System.Drawing.Bitmap ThumbnailBitmap { get; set; }
         public DatabaseSummaryInfo SummaryInfo { get; set; } = new DatabaseSummaryInfoBuilder().ToDatabaseSummaryInfo();
         public object SecurityParameters => null;
-        public void Dispose(bool disposing) { }
 
         internal void RaiseErased(DBObject o, bool erased) => ObjectErased?.Invoke(this, new ObjectErasedEventArgs(o, erased));
         internal void RaiseModified(DBObject o) => ObjectModified?.Invoke(this, new ObjectEventArgs(o));

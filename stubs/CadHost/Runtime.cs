@@ -67,8 +67,9 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class DisposableWrapper : IDisposable
     {
         public bool IsDisposed { get; private set; }
-        public void Dispose() { if (!IsDisposed) OnDispose(); IsDisposed = !StaysAlive; GC.SuppressFinalize(this); }
+        public void Dispose() { if (!IsDisposed) { OnDispose(); Dispose(true); } IsDisposed = !StaysAlive; GC.SuppressFinalize(this); }
         internal virtual void OnDispose() { }
+        protected virtual void Dispose(bool disposing) { }
         /// <summary>Objects held by a drawing live on after a wrapper of theirs is disposed.</summary>
         internal virtual bool StaysAlive => false;
     }

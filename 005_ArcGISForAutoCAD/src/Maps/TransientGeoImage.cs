@@ -72,6 +72,15 @@ public class TransientGeoImage : Transient
         }
     }
 
+    /// <summary>
+    /// Frees the unmanaged copy of the pixels that <see cref="MakeAcadImage"/> made.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+        Marshal.FreeHGlobal(_img.Data);
+        base.Dispose(disposing);
+    }
+
     protected override int SubSetAttributes(DrawableTraits traits)
     {
         return 0;
@@ -123,7 +132,7 @@ public class TransientGeoImage : Transient
         // bytesPerPixel, not Stride * height. For example 256 x 256 at 4 bytes is 262144 bytes.
         long bufferSize = width * height * bytesPerPixel;
         // Unmanaged copy so the image data lives apart from the bitmap's locked buffer, which is
-        // released at UnlockBits.
+        // released at UnlockBits; Dispose frees it.
         IntPtr ptr = Marshal.AllocHGlobal((int)bufferSize);
         Buffer.MemoryCopy((void*)bitmapData.Scan0, (void*)ptr, bufferSize, bufferSize);
 
