@@ -17,7 +17,7 @@ namespace IndoorsForAutoCAD
     [CommandMethod(CommandHelper.CommandGroupName, "ESRI_INDOORS_Configure", CommandFlags.Modal | CommandFlags.NoPaperSpace | CommandFlags.NoUndoMarker | CommandFlags.NoBlockEditor)]
     public void ConfigureCommand() {
       try {
-        var vm = new ConfigureDataViewModel();
+        using var vm = new ConfigureDataViewModel();
         var window = new ConfigureDataView(vm);
         
         // The window will remain open until the vm.OnRequestClose event is called.

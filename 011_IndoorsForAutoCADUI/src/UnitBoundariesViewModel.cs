@@ -15,7 +15,7 @@ namespace IndoorsForAutoCAD.UI
   /// Settings tab for the unit boundary layer and its width, area and gap limits; IDataErrorInfo
   /// supplies per-field range errors to the bindings.
   /// </summary>
-  public class UnitBoundariesViewModel : NotifyPropertyChangedBase, IDataErrorInfo
+  public class UnitBoundariesViewModel : NotifyPropertyChangedBase, IDataErrorInfo, IDisposable
   {
     private const string _tabName = "UnitBoundaries";
     private string _documentName;
@@ -137,14 +137,14 @@ namespace IndoorsForAutoCAD.UI
         UnitBoundaryGapTolerance = config.UnitBoundaryGapTolerance;
       }
 
-      // Subscribing to the static event keeps this instance reachable from it, so the finalizer
-      // cannot run while the event still holds it.
+      // Subscribing to the static event keeps this instance reachable from it until Dispose
+      // detaches the handler.
       FeatureLayerEditorViewModel.OnDocumentFeatureLayerCollectionChanged += FeatureLayerEditorViewModel_OnDocumentFeatureLayerCollectionChanged;
 
       _documentName = Active.DocumentName;
     }
 
-    ~UnitBoundariesViewModel()
+    public void Dispose()
     {
       FeatureLayerEditorViewModel.OnDocumentFeatureLayerCollectionChanged -= FeatureLayerEditorViewModel_OnDocumentFeatureLayerCollectionChanged;
     }

@@ -13,7 +13,7 @@ namespace IndoorsForAutoCAD.UI
     /// <summary>
     /// Interaction logic for UnitNames class.
     /// </summary>
-    public class UnitNamesViewModel : NotifyPropertyChangedBase, IDataErrorInfo
+    public class UnitNamesViewModel : NotifyPropertyChangedBase, IDataErrorInfo, IDisposable
     {
         /// <summary>
         /// The Feature Layer Editor View object
@@ -170,16 +170,16 @@ namespace IndoorsForAutoCAD.UI
                 }
             }
 
-            // This is a static event. The handler is removed only in the finalizer, so this
-            // instance stays reachable through the event until it is detached.
+            // This is a static event, so this instance stays reachable through it until Dispose
+            // detaches the handler.
             FeatureLayerEditorViewModel.OnDocumentFeatureLayerCollectionChanged += FeatureLayerEditorViewModel_OnDocumentFeatureLayerCollectionChanged;
             _documentName = Active.DocumentName;
         }
 
         /// <summary>
-        /// Destructor for UnitNamesViewModel
+        /// Detaches from the static event when the dialog closes
         /// </summary>
-        ~UnitNamesViewModel()
+        public void Dispose()
         {
             FeatureLayerEditorViewModel.OnDocumentFeatureLayerCollectionChanged -= FeatureLayerEditorViewModel_OnDocumentFeatureLayerCollectionChanged;
         }

@@ -37,6 +37,19 @@ namespace Tests.Session
         }
 
         [Fact]
+        public void ConfigureDialogLeavesNoHandlerOnTheLayerEditorsEvent()
+        {
+            AfaStart.NewDrawing();
+            var handlers = typeof(IndoorsForAutoCAD.UI.FeatureLayerEditorViewModel).GetField("OnDocumentFeatureLayerCollectionChanged", BindingFlags.NonPublic | BindingFlags.Static);
+            int Count() => (handlers.GetValue(null) as System.Delegate)?.GetInvocationList().Length ?? 0;
+            var before = Count();
+
+            AfaStart.Run("ESRI_INDOORS_Configure");
+
+            Assert.Equal(before, Count());
+        }
+
+        [Fact]
         public void AfaNetDeletesTheNamedAttributes()
         {
             var db = AfaStart.NewDrawing();

@@ -8,7 +8,7 @@ namespace IndoorsForAutoCAD.UI
     /// The configure dialog: its tabs edit the drawing's layer configuration, which Apply saves
     /// once every tab is valid.
     /// </summary>
-    public class ConfigureDataViewModel
+    public class ConfigureDataViewModel : IDisposable
     {
         public event EventHandler OnRequestClose;
         private LayerConfiguration _configuration;
@@ -22,6 +22,15 @@ namespace IndoorsForAutoCAD.UI
 
         public UnitBoundariesViewModel UnitBoundaries { get; }
         public UnitNamesViewModel UnitNames { get; }
+
+        /// <summary>
+        /// Detaches both tabs when the dialog has closed.
+        /// </summary>
+        public void Dispose()
+        {
+            UnitBoundaries.Dispose();
+            UnitNames.Dispose();
+        }
 
         public ICommand ApplyCommand => new RelayCommand(_ => Apply());
         public ICommand CancelCommand => new RelayCommand(_ => OnRequestClose?.Invoke(this, EventArgs.Empty));
