@@ -52,11 +52,15 @@ namespace ArcGISForCad.CommonData
         {
             foreach (Part part in Parts)
             {
+                // IsPlanar is not updated.
+                part.Elevation *= zFactor;
                 foreach (Segment segment in part)
                 {
-                    // Only segment destinations are scaled. Interior, center and control points
-                    // keep their Z, and the part's Elevation and IsPlanar are not updated.
                     segment.Destination.ScaleZ(zFactor);
+                    (segment as CircularArcSegment)?.InteriorPoint?.ScaleZ(zFactor);
+                    (segment as EllipticalArcSegment)?.CenterPoint?.ScaleZ(zFactor);
+                    (segment as BezierSegment)?.FirstControlPoint?.ScaleZ(zFactor);
+                    (segment as BezierSegment)?.SecondControlPoint?.ScaleZ(zFactor);
                 }
             }
         }

@@ -36,7 +36,7 @@ namespace ArcGISForCad.CommonData
         /// <summary>
         /// The elevation provided to this part, which is the elevation of the first segment found
         /// </summary>
-        public double Elevation { get; private set; }
+        public double Elevation { get; internal set; }
 
         /// <summary>
         /// Adds a segment to the list of segments.

@@ -47,14 +47,8 @@ namespace ArcGISForCad.CommonData
         /// <param name="zFactor"></param>
         public override void ScaleZ(double zFactor)
         {
-            // Only segment destinations are scaled, the same as in Multipart.ScaleZ.
-            foreach (Part part in Parts)
-            {
-                foreach (Segment segment in part)
-                {
-                    segment.Destination.ScaleZ(zFactor);
-                }
-            }
+            // Scaled the same as in Multipart.ScaleZ.
+            base.ScaleZ(zFactor);
         }
 
         /// <summary>

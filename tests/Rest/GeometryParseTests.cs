@@ -19,5 +19,16 @@ namespace Tests.Rest
 
             Assert.IsType<CircularArcSegment>(shape.Parts.Single().Segments.Last());
         }
+
+        [Fact]
+        public void CurvesScaledInZMatchTheSameCurvesReadWithThatFactor()
+        {
+            var json = JObject.Parse("{\"curvePaths\":[[[0,0,5],{\"c\":[[2,0,7],[1,1]]},{\"b\":[[4,0,6],[2,1,3],[3,1,5]]}]]}");
+            var scaled = FeatureServiceRequests.ParsePolyline(json, 1);
+
+            scaled.ScaleZ(0.3048);
+
+            Assert.True(scaled.Matches(FeatureServiceRequests.ParsePolyline(json, 0.3048)));
+        }
     }
 }
