@@ -11,8 +11,6 @@ namespace Microsoft.Xaml.Behaviors.Input
     /// </summary>
     public class KeyTrigger : EventTriggerBase
     {
-        private UIElement target;
-
         public Key Key { get; set; }
 
         public ModifierKeys Modifiers { get; set; }
@@ -26,8 +24,7 @@ namespace Microsoft.Xaml.Behaviors.Input
         protected override void OnDetaching()
         {
             if (AssociatedObject is FrameworkElement element) element.Loaded -= OnLoaded;
-            if (target != null) target.KeyDown -= OnKeyDown;
-            target = null;
+            if (AssociatedObject is UIElement keys) keys.KeyDown -= OnKeyDown;
             base.OnDetaching();
         }
 
@@ -35,8 +32,7 @@ namespace Microsoft.Xaml.Behaviors.Input
 
         protected override void OnEvent(EventArgs eventArgs)
         {
-            target = AssociatedObject as UIElement;
-            if (target != null) target.KeyDown += OnKeyDown;
+            if (AssociatedObject is UIElement element) element.KeyDown += OnKeyDown;
         }
 
         private void OnKeyDown(object sender, KeyEventArgs e)
